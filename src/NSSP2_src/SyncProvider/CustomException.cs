@@ -1,0 +1,12 @@
+using System;
+
+namespace Evvinor.Plugin.SyncProviderLib
+{
+    public class CustomPhoneException: Exception
+    {
+        public CustomPhoneException(string sMessage)
+            : base(sMessage)
+        {
+        }
+    }
+}
