@@ -9,4 +9,12 @@ namespace Evvinor.Plugin.SyncProviderLib
         {
         }
     }
+
+    public class CustomOutlookException : Exception
+    {
+        public CustomOutlookException(string sMessage)
+            : base(sMessage)
+        {
+        }
+    }
 }

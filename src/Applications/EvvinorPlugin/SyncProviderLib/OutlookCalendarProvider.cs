@@ -13,6 +13,8 @@ using OutlookCategories = Microsoft.Office.Interop.Outlook.Categories;
 using System.Web;
 using Evvinor.Common.DeviceServiceLib.DeviceDataService;
 using Evvinor.Interface.Device;
+using Exception = System.Exception;
+using DeviceDataService = Evvinor.Common.DeviceServiceLib.Interface.DeviceDataService;
 
 namespace Evvinor.Plugin.SyncProviderLib
 {

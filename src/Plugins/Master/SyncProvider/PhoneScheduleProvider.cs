@@ -10,6 +10,7 @@ using Evvinor.Common.DeviceServiceLib.DeviceDataService;
 using System.IO;
 using System.ComponentModel;
 using Evvinor.Common.DeviceServiceLib.DeviceDataService.Data;
+using DeviceDataService = Evvinor.Common.DeviceServiceLib.DeviceDataService;
 
 namespace Evvinor.Plugin.SyncProviderLib
 {

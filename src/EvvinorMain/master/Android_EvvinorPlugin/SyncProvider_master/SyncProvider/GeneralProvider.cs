@@ -278,13 +278,13 @@ namespace Evvinor.Plugin.SyncProviderLib
             destinationKnowledge = myKnowledge.Clone();
         }
 
-        public abstract void SaveConflict(
+        public virtual void SaveConflict(
                                 ItemChange conflictingChange,                                /* Change that incurs a conflict */
                                 object data,                                                 /* Data retriever of the change */
                                 SyncKnowledge knowledge                                 /* myknowledge */
-                                );
+                                ) { }
 
-        public abstract bool TryGetDestinationVersion(ItemChange sourceChange, out ItemChange destinationVersion);
+        public virtual bool TryGetDestinationVersion(ItemChange sourceChange, out ItemChange destinationVersion) { destinationVersion = null; return false; }
 
         /// <summary> 
         /// Processes a change batch that contains changes from the source 
@@ -554,10 +554,10 @@ namespace Evvinor.Plugin.SyncProviderLib
         // This signature is used when a Full Sync (aka slow sync) is occuring.  Items not previously seen are first sent to 
         // the local provider via this call before being processed as if they were items seen by the call 
         // GetChangeBatch() \ ProcessChangeBatch()    
-        public abstract void SaveChangeWithChangeUnits(
+        public virtual void SaveChangeWithChangeUnits(
                                 ItemChange changeToSave,                                            /* Item change */
                                 SaveChangeWithChangeUnitsContext changeContext                      /* Has information about the change context */
-                                );
+                                ) { }
 
         public virtual void StoreKnowledgeForScope(SyncKnowledge knowledge, ForgottenKnowledge forgottenKnowledge)
         {

@@ -19,6 +19,7 @@ using Evvinor.Interface.Device;
 using Evvinor.Locale.Resources;
 
 using Exception = System.Exception;
+using DeviceDataService = Evvinor.Common.DeviceServiceLib.Interface.DeviceDataService;
 
 namespace Evvinor.Plugin.SyncProviderLib
 {

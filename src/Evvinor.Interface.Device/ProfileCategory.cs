@@ -1,0 +1,55 @@
+namespace Evvinor.Interface.Device
+{
+    /// <summary>
+    /// Device profile categories of the phonebook. Names used by different callers for the same
+    /// field share one value.
+    /// </summary>
+    public enum PROFILECATEGORY_PHONEBOOK
+    {
+        PHONEBOOK_MAXLIMIT = 1048577,
+        PHONEBOOK_ADDRESS_EXTENDED_MAXLIMIT = 327682,
+        PHONEBOOK_ADDRESS_COUNTRY_MAXLIMIT = 327683,
+        PHONEBOOK_ADDRESS_REGION_MAXLIMIT = 327684,
+        PHONEBOOK_ADDRESS_ZIP_MAXLIMIT = 327685,
+        PHONEBOOK_ADDRESS_POSTALCODE_MAXLIMIT = 327686,
+        PHONEBOOK_ADDRESS_STREET_MAXLIMIT = 327727,
+        PHONEBOOK_ADDRESS_LOCALITY_MAXLIMIT = 327730,
+        PHONEBOOK_JOB_COMPANY_MAXLIMIT = 393217,
+        PfCompanyName = PHONEBOOK_JOB_COMPANY_MAXLIMIT,
+        PHONEBOOK_JOB_DEPARTMENT_MAXLIMIT = 393218,
+        PfCompanyDepartment = PHONEBOOK_JOB_DEPARTMENT_MAXLIMIT,
+        DEPARTMENT = PHONEBOOK_JOB_DEPARTMENT_MAXLIMIT,
+        PHONEBOOK_JOB_TITLE_MAXLIMIT = 393219,
+        PfJobTitle = PHONEBOOK_JOB_TITLE_MAXLIMIT,
+        PfCompanyPosition = PHONEBOOK_JOB_TITLE_MAXLIMIT,
+        COMPANY_POS_ = PHONEBOOK_JOB_TITLE_MAXLIMIT,
+        PHONEBOOK_MEMO_MAXLIMIT = 458753,
+        PHONEBOOK_MEMBER_MEMU_MAXLIMIT = 524289,
+    }
+
+    /// <summary>
+    /// Device profile categories of the calendar.
+    /// </summary>
+    public enum PROFILECATEGORY_SCHEDULE
+    {
+        SCHEDULE_EVENT_MAXLIMIT = 1048579,
+        SCHEDULE_TASK_MAXLIMIT = 1048581,
+        SCHEDULE_EVENT_SUBJECT_MAXLIMIT = 589825,
+        SCHEDULE_EVENT_LOCATION_MAXLIMIT = 589826,
+        SCHEDULE_EVENT_NOTE_MAXLIMIT = 589827,
+        SCHEDULE_TASK_SUBJECT_MAXLIMIT = 655361,
+        SCHEDULE_TASK_NOTE_MAXLIMIT = 655362,
+    }
+
+    /// <summary>
+    /// Device profile categories of the memo.
+    /// </summary>
+    public enum PROFILECATEGORY_MEMO
+    {
+        MEMO_MAXLIMIT = 720897,
+        MEMO_PIMMAXROWCOUNT = 1048578,
+        MEMO_TEXT_MAXLIMIT = 720898,
+        MEMO_MEMOPHONEINFO_VERSION = 720899,
+        MEMO_DETAIL_MAXLIMT = 720900,
+    }
+}
