@@ -759,7 +759,7 @@ namespace Evvinor.Plugin.SyncProviderLib
                 if (item.Suid != UnknownUri || item.IsTombstone)
                     continue;
 
-                if (USEMemDB && mirrorMemTable != null)
+                if (mirrorMemTable != null)
                 {
                     uint uiID;
 

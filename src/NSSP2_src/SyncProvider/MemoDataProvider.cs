@@ -442,7 +442,7 @@ namespace Evvinor.Plugin.SyncProviderLib
                             return;
                         }
                         (phoneInfo as MemoItem).MemoType = MemoEnumType.Home;
-                        _sqlBuilder.InsertData(con, phoneInfo as MemoItem, _dataProvider);
+                        _sqlBuilder.InsertData(con, phoneInfo as MemoItem, _dataProvider, "");
                         try
                         {
                             string sqlSel = string.Format("SELECT MAX(ID) AS ID FROM {0}", _mirrorDBTableName);

@@ -19,7 +19,7 @@ namespace Evvinor.Common.DeviceServiceLib.DeviceDataService.Data
 
         /// <summary>Schedule category number (see ScheduleEnumType).</summary>
         public string Type;
-        public string Subject;
+        public string Subject = string.Empty;
         public string Detail;
         public string Location;
         public string DateType;

@@ -1,0 +1,289 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Evvinor.Common.DeviceServiceLib.DeviceDataService;
+using Evvinor.Common.DeviceServiceLib.DeviceManagement;
+using Evvinor.Common.DeviceServiceLib.Interface.DeviceDataService;
+using Evvinor.Plugin.SyncProviderLib;
+using Microsoft.Office.Interop.Outlook;
+using Microsoft.Synchronization;
+using Mono.Data.Sqlite;
+using Xunit;
+
+namespace SyncProviderLib.Tests
+{
+    /// <summary>
+    /// Jobs memo, calendar and task: Outlook and the stand-in phone, synced through SyncController as the host does.
+    /// </summary>
+    public class PimTests : IDisposable
+    {
+        private readonly string _dir = Path.Combine(Path.GetTempPath(), "pimtest-" + Guid.NewGuid().ToString("N"));
+        private readonly PhoneConnection _phone = new PhoneConnection(1, new PhoneModel());
+
+        public PimTests()
+        {
+            Directory.CreateDirectory(_dir);
+            PimsEnvironment._appDataPath = Path.Combine(_dir, "phone");
+            OutlookStore.Path = Path.Combine(_dir, "outlook-store.xml");
+            OutlookStore.Load();
+            foreach (DeviceDataProvider agent in new[] { DeviceDataProvider.CreateMemoInstance(_phone), DeviceDataProvider.CreateCalendarInstance(_phone), DeviceDataProvider.CreateTaskInstance(_phone) })
+            {
+                agent.Init(_phone);
+                agent.Dispose();
+            }
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(_dir, true);
+        }
+
+        /// <summary>
+        /// One sync as the host runs it: both sides scan (counting their changes), phone to PC, PC to phone,
+        /// the queued actions sent, both disposed.
+        /// </summary>
+        private void Sync(string job, string rangeStart = null, string rangeEnd = null)
+        {
+            Func<string, string[]> files = name =>
+            {
+                string folder = Path.Combine(_dir, "sync", name);
+                Directory.CreateDirectory(folder);
+                return new[] { folder, Path.Combine(folder, "k"), Path.Combine(folder, "m"), Path.Combine(folder, "t") };
+            };
+            string[] pcFiles = files("pc-" + job), phoneFiles = files("phone-" + job);
+            Guid pcId = new Guid(job.GetHashCode(), 1, 1, new byte[8]), phoneId = new Guid(job.GetHashCode(), 2, 2, new byte[8]);
+            bool range = rangeStart != null;
+            GeneralProvider pc;
+            PhoneProvider phone;
+            if (job == "memo")
+            {
+                pc = new OutlookMemoProvider(SYNC_DATASTORE.SYNC_DATASTORE_MEMO, pcId, pcFiles[0], pcFiles[1], pcFiles[2], pcFiles[3], _phone, false, false, "");
+                phone = new PhoneMemoProvider(SYNC_DATASTORE.SYNC_DATASTORE_MEMO, phoneId, phoneFiles[0], phoneFiles[1], phoneFiles[2], phoneFiles[3], _phone, null, "");
+            }
+            else
+            {
+                bool task = job == "task";
+                SYNC_DATASTORE store = task ? SYNC_DATASTORE.SYNC_DATASTORE_TODO : SYNC_DATASTORE.SYNC_DATASTORE_SCHEDULE;
+                pc = new OutlookScheduleProvider(store, pcId, pcFiles[0], pcFiles[1], pcFiles[2], pcFiles[3], _phone, false, true, false, "", range, rangeStart, rangeEnd, task);
+                phone = new PhoneScheduleProvider(store, phoneId, phoneFiles[0], phoneFiles[1], phoneFiles[2], phoneFiles[3], _phone, null, "", range, rangeStart, rangeEnd, task);
+            }
+            pc.SupportRecurrenceException = phone.SupportRecurrenceException = true;
+            uint batchSize;
+            SyncKnowledge knowledge;
+            object retriever;
+            foreach (GeneralProvider[] pair in new[] { new GeneralProvider[] { pc, phone }, new GeneralProvider[] { phone, pc } })
+            {
+                pair[1].GetSyncBatchParameters(out batchSize, out knowledge);
+                pair[0].GetChangeBatch(uint.MaxValue, knowledge, out retriever);
+            }
+            pc.IsSyncStart = phone.IsSyncStart = true;
+            SyncController controller = new SyncController();
+            controller.Synchronize(phone, pc, 100, "test");
+            controller.Synchronize(pc, phone, 100, "test");
+            phone.SendAction2Phone();
+            phone.SendLastEndSessionAction();
+            ((IDisposable)pc).Dispose();
+            phone.Dispose();
+        }
+
+        private static MAPIFolder Folder(OlDefaultFolders folder)
+        {
+            return new Application().GetNamespace("MAPI").GetDefaultFolder(folder);
+        }
+
+        private static T Add<T>(OlDefaultFolders folder, OlItemType type, Action<T> fill)
+        {
+            T item = (T)Folder(folder).Items.Add(type);
+            fill(item);
+            item.GetType().GetMethod("Save").Invoke(item, null);
+            return item;
+        }
+
+        private List<string> Rows(string sql)
+        {
+            List<string> rows = new List<string>();
+            using (SqliteConnection db = new SqliteConnection("Data Source=" + DeviceDataProvider.GetDatabasePath(_phone)))
+            {
+                db.Open();
+                using (SqliteDataReader reader = new SqliteCommand(sql, db).ExecuteReader())
+                {
+                    while (reader.Read())
+                    {
+                        rows.Add(string.Join("|", Enumerable.Range(0, reader.FieldCount).Select(i => reader.GetValue(i) is DateTime
+                            ? ((DateTime)reader.GetValue(i)).ToString("yyyy-MM-dd HH:mm") : Convert.ToString(reader.GetValue(i)))));
+                    }
+                }
+            }
+            rows.Sort();
+            return rows;
+        }
+
+        private void Execute(string sql)
+        {
+            using (SqliteConnection db = new SqliteConnection("Data Source=" + DeviceDataProvider.GetDatabasePath(_phone)))
+            {
+                db.Open();
+                new SqliteCommand(sql, db).ExecuteNonQuery();
+            }
+        }
+
+        private static List<string> Notes()
+        {
+            return Folder(OlDefaultFolders.olFolderNotes).Items.Cast<NoteItem>().Select(n => n.Body).OrderBy(b => b).ToList();
+        }
+
+        [Fact]
+        public void Memo_BothWays_ThenEditAndDelete()
+        {
+            NoteItem milk = Add<NoteItem>(OlDefaultFolders.olFolderNotes, OlItemType.olNoteItem, n => n.Body = "buy milk");
+            Add<NoteItem>(OlDefaultFolders.olFolderNotes, OlItemType.olNoteItem, n => n.Body = "call the bank");
+            Execute("INSERT INTO MEMOS (SUID, DETAIL, CREATE_DATE, MEMOTYPE) VALUES (101, 'phone memo', '2026-12-01 10:00:00', 0)");
+
+            Sync("memo");
+            Assert.Equal(new[] { "buy milk", "call the bank", "phone memo" }, Notes());
+            Assert.Equal(new[] { "buy milk", "call the bank", "phone memo" }, Rows("SELECT DETAIL FROM MEMOS"));
+            Assert.Empty(Rows("SELECT SUID FROM MEMOS WHERE SUID IS NULL"));
+
+            milk.Body = "buy milk and eggs";
+            OutlookStore.Clock = () => DateTime.Now.AddMinutes(1);
+            milk.Save();
+            OutlookStore.Clock = () => DateTime.Now;
+            Execute("DELETE FROM MEMOS WHERE DETAIL = 'call the bank'");
+            Execute("UPDATE MEMOS SET DETAIL = 'phone memo (edited)', CREATE_DATE = '2026-12-02 10:00:00' WHERE SUID = 101");
+            Sync("memo");
+            Assert.Equal(new[] { "buy milk and eggs", "phone memo (edited)" }, Notes());
+            Assert.Equal(new[] { "buy milk and eggs", "phone memo (edited)" }, Rows("SELECT DETAIL FROM MEMOS"));
+        }
+
+        [Fact]
+        public void Memo_FirstSyncDuplicateIsNotDoubled()
+        {
+            Add<NoteItem>(OlDefaultFolders.olFolderNotes, OlItemType.olNoteItem, n => n.Body = "same text");
+            Execute("INSERT INTO MEMOS (SUID, DETAIL, CREATE_DATE, MEMOTYPE) VALUES (101, 'same text', '2026-12-01 10:00:00', 0)");
+
+            Sync("memo");
+            Sync("memo");
+            Assert.Equal(new[] { "same text" }, Notes());
+            Assert.Equal(new[] { "same text" }, Rows("SELECT DETAIL FROM MEMOS"));
+        }
+
+        [Fact]
+        public void Calendar_RecurrenceAndExceptions_BothWays()
+        {
+            AppointmentItem standup = Add<AppointmentItem>(OlDefaultFolders.olFolderCalendar, OlItemType.olAppointmentItem, a =>
+            {
+                a.Subject = "Standup";
+                a.Start = new DateTime(2026, 12, 7, 9, 0, 0);
+                a.End = new DateTime(2026, 12, 7, 9, 15, 0);
+            });
+            RecurrencePattern pattern = standup.GetRecurrencePattern();
+            pattern.RecurrenceType = OlRecurrenceType.olRecursWeekly;
+            pattern.DayOfWeekMask = OlDaysOfWeek.olMonday | OlDaysOfWeek.olWednesday;
+            pattern.Occurrences = 6;
+            standup.Save();
+            standup.GetRecurrencePattern().GetOccurrence(new DateTime(2026, 12, 9, 9, 0, 0)).Delete();
+            Execute("INSERT INTO CALENDAR_EVENT (SUID, TYPE, SUBJECT, START_DATE, END_DATE, ALARM_TYPE, RECURRENCE_TYPE, RECURRENCE_EVERY, RECURRENCE_FLAG, RECURRENCE_EXPIRE_TYPE, RECURRENCE_EXPIRE_DATE, ISALLDAY, UID) " +
+                "VALUES (301, '0', 'Gym', '2026-12-08 18:00:00', '2026-12-08 19:00:00', '0', '2', 1, 4, '0', '2026-12-29 00:00:00', 'False', 'PH1')");
+            Execute("INSERT INTO CALENDAR_EVENT (SUID, SUBJECT, UID, EXTYPE, EXDATE) VALUES (302, '', 'PH1', 1, '2026-12-15 18:00:00')");
+
+            Sync("calendar");
+            AppointmentItem gym = Folder(OlDefaultFolders.olFolderCalendar).Items.Cast<AppointmentItem>().Single(a => a.Subject == "Gym");
+            RecurrencePattern gymPattern = gym.GetRecurrencePattern();
+            Assert.Equal(OlRecurrenceType.olRecursWeekly, gymPattern.RecurrenceType);
+            Assert.Equal(OlDaysOfWeek.olTuesday, gymPattern.DayOfWeekMask);
+            Assert.Equal(new DateTime(2026, 12, 15), gymPattern.Exceptions.Cast<Microsoft.Office.Interop.Outlook.Exception>().Single(e => e.Deleted).OriginalDate.Date);
+            Assert.Equal(new[] { "|1|2026-12-09 09:00", "Standup|0|" }, Rows("SELECT SUBJECT, EXTYPE, EXDATE FROM CALENDAR_EVENT WHERE SUID > 302"));
+            Assert.Equal(new[] { "2|1|10" }, Rows("SELECT RECURRENCE_TYPE, RECURRENCE_EVERY, RECURRENCE_FLAG FROM CALENDAR_EVENT WHERE SUBJECT = 'Standup'"));
+
+            Execute("DELETE FROM CALENDAR_EVENT WHERE UID = 'PH1'");
+            Sync("calendar");
+            Assert.Equal(new[] { "Standup" }, Folder(OlDefaultFolders.olFolderCalendar).Items.Cast<AppointmentItem>().Select(a => a.Subject));
+        }
+
+        [Fact]
+        public void Calendar_InMemoryDatabaseKeepsExceptionsAndIds()
+        {
+            _phone.Model.UseMemDBEx = true;
+            AppointmentItem standup = Add<AppointmentItem>(OlDefaultFolders.olFolderCalendar, OlItemType.olAppointmentItem, a =>
+            {
+                a.Subject = "Standup";
+                a.Start = new DateTime(2026, 12, 7, 9, 0, 0);
+                a.End = new DateTime(2026, 12, 7, 9, 15, 0);
+            });
+            standup.GetRecurrencePattern().Occurrences = 5;
+            standup.Save();
+            standup.GetRecurrencePattern().GetOccurrence(new DateTime(2026, 12, 14, 9, 0, 0)).Delete();
+
+            Sync("calendar");
+            Sync("calendar");
+            DeviceDataProvider agent = DeviceDataProvider.CreateCalendarInstance(_phone);
+            agent.Init(_phone);
+            MemDBTable table = agent.GetMemDBTable("CALENDAR_EVENT");
+            List<string> records = new List<string>();
+            for (MemDBRecord record = table.LoadFirstRecord(); record != null; record = table.LoadNextRecord())
+            {
+                records.Add(record.GetField("SUBJECT") + "|" + record.GetField("EXTYPE"));
+            }
+            Assert.Equal(new[] { "|1", "Standup|3" }, records.OrderBy(r => r));
+            Assert.Single(Folder(OlDefaultFolders.olFolderCalendar).Items.Cast<AppointmentItem>().Single().GetRecurrencePattern().Exceptions.Cast<object>());
+        }
+
+        [Fact]
+        public void Calendar_RangeSyncLeavesOutOfRangeItemsAlone()
+        {
+            Add<AppointmentItem>(OlDefaultFolders.olFolderCalendar, OlItemType.olAppointmentItem, a =>
+            {
+                a.Subject = "Dentist";
+                a.Start = new DateTime(2026, 12, 15, 14, 0, 0);
+                a.End = new DateTime(2026, 12, 15, 15, 0, 0);
+            });
+            Add<AppointmentItem>(OlDefaultFolders.olFolderCalendar, OlItemType.olAppointmentItem, a =>
+            {
+                a.Subject = "Lunch";
+                a.Start = new DateTime(2026, 12, 11, 12, 0, 0);
+                a.End = new DateTime(2026, 12, 11, 13, 0, 0);
+            });
+            Execute("INSERT INTO CALENDAR_EVENT (SUID, TYPE, SUBJECT, START_DATE, END_DATE, ALARM_TYPE, RECURRENCE_TYPE, ISALLDAY) VALUES (201, '0', 'Old trip', '2026-01-11 12:00:00', '2026-01-12 13:00:00', '0', '0', 'False')");
+
+            Sync("calendar", "2026-12-10", "2026-12-12");
+            Assert.Equal(new[] { "Lunch", "Old trip" }, Rows("SELECT SUBJECT FROM CALENDAR_EVENT"));
+            Assert.Equal(new[] { "Dentist", "Lunch" }, Folder(OlDefaultFolders.olFolderCalendar).Items.Cast<AppointmentItem>().Select(a => a.Subject).OrderBy(x => x));
+        }
+
+        [Fact]
+        public void Task_BothWays_ThenEditAndDelete()
+        {
+            TaskItem rent = Add<TaskItem>(OlDefaultFolders.olFolderTasks, OlItemType.olTaskItem, t =>
+            {
+                t.Subject = "Pay rent";
+                t.StartDate = new DateTime(2026, 12, 1);
+                t.DueDate = new DateTime(2026, 12, 5);
+                t.Importance = OlImportance.olImportanceHigh;
+            });
+            Execute("INSERT INTO TASK (SUID, SUBJECT, START_DATE, END_DATE, PRIORITY, DONE_STATE, ALARM_TYPE, RECURRENCE_TYPE) VALUES (401, 'Buy gifts', '2026-12-10 00:00:00', '2026-12-20 00:00:00', 'Normal', '0', '0', '0')");
+
+            Sync("task");
+            Assert.Equal(new[] { "Buy gifts|2026-12-20 00:00|Normal", "Pay rent|2026-12-05 00:00|High" }, Rows("SELECT SUBJECT, END_DATE, PRIORITY FROM TASK"));
+            TaskItem gifts = Folder(OlDefaultFolders.olFolderTasks).Items.Cast<TaskItem>().Single(t => t.Subject == "Buy gifts");
+            Assert.Equal(new DateTime(2026, 12, 20), gifts.DueDate);
+
+            rent.Subject = "Pay rent and bills";
+            OutlookStore.Clock = () => DateTime.Now.AddMinutes(1);
+            rent.Save();
+            OutlookStore.Clock = () => DateTime.Now;
+            Execute("DELETE FROM TASK WHERE SUID = 401");
+            Sync("task");
+            Assert.Equal(new[] { "Pay rent and bills" }, Rows("SELECT SUBJECT FROM TASK"));
+            Assert.Equal(new[] { "Pay rent and bills" }, Folder(OlDefaultFolders.olFolderTasks).Items.Cast<TaskItem>().Select(t => t.Subject));
+        }
+
+        [Fact]
+        public void Outlook_SelectedFolderThatDoesNotExist_FailsTheProvider()
+        {
+            Assert.Throws<CustomOutlookException>(() => new OutlookScheduleProvider(SYNC_DATASTORE.SYNC_DATASTORE_SCHEDULE, Guid.NewGuid(),
+                _dir, Path.Combine(_dir, "k"), Path.Combine(_dir, "m"), Path.Combine(_dir, "t"), _phone,
+                false, false, true, "\\\\Personal Folders\\No such folder", false, null, null, false));
+        }
+    }
+}
