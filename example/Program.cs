@@ -20,7 +20,7 @@ namespace SyncExample
         {
             if (args.Length < 2)
             {
-                Console.WriteLine("usage: SyncExample <memo|calendar|task> <workdir> [--memdbex] [--range yyyy-MM-dd yyyy-MM-dd]");
+                Console.WriteLine("usage: SyncExample <memo|calendar|task|contact|contact-groups> <workdir> [--memdb] [--memdbex] [--range yyyy-MM-dd yyyy-MM-dd]");
                 return 2;
             }
 
@@ -37,6 +37,9 @@ namespace SyncExample
                 case "calendar":
                 case "task":
                     return RunPim(job, workdir, args);
+                case "contact":
+                case "contact-groups":
+                    return RunContact(job, workdir, args);
             }
 
             Console.WriteLine("unknown job: " + job);

@@ -28,3 +28,7 @@ namespace Evvinor.Interface.Multimedia { }
 namespace MSC.Thunder.Services.SecurityManager { }
 namespace MSC.Thunder.Services.DeviceDataServiceImpl { }
 namespace DeviceDataServiceLib { }
+namespace SecurityManager { }
+namespace Google.GData.Contacts { }
+namespace Google.GData.Client { }
+namespace Google.GData.Extensions { }

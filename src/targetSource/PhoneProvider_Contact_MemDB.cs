@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Evvinor.Common.DeviceServiceLib.Interface.DeviceDataService;
 using Evvinor.Common.DeviceServiceLib.DeviceDataService;
+using Evvinor.Common.DeviceServiceLib.DeviceDataService.Data;
 using Microsoft.Synchronization;
 using common = Evvinor.Common.DeviceServiceLib.DeviceDataService;
 using data = Evvinor.Common.DeviceServiceLib.DeviceDataService.Data;

@@ -687,7 +687,7 @@ getTableName(SYNC_TABLES.GROUP_MEMBERS));
                 }
                 else
                 {
-                    getParent().phoneActionBuffer2nd.Add(new PhoneActionArgs(PhoneActionType.Insert, (uint)id));
+                    getParent().phoneActionBuffer2nd.Add(new PhoneActionArgs(at, (uint)id));
                 }
                 _requestCount++;
             }

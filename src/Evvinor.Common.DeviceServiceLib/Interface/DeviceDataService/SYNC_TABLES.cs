@@ -16,8 +16,8 @@ namespace Evvinor.Common.DeviceServiceLib.Interface.DeviceDataService
         Group = T_GROUPS,
         PHONEBOOK_GROUP = T_GROUPS,
         SYNC_TABLE_GROUP = T_GROUPS,
-        PHONEBOOK_MAP = 2,
         GROUP_MEMBERS = 3,
+        PHONEBOOK_MAP = GROUP_MEMBERS,
         SYNC_TABLE_SCHEDULE = 4,
         SYNC_TABLE_MEMO = 5,
     }

@@ -209,6 +209,14 @@ namespace Evvinor.Plugin.SyncProviderLib
             item = result.Clone();
             return true;
         }
+
+        public bool TryGetItem<T>(string suid, out T item) where T : ItemMetadata
+        {
+            ItemMetadata found;
+            bool ret = TryGetItem(suid, out found);
+            item = found as T;
+            return ret && item != null;
+        }
         /// <summary>
         /// Tries the get item contact.
         /// </summary>
@@ -477,6 +485,14 @@ namespace Evvinor.Plugin.SyncProviderLib
 
             item = result.Clone();
             return true;
+        }
+
+        public bool TryGetItem<T>(SyncId itemId, out T item) where T : ItemMetadata
+        {
+            ItemMetadata found;
+            bool ret = TryGetItem(itemId, out found);
+            item = found as T;
+            return ret && item != null;
         }
         /// <summary>
         /// Gets the item.

@@ -9,6 +9,7 @@ using outlook = Microsoft.Office.Interop.Outlook;
 using Google.GData.Contacts;
 using Google.GData.Client;
 using Google.GData.Extensions;
+using Organization = Evvinor.Common.DeviceServiceLib.DeviceDataService.Data.Organization;
 using Microsoft.Win32;
 
 using Evvinor.Common.DeviceServiceLib.DeviceDataService;

@@ -475,7 +475,7 @@ namespace Evvinor.Plugin.SyncProviderLib
             SetLastProcessMethodInfo("End : FindLocalChangeFromMemDB");
         }
 
-        private PhonebookItem GetPhonebookItem(string sSuid)
+        public PhonebookItem GetPhonebookItem(string sSuid)
         {
             PhonebookItem updatedData = null;
 
@@ -1205,7 +1205,7 @@ namespace Evvinor.Plugin.SyncProviderLib
         }
 
 
-        private void GetPhonebookItemFromDiffDic(Dictionary<string, string> srcDic, PhonebookItem updatedData)
+        protected void GetPhonebookItemFromDiffDic(Dictionary<string, string> srcDic, PhonebookItem updatedData)
         {
             int i;
             foreach (KeyValuePair<string, string> ret in srcDic)
