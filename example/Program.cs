@@ -20,7 +20,7 @@ namespace SyncExample
         {
             if (args.Length < 2)
             {
-                Console.WriteLine("usage: SyncExample <memo|calendar|task|contact|contact-groups> <workdir> [--memdb] [--memdbex] [--range yyyy-MM-dd yyyy-MM-dd]");
+                Console.WriteLine("usage: SyncExample <memo|calendar|task|contact|contact-groups|music|photo|video|podcast|ebook|ringtone> <workdir> [--memdb] [--memdbex] [--range yyyy-MM-dd yyyy-MM-dd] [--backup]");
                 return 2;
             }
 
@@ -40,6 +40,13 @@ namespace SyncExample
                 case "contact":
                 case "contact-groups":
                     return RunContact(job, workdir, args);
+                case "music":
+                case "photo":
+                case "video":
+                case "podcast":
+                case "ebook":
+                case "ringtone":
+                    return RunMedia(job, workdir, args);
             }
 
             Console.WriteLine("unknown job: " + job);

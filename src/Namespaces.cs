@@ -23,8 +23,7 @@ namespace Evvinor.Common.Logger { }
 namespace Evvinor.Common.Pims.Evretec { }
 namespace Evvinor.Interface.Interface { }
 namespace Evvinor.Interface.Util { }
-namespace Evvinor.Interface.Sync { }
-namespace Evvinor.Interface.Multimedia { }
+namespace Evvinor.Interface.DataStore { }
 namespace MSC.Thunder.Services.SecurityManager { }
 namespace MSC.Thunder.Services.DeviceDataServiceImpl { }
 namespace DeviceDataServiceLib { }

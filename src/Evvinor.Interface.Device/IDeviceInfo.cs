@@ -11,5 +11,21 @@ namespace Evvinor.Interface.Device
 
         IDeviceProfile GetDeviceProfile(string category);
         string GetModelDBProperty(string key);
+
+        // For the file syncs: the platform, default folders and media formats.
+        /// <summary>"android", "bada", "windows mobile".</summary>
+        string Platform { get; }
+        DevFileSystemInfo DevFileSystemInfo { get; }
+        MusicInfo MusicInfo { get; }
+        VideoInfo VideoInfo { get; }
+
+        /// <summary>Whether the media formats come from the model's phone info rather than from the phone.</summary>
+        bool IsUsedPhoneinfo();
+
+        /// <summary>The value of an entry of a device profile category, or null.</summary>
+        string GetPropertyValueFromProfile(string category, int key);
+
+        /// <summary>A model database property of the named model, or null.</summary>
+        string GetModelDBProperty(string model, string key);
     }
 }

@@ -27,6 +27,10 @@ namespace Evvinor.Locale.Resources
         public static string MSG_CancelSyncVideoDevice { get { return "Video sync with {0} was cancelled."; } }
         public static string MSG_CancelSyncPodcastDevice { get { return "Podcast sync with {0} was cancelled."; } }
         public static string MSG_CancelSyncEbookDevice { get { return "E-book sync with {0} was cancelled."; } }
+        public static string MNU_Ringtone { get { return "Ringtone"; } }
+        public static string MSG_SyncRingtoneDevice { get { return "Syncing ringtones with {0}..."; } }
+        public static string MSG_CompleteSyncRingtoneDevice { get { return "Ringtone sync with {0} is complete."; } }
+        public static string MSG_CancelSyncRingtoneDevice { get { return "Ringtone sync with {0} was cancelled."; } }
         public static string MSG_SendToPC { get { return "Copying photos from {0} to the PC..."; } }
         public static string MSG_CompletePhoto { get { return "Photos from {0} are copied to the PC."; } }
         public static string MSG_CancelPhoto { get { return "Copying photos from {0} was cancelled."; } }

@@ -36,7 +36,7 @@ namespace Evvinor.Plugin.SyncProviderLib
             this.m_SyncInfo.TaskProvider = job.provider;
             this.PhotoBackupIsUse = photoBackupIsUse;
         }
-        private Dictionary<IDeviceConnectionInfo, List<string>> DevicePhotoAllList;
+        private Dictionary<IDeviceConnectionInfo, List<string>> DevicePhotoAllList = new Dictionary<IDeviceConnectionInfo, List<string>>();
 
         protected override PCFileBaseInfo.FileSyncBaseInfo SetFileSyncInfo()
         {
@@ -131,13 +131,14 @@ namespace Evvinor.Plugin.SyncProviderLib
                 EMediaType mediaType = this.m_PluginHost.FileFormatManager.RetrieveFileMediaType(info.FileInfo.Path);
                 if ((mediaType & EMediaType.CATEGORY_PHOTO) == EMediaType.CATEGORY_PHOTO)
                 {
-                    return;
+                    if (!DevicePhotoAllList.ContainsKey(info.FileInfo.ConInfo))
+                    {
+                        DevicePhotoAllList.Add(info.FileInfo.ConInfo, new List<string>());
+                    }
+                    DevicePhotoAllList[info.FileInfo.ConInfo].Add(info.FileInfo.Path);
                 }
             }
-            else
-            {
-                base.SetDeviceFileList(info);
-            }
+            base.SetDeviceFileList(info);
 
         }
 

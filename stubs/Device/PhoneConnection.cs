@@ -30,6 +30,13 @@ namespace Evvinor.Common.DeviceServiceLib.DeviceManagement
 
         public ConnectionMode ConnectionMode { get; set; }
 
+        /// <summary>The phone's data is on its internal memory; the connection has no drive (no files go through it).</summary>
+        public VolumeInfo VolumeInfo { get; set; }
+
+        public int HardwareIndex { get; set; }
+
+        public string Drive { get; set; }
+
         /// <summary>Parent as the stand-in's model (null if the host gave another IDeviceInfo).</summary>
         public PhoneModel Model
         {

@@ -19,7 +19,7 @@ namespace Evvinor.Common.DeviceServiceLib.DeviceManagement
     /// "Memo.schema.MEMOS.createTable" (see PhoneSchema). SetModelDBProperty overrides any of them.
     /// Device profiles: "Phonebook", "Calendar", "Memo", "Device" (see the constructor for the limits).
     /// </summary>
-    public class PhoneModel : IDeviceInfo
+    public partial class PhoneModel : IDeviceInfo
     {
         public const string DefaultDCAProgID = "Evvinor.DCA.Android.1";
 

@@ -234,7 +234,7 @@ namespace Evvinor.Plugin.SyncProviderLib
                 if ( channelFile != null)
                     posts.Add(channelFile);
 
-                if (m_FileSyncTransferData.DELETE.Find(p => p.DeviceFileInfo == m_ConnInfoDict[FileSyncConnectionOrder.second].VolumeInfo && Path.GetFileName(Path.GetDirectoryName(p.DeviceFilePath)) == Path.GetFileNameWithoutExtension(strPath)) != null)
+                if (m_ConnInfoDict.Keys.Contains(FileSyncConnectionOrder.second) && m_FileSyncTransferData.DELETE.Find(p => p.DeviceFileInfo == m_ConnInfoDict[FileSyncConnectionOrder.second].VolumeInfo && Path.GetFileName(Path.GetDirectoryName(p.DeviceFilePath)) == Path.GetFileNameWithoutExtension(strPath)) != null)
                 {
                     channelFile = FileToFileObject(strPath, FileSyncConnectionOrder.second);
                     if (channelFile != null)
@@ -415,7 +415,7 @@ namespace Evvinor.Plugin.SyncProviderLib
             if (m_PodcastFileList == null)
             {
                 THNRLogger.Log("m_PodcastFileList  =================> Null ");
-                FileSyncProvider_Aborted(this.m_SyncInfo.TaskProvider);
+                base.MetaDataSerialize();
                 return;
             }
 

@@ -173,7 +173,7 @@ namespace Evvinor.Plugin.SyncProviderLib
                 if (x == null || y == null)
                     return false;
 
-                return x.DeviceFileName.ToLower() == y.DeviceFileName.ToLower()
+                return x.DeviceFileName?.ToLower() == y.DeviceFileName?.ToLower()
                     && x.DeviceFileSize == y.DeviceFileSize
                     && x.DeviceFileInfo == y.DeviceFileInfo;
             }
