@@ -20,7 +20,7 @@ namespace SyncExample
         {
             if (args.Length < 2)
             {
-                Console.WriteLine("usage: SyncExample <memo|calendar|task|contact|contact-groups|music|photo|video|podcast|ebook|ringtone> <workdir> [--memdb] [--memdbex] [--range yyyy-MM-dd yyyy-MM-dd] [--backup]");
+                Console.WriteLine("usage: SyncExample <memo|calendar|task|contact|contact-groups|music|photo|video|podcast|ebook|ringtone|wincontacts|wab> <workdir> [--memdb] [--memdbex] [--range yyyy-MM-dd yyyy-MM-dd] [--backup]");
                 return 2;
             }
 
@@ -47,6 +47,9 @@ namespace SyncExample
                 case "ebook":
                 case "ringtone":
                     return RunMedia(job, workdir, args);
+                case "wincontacts":
+                case "wab":
+                    return RunWindows(job, workdir, args);
             }
 
             Console.WriteLine("unknown job: " + job);

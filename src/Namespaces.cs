@@ -24,6 +24,7 @@ namespace Evvinor.Common.Pims.Evretec { }
 namespace Evvinor.Interface.Interface { }
 namespace Evvinor.Interface.Util { }
 namespace Evvinor.Interface.DataStore { }
+namespace Evvinor.Common.CsvParser { }
 namespace MSC.Thunder.Services.SecurityManager { }
 namespace MSC.Thunder.Services.DeviceDataServiceImpl { }
 namespace DeviceDataServiceLib { }

@@ -228,7 +228,7 @@ namespace Evvinor.Plugin.SyncProviderLib
 
             Folders folders = nktWab.RootFolder.Folders;
 
-            for (int ifolder = 1; ifolder <= folderList.Count; ifolder++)
+            foreach (int ifolder in folderList.Keys)
             {
                 Folder folder = folders[ifolder];
 
@@ -289,7 +289,7 @@ namespace Evvinor.Plugin.SyncProviderLib
                             ItemMetadata metadata = tempHashData[suid] as ItemMetadata;
                             if (windowsAddressContactVO.LastModifyTime_UTC == metadata.LastWriteTimeUtc)
                             {
-                                if (lstFirstCustomSyncSuid.Count > 0 && lstFirstCustomSyncSuid.Exists(item => item == suid) == true)
+                                if (!(lstFirstCustomSyncSuid.Count > 0 && lstFirstCustomSyncSuid.Exists(item => item == suid) == true))
                                 {
                                     continue;
                                 }

@@ -49,6 +49,7 @@ namespace Evvinor.Plugin.SyncProviderLib {
                 _thread.SetApartmentState(ApartmentState.STA);
                 _thread.TrySetApartmentState(ApartmentState.STA);
                 _thread.Start();
+                _thread.Join();
             } catch (Exception) { }
         }
 

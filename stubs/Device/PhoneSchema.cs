@@ -167,6 +167,8 @@ namespace Evvinor.Common.DeviceServiceLib.DeviceManagement
             c.Add("ANNIVERSARY_TYPE VARCHAR");
             c.Add("ANNIVERSARY_COUNT INTEGER");
             c.Add("ANNIVERSARY_DATE_0 DATETIME");
+            c.Add("PHOTO_TYPE VARCHAR");
+            c.Add("THUMBNAIL_PATH VARCHAR");
 
             c.Add("SYNCACCOUNT VARCHAR");
             c.Add("TWOPHONE_MODE VARCHAR");

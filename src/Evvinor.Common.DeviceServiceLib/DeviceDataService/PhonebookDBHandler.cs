@@ -198,6 +198,8 @@ namespace Evvinor.Common.DeviceServiceLib.DeviceDataService
             row.SetDate("ANNIVERSARY_DATE_0", item.Anniversary);
 
             row.SetDate("LAST_REVISION", item.LastModificationTime);
+            row.Set("PHOTO_TYPE", item.Photo_Type);
+            row.Set("THUMBNAIL_PATH", item.ThumbNailPath);
 
             string account = item.SyncAccountName == null ? string.Empty : item.SyncAccountName.Trim();
             string twoPhoneMode = item.TwophoneMode ?? string.Empty;

@@ -12,6 +12,20 @@ namespace Evvinor.Common.DeviceServiceLib.DeviceDataService
     /// </summary>
     public static class PhonebookParseHelper
     {
+        /// <summary>The label of a custom type string: "xxx" of "Custom(xxx)"; any other string as it is ("" for null).</summary>
+        public static string GetCustomTypeName(string typeString)
+        {
+            if (string.IsNullOrEmpty(typeString))
+            {
+                return string.Empty;
+            }
+            if (typeString.StartsWith("Custom(", StringComparison.OrdinalIgnoreCase) && typeString.EndsWith(")"))
+            {
+                return typeString.Substring(7, typeString.Length - 8);
+            }
+            return typeString;
+        }
+
         /// <summary>Sets the item's property for one column; columns it does not know are ignored.</summary>
         public static void SetFields(PhonebookItem item, string column, string value)
         {
@@ -61,6 +75,8 @@ namespace Evvinor.Common.DeviceServiceLib.DeviceDataService
                     break;
                 case "SYNCACCOUNT": item.SyncAccountName = value; break;
                 case "TWOPHONE_MODE": item.TwophoneMode = value; break;
+                case "PHOTO_TYPE": item.Photo_Type = value; break;
+                case "THUMBNAIL_PATH": item.ThumbNailPath = value; break;
             }
         }
 

@@ -354,8 +354,8 @@ namespace Evvinor.Plugin.SyncProviderLib
                     return;
                 }
             }
-            else if ((change.ChangeKind != ChangeKind.Update && saveAction != SaveChangeAction.UpdateVersionOnly && !item.IsTombstone) || 
-                     (change.ChangeKind == ChangeKind.Deleted && saveAction == SaveChangeAction.Create && item.IsTombstone))
+            else if ((change.ChangeKind != ChangeKind.Deleted && saveAction != SaveChangeAction.UpdateVersionOnly && !item.IsTombstone) || 
+                     (change.ChangeKind == ChangeKind.Update && saveAction == SaveChangeAction.Create && item.IsTombstone))
             {
                 if (data == null)
                 {
@@ -799,7 +799,7 @@ namespace Evvinor.Plugin.SyncProviderLib
 
             try
             {
-                string strPath = this.folderPath.Substring(0, this.folderPath.LastIndexOf("\\")) + "\\Local\\Photo\\" + ExtractFileName(item.ThumbNailPath);
+                string strPath = Path.GetDirectoryName(this.folderPath) + "\\Local\\Photo\\" + ExtractFileName(item.ThumbNailPath);
                 System.IO.FileInfo fi1 = new System.IO.FileInfo(strPath);
                 if (fi1 == null || !fi1.Exists)
                 {
@@ -1304,7 +1304,7 @@ namespace Evvinor.Plugin.SyncProviderLib
                         if (!String.IsNullOrEmpty(contact.Photos["UserTile"].ValueType))
                         {
                             Stream readStream = contact.Photos["UserTile"].Value;
-                            int Length = (int)readStream.Length - 1;
+                            int Length = (int)readStream.Length;
                             byte[] photoBuf = new byte[readStream.Length];
                             readStream.Read(photoBuf, 0, Length);
                             sourceItem.Photo_Type = "IMAGE_PHOTO";
@@ -1348,11 +1348,11 @@ namespace Evvinor.Plugin.SyncProviderLib
             try
             {
 
-                if (!Directory.Exists(this.folderPath.Substring(0, this.folderPath.LastIndexOf("\\")) + "\\Local\\Photo\\"))
+                if (!Directory.Exists(Path.GetDirectoryName(this.folderPath) + "\\Local\\Photo\\"))
                 {
-                    Directory.CreateDirectory(this.folderPath.Substring(0, this.folderPath.LastIndexOf("\\")) + "\\Local\\Photo\\");
+                    Directory.CreateDirectory(Path.GetDirectoryName(this.folderPath) + "\\Local\\Photo\\");
                 }
-                filepath = this.folderPath.Substring(0, this.folderPath.LastIndexOf("\\")) + "\\Local\\Photo\\" + fileName + DateTime.Now.Ticks.ToString() + ".jpg";
+                filepath = Path.GetDirectoryName(this.folderPath) + "\\Local\\Photo\\" + fileName + DateTime.Now.Ticks.ToString() + ".jpg";
                 file = System.IO.File.Open(filepath, System.IO.FileMode.OpenOrCreate, System.IO.FileAccess.Write);
                 file.Write(buffers, 0, buffers.Length);
 

@@ -24,11 +24,11 @@ namespace Evvinor.Common.DeviceServiceLib.DeviceDataService.Data
 
             MOBILE = 1,
             HomeMobile = MOBILE,
-            MOBILE_PHONE = MOBILE,
             TYPE_PHONE = MOBILE,
 
             CELL = 2,
             Mobile = CELL,
+            MOBILE_PHONE = CELL, // the address book's only mobile number is the phone's cell number
             TYPE_CELL = CELL,
             TEL_TYPE_CELL = CELL,
 
