@@ -21,7 +21,19 @@ namespace SyncExample
             if (args.Length < 2)
             {
                 Console.WriteLine("usage: SyncExample <memo|calendar|task|contact|contact-groups|music|photo|video|podcast|ebook|ringtone|wincontacts|wab> <workdir> [--memdb] [--memdbex] [--range yyyy-MM-dd yyyy-MM-dd] [--backup]");
+                Console.WriteLine("       SyncExample <google|yahoo> <workdir> <account> <password> [--memdb]");
+                Console.WriteLine("       SyncExample login <GOOGLE|YAHOO> <account> <password>");
+                Console.WriteLine("       SyncExample crypt <text>");
                 return 2;
+            }
+
+            if (args[0] == "crypt")
+            {
+                return RunCrypt(args);
+            }
+            if (args[0] == "login")
+            {
+                return RunLogin(args);
             }
 
             string job = args[0];
@@ -50,6 +62,10 @@ namespace SyncExample
                 case "wincontacts":
                 case "wab":
                     return RunWindows(job, workdir, args);
+                case "google":
+                    return RunGoogle(workdir, args);
+                case "yahoo":
+                    return RunYahoo(workdir, args);
             }
 
             Console.WriteLine("unknown job: " + job);

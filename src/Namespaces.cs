@@ -25,10 +25,10 @@ namespace Evvinor.Interface.Interface { }
 namespace Evvinor.Interface.Util { }
 namespace Evvinor.Interface.DataStore { }
 namespace Evvinor.Common.CsvParser { }
+namespace Evvinor.Plugin.MetadataStoreLib { }
+namespace Evvinor.Common.Pims.Datastore { }
+namespace Evvinor.Plugin.SyncProviderLib.UI.SyncDuplicateUI { }
 namespace MSC.Thunder.Services.SecurityManager { }
 namespace MSC.Thunder.Services.DeviceDataServiceImpl { }
 namespace DeviceDataServiceLib { }
 namespace SecurityManager { }
-namespace Google.GData.Contacts { }
-namespace Google.GData.Client { }
-namespace Google.GData.Extensions { }

@@ -1640,6 +1640,7 @@ namespace Evvinor.Plugin.SyncProviderLib
                 rs.item = item;
 
                 // Issue the async request.
+                allDone.Reset();
                 IAsyncResult r = (IAsyncResult)Photorequest.BeginGetResponse(new AsyncCallback(ReadRespCallback), rs);
 
                 // Register a timeout.
@@ -1648,7 +1649,6 @@ namespace Evvinor.Plugin.SyncProviderLib
                 // Wait until the ManualResetEvent is set so that the application                                             
                 // does not exit until after the callback is called.                
 
-                allDone.Reset();
                 allDone.WaitOne();
                 return foldername;
 

@@ -264,6 +264,12 @@ namespace Evvinor.Plugin.SyncProviderLib.Yahoo.HttpWeb
                 {
                     if (provider.refreshToken())
                     {
+                        if (request.Method == "GET")
+                        {
+                            // the spent request answers its 401 again: send a new one, signed with the new token
+                            setAuthorization_header = provider.getAuthorizationHeader("GET", request.RequestUri.AbsoluteUri);
+                            return GetRequest(request.RequestUri.AbsoluteUri);
+                        }
                         response = (HttpWebResponse)request.GetResponse();
                     }
                     return response;
@@ -310,6 +316,10 @@ namespace Evvinor.Plugin.SyncProviderLib.Yahoo.HttpWeb
             catch (Exception ex)
             {
                 throw new Yahoo_HttpWebException(WebExceptionState.ParseResult, ex.Message, ex);
+            }
+            finally
+            {
+                response.Close();
             }
 
             return doc;

@@ -284,7 +284,7 @@ namespace Evvinor.Plugin.SyncProviderLib
             {
                 if ((change.ChangeKind & Microsoft.Synchronization.ChangeKind.Deleted) == Microsoft.Synchronization.ChangeKind.Deleted)
                 {
-                    return;
+                    metadataStore.TryGetItem(change.ItemId, out item);
                 }
                 else if (!metadataStore.TryGetItem(change.ItemId, out item))
                 {

@@ -30,10 +30,10 @@ namespace Evvinor.Plugin.SyncProviderLib
         }
         public class Link
         {
-            public static readonly string CATEGORIES = "http://social.yahooapis.com/v1/user/{0}/categories";
-            public static readonly string CONTACTS = "http://social.yahooapis.com/v1/user/{0}/contacts";
-            public static readonly string CATEGORY = "http://social.yahooapis.com/v1/user/{0}/category/{1}";
-            public static readonly string CONTACT = "http://social.yahooapis.com/v1/user/{0}/contact/{1}";
+            public static string CATEGORIES { get { return ApiBase + "/user/{0}/categories"; } }
+            public static string CONTACTS { get { return ApiBase + "/user/{0}/contacts"; } }
+            public static string CATEGORY { get { return ApiBase + "/user/{0}/category/{1}"; } }
+            public static string CONTACT { get { return ApiBase + "/user/{0}/contact/{1}"; } }
         }
         public class XmlMarkup
         {

@@ -1,0 +1,179 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Xml.Linq;
+using Evvinor.Common.DeviceServiceLib.DeviceDataService;
+using Evvinor.Common.DeviceServiceLib.DeviceDataService.Data;
+using Evvinor.Common.DeviceServiceLib.DeviceManagement;
+using Evvinor.Common.DeviceServiceLib.Interface.DeviceDataService;
+using Evvinor.Plugin.SyncProviderLib;
+using Google.GData.Client;
+using Mono.Data.Sqlite;
+using Xunit;
+
+namespace SyncProviderLib.Tests
+{
+    /// <summary>
+    /// Job google (Google contacts and groups with the phone's, after the login) and job crypt (saved credentials).
+    /// </summary>
+    public class GoogleTests : IDisposable
+    {
+        private const string Account = "mina@example.com";
+        private readonly string _dir = Path.Combine(Path.GetTempPath(), "googletest-" + Guid.NewGuid().ToString("N"));
+        private readonly PhoneConnection _phone = new PhoneConnection(1, new PhoneModel());
+
+        public GoogleTests()
+        {
+            Directory.CreateDirectory(_dir);
+            PimsEnvironment._appDataPath = Path.Combine(_dir, "phone");
+            GDataStore.Folder = Path.Combine(_dir, "google-store");
+            Directory.CreateDirectory(GDataStore.Folder);
+            new XElement("account", new XAttribute("password", "secret"),
+                new XElement("group", new XAttribute("id", "hiking"), new XAttribute("title", "Hiking")),
+                Contact("Mina", "Kim", "010-1111-1111", "hiking"),
+                Contact("Joon", "Park", "010-2222-2222", "hiking"),
+                Contact("Sara", "Lee", "010-3333-3333", null)).Save(GDataStore.PathOf(Account));
+            DeviceDataProvider agent = DeviceDataProvider.CreatePhonebookInstance(_phone);
+            agent.Init(_phone);
+            agent.Dispose();
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(_dir, true);
+        }
+
+        private static XElement Contact(string given, string family, string phone, string group)
+        {
+            return new XElement("contact",
+                new XElement("name", new XAttribute("givenName", given), new XAttribute("familyName", family)),
+                new XElement("phoneNumber", new XAttribute("rel", "http://schemas.google.com/g/2005#mobile"), new XAttribute("value", phone)),
+                group == null ? null : new XElement("groupMembership", new XAttribute("href", group)));
+        }
+
+        /// <summary>The login as the settings screen does it: the result code through ActionResult.</summary>
+        private static int Login(GoogleProvider provider, string password)
+        {
+            int code = -1;
+            provider.actionResult = delegate (int result, string id) { code = result; };
+            provider.Login(Account, password);
+            return code;
+        }
+
+        /// <summary>One google job: Google to the phone, the queued actions sent, the phone to Google.</summary>
+        private void Sync()
+        {
+            string[] google = Files("pc-google"), phone = Files("phone-google");
+            GoogleProvider_Contact pc = new GoogleProvider_Contact(SYNC_DATASTORE.SYNC_DATASTORE_PHONEBOOK, new Guid(1, 1, 1, new byte[8]),
+                google[0], google[1], google[2], google[3], _phone);
+            PhoneProvider_Contact device = new PhoneProvider_Contact(SYNC_DATASTORE.SYNC_DATASTORE_PHONEBOOK, new Guid(2, 2, 2, new byte[8]),
+                phone[0], phone[1], phone[2], phone[3], _phone, null, "");
+            pc.PbSettingInfo = device.PbSettingInfo = new SettingInfo();
+            pc._enSyncType = device._enSyncType = SYNC_TYPE.Google;
+            device.SupportGroup = true;
+            Assert.Equal(0, Login(pc, "secret"));
+            SyncController controller = new SyncController();
+            controller.Synchronize(pc, device, 100, "test");
+            device.SendAction2Phone();
+            device.SendLastEndSessionAction();
+            controller.Synchronize(device, pc, 100, "test");
+            pc.Dispose();
+            device.Dispose();
+        }
+
+        private string[] Files(string name)
+        {
+            string folder = Path.Combine(_dir, "sync", name);
+            Directory.CreateDirectory(folder);
+            return new[] { folder, Path.Combine(folder, "k"), Path.Combine(folder, "m"), Path.Combine(folder, "t") };
+        }
+
+        private List<string> Rows(string sql)
+        {
+            List<string> rows = new List<string>();
+            using (SqliteConnection db = new SqliteConnection("Data Source=" + DeviceDataProvider.GetDatabasePath(_phone)))
+            {
+                db.Open();
+                using (SqliteDataReader reader = new SqliteCommand(sql, db).ExecuteReader())
+                {
+                    while (reader.Read())
+                    {
+                        rows.Add(string.Join("|", Enumerable.Range(0, reader.FieldCount).Select(i => Convert.ToString(reader.GetValue(i)))));
+                    }
+                }
+            }
+            rows.Sort();
+            return rows;
+        }
+
+        private void Execute(string sql)
+        {
+            using (SqliteConnection db = new SqliteConnection("Data Source=" + DeviceDataProvider.GetDatabasePath(_phone)))
+            {
+                db.Open();
+                new SqliteCommand(sql, db).ExecuteNonQuery();
+            }
+        }
+
+        /// <summary>Google's contacts as "given family phone [group titles]", from the account file.</summary>
+        private static List<string> GoogleContacts()
+        {
+            XElement account = XElement.Load(GDataStore.PathOf(Account));
+            Dictionary<string, string> groups = account.Elements("group").ToDictionary(g => (string)g.Attribute("id"), g => (string)g.Attribute("title"));
+            return account.Elements("contact").Select(c => string.Format("{0} {1} {2} [{3}]",
+                (string)c.Element("name").Attribute("givenName"), (string)c.Element("name").Attribute("familyName"),
+                (string)c.Element("phoneNumber").Attribute("value"),
+                string.Join(",", c.Elements("groupMembership").Select(m => groups[(string)m.Attribute("href")]).Where(t => !t.StartsWith("System"))))).OrderBy(s => s).ToList();
+        }
+
+        [Fact]
+        public void GoogleJob_BringsContactsAndGroupToThePhone_AndPhoneEditAndDeleteBack()
+        {
+            Sync();
+
+            Assert.Equal(new[] { "Joon|Park|010-2222-2222", "Mina|Kim|010-1111-1111", "Sara|Lee|010-3333-3333" },
+                Rows("SELECT FIRST_NAME, LAST_NAME, TEL_NUM_0 FROM PHONEBOOK"));
+            Assert.Equal(new[] { "Hiking" }, Rows("SELECT NAME FROM PB_GROUP"));
+            Assert.Equal(new[] { "Joon|Hiking", "Mina|Hiking" }, Rows("SELECT p.FIRST_NAME, g.NAME FROM GROUP_MEMBERS m " +
+                "JOIN PHONEBOOK p ON p.ID = m.PB_ID JOIN PB_GROUP g ON g.ID = m.GROUP_ID"));
+
+            Execute("UPDATE PHONEBOOK SET TEL_NUM_0 = '010-9999-9999' WHERE FIRST_NAME = 'Sara'");
+            Execute("DELETE FROM GROUP_MEMBERS WHERE PB_ID = (SELECT ID FROM PHONEBOOK WHERE FIRST_NAME = 'Joon')");
+            Execute("DELETE FROM PHONEBOOK WHERE FIRST_NAME = 'Joon'");
+            Sync();
+
+            Assert.Equal(new[] { "Mina Kim 010-1111-1111 [Hiking]", "Sara Lee 010-9999-9999 []" }, GoogleContacts());
+            Assert.Equal(2, Rows("SELECT ID FROM PHONEBOOK").Count);
+        }
+
+        [Fact]
+        public void Login_WrongPasswordOrUnknownAccount_AnswersWrongIdPassword_AndThrows()
+        {
+            GoogleProvider provider = new GoogleProvider();
+            int code = -1;
+            provider.actionResult = delegate (int result, string id) { code = result; };
+            Assert.Throws<Exception>(() => provider.Login(Account, "wrong"));
+            Assert.Equal((int)WebSyncProvider.eLoginResult.WRONG_IDPWD, code);
+            Assert.False(provider.GetIsLogin);
+
+            code = -1;
+            Assert.Throws<Exception>(() => new GoogleProvider { actionResult = (result, id) => code = result }.Login("nobody@example.com", "secret"));
+            Assert.Equal((int)WebSyncProvider.eLoginResult.WRONG_IDPWD, code);
+
+            Assert.Equal((int)WebSyncProvider.eLoginResult.SUCCESS, Login(new GoogleProvider(), "secret"));
+        }
+
+        [Fact]
+        public void Crypt_ProtectUnprotectRoundTrip_AndDamagedInputGivesEmpty()
+        {
+            string saved = WebSync_CryptSettings.Protect("s3cret token");
+            Assert.Matches(@"^(\d+\|)+$", saved);
+            Assert.DoesNotContain("s3cret", saved);
+            Assert.Equal("s3cret token", WebSync_CryptSettings.Unprotect(saved));
+
+            Assert.Equal("", WebSync_CryptSettings.Unprotect(saved.Substring(0, saved.Length / 2)));
+            Assert.Equal("", WebSync_CryptSettings.Unprotect("not protected"));
+        }
+    }
+}
