@@ -67,48 +67,29 @@ namespace SyncExample
                 Console.WriteLine("  categories: " + string.Join(", ", names));
             }
 
-            string contactColumns = "ID, FIRST_NAME, LAST_NAME, TEL_NUM_0, EMAIL_ADDR_0";
-            Console.WriteLine("Phone (PHONEBOOK):");
-            if (connection.Model.UseMemDB == true)
-            {
-                PrintPhonebookMemDB(connection, "PHONEBOOK", contactColumns);
-            }
-            else
-            {
-                PrintPhoneTable(connection, "PHONEBOOK", contactColumns);
-            }
-            if (groups)
-            {
-                Console.WriteLine("Phone (PB_GROUP, GROUP_MEMBERS):");
-                if (connection.Model.UseMemDB == true)
-                {
-                    PrintPhonebookMemDB(connection, "PB_GROUP", "ID, NAME");
-                    PrintPhonebookMemDB(connection, "GROUP_MEMBERS", "PB_ID, GROUP_ID");
-                }
-                else
-                {
-                    PrintPhoneTable(connection, "PB_GROUP", "ID, NAME");
-                    PrintPhoneTable(connection, "GROUP_MEMBERS", "PB_ID, GROUP_ID");
-                }
-            }
+            PrintPhonebook(connection, groups);
             return 0;
         }
 
-        /// <summary>The phone's phonebook records in its in-memory database.</summary>
-        private static void PrintPhonebookMemDB(PhoneConnection connection, string table, string columns)
+        /// <summary>The phone's contacts (and groups): its mirror tables, or its in-memory database with --memdb.</summary>
+        private static void PrintPhonebook(PhoneConnection connection, bool groups)
         {
-            using (DeviceDataProvider agent = DeviceDataProvider.CreatePhonebookInstance(connection))
+            List<string[]> tables = new List<string[]> { new[] { "PHONEBOOK", "FIRST_NAME, LAST_NAME, TEL_NUM_0, EMAIL_ADDR_0" } };
+            if (groups)
             {
-                agent.Init(connection);
-                MemDBTable records = agent.GetMemDBTable(table);
-                for (MemDBRecord record = records.LoadFirstRecord(); record != null; record = records.LoadNextRecord())
+                tables.Add(new[] { "PB_GROUP", "ID, NAME" });
+                tables.Add(new[] { "GROUP_MEMBERS", "PB_ID, GROUP_ID" });
+            }
+            foreach (string[] table in tables)
+            {
+                Console.WriteLine("Phone ({0}):", table[0]);
+                if (connection.Model.UseMemDB == true)
                 {
-                    List<string> values = new List<string> { Convert.ToString(record.GetField("SUID")) };
-                    foreach (string column in columns.Split(','))
-                    {
-                        values.Add(Convert.ToString(record.GetField(column.Trim())));
-                    }
-                    Console.WriteLine("  " + string.Join(" | ", values));
+                    PrintMemDB(DeviceDataProvider.CreatePhonebookInstance(connection), connection, table[0], table[1]);
+                }
+                else
+                {
+                    PrintPhoneTable(connection, table[0], table[1]);
                 }
             }
         }

@@ -91,20 +91,7 @@ namespace SyncExample
                     entry.Emails.Count > 0 ? entry.Emails[0].Address : "", string.Join(", ", memberOf));
             }
 
-            Console.WriteLine("Phone (PHONEBOOK, PB_GROUP, GROUP_MEMBERS):");
-            string contactColumns = "ID, FIRST_NAME, LAST_NAME, TEL_NUM_0, EMAIL_ADDR_0";
-            if (connection.Model.UseMemDB == true)
-            {
-                PrintPhonebookMemDB(connection, "PHONEBOOK", contactColumns);
-                PrintPhonebookMemDB(connection, "PB_GROUP", "ID, NAME");
-                PrintPhonebookMemDB(connection, "GROUP_MEMBERS", "PB_ID, GROUP_ID");
-            }
-            else
-            {
-                PrintPhoneTable(connection, "PHONEBOOK", contactColumns);
-                PrintPhoneTable(connection, "PB_GROUP", "ID, NAME");
-                PrintPhoneTable(connection, "GROUP_MEMBERS", "PB_ID, GROUP_ID");
-            }
+            PrintPhonebook(connection, true);
             return 0;
         }
 

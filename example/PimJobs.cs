@@ -61,7 +61,7 @@ namespace SyncExample
             Console.WriteLine("Phone ({0}):", table);
             if (table == "CALENDAR_EVENT" && connection.Model.UseMemDBEx == true)
             {
-                PrintMemDB(connection, table, columns);
+                PrintMemDB(DeviceDataProvider.CreateCalendarInstance(connection), connection, table, columns);
             }
             else
             {
@@ -121,9 +121,9 @@ namespace SyncExample
         }
 
         /// <summary>The phone's records in its in-memory database.</summary>
-        private static void PrintMemDB(PhoneConnection connection, string table, string columns)
+        private static void PrintMemDB(DeviceDataProvider agent, PhoneConnection connection, string table, string columns)
         {
-            using (DeviceDataProvider agent = DeviceDataProvider.CreateCalendarInstance(connection))
+            using (agent)
             {
                 agent.Init(connection);
                 MemDBTable records = agent.GetMemDBTable(table);

@@ -69,16 +69,7 @@ namespace SyncExample
                             field("email") == null ? "" : (string)field("email").Element("value"));
                     }
 
-                    string contactColumns = "ID, FIRST_NAME, LAST_NAME, TEL_NUM_0, EMAIL_ADDR_0";
-                    Console.WriteLine("Phone (PHONEBOOK):");
-                    if (connection.Model.UseMemDB == true)
-                    {
-                        PrintPhonebookMemDB(connection, "PHONEBOOK", contactColumns);
-                    }
-                    else
-                    {
-                        PrintPhoneTable(connection, "PHONEBOOK", contactColumns);
-                    }
+                    PrintPhonebook(connection, false);
                     return 0;
                 }
                 finally

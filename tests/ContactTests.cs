@@ -1,15 +1,12 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using Evvinor.Common.DeviceServiceLib.DeviceDataService;
 using Evvinor.Common.DeviceServiceLib.DeviceDataService.Data;
-using Evvinor.Common.DeviceServiceLib.DeviceManagement;
 using Evvinor.Common.DeviceServiceLib.Interface.DeviceDataService;
 using Evvinor.Plugin.SyncProviderLib;
 using Microsoft.Office.Interop.Outlook;
-using Microsoft.Synchronization;
 using Mono.Data.Sqlite;
 using Xunit;
 
@@ -19,38 +16,18 @@ namespace SyncProviderLib.Tests
     /// Jobs contact and contact-groups: Outlook contacts (categories as groups) and the stand-in phone's
     /// phonebook (mirror database or MemDB), synced through SyncController as the host does.
     /// </summary>
-    public class ContactTests : IDisposable
+    public class ContactTests : PhoneSyncTest
     {
-        private readonly string _dir = Path.Combine(Path.GetTempPath(), "contacttest-" + Guid.NewGuid().ToString("N"));
-        private readonly PhoneModel _model = new PhoneModel();
-        private readonly PhoneConnection _phone;
-
         public ContactTests()
+            : base("contacttest", true)
         {
-            _phone = new PhoneConnection(1, _model);
-            Directory.CreateDirectory(_dir);
-            PimsEnvironment._appDataPath = Path.Combine(_dir, "phone");
-            OutlookStore.Path = Path.Combine(_dir, "outlook-store.xml");
-            OutlookStore.Load();
         }
 
-        public void Dispose()
-        {
-            OutlookStore.Clock = () => DateTime.Now;
-            Directory.Delete(_dir, true);
-        }
-
-        /// <summary>One sync as the host runs it: both sides scan their stores, phone to PC, PC to phone, the queued actions sent, both disposed.</summary>
+        /// <summary>One sync of job contact (or contact-groups) as the host runs it; setup gets the PC side before it starts.</summary>
         private void Sync(bool groups, Action<GeneralProvider> setup = null)
         {
             string job = groups ? "contact-groups" : "contact";
-            Func<string, string[]> files = name =>
-            {
-                string folder = Path.Combine(_dir, "sync", name);
-                Directory.CreateDirectory(folder);
-                return new[] { folder, Path.Combine(folder, "k"), Path.Combine(folder, "m"), Path.Combine(folder, "t") };
-            };
-            string[] pcFiles = files("pc-" + job), phoneFiles = files("phone-" + job);
+            string[] pcFiles = Files("pc-" + job), phoneFiles = Files("phone-" + job);
             Guid pcId = new Guid(job.GetHashCode(), 1, 1, new byte[8]), phoneId = new Guid(job.GetHashCode(), 2, 2, new byte[8]);
             SYNC_DATASTORE store = SYNC_DATASTORE.SYNC_DATASTORE_PHONEBOOK;
             GeneralProvider pc = groups
@@ -66,24 +43,7 @@ namespace SyncProviderLib.Tests
             {
                 setup(pc);
             }
-
-            foreach (GeneralProvider[] pair in new[] { new GeneralProvider[] { pc, phone }, new GeneralProvider[] { phone, pc } })
-            {
-                uint batchSize;
-                SyncKnowledge knowledge;
-                object retriever;
-                pair[1].GetSyncBatchParameters(out batchSize, out knowledge);
-                pair[0].GetChangeBatch(uint.MaxValue, knowledge, out retriever);
-            }
-            pc.IsSyncStart = phone.IsSyncStart = true;
-
-            SyncController controller = new SyncController();
-            controller.Synchronize(phone, pc, 100, "test");
-            controller.Synchronize(pc, phone, 100, "test");
-            phone.SendAction2Phone();
-            phone.SendLastEndSessionAction();
-            ((IDisposable)pc).Dispose();
-            phone.Dispose();
+            Sync(pc, phone);
         }
 
         private static NameSpace Outlook()
@@ -135,20 +95,13 @@ namespace SyncProviderLib.Tests
             return Outlook().Categories.Cast<Category>().Select(c => c.Name).OrderBy(n => n).ToList();
         }
 
-        private SqliteConnection Open()
-        {
-            SqliteConnection db = new SqliteConnection("Data Source=" + DeviceDataProvider.GetDatabasePath(_phone));
-            db.Open();
-            return db;
-        }
-
         /// <summary>Runs fn on the phone's tables: the agent's MemDB (saved after) or null for the mirror database.</summary>
         private T OnPhone<T>(Func<DeviceDataProvider, T> fn)
         {
             using (DeviceDataProvider agent = DeviceDataProvider.CreatePhonebookInstance(_phone))
             {
                 agent.Init(_phone);
-                return fn(_model.UseMemDB == true ? agent : null);
+                return fn(_phone.Model.UseMemDB == true ? agent : null);
             }
         }
 
@@ -261,7 +214,7 @@ namespace SyncProviderLib.Tests
         [InlineData(true)]
         public void ContactGroups_BothWays_ThenPhoneMembershipChangeAndDelete(bool memDB)
         {
-            _model.UseMemDB = memDB;
+            _phone.Model.UseMemDB = memDB;
             AddContact("Mina", "Kim", "010-1111-0001", "Friends");
             AddContact("Sara", "Park", "010-1111-0003");
             long tom = PhoneAdd("PHONEBOOK", "FIRST_NAME", "Tom", "LAST_NAME", "Choi", "TEL_COUNT", 1, "TEL_TYPE_0", "CELL", "TEL_NUM_0", "010-2222-0001");

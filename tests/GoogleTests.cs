@@ -5,11 +5,9 @@ using System.Linq;
 using System.Xml.Linq;
 using Evvinor.Common.DeviceServiceLib.DeviceDataService;
 using Evvinor.Common.DeviceServiceLib.DeviceDataService.Data;
-using Evvinor.Common.DeviceServiceLib.DeviceManagement;
 using Evvinor.Common.DeviceServiceLib.Interface.DeviceDataService;
 using Evvinor.Plugin.SyncProviderLib;
 using Google.GData.Client;
-using Mono.Data.Sqlite;
 using Xunit;
 
 namespace SyncProviderLib.Tests
@@ -17,16 +15,13 @@ namespace SyncProviderLib.Tests
     /// <summary>
     /// Job google (Google contacts and groups with the phone's, after the login) and job crypt (saved credentials).
     /// </summary>
-    public class GoogleTests : IDisposable
+    public class GoogleTests : PhoneSyncTest
     {
         private const string Account = "mina@example.com";
-        private readonly string _dir = Path.Combine(Path.GetTempPath(), "googletest-" + Guid.NewGuid().ToString("N"));
-        private readonly PhoneConnection _phone = new PhoneConnection(1, new PhoneModel());
 
         public GoogleTests()
+            : base("googletest")
         {
-            Directory.CreateDirectory(_dir);
-            PimsEnvironment._appDataPath = Path.Combine(_dir, "phone");
             GDataStore.Folder = Path.Combine(_dir, "google-store");
             Directory.CreateDirectory(GDataStore.Folder);
             new XElement("account", new XAttribute("password", "secret"),
@@ -34,14 +29,7 @@ namespace SyncProviderLib.Tests
                 Contact("Mina", "Kim", "010-1111-1111", "hiking"),
                 Contact("Joon", "Park", "010-2222-2222", "hiking"),
                 Contact("Sara", "Lee", "010-3333-3333", null)).Save(GDataStore.PathOf(Account));
-            DeviceDataProvider agent = DeviceDataProvider.CreatePhonebookInstance(_phone);
-            agent.Init(_phone);
-            agent.Dispose();
-        }
-
-        public void Dispose()
-        {
-            Directory.Delete(_dir, true);
+            InitPhone(DeviceDataProvider.CreatePhonebookInstance(_phone));
         }
 
         private static XElement Contact(string given, string family, string phone, string group)
@@ -73,47 +61,7 @@ namespace SyncProviderLib.Tests
             pc._enSyncType = device._enSyncType = SYNC_TYPE.Google;
             device.SupportGroup = true;
             Assert.Equal(0, Login(pc, "secret"));
-            SyncController controller = new SyncController();
-            controller.Synchronize(pc, device, 100, "test");
-            device.SendAction2Phone();
-            device.SendLastEndSessionAction();
-            controller.Synchronize(device, pc, 100, "test");
-            pc.Dispose();
-            device.Dispose();
-        }
-
-        private string[] Files(string name)
-        {
-            string folder = Path.Combine(_dir, "sync", name);
-            Directory.CreateDirectory(folder);
-            return new[] { folder, Path.Combine(folder, "k"), Path.Combine(folder, "m"), Path.Combine(folder, "t") };
-        }
-
-        private List<string> Rows(string sql)
-        {
-            List<string> rows = new List<string>();
-            using (SqliteConnection db = new SqliteConnection("Data Source=" + DeviceDataProvider.GetDatabasePath(_phone)))
-            {
-                db.Open();
-                using (SqliteDataReader reader = new SqliteCommand(sql, db).ExecuteReader())
-                {
-                    while (reader.Read())
-                    {
-                        rows.Add(string.Join("|", Enumerable.Range(0, reader.FieldCount).Select(i => Convert.ToString(reader.GetValue(i)))));
-                    }
-                }
-            }
-            rows.Sort();
-            return rows;
-        }
-
-        private void Execute(string sql)
-        {
-            using (SqliteConnection db = new SqliteConnection("Data Source=" + DeviceDataProvider.GetDatabasePath(_phone)))
-            {
-                db.Open();
-                new SqliteCommand(sql, db).ExecuteNonQuery();
-            }
+            Sync(pc, device);
         }
 
         /// <summary>Google's contacts as "given family phone [group titles]", from the account file.</summary>

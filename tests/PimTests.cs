@@ -3,12 +3,9 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Evvinor.Common.DeviceServiceLib.DeviceDataService;
-using Evvinor.Common.DeviceServiceLib.DeviceManagement;
 using Evvinor.Common.DeviceServiceLib.Interface.DeviceDataService;
 using Evvinor.Plugin.SyncProviderLib;
 using Microsoft.Office.Interop.Outlook;
-using Microsoft.Synchronization;
-using Mono.Data.Sqlite;
 using Xunit;
 
 namespace SyncProviderLib.Tests
@@ -16,42 +13,18 @@ namespace SyncProviderLib.Tests
     /// <summary>
     /// Jobs memo, calendar and task: Outlook and the stand-in phone, synced through SyncController as the host does.
     /// </summary>
-    public class PimTests : IDisposable
+    public class PimTests : PhoneSyncTest
     {
-        private readonly string _dir = Path.Combine(Path.GetTempPath(), "pimtest-" + Guid.NewGuid().ToString("N"));
-        private readonly PhoneConnection _phone = new PhoneConnection(1, new PhoneModel());
-
         public PimTests()
+            : base("pimtest", true)
         {
-            Directory.CreateDirectory(_dir);
-            PimsEnvironment._appDataPath = Path.Combine(_dir, "phone");
-            OutlookStore.Path = Path.Combine(_dir, "outlook-store.xml");
-            OutlookStore.Load();
-            foreach (DeviceDataProvider agent in new[] { DeviceDataProvider.CreateMemoInstance(_phone), DeviceDataProvider.CreateCalendarInstance(_phone), DeviceDataProvider.CreateTaskInstance(_phone) })
-            {
-                agent.Init(_phone);
-                agent.Dispose();
-            }
+            InitPhone(DeviceDataProvider.CreateMemoInstance(_phone), DeviceDataProvider.CreateCalendarInstance(_phone), DeviceDataProvider.CreateTaskInstance(_phone));
         }
 
-        public void Dispose()
-        {
-            Directory.Delete(_dir, true);
-        }
-
-        /// <summary>
-        /// One sync as the host runs it: both sides scan (counting their changes), phone to PC, PC to phone,
-        /// the queued actions sent, both disposed.
-        /// </summary>
+        /// <summary>One sync of the job (memo, calendar or task; with a date range if given) as the host runs it.</summary>
         private void Sync(string job, string rangeStart = null, string rangeEnd = null)
         {
-            Func<string, string[]> files = name =>
-            {
-                string folder = Path.Combine(_dir, "sync", name);
-                Directory.CreateDirectory(folder);
-                return new[] { folder, Path.Combine(folder, "k"), Path.Combine(folder, "m"), Path.Combine(folder, "t") };
-            };
-            string[] pcFiles = files("pc-" + job), phoneFiles = files("phone-" + job);
+            string[] pcFiles = Files("pc-" + job), phoneFiles = Files("phone-" + job);
             Guid pcId = new Guid(job.GetHashCode(), 1, 1, new byte[8]), phoneId = new Guid(job.GetHashCode(), 2, 2, new byte[8]);
             bool range = rangeStart != null;
             GeneralProvider pc;
@@ -69,22 +42,7 @@ namespace SyncProviderLib.Tests
                 phone = new PhoneScheduleProvider(store, phoneId, phoneFiles[0], phoneFiles[1], phoneFiles[2], phoneFiles[3], _phone, null, "", range, rangeStart, rangeEnd, task);
             }
             pc.SupportRecurrenceException = phone.SupportRecurrenceException = true;
-            uint batchSize;
-            SyncKnowledge knowledge;
-            object retriever;
-            foreach (GeneralProvider[] pair in new[] { new GeneralProvider[] { pc, phone }, new GeneralProvider[] { phone, pc } })
-            {
-                pair[1].GetSyncBatchParameters(out batchSize, out knowledge);
-                pair[0].GetChangeBatch(uint.MaxValue, knowledge, out retriever);
-            }
-            pc.IsSyncStart = phone.IsSyncStart = true;
-            SyncController controller = new SyncController();
-            controller.Synchronize(phone, pc, 100, "test");
-            controller.Synchronize(pc, phone, 100, "test");
-            phone.SendAction2Phone();
-            phone.SendLastEndSessionAction();
-            ((IDisposable)pc).Dispose();
-            phone.Dispose();
+            Sync(pc, phone);
         }
 
         private static MAPIFolder Folder(OlDefaultFolders folder)
@@ -98,34 +56,6 @@ namespace SyncProviderLib.Tests
             fill(item);
             item.GetType().GetMethod("Save").Invoke(item, null);
             return item;
-        }
-
-        private List<string> Rows(string sql)
-        {
-            List<string> rows = new List<string>();
-            using (SqliteConnection db = new SqliteConnection("Data Source=" + DeviceDataProvider.GetDatabasePath(_phone)))
-            {
-                db.Open();
-                using (SqliteDataReader reader = new SqliteCommand(sql, db).ExecuteReader())
-                {
-                    while (reader.Read())
-                    {
-                        rows.Add(string.Join("|", Enumerable.Range(0, reader.FieldCount).Select(i => reader.GetValue(i) is DateTime
-                            ? ((DateTime)reader.GetValue(i)).ToString("yyyy-MM-dd HH:mm") : Convert.ToString(reader.GetValue(i)))));
-                    }
-                }
-            }
-            rows.Sort();
-            return rows;
-        }
-
-        private void Execute(string sql)
-        {
-            using (SqliteConnection db = new SqliteConnection("Data Source=" + DeviceDataProvider.GetDatabasePath(_phone)))
-            {
-                db.Open();
-                new SqliteCommand(sql, db).ExecuteNonQuery();
-            }
         }
 
         private static List<string> Notes()

@@ -4,12 +4,9 @@ using System.IO;
 using System.Linq;
 using Evvinor.Common.DeviceServiceLib.DeviceDataService;
 using Evvinor.Common.DeviceServiceLib.DeviceDataService.Data;
-using Evvinor.Common.DeviceServiceLib.DeviceManagement;
 using Evvinor.Common.DeviceServiceLib.Interface.DeviceDataService;
 using Evvinor.Plugin.SyncProviderLib;
 using Microsoft.Communications.Contacts;
-using Microsoft.Synchronization;
-using Mono.Data.Sqlite;
 using NKTWABLib;
 using Xunit;
 using WinContact = Microsoft.Communications.Contacts.Contact;
@@ -20,41 +17,24 @@ namespace SyncProviderLib.Tests
     /// Jobs wincontacts and wab: Windows Contacts or the Windows Address Book with the stand-in phone's
     /// phonebook, synced through SyncController as the host does.
     /// </summary>
-    public class WindowsTests : IDisposable
+    public class WindowsTests : PhoneSyncTest
     {
         private static readonly byte[] Png = Convert.FromBase64String(
             "iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNk+M9QDwADhgGAWjR9awAAAABJRU5ErkJggg==");
-        private readonly string _dir = Path.Combine(Path.GetTempPath(), "windowstest-" + Guid.NewGuid().ToString("N"));
-        private readonly PhoneConnection _phone = new PhoneConnection(1, new PhoneModel());
 
         public WindowsTests()
+            : base("windowstest")
         {
-            Directory.CreateDirectory(_dir);
-            PimsEnvironment._appDataPath = Path.Combine(_dir, "phone");
             ContactManager.RootFolder = Path.Combine(_dir, "Contacts");
             NKTWAB.StorePath = Path.Combine(_dir, "wab-store.xml");
-            using (DeviceDataProvider agent = DeviceDataProvider.CreatePhonebookInstance(_phone))
-            {
-                agent.Init(_phone);
-            }
+            InitPhone(DeviceDataProvider.CreatePhonebookInstance(_phone));
         }
 
-        public void Dispose()
-        {
-            Directory.Delete(_dir, true);
-        }
-
-        /// <summary>One sync as the host runs it: both stores scanned, phone to PC, PC to phone, the queued actions sent, both disposed.</summary>
+        /// <summary>One sync of job wab (or wincontacts) as the host runs it.</summary>
         private void Sync(bool wab)
         {
             string job = wab ? "wab" : "wincontacts";
-            Func<string, string[]> files = name =>
-            {
-                string folder = Path.Combine(_dir, "sync", name);
-                Directory.CreateDirectory(folder);
-                return new[] { folder, Path.Combine(folder, "k"), Path.Combine(folder, "m"), Path.Combine(folder, "t") };
-            };
-            string[] pcFiles = files("pc-" + job), phoneFiles = files("phone-" + job);
+            string[] pcFiles = Files("pc-" + job), phoneFiles = Files("phone-" + job);
             Guid pcId = new Guid(job.GetHashCode(), 1, 1, new byte[8]), phoneId = new Guid(job.GetHashCode(), 2, 2, new byte[8]);
             SYNC_DATASTORE store = SYNC_DATASTORE.SYNC_DATASTORE_PHONEBOOK;
             GeneralProvider pc = wab
@@ -63,24 +43,7 @@ namespace SyncProviderLib.Tests
             PhoneProvider phone = new PhoneContactProvider(store, phoneId, phoneFiles[0], phoneFiles[1], phoneFiles[2], phoneFiles[3], _phone, null, "");
             pc.PbSettingInfo = phone.PbSettingInfo = new SettingInfo();
             pc.SupportLastModificationTime = true;
-
-            uint batchSize;
-            SyncKnowledge knowledge;
-            object retriever;
-            foreach (GeneralProvider[] pair in new[] { new GeneralProvider[] { pc, phone }, new GeneralProvider[] { phone, pc } })
-            {
-                pair[1].GetSyncBatchParameters(out batchSize, out knowledge);
-                pair[0].GetChangeBatch(batchSize, knowledge, out retriever);
-            }
-            pc.IsSyncStart = phone.IsSyncStart = true;
-
-            SyncController controller = new SyncController();
-            controller.Synchronize(phone, pc, 100, "test");
-            controller.Synchronize(pc, phone, 100, "test");
-            phone.SendAction2Phone();
-            phone.SendLastEndSessionAction();
-            ((IDisposable)pc).Dispose();
-            phone.Dispose();
+            Sync(pc, phone);
         }
 
         private static WinContact AddWinContact(string given, string family, string mobile, byte[] photo = null)
@@ -130,27 +93,9 @@ namespace SyncProviderLib.Tests
                 .Single(c => c.FirstName == first);
         }
 
-        /// <summary>Runs SQL on the phone's mirror database; for a query, the rows as "col|col", sorted.</summary>
-        private List<string> OnPhone(string sql)
-        {
-            List<string> rows = new List<string>();
-            using (SqliteConnection db = new SqliteConnection("Data Source=" + DeviceDataProvider.GetDatabasePath(_phone)))
-            {
-                db.Open();
-                using (SqliteDataReader reader = new SqliteCommand(sql, db).ExecuteReader())
-                {
-                    while (reader.Read())
-                    {
-                        rows.Add(string.Join("|", Enumerable.Range(0, reader.FieldCount).Select(i => Convert.ToString(reader.GetValue(i)))));
-                    }
-                }
-            }
-            return rows.OrderBy(s => s).ToList();
-        }
-
         private void PhoneAdd(string first, string last, string mobile, string email = "", string photoPath = "")
         {
-            OnPhone(string.Format("INSERT INTO PHONEBOOK (FIRST_NAME, LAST_NAME, TEL_COUNT, TEL_TYPE_0, TEL_NUM_0, EMAIL_COUNT, EMAIL_TYPE_0, EMAIL_ADDR_0, PHOTO_TYPE, THUMBNAIL_PATH) " +
+            Execute(string.Format("INSERT INTO PHONEBOOK (FIRST_NAME, LAST_NAME, TEL_COUNT, TEL_TYPE_0, TEL_NUM_0, EMAIL_COUNT, EMAIL_TYPE_0, EMAIL_ADDR_0, PHOTO_TYPE, THUMBNAIL_PATH) " +
                 "VALUES ('{0}', '{1}', 1, 'CELL', '{2}', {3}, 'HOME', '{4}', '{5}', '{6}')", first, last, mobile, email.Length > 0 ? 1 : 0, email,
                 photoPath.Length > 0 ? "IMAGE_PHOTO" : "", photoPath));
         }
@@ -165,17 +110,17 @@ namespace SyncProviderLib.Tests
             Sync(false);
             // the phone's photo becomes the contact's user tile (as JPEG); the contact's photo is handed to the phone as a file
             Assert.Equal(new[] { "Mina Park|010-1111-0001|image/png", "Tom Hale|010-2222-0001|image/jpeg" }, WinContacts());
-            string minaPhoto = OnPhone("SELECT THUMBNAIL_PATH FROM PHONEBOOK WHERE FIRST_NAME = 'Mina'").Single();
+            string minaPhoto = Rows("SELECT THUMBNAIL_PATH FROM PHONEBOOK WHERE FIRST_NAME = 'Mina'").Single();
             Assert.Equal(Png, File.ReadAllBytes(minaPhoto));
-            Assert.Equal(new[] { "Mina|010-1111-0001|IMAGE_PHOTO", "Tom|010-2222-0001|IMAGE_PHOTO" }, OnPhone("SELECT FIRST_NAME, TEL_NUM_0, PHOTO_TYPE FROM PHONEBOOK"));
+            Assert.Equal(new[] { "Mina|010-1111-0001|IMAGE_PHOTO", "Tom|010-2222-0001|IMAGE_PHOTO" }, Rows("SELECT FIRST_NAME, TEL_NUM_0, PHOTO_TYPE FROM PHONEBOOK"));
 
             mina.PhoneNumbers.Clear();
             mina.PhoneNumbers.Add(new PhoneNumberBuilder { Number = "010-1111-9999" }, "Cellular");
             mina.CommitChanges();
-            OnPhone("DELETE FROM PHONEBOOK WHERE FIRST_NAME = 'Tom'");
+            Execute("DELETE FROM PHONEBOOK WHERE FIRST_NAME = 'Tom'");
             Sync(false);
             Assert.Equal(new[] { "Mina Park|010-1111-9999|image/png" }, WinContacts());
-            Assert.Equal(new[] { "Mina|010-1111-9999" }, OnPhone("SELECT FIRST_NAME, TEL_NUM_0 FROM PHONEBOOK"));
+            Assert.Equal(new[] { "Mina|010-1111-9999" }, Rows("SELECT FIRST_NAME, TEL_NUM_0 FROM PHONEBOOK"));
         }
 
         [Fact]
@@ -186,13 +131,13 @@ namespace SyncProviderLib.Tests
 
             Sync(true);
             Assert.Equal(new[] { "Main Identity's Contacts|Ola Berg|010-3333-0001|ola@example.com", "Main Identity's Contacts|Tom Hale|010-2222-0001|" }, WabContacts());
-            Assert.Equal(new[] { "Ola|010-3333-0001|ola@example.com", "Tom|010-2222-0001|" }, OnPhone("SELECT FIRST_NAME, TEL_NUM_0, EMAIL_ADDR_0 FROM PHONEBOOK"));
+            Assert.Equal(new[] { "Ola|010-3333-0001|ola@example.com", "Tom|010-2222-0001|" }, Rows("SELECT FIRST_NAME, TEL_NUM_0, EMAIL_ADDR_0 FROM PHONEBOOK"));
 
-            OnPhone("UPDATE PHONEBOOK SET TEL_NUM_0 = '010-2222-9999' WHERE FIRST_NAME = 'Tom'");
+            Execute("UPDATE PHONEBOOK SET TEL_NUM_0 = '010-2222-9999' WHERE FIRST_NAME = 'Tom'");
             FindWab("Ola").Delete();
             Sync(true);
             Assert.Equal(new[] { "Main Identity's Contacts|Tom Hale|010-2222-9999|" }, WabContacts());
-            Assert.Equal(new[] { "Tom|010-2222-9999" }, OnPhone("SELECT FIRST_NAME, TEL_NUM_0 FROM PHONEBOOK"));
+            Assert.Equal(new[] { "Tom|010-2222-9999" }, Rows("SELECT FIRST_NAME, TEL_NUM_0 FROM PHONEBOOK"));
         }
 
         [Fact]
@@ -205,7 +150,7 @@ namespace SyncProviderLib.Tests
 
             Sync(true);
             Assert.Equal(new[] { "Dana|010-3000-0001", "Gus|010-3000-0002", "Gus|010-3000-0099", "Hal|010-3000-0003", "Hal|010-3000-0003" },
-                OnPhone("SELECT FIRST_NAME, TEL_NUM_0 FROM PHONEBOOK"));
+                Rows("SELECT FIRST_NAME, TEL_NUM_0 FROM PHONEBOOK"));
             Assert.Equal(new[] { "Dana Same|010-3000-0001", "Gus Number|010-3000-0002", "Gus Number|010-3000-0099", "Hal Mail|010-3000-0003", "Hal Mail|010-3000-0003" },
                 WabContacts().Select(c => string.Join("|", c.Split('|').Skip(1).Take(2))).OrderBy(s => s));
         }
@@ -217,7 +162,7 @@ namespace SyncProviderLib.Tests
                 new[] { "Friends", "Kari Nord 010-4000-0001" }, new[] { "VeriSign", "Cert Holder 010-4000-0003" });
 
             Sync(true);
-            Assert.Equal(new[] { "Kari|010-4000-0001" }, OnPhone("SELECT FIRST_NAME, TEL_NUM_0 FROM PHONEBOOK"));
+            Assert.Equal(new[] { "Kari|010-4000-0001" }, Rows("SELECT FIRST_NAME, TEL_NUM_0 FROM PHONEBOOK"));
             Assert.Equal(3, WabContacts().Count);
         }
     }

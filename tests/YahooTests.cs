@@ -6,11 +6,9 @@ using System.Net;
 using System.Xml.Linq;
 using Evvinor.Common.DeviceServiceLib.DeviceDataService;
 using Evvinor.Common.DeviceServiceLib.DeviceDataService.Data;
-using Evvinor.Common.DeviceServiceLib.DeviceManagement;
 using Evvinor.Common.DeviceServiceLib.Interface.DeviceDataService;
 using Evvinor.Plugin.SyncProviderLib;
 using Microsoft.Win32;
-using Mono.Data.Sqlite;
 using Xunit;
 using Yahoo.Social;
 
@@ -20,17 +18,14 @@ namespace SyncProviderLib.Tests
     /// Job yahoo (Yahoo contacts with the phone's, after the OAuth login) and job login (WebSyncProvider_Helper),
     /// against the Yahoo stand-in server.
     /// </summary>
-    public class YahooTests : IDisposable
+    public class YahooTests : PhoneSyncTest
     {
-        private readonly string _dir = Path.Combine(Path.GetTempPath(), "yahootest-" + Guid.NewGuid().ToString("N"));
         private readonly string _file;
-        private readonly PhoneConnection _phone = new PhoneConnection(1, new PhoneModel());
         private YahooServer _server;
 
         public YahooTests()
+            : base("yahootest")
         {
-            Directory.CreateDirectory(_dir);
-            PimsEnvironment._appDataPath = Path.Combine(_dir, "phone");
             _file = Path.Combine(_dir, "yahoo-server.xml");
             new XElement("yahoo",
                 new XElement("consumer", new XAttribute("key", YahooProvider.CONSUMER_KEY), new XAttribute("secret", YahooProvider.CONSUMER_SECRET)),
@@ -38,13 +33,11 @@ namespace SyncProviderLib.Tests
                     new XElement("contact",
                         new XElement("fields", new XElement("type", "name"), new XElement("value", new XElement("givenName", "Ann"), new XElement("familyName", "Lee"))),
                         new XElement("fields", new XElement("type", "phone"), new XElement("value", "010-1111-2222"), new XElement("flags", "MOBILE"))))).Save(_file);
-            DeviceDataProvider agent = DeviceDataProvider.CreatePhonebookInstance(_phone);
-            agent.Init(_phone);
-            agent.Dispose();
+            InitPhone(DeviceDataProvider.CreatePhonebookInstance(_phone));
             Start();
         }
 
-        public void Dispose()
+        public override void Dispose()
         {
             _server.Dispose();
             using (RegistryKey key = Registry.CurrentUser.OpenSubKey(RegistryManager.Root.Substring(@"HKEY_CURRENT_USER\".Length), true))
@@ -52,7 +45,7 @@ namespace SyncProviderLib.Tests
                 key.DeleteValue("YahooApiBase", false);
                 key.DeleteValue("YahooOAuthBase", false);
             }
-            Directory.Delete(_dir, true);
+            base.Dispose();
         }
 
         /// <summary>(Re)starts the stand-in on its file and points the Yahoo address settings at it.</summary>
@@ -113,47 +106,7 @@ namespace SyncProviderLib.Tests
             pc.PbSettingInfo = device.PbSettingInfo = new SettingInfo();
             pc._enSyncType = device._enSyncType = SYNC_TYPE.Yahoo;
             pc.SetAuthInfo(tokens[0], tokens[1], tokens[2], tokens[3]);
-            SyncController controller = new SyncController();
-            controller.Synchronize(pc, device, 100, "test");
-            device.SendAction2Phone();
-            device.SendLastEndSessionAction();
-            controller.Synchronize(device, pc, 100, "test");
-            pc.Dispose();
-            device.Dispose();
-        }
-
-        private string[] Files(string name)
-        {
-            string folder = Path.Combine(_dir, "sync", name);
-            Directory.CreateDirectory(folder);
-            return new[] { folder, Path.Combine(folder, "k"), Path.Combine(folder, "m"), Path.Combine(folder, "t") };
-        }
-
-        private List<string> Rows(string sql)
-        {
-            List<string> rows = new List<string>();
-            using (SqliteConnection db = new SqliteConnection("Data Source=" + DeviceDataProvider.GetDatabasePath(_phone)))
-            {
-                db.Open();
-                using (SqliteDataReader reader = new SqliteCommand(sql, db).ExecuteReader())
-                {
-                    while (reader.Read())
-                    {
-                        rows.Add(string.Join("|", Enumerable.Range(0, reader.FieldCount).Select(i => Convert.ToString(reader.GetValue(i)))));
-                    }
-                }
-            }
-            rows.Sort();
-            return rows;
-        }
-
-        private void Execute(string sql)
-        {
-            using (SqliteConnection db = new SqliteConnection("Data Source=" + DeviceDataProvider.GetDatabasePath(_phone)))
-            {
-                db.Open();
-                new SqliteCommand(sql, db).ExecuteNonQuery();
-            }
+            Sync(pc, device);
         }
 
         /// <summary>Yahoo's contacts as "given|family|phone", from the server's file.</summary>
