@@ -14,14 +14,11 @@ namespace System.Data.OleDb
     public sealed class OleDbCommand : DbCommand
     {
         private OleDbConnection _connection;
-        private OleDbTransaction _transaction;
         private readonly OleDbParameterCollection _parameters = new OleDbParameterCollection();
 
         public OleDbCommand() { }
         public OleDbCommand(string cmdText) { CommandText = cmdText; }
         public OleDbCommand(string cmdText, OleDbConnection connection) { CommandText = cmdText; _connection = connection; }
-        public OleDbCommand(string cmdText, OleDbConnection connection, OleDbTransaction transaction)
-            : this(cmdText, connection) { _transaction = transaction; }
 
         public override string CommandText { get; set; }
         public override int CommandTimeout { get; set; } = 30;
@@ -31,8 +28,7 @@ namespace System.Data.OleDb
 
         public new OleDbConnection Connection { get { return _connection; } set { _connection = value; } }
         protected override DbConnection DbConnection { get { return _connection; } set { _connection = (OleDbConnection)value; } }
-        public new OleDbTransaction Transaction { get { return _transaction; } set { _transaction = value; } }
-        protected override DbTransaction DbTransaction { get { return _transaction; } set { _transaction = (OleDbTransaction)value; } }
+        protected override DbTransaction DbTransaction { get; set; }
         public new OleDbParameterCollection Parameters { get { return _parameters; } }
         protected override DbParameterCollection DbParameterCollection { get { return _parameters; } }
 
@@ -47,7 +43,6 @@ namespace System.Data.OleDb
             if (CommandType != CommandType.Text) throw new NotSupportedException("Only CommandType.Text is supported by the Jet stand-in.");
             var cmd = new SqliteCommand(JetSql.ToSqlite(CommandText ?? string.Empty), _connection.Inner);
             cmd.CommandTimeout = CommandTimeout;
-            if (_transaction != null) cmd.Transaction = _transaction.Inner;
             // Jet parameters are positional ('?'): the names given to Add/AddWithValue are ignored
             foreach (OleDbParameter p in _parameters)
                 cmd.Parameters.Add(new SqliteParameter { Value = p.ValueForSqlite() });

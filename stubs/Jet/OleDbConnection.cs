@@ -81,29 +81,8 @@ namespace System.Data.OleDb
         public new OleDbCommand CreateCommand() { return new OleDbCommand(null, this); }
         protected override DbCommand CreateDbCommand() { return CreateCommand(); }
 
-        public new OleDbTransaction BeginTransaction() { return BeginTransaction(IsolationLevel.Unspecified); }
-        public new OleDbTransaction BeginTransaction(IsolationLevel level) { return new OleDbTransaction(this, Inner.BeginTransaction(), level); }
-        protected override DbTransaction BeginDbTransaction(IsolationLevel level) { return BeginTransaction(level); }
+        protected override DbTransaction BeginDbTransaction(IsolationLevel level) { throw new NotSupportedException("The callers use no transactions."); }
 
         public override void ChangeDatabase(string databaseName) { throw new NotSupportedException("Jet has no databases to change to."); }
-    }
-
-    public sealed class OleDbTransaction : DbTransaction
-    {
-        private readonly OleDbConnection _connection;
-        private readonly IsolationLevel _level;
-        internal SqliteTransaction Inner { get; private set; }
-
-        internal OleDbTransaction(OleDbConnection connection, SqliteTransaction inner, IsolationLevel level)
-        {
-            _connection = connection; Inner = inner; _level = level == IsolationLevel.Unspecified ? IsolationLevel.ReadCommitted : level;
-        }
-
-        public new OleDbConnection Connection { get { return _connection; } }
-        protected override DbConnection DbConnection { get { return _connection; } }
-        public override IsolationLevel IsolationLevel { get { return _level; } }
-        public override void Commit() { Inner.Commit(); }
-        public override void Rollback() { Inner.Rollback(); }
-        protected override void Dispose(bool disposing) { if (disposing) Inner.Dispose(); base.Dispose(disposing); }
     }
 }
