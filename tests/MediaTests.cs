@@ -161,14 +161,18 @@ namespace SyncProviderLib.Tests
         }
 
         [Fact]
-        public void DuplicateDeviceFileName_IsRenamed()
+        public void DuplicateDeviceFileName_IsRenamed_AndTheSameFileIsKept()
         {
             Directory.CreateDirectory(Path.Combine(_volume.Folder, "Music"));
             File.WriteAllText(Path.Combine(_volume.Folder, "Music", "a.mp3"), "the phone's own");
+            File.WriteAllText(Path.Combine(_volume.Folder, "Music", "b.mp3"), "xxxxx");
             WritePc("a.mp3", 3);
+            WritePc("b.mp3", 5);
             Assert.False(Sync("music").IsCanceled);
             Assert.Equal("the phone's own", File.ReadAllText(Path.Combine(_volume.Folder, "Music", "a.mp3")));
             Assert.Equal("xxx", File.ReadAllText(Path.Combine(_volume.Folder, "Music", "a_001.mp3")));
+            // the same file already on the phone is kept under its own phone path
+            Assert.Equal(new[] { @"D:\Music\a_001.mp3", @"D:\Music\b.mp3" }, File.ReadAllLines(_phone.GetPlaylistPath("Mix")));
         }
 
         [Fact]

@@ -1067,7 +1067,7 @@ namespace Evvinor.Plugin.SyncProviderLib
                                             { return p.DeviceFileName.ToLower() == TransferJob.FileInfo.FileName.ToLower(); });
 
                 m_FileSyncTransferData.UPDATE[UpdateFileCount].DeviceFileName = fileObject.DeviceFileName;
-                m_FileSyncTransferData.UPDATE[UpdateFileCount].DeviceFilePath = fileObject.DeviceFilePath + "\\" + fileObject.DeviceFileName;
+                m_FileSyncTransferData.UPDATE[UpdateFileCount].DeviceFilePath = fileObject.DeviceFilePath;
                 m_FileSyncTransferData.UPDATE[UpdateFileCount].DeviceFileInfo = fileObject.DeviceFileInfo;
                 m_FileSyncTransferData.UPDATE[UpdateFileCount].DeviceFileSize = fileObject.DeviceFileSize;
                 m_FileSyncTransferData.UPDATE[UpdateFileCount].DeviceFileDate = fileObject.DeviceFileDate;
