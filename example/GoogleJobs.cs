@@ -28,24 +28,8 @@ namespace SyncExample
             GDataStore.Folder = Path.Combine(workdir, "google-store");
 
             // the settings screen: log in, keep the account's id and the password as the host stores it
-            int loginResult = -1;
-            string accountId = null;
-            GoogleProvider login = new GoogleProvider();
-            login.actionResult = delegate (int result, string id)
-            {
-                loginResult = result;
-                accountId = id;
-            };
-            try
-            {
-                login.Login(args[2], args[3]);
-            }
-            catch (Exception e)
-            {
-                Console.WriteLine("login: " + e.Message);
-            }
-            Console.WriteLine("login result: {0} {1} {2}", loginResult, (WebSyncProvider.eLoginResult)loginResult, accountId);
-            if (loginResult != (int)WebSyncProvider.eLoginResult.SUCCESS)
+            string accountId = LogIn(new GoogleProvider(), args[2], args[3]);
+            if (accountId == null)
             {
                 return 1;
             }
@@ -63,7 +47,10 @@ namespace SyncExample
             google.PbSettingInfo = phone.PbSettingInfo = new SettingInfo();
             google._enSyncType = phone._enSyncType = SYNC_TYPE.Google;
             phone.SupportGroup = true;
-            google.Login(accountId, WebSync_CryptSettings.Unprotect(savedPassword));
+            if (LogIn(google, accountId, WebSync_CryptSettings.Unprotect(savedPassword)) == null)
+            {
+                return 1;
+            }
 
             SyncBothWays(google, phone);
 
@@ -93,6 +80,28 @@ namespace SyncExample
 
             PrintPhonebook(connection, true);
             return 0;
+        }
+
+        /// <summary>A login as the settings screen and the sync do it; prints the result and gives the account's id, or null.</summary>
+        private static string LogIn(GoogleProvider provider, string account, string password)
+        {
+            int loginResult = -1;
+            string accountId = null;
+            provider.actionResult = delegate (int result, string id)
+            {
+                loginResult = result;
+                accountId = id;
+            };
+            try
+            {
+                provider.Login(account, password);
+            }
+            catch (Exception e)
+            {
+                Console.WriteLine("login: " + e.Message);
+            }
+            Console.WriteLine("login result: {0} {1} {2}", loginResult, (WebSyncProvider.eLoginResult)loginResult, accountId);
+            return loginResult == (int)WebSyncProvider.eLoginResult.SUCCESS ? accountId : null;
         }
 
         /// <summary>Job crypt: a saved token or password as the host stores it, and read back.</summary>

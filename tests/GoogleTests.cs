@@ -119,6 +119,7 @@ namespace SyncProviderLib.Tests
             Assert.Matches(@"^(\d+\|)+$", saved);
             Assert.DoesNotContain("s3cret", saved);
             Assert.Equal("s3cret token", WebSync_CryptSettings.Unprotect(saved));
+            Assert.Equal("비밀번호 Größe ✓", WebSync_CryptSettings.Unprotect(WebSync_CryptSettings.Protect("비밀번호 Größe ✓")));
 
             Assert.Equal("", WebSync_CryptSettings.Unprotect(saved.Substring(0, saved.Length / 2)));
             Assert.Equal("", WebSync_CryptSettings.Unprotect("not protected"));

@@ -3,6 +3,7 @@ namespace Evvinor.Plugin.SyncProviderLib
     using System.Security.Cryptography;
     using System;
     using System.Diagnostics;
+    using System.Text;
 
     /// <summary>
     /// Encode/Decode for AuthToken and AuthTokenSecret
@@ -17,15 +18,7 @@ namespace Evvinor.Plugin.SyncProviderLib
         {
             try
             {
-                char[] transform = originalData.ToCharArray();
-                byte[] input = new byte[transform.Length];
-
-                int i = 0;
-                foreach (char ch in transform)
-                {
-                    byte b = (byte)ch;
-                    input[i++] = b;
-                }
+                byte[] input = Encoding.UTF8.GetBytes(originalData);
 
                 byte[] encryptedData = ProtectedData.Protect(input, s_aditionalEntropy,
                       DataProtectionScope.CurrentUser);
@@ -107,14 +100,7 @@ namespace Evvinor.Plugin.SyncProviderLib
                 byte[] decryptedData = ProtectedData.Unprotect(input, s_aditionalEntropy,
                      DataProtectionScope.CurrentUser);
 
-                string strResult = "";
-                foreach (byte b in decryptedData)
-                {
-                    string str = string.Format("{0}", (char)b);
-                    strResult += str;
-                }
-
-                return strResult;
+                return Encoding.UTF8.GetString(decryptedData);
             }
             catch (CryptographicException e)
             {
