@@ -45,6 +45,8 @@ namespace SyncExample
             // the host's settings: first-sync duplicates agree in name, number and e-mail; the phone syncs groups
             pc.PbSettingInfo = phone.PbSettingInfo = new SettingInfo();
             pc._enSyncType = phone._enSyncType = SYNC_TYPE.Outlook_Contact;
+            // the host lets photos go along with the contacts
+            pc.SupportLastModificationTime = true;
             phone.SupportGroup = groups;
 
             SyncBothWays(pc, phone);

@@ -46,6 +46,8 @@ namespace SyncExample
                 phoneFiles.Folder, phoneFiles.Knowledge, phoneFiles.Metadata, phoneFiles.TickCount, connection, onPhoneAnswer, "");
             google.PbSettingInfo = phone.PbSettingInfo = new SettingInfo();
             google._enSyncType = phone._enSyncType = SYNC_TYPE.Google;
+            // the host lets photos go along with the contacts
+            google.SupportLastModificationTime = true;
             phone.SupportGroup = true;
             if (LogIn(google, accountId, WebSync_CryptSettings.Unprotect(savedPassword)) == null)
             {

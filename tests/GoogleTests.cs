@@ -28,16 +28,19 @@ namespace SyncProviderLib.Tests
                 new XElement("group", new XAttribute("id", "hiking"), new XAttribute("title", "Hiking")),
                 Contact("Mina", "Kim", "010-1111-1111", "hiking"),
                 Contact("Joon", "Park", "010-2222-2222", "hiking"),
-                Contact("Sara", "Lee", "010-3333-3333", null)).Save(GDataStore.PathOf(Account));
+                Contact("Sara", "Lee", "010-3333-3333", null,
+                    new XElement("organization", new XAttribute("name", "Hanil")),
+                    new XElement("postalAddress", new XAttribute("street", "12 Main St"), new XAttribute("city", "Seoul")),
+                    new XElement("photo", new XAttribute("etag", "p1"), Convert.ToBase64String(Png)))).Save(GDataStore.PathOf(Account));
             InitPhone(DeviceDataProvider.CreatePhonebookInstance(_phone));
         }
 
-        private static XElement Contact(string given, string family, string phone, string group)
+        private static XElement Contact(string given, string family, string phone, string group, params XElement[] more)
         {
             return new XElement("contact",
                 new XElement("name", new XAttribute("givenName", given), new XAttribute("familyName", family)),
                 new XElement("phoneNumber", new XAttribute("rel", "http://schemas.google.com/g/2005#mobile"), new XAttribute("value", phone)),
-                group == null ? null : new XElement("groupMembership", new XAttribute("href", group)));
+                group == null ? null : new XElement("groupMembership", new XAttribute("href", group)), more);
         }
 
         /// <summary>The login as the settings screen does it: the result code through ActionResult.</summary>
@@ -60,19 +63,23 @@ namespace SyncProviderLib.Tests
             pc.PbSettingInfo = device.PbSettingInfo = new SettingInfo();
             pc._enSyncType = device._enSyncType = SYNC_TYPE.Google;
             device.SupportGroup = true;
+            // the host lets photos go along with the contacts
+            pc.SupportLastModificationTime = true;
             Assert.Equal(0, Login(pc, "secret"));
             Sync(pc, device);
         }
 
-        /// <summary>Google's contacts as "given family phone [group titles]", from the account file.</summary>
+        /// <summary>Google's contacts as "given family phone [group titles] company|note|photo", from the account file.</summary>
         private static List<string> GoogleContacts()
         {
             XElement account = XElement.Load(GDataStore.PathOf(Account));
             Dictionary<string, string> groups = account.Elements("group").ToDictionary(g => (string)g.Attribute("id"), g => (string)g.Attribute("title"));
-            return account.Elements("contact").Select(c => string.Format("{0} {1} {2} [{3}]",
+            return account.Elements("contact").Select(c => string.Format("{0} {1} {2} [{3}] {4}|{5}|{6}",
                 (string)c.Element("name").Attribute("givenName"), (string)c.Element("name").Attribute("familyName"),
                 (string)c.Element("phoneNumber").Attribute("value"),
-                string.Join(",", c.Elements("groupMembership").Select(m => groups[(string)m.Attribute("href")]).Where(t => !t.StartsWith("System"))))).OrderBy(s => s).ToList();
+                string.Join(",", c.Elements("groupMembership").Select(m => groups[(string)m.Attribute("href")]).Where(t => !t.StartsWith("System"))),
+                (string)c.Elements("organization").Attributes("name").FirstOrDefault(), (string)c.Element("content"),
+                c.Element("photo") == null ? "" : "photo")).OrderBy(s => s).ToList();
         }
 
         [Fact]
@@ -85,13 +92,20 @@ namespace SyncProviderLib.Tests
             Assert.Equal(new[] { "Hiking" }, Rows("SELECT NAME FROM PB_GROUP"));
             Assert.Equal(new[] { "Joon|Hiking", "Mina|Hiking" }, Rows("SELECT p.FIRST_NAME, g.NAME FROM GROUP_MEMBERS m " +
                 "JOIN PHONEBOOK p ON p.ID = m.PB_ID JOIN PB_GROUP g ON g.ID = m.GROUP_ID"));
+            // Sara's company, hand-written postal address and photo reach the phone
+            Assert.Equal(new[] { "Hanil|12 Main St|Seoul|IMAGE_PHOTO" }, Rows("SELECT COMPANY_NAME_0, ADDR_STREET_0, ADDR_LOCALITY_0, PHOTO_TYPE FROM PHONEBOOK WHERE FIRST_NAME = 'Sara'"));
+            Assert.Equal(Png, File.ReadAllBytes(Rows("SELECT THUMBNAIL_PATH FROM PHONEBOOK WHERE FIRST_NAME = 'Sara'").Single()));
 
+            // on the phone: Sara's number edited, Mina given a company, a note and a picture
+            File.WriteAllBytes(Path.Combine(_dir, "mina.png"), Png);
+            Execute(string.Format("UPDATE PHONEBOOK SET COMPANY_NAME_0 = 'Acme', NOTES_0 = 'met at fair', PHOTO_TYPE = 'IMAGE_PHOTO', THUMBNAIL_PATH = '{0}' " +
+                "WHERE FIRST_NAME = 'Mina'", Path.Combine(_dir, "mina.png")));
             Execute("UPDATE PHONEBOOK SET TEL_NUM_0 = '010-9999-9999' WHERE FIRST_NAME = 'Sara'");
             Execute("DELETE FROM GROUP_MEMBERS WHERE PB_ID = (SELECT ID FROM PHONEBOOK WHERE FIRST_NAME = 'Joon')");
             Execute("DELETE FROM PHONEBOOK WHERE FIRST_NAME = 'Joon'");
             Sync();
 
-            Assert.Equal(new[] { "Mina Kim 010-1111-1111 [Hiking]", "Sara Lee 010-9999-9999 []" }, GoogleContacts());
+            Assert.Equal(new[] { "Mina Kim 010-1111-1111 [Hiking] Acme|met at fair|photo", "Sara Lee 010-9999-9999 [] Hanil||photo" }, GoogleContacts());
             Assert.Equal(2, Rows("SELECT ID FROM PHONEBOOK").Count);
         }
 

@@ -17,6 +17,10 @@ namespace SyncProviderLib.Tests
     /// </summary>
     public abstract class PhoneSyncTest : IDisposable
     {
+        /// <summary>A 1x1 PNG: a contact's picture.</summary>
+        protected static readonly byte[] Png = Convert.FromBase64String(
+            "iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNk+M9QDwADhgGAWjR9awAAAABJRU5ErkJggg==");
+
         protected readonly string _dir;
         protected readonly PhoneConnection _phone = new PhoneConnection(1, new PhoneModel());
         private readonly bool _outlook;

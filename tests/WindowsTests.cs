@@ -19,9 +19,6 @@ namespace SyncProviderLib.Tests
     /// </summary>
     public class WindowsTests : PhoneSyncTest
     {
-        private static readonly byte[] Png = Convert.FromBase64String(
-            "iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNk+M9QDwADhgGAWjR9awAAAABJRU5ErkJggg==");
-
         public WindowsTests()
             : base("windowstest")
         {
@@ -106,10 +103,14 @@ namespace SyncProviderLib.Tests
             WinContact mina = AddWinContact("Mina", "Park", "010-1111-0001", Png);
             File.WriteAllBytes(Path.Combine(_dir, "tom.png"), Png);
             PhoneAdd("Tom", "Hale", "010-2222-0001", "", Path.Combine(_dir, "tom.png"));
+            Execute("UPDATE PHONEBOOK SET COMPANY_NAME_0 = 'Acme', DEPARTMENT_0 = 'Sales', COMPANY_POS_0 = 'Clerk', NOTES_0 = 'met at fair'");
 
             Sync(false);
             // the phone's photo becomes the contact's user tile (as JPEG); the contact's photo is handed to the phone as a file
             Assert.Equal(new[] { "Mina Park|010-1111-0001|image/png", "Tom Hale|010-2222-0001|image/jpeg" }, WinContacts());
+            WinContact tom = new ContactManager().GetContactCollection().Single(c => c.Names.Default.GivenName == "Tom");
+            Position work = tom.Positions["Business"];
+            Assert.Equal(new[] { "Acme", "Sales", "Clerk", "met at fair" }, new[] { work.Company, work.Department, work.JobTitle, tom.Notes });
             string minaPhoto = Rows("SELECT THUMBNAIL_PATH FROM PHONEBOOK WHERE FIRST_NAME = 'Mina'").Single();
             Assert.Equal(Png, File.ReadAllBytes(minaPhoto));
             Assert.Equal(new[] { "Mina|010-1111-0001|IMAGE_PHOTO", "Tom|010-2222-0001|IMAGE_PHOTO" }, Rows("SELECT FIRST_NAME, TEL_NUM_0, PHOTO_TYPE FROM PHONEBOOK"));

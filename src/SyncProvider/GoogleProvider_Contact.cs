@@ -2644,7 +2644,7 @@ namespace Evvinor.Plugin.SyncProviderLib
             try
             {
                 // 다른 앨롱스에서 컨택정보를 수정하는 시점에서 로컬 Path에 Image가 없다. 이 Image를 silent_sync가 Google 사진으로 Update한다...
-                string localPath = folderPath.Substring(0, folderPath.LastIndexOf("\\")) + "\\Local\\Photo\\" + ExtractFileName(item.ThumbNailPath);
+                string localPath = Path.GetDirectoryName(folderPath) + "\\Local\\Photo\\" + ExtractFileName(item.ThumbNailPath);
                 FileInfo info = new FileInfo(localPath);
 
                 if (info == null || !info.Exists)

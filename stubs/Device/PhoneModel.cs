@@ -167,6 +167,7 @@ namespace Evvinor.Common.DeviceServiceLib.DeviceManagement
             p.SetField((int)PROFILECATEGORY_PHONEBOOK.PHONEBOOK_JOB_TITLE_MAXLIMIT, null, string.Empty, 60, 0, Charset, "JOBTITLE");
             p.SetField((int)PROFILECATEGORY_PHONEBOOK.PHONEBOOK_MEMO_MAXLIMIT, null, string.Empty, 256, 0, Charset, "NOTES");
             p.SetField((int)PROFILECATEGORY_PHONEBOOK.PHONEBOOK_MEMBER_MEMU_MAXLIMIT, null, string.Empty, 0, 10, Charset, "GROUP_MEMBER");
+            p.SetPropertyValue("Phonebook/SupportPhoto", "true");
             return p;
         }
 

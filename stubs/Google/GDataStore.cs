@@ -277,7 +277,9 @@ namespace Google.GData.Client
                         IList list = ListOf(entry, child.Name.LocalName);
                         if (list != null)
                         {
-                            list.Add(Read(child, list.GetType().GetGenericArguments()[0]));
+                            object item = Read(child, list.GetType().GetGenericArguments()[0]);
+                            FillFormattedAddress(item as StructuredPostalAddress);
+                            list.Add(item);
                         }
                         break;
                 }
@@ -312,15 +314,8 @@ namespace Google.GData.Client
             {
                 foreach (object item in ListOf(entry, name))
                 {
+                    FillFormattedAddress(item as StructuredPostalAddress);
                     XElement child = Write(name, item);
-                    StructuredPostalAddress address = item as StructuredPostalAddress;
-                    if (address != null && string.IsNullOrEmpty(address.FormattedAddress))
-                    {
-                        // the service makes the formatted address from the parts when it is not given
-                        string place = string.Join(" ", new[] { address.City, address.Region, address.Postcode }.Where(p => !string.IsNullOrEmpty(p)));
-                        child.SetAttributeValue("formattedAddress", string.Join("\n",
-                            new[] { address.Street, address.Pobox, address.Neighborhood, place, address.Country }.Where(p => !string.IsNullOrEmpty(p))));
-                    }
                     GroupMembership membership = item as GroupMembership;
                     if (membership != null && membership.HRef != null)
                     {
@@ -332,6 +327,17 @@ namespace Google.GData.Client
             if (photo != null)
             {
                 element.Add(photo);
+            }
+        }
+
+        /// <summary>The service makes the formatted address from the parts when it is not given, and always returns it.</summary>
+        private static void FillFormattedAddress(StructuredPostalAddress address)
+        {
+            if (address != null && string.IsNullOrEmpty(address.FormattedAddress))
+            {
+                string place = string.Join(" ", new[] { address.City, address.Region, address.Postcode }.Where(p => !string.IsNullOrEmpty(p)));
+                address.FormattedAddress = string.Join("\n",
+                    new[] { address.Street, address.Pobox, address.Neighborhood, place, address.Country }.Where(p => !string.IsNullOrEmpty(p)));
             }
         }
 

@@ -130,12 +130,14 @@ namespace Evvinor.Common.DeviceServiceLib.DeviceDataService
                     if (index == 0)
                     {
                         item.CompanyName = value;
+                        Slot(item.CompanyList, index).Name = value;
                     }
                     return true;
                 case "DEPARTMENT_":
                     if (index == 0)
                     {
                         item.Department = value;
+                        Slot(item.CompanyList, index).Department = value;
                     }
                     return true;
                 case "COMPANY_POS_":
@@ -143,12 +145,14 @@ namespace Evvinor.Common.DeviceServiceLib.DeviceDataService
                     if (index == 0)
                     {
                         item.JobTitle = value;
+                        Slot(item.CompanyList, index).Position = value;
                     }
                     return true;
                 case "NOTES_":
                     if (index == 0)
                     {
                         item.Memo = value;
+                        Slot(item.MemoList, index).Value = value;
                     }
                     return true;
                 case "ANNIVERSARY_DATE_":
