@@ -255,6 +255,13 @@ namespace SyncProviderLib.Tests
             Assert.Equal(new[] { "Mina Kim|010-1111-0001|Friends", "Sara Park|010-1111-0003|Friends", "Tom Choi|010-2222-0001|Relatives" }, Contacts());
             Assert.Equal(new[] { "Friends", "Relatives" }, CategoryNames());
             Assert.Equal(new[] { "Mina|Friends", "Sara|Friends", "Tom|Relatives" }, PhoneRows("GROUP_MEMBERS", "PB_ID", "GROUP_ID"));
+
+            // the phone does not report Sara, updated by the sync, as changed: a second Outlook edit reaches it
+            sara.MobileTelephoneNumber = "010-1111-3333";
+            OutlookStore.Clock = () => DateTime.Now.AddMinutes(2);
+            sara.Save();
+            Sync(true);
+            Assert.Contains("Sara|010-1111-3333", PhoneRows("PHONEBOOK", "FIRST_NAME", "TEL_NUM_0"));
         }
 
         [Fact]

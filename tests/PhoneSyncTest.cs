@@ -70,17 +70,19 @@ namespace SyncProviderLib.Tests
 
         /// <summary>
         /// One sync as the host runs it: both sides scan (counting their changes), phone to PC, PC to phone,
-        /// the queued actions sent, both disposed.
+        /// the queued actions sent, both disposed. Returns the changes the phone counted.
         /// </summary>
-        protected void Sync(GeneralProvider pc, PhoneProvider phone)
+        protected int Sync(GeneralProvider pc, PhoneProvider phone)
         {
+            int phoneChanges = 0;
             foreach (GeneralProvider[] pair in new[] { new GeneralProvider[] { pc, phone }, new GeneralProvider[] { phone, pc } })
             {
                 uint batchSize;
                 SyncKnowledge knowledge;
                 object retriever;
                 pair[1].GetSyncBatchParameters(out batchSize, out knowledge);
-                pair[0].GetChangeBatch(uint.MaxValue, knowledge, out retriever);
+                ChangeBatch batch = pair[0].GetChangeBatch(uint.MaxValue, knowledge, out retriever);
+                phoneChanges = batch == null ? 0 : batch.Count();
             }
             pc.IsSyncStart = phone.IsSyncStart = true;
 
@@ -91,6 +93,7 @@ namespace SyncProviderLib.Tests
             phone.SendLastEndSessionAction();
             ((IDisposable)pc).Dispose();
             phone.Dispose();
+            return phoneChanges;
         }
 
         /// <summary>The phone's mirror database, open.</summary>

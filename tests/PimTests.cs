@@ -1,8 +1,10 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Evvinor.Common.DeviceServiceLib.DeviceDataService;
+using Evvinor.Common.DeviceServiceLib.DeviceDataService.Data;
 using Evvinor.Common.DeviceServiceLib.Interface.DeviceDataService;
 using Evvinor.Plugin.SyncProviderLib;
 using Microsoft.Office.Interop.Outlook;
@@ -21,8 +23,8 @@ namespace SyncProviderLib.Tests
             InitPhone(DeviceDataProvider.CreateMemoInstance(_phone), DeviceDataProvider.CreateCalendarInstance(_phone), DeviceDataProvider.CreateTaskInstance(_phone));
         }
 
-        /// <summary>One sync of the job (memo, calendar or task; with a date range if given) as the host runs it.</summary>
-        private void Sync(string job, string rangeStart = null, string rangeEnd = null)
+        /// <summary>One sync of the job (memo, calendar, task or contact; with a date range if given) as the host runs it; returns the phone's changes.</summary>
+        private int Sync(string job, string rangeStart = null, string rangeEnd = null)
         {
             string[] pcFiles = Files("pc-" + job), phoneFiles = Files("phone-" + job);
             Guid pcId = new Guid(job.GetHashCode(), 1, 1, new byte[8]), phoneId = new Guid(job.GetHashCode(), 2, 2, new byte[8]);
@@ -34,6 +36,13 @@ namespace SyncProviderLib.Tests
                 pc = new OutlookMemoProvider(SYNC_DATASTORE.SYNC_DATASTORE_MEMO, pcId, pcFiles[0], pcFiles[1], pcFiles[2], pcFiles[3], _phone, false, false, "");
                 phone = new PhoneMemoProvider(SYNC_DATASTORE.SYNC_DATASTORE_MEMO, phoneId, phoneFiles[0], phoneFiles[1], phoneFiles[2], phoneFiles[3], _phone, null, "");
             }
+            else if (job == "contact")
+            {
+                pc = new OutlookContactProvider(SYNC_DATASTORE.SYNC_DATASTORE_PHONEBOOK, pcId, pcFiles[0], pcFiles[1], pcFiles[2], pcFiles[3], _phone, true, false, false, "", new ArrayList());
+                phone = new PhoneContactProvider(SYNC_DATASTORE.SYNC_DATASTORE_PHONEBOOK, phoneId, phoneFiles[0], phoneFiles[1], phoneFiles[2], phoneFiles[3], _phone, null, "");
+                pc.PbSettingInfo = phone.PbSettingInfo = new SettingInfo();
+                pc._enSyncType = phone._enSyncType = SYNC_TYPE.Outlook_Contact;
+            }
             else
             {
                 bool task = job == "task";
@@ -42,7 +51,7 @@ namespace SyncProviderLib.Tests
                 phone = new PhoneScheduleProvider(store, phoneId, phoneFiles[0], phoneFiles[1], phoneFiles[2], phoneFiles[3], _phone, null, "", range, rangeStart, rangeEnd, task);
             }
             pc.SupportRecurrenceException = phone.SupportRecurrenceException = true;
-            Sync(pc, phone);
+            return Sync(pc, phone);
         }
 
         private static MAPIFolder Folder(OlDefaultFolders folder)
@@ -131,10 +140,18 @@ namespace SyncProviderLib.Tests
             Assert.Equal(new[] { "Standup" }, Folder(OlDefaultFolders.olFolderCalendar).Items.Cast<AppointmentItem>().Select(a => a.Subject));
         }
 
+        /// <summary>
+        /// Items the sync wrote to the phone are not reported back as phone changes, so a second PC edit still
+        /// reaches the phone: a phone memo, an Outlook contact (mirror database) and a recurring Outlook
+        /// appointment with an exception (MemDB), beside a phone MemDB event without an alarm type.
+        /// </summary>
         [Fact]
-        public void Calendar_InMemoryDatabaseKeepsExceptionsAndIds()
+        public void PcEdits_AfterASyncWroteThePhone_ReachThePhone()
         {
             _phone.Model.UseMemDBEx = true;
+            InitPhone(DeviceDataProvider.CreatePhonebookInstance(_phone));
+            Execute("INSERT INTO MEMOS (SUID, DETAIL, CREATE_DATE, MEMOTYPE) VALUES (101, 'phone memo', '2026-12-01 10:00:00', 0)");
+            ContactItem anna = Add<ContactItem>(OlDefaultFolders.olFolderContacts, OlItemType.olContactItem, c => { c.FirstName = "Anna"; c.MobileTelephoneNumber = "010-0000"; });
             AppointmentItem standup = Add<AppointmentItem>(OlDefaultFolders.olFolderCalendar, OlItemType.olAppointmentItem, a =>
             {
                 a.Subject = "Standup";
@@ -144,19 +161,40 @@ namespace SyncProviderLib.Tests
             standup.GetRecurrencePattern().Occurrences = 5;
             standup.Save();
             standup.GetRecurrencePattern().GetOccurrence(new DateTime(2026, 12, 14, 9, 0, 0)).Delete();
-
-            Sync("calendar");
-            Sync("calendar");
             DeviceDataProvider agent = DeviceDataProvider.CreateCalendarInstance(_phone);
-            agent.Init(_phone);
-            MemDBTable table = agent.GetMemDBTable("CALENDAR_EVENT");
-            List<string> records = new List<string>();
-            for (MemDBRecord record = table.LoadFirstRecord(); record != null; record = table.LoadNextRecord())
+            using (agent)
             {
-                records.Add(record.GetField("SUBJECT") + "|" + record.GetField("EXTYPE"));
+                agent.Init(_phone);
+                MemDBTable events = agent.GetMemDBTable("CALENDAR_EVENT");
+                events.InsertRecord(events.NewRecord(0, new[] { "SUID", "SUBJECT", "START_DATE", "END_DATE" },
+                    new object[] { 301, "Gym", new DateTime(2026, 12, 8, 18, 0, 0), new DateTime(2026, 12, 8, 19, 0, 0) }));
             }
-            Assert.Equal(new[] { "|1", "Standup|3" }, records.OrderBy(r => r));
-            Assert.Single(Folder(OlDefaultFolders.olFolderCalendar).Items.Cast<AppointmentItem>().Single().GetRecurrencePattern().Exceptions.Cast<object>());
+            Sync("memo");
+            Sync("contact");
+            Sync("calendar");
+            NoteItem memo = Folder(OlDefaultFolders.olFolderNotes).Items.Cast<NoteItem>().Single();
+
+            for (int edit = 1; edit <= 2; edit++)
+            {
+                memo.Body = "memo " + edit;
+                anna.MobileTelephoneNumber = "010-000" + edit;
+                standup.Subject = "Standup " + edit;
+                OutlookStore.Clock = () => DateTime.Now.AddMinutes(edit);
+                memo.Save();
+                anna.Save();
+                standup.Save();
+                OutlookStore.Clock = () => DateTime.Now;
+                Assert.Equal(0, Sync("memo"));
+                Assert.Equal(0, Sync("contact"));
+                Assert.Equal(0, Sync("calendar"));
+            }
+            Assert.Equal(new[] { "memo 2" }, Rows("SELECT DETAIL FROM MEMOS"));
+            Assert.Equal(new[] { "Anna|010-0002" }, Rows("SELECT FIRST_NAME, TEL_NUM_0 FROM PHONEBOOK"));
+            Assert.Equal(new[] { "Gym", "Standup 2" }, Folder(OlDefaultFolders.olFolderCalendar).Items.Cast<AppointmentItem>().Select(a => a.Subject).OrderBy(s => s));
+            agent = DeviceDataProvider.CreateCalendarInstance(_phone);
+            agent.Init(_phone);
+            Assert.Equal(new[] { "|1", "Gym|0", "Standup 2|3" }, agent.GetMemDBTable("CALENDAR_EVENT").Records.Select(r => r.GetField("SUBJECT") + "|" + r.GetField("EXTYPE")).OrderBy(r => r));
+            Assert.Single(Folder(OlDefaultFolders.olFolderCalendar).Items.Cast<AppointmentItem>().Single(a => a.Subject == "Standup 2").GetRecurrencePattern().Exceptions.Cast<object>());
         }
 
         [Fact]

@@ -116,6 +116,7 @@ namespace Evvinor.Plugin.SyncProviderLib
             {
                 return;
             }
+            item.Hash = "TempHash";
             item.MappedItem = true;
 
             if (saveAction == SaveChangeAction.UpdateVersionAndMergeData)
@@ -472,7 +473,7 @@ namespace Evvinor.Plugin.SyncProviderLib
             {
                 uint id;
                 bool isGroup = item is ItemGroupMetadata;
-                if (item.Suid != UnknownUri || item.IsTombstone || !uint.TryParse(item.InsertID, out id) || (!isGroup && SupportLastModificationTime))
+                if ((item.Suid != UnknownUri && item.Hash != "TempHash") || item.IsTombstone || !uint.TryParse(item.InsertID, out id) || (!isGroup && SupportLastModificationTime))
                 {
                     continue;
                 }

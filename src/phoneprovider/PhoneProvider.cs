@@ -244,6 +244,7 @@ namespace Evvinor.Plugin.SyncProviderLib
         public abstract string GetHashString(OleDbDataReader myReader);
         public abstract string GetExceptionHashString(OleDbDataReader myReader);
         public abstract string GetHashString(MemDBRecord myReader);
+        public virtual string GetExceptionHashString(MemDBRecord record) { return string.Empty; }
         #endregion
         #region Event Handler
         protected void OnDeviceResponse(bool isEnd)
@@ -756,7 +757,7 @@ namespace Evvinor.Plugin.SyncProviderLib
 
             foreach (ItemMetadata item in metadataStore.Data)
             {
-                if (item.Suid != UnknownUri || item.IsTombstone)
+                if ((item.Suid != UnknownUri && item.Hash != "TempHash") || item.IsTombstone)
                     continue;
 
                 if (mirrorMemTable != null)
@@ -791,6 +792,18 @@ namespace Evvinor.Plugin.SyncProviderLib
                                 }
 
                                 item.Hash = GetHashString(tempMemRecord);
+                                // as the scan does: the hashes of its exceptions (same UID) go with the master's
+                                if (_eSyncDatastore == SYNC_DATASTORE.PIMS_SYNC_CALENDAR && SupportRecurrenceException && !string.IsNullOrEmpty(Convert.ToString(tempMemRecord.GetField("UID"))))
+                                {
+                                    foreach (MemDBRecord exRecord in mirrorMemTable.Records)
+                                    {
+                                        string exType = Convert.ToString(exRecord.GetField("EXTYPE"));
+                                        if ((exType == "1" || exType == "2") && Equals(exRecord.GetField("UID"), tempMemRecord.GetField("UID")))
+                                        {
+                                            item.Hash += GetExceptionHashString(exRecord);
+                                        }
+                                    }
+                                }
 
                                 break;
                             }

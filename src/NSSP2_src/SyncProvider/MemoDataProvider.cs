@@ -164,7 +164,10 @@ namespace Evvinor.Plugin.SyncProviderLib
                         itemMemo.ItemId = new SyncId(new SyncGlobalId(0, Guid.NewGuid()));
                         itemMemo.CreationVersion = new SyncVersion(0, ulTickcount);
                         itemMemo.ChangeVersion = itemMemo.CreationVersion;
-                        itemMemo.LastWriteTimeUtc = DateTime.Now;
+                        if (SupportLastModificationTime && !string.IsNullOrEmpty(reader[LastModificationField].ToString()))
+                            itemMemo.LastWriteTimeUtc = (DateTime)reader[LastModificationField];
+                        else
+                            itemMemo.LastWriteTimeUtc = DateTime.Now;
 
                         MemoItem memoItem = _sqlBuilder.GetMemoItem(reader);
 

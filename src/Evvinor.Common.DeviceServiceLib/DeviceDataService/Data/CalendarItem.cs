@@ -33,7 +33,7 @@ namespace Evvinor.Common.DeviceServiceLib.DeviceDataService.Data
         public DateTime SavedTime;
 
         /// <summary>"None", "Minute", "Hour", "Day", "Week", "OnTime", "Target", "Time", "BeforeTarget" or "0".</summary>
-        public string AlarmType;
+        public string AlarmType = string.Empty;
         public int AlarmMinutes;
         public DateTime AlarmTargetDate;
         public int AlarmBeforeTargetValue;

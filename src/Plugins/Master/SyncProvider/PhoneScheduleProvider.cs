@@ -648,7 +648,7 @@ namespace Evvinor.Plugin.SyncProviderLib
             }
         }
 
-        public string GetExceptionHashString(MemDBRecord record)
+        public override string GetExceptionHashString(MemDBRecord record)
         {
             StringBuilder sBuilder = new StringBuilder();
             MakeFieldHashString(record, "SUBJECT", FieldType.String, ref sBuilder);
@@ -1920,6 +1920,14 @@ namespace Evvinor.Plugin.SyncProviderLib
 
                     if ((updatedData as CalendarItem).ExItems != null && SupportRecurrenceException)
                     {
+                        // the old exceptions go first, as the mirror path deletes them
+                        foreach (MemDBRecord exRecord in table.Records)
+                        {
+                            if (exRecord.LUID != (ulong)pb_ID && Convert.ToString(exRecord.GetField("UID")) == (uid ?? string.Empty))
+                            {
+                                table.DeleteRecord(exRecord.LUID);
+                            }
+                        }
                         foreach (CalendarItem ex in (updatedData as CalendarItem).ExItems)
                         {
                             if (ex.ExType == RecurrenceExcptionType.Exception)
