@@ -100,11 +100,18 @@ namespace SyncProviderLib.Tests
         {
             Add<NoteItem>(OlDefaultFolders.olFolderNotes, OlItemType.olNoteItem, n => n.Body = "same text");
             Execute("INSERT INTO MEMOS (SUID, DETAIL, CREATE_DATE, MEMOTYPE) VALUES (101, 'same text', '2026-12-01 10:00:00', 0)");
+            Execute("INSERT INTO MEMOS (SUID, DETAIL, CREATE_DATE, MEMOTYPE) VALUES (160, 'bad date', 'not a date', 0)");
+            Execute("INSERT INTO MEMOS (SUID, DETAIL, CREATE_DATE, MEMOTYPE) VALUES (102, 'phone memo', '2026-12-01 11:00:00', 0)");
 
             Sync("memo");
             Sync("memo");
-            Assert.Equal(new[] { "same text" }, Notes());
-            Assert.Equal(new[] { "same text" }, Rows("SELECT DETAIL FROM MEMOS"));
+            Assert.Equal(new[] { "bad date", "phone memo", "same text" }, Notes());
+            Assert.Equal(new[] { "bad date", "phone memo", "same text" }, Rows("SELECT DETAIL FROM MEMOS"));
+
+            Execute("UPDATE MEMOS SET DETAIL = 'bad date (edited)' WHERE SUID = 160");
+            Sync("memo");
+            Assert.Equal(new[] { "bad date (edited)", "phone memo", "same text" }, Notes());
+            Assert.Equal(0, Sync("memo"));
         }
 
         [Fact]

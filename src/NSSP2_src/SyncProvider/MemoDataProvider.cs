@@ -164,7 +164,7 @@ namespace Evvinor.Plugin.SyncProviderLib
                         itemMemo.ItemId = new SyncId(new SyncGlobalId(0, Guid.NewGuid()));
                         itemMemo.CreationVersion = new SyncVersion(0, ulTickcount);
                         itemMemo.ChangeVersion = itemMemo.CreationVersion;
-                        if (SupportLastModificationTime && !string.IsNullOrEmpty(reader[LastModificationField].ToString()))
+                        if (SupportLastModificationTime && reader[LastModificationField] is DateTime)
                             itemMemo.LastWriteTimeUtc = (DateTime)reader[LastModificationField];
                         else
                             itemMemo.LastWriteTimeUtc = DateTime.Now;
