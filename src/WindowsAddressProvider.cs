@@ -140,7 +140,7 @@ namespace Evvinor.Plugin.SyncProviderLib
             SetLastProcessMethodInfo("Begin : PrepareProvider");
             nktWab = new NKTWAB(); // 연락처 라이브러리 접속.
             folderList = GetFolderList();
-            contactList = GetAllContactList(folderList);
+            contactList = (!allFoldersChk && selectedFolderChk) ? GetFolderContactList(folderList) : GetAllContactList(folderList);
             PrintLog(LOGLEVEL.METHODEND, "PrepareProvider()");
             SetLastProcessMethodInfo("End : PrepareProvider");
         }
@@ -309,6 +309,8 @@ namespace Evvinor.Plugin.SyncProviderLib
             catch (Exception e)
             {
                 PrintLog(LOGLEVEL.ALEART, "FindLocalChangesNormal() Exception\n" + e.ToString());
+                ErrorReason = Error_Reason.OTHERERROR;
+                throw;
             }
 
             CallProgressEvent(0, 0, iSequence);
@@ -395,7 +397,7 @@ namespace Evvinor.Plugin.SyncProviderLib
             SetLastProcessMethodInfo("Begin : LoadChangeData");
 
             if (context.ItemChange.ChangeKind == ChangeKind.Update &&
-                context.ItemChange.ChangeVersion.ReplicaKey == context.ItemChange.ChangeVersion.ReplicaKey &&
+                context.ItemChange.ChangeVersion.ReplicaKey == context.ItemChange.CreationVersion.ReplicaKey &&
                 context.ItemChange.ChangeVersion.TickCount == context.ItemChange.CreationVersion.TickCount)
             {
                 if (PhonePrevItemCount + PhoneRealAddedCount >= PhoneMaxItemCount)
@@ -456,6 +458,7 @@ namespace Evvinor.Plugin.SyncProviderLib
                     {
                         throw new Exception("Res.SYN_ERR_CannotUse");
                     }
+                    item.LastWriteTimeUtc = convert.LastModificationTime;
                     (item as ItemContactMetadata).ItemOldData = ConvertWin2Evvinor(contact);
                     AddedCount++;
                     return;
@@ -690,8 +693,13 @@ namespace Evvinor.Plugin.SyncProviderLib
             Contact convertContact = null;
             if (item == null) return null;
 
-            // default folder에 삽입하는 방법임.
+            // default folder에 삽입하는 방법임. 선택한 폴더만 sync 할 때는 그 폴더에 삽입함.
             contacts = (IFolderContacts)nktWab.DefaultFolder.Contacts;
+            foreach (int ifolder in folderList.Keys)
+            {
+                if (!allFoldersChk && selectedFolderChk && selectedFolderPath.Equals(folderList[ifolder]))
+                    contacts = (IFolderContacts)nktWab.RootFolder.Folders[ifolder].Contacts;
+            }
             try
             {
                 if (contacts != null)
@@ -1104,7 +1112,7 @@ namespace Evvinor.Plugin.SyncProviderLib
 
         private Contact SetAddressValue(Addresses addressItem, CommonTypeElement.TYPE addressType, Contact contact)
         {
-            switch (addressItem.Type)
+            switch (addressType)
             {
                 case CommonTypeElement.TYPE.HOME:
                     if (string.IsNullOrEmpty(addressItem.ToString()) == false)
@@ -1175,10 +1183,10 @@ namespace Evvinor.Plugin.SyncProviderLib
                 switch ((int)addressTypeList[0])
                 {
                     case (int)CommonTypeElement.TYPE.HOME:
-                        contact = SetAddressValue(addressItem, addressItem.Type, contact);
+                        contact = SetAddressValue(addressItem, CommonTypeElement.TYPE.HOME, contact);
                         break;
                     case (int)CommonTypeElement.TYPE.WORK:
-                        contact = SetAddressValue(addressItem, addressItem.Type, contact);
+                        contact = SetAddressValue(addressItem, CommonTypeElement.TYPE.WORK, contact);
                         break;
                 }
             }

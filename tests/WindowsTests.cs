@@ -27,15 +27,15 @@ namespace SyncProviderLib.Tests
             InitPhone(DeviceDataProvider.CreatePhonebookInstance(_phone));
         }
 
-        /// <summary>One sync of job wab (or wincontacts) as the host runs it.</summary>
-        private void Sync(bool wab)
+        /// <summary>One sync of job wab (or wincontacts) as the host runs it; with a folder, the user chose to sync that folder only.</summary>
+        private void Sync(bool wab, string folder = null)
         {
             string job = wab ? "wab" : "wincontacts";
             string[] pcFiles = Files("pc-" + job), phoneFiles = Files("phone-" + job);
             Guid pcId = new Guid(job.GetHashCode(), 1, 1, new byte[8]), phoneId = new Guid(job.GetHashCode(), 2, 2, new byte[8]);
             SYNC_DATASTORE store = SYNC_DATASTORE.SYNC_DATASTORE_PHONEBOOK;
             GeneralProvider pc = wab
-                ? (GeneralProvider)new WindowsAddressProvider(store, pcId, pcFiles[0], pcFiles[1], pcFiles[2], pcFiles[3], _phone, true, false, false, "")
+                ? (GeneralProvider)new WindowsAddressProvider(store, pcId, pcFiles[0], pcFiles[1], pcFiles[2], pcFiles[3], _phone, folder == null, false, folder != null, folder ?? "")
                 : new WindowsContactProvider(store, pcId, pcFiles[0], pcFiles[1], pcFiles[2], pcFiles[3], _phone, true, false, false, "");
             PhoneProvider phone = new PhoneContactProvider(store, phoneId, phoneFiles[0], phoneFiles[1], phoneFiles[2], phoneFiles[3], _phone, null, "");
             pc.PbSettingInfo = phone.PbSettingInfo = new SettingInfo();
@@ -119,9 +119,11 @@ namespace SyncProviderLib.Tests
             mina.PhoneNumbers.Add(new PhoneNumberBuilder { Number = "010-1111-9999" }, "Cellular");
             mina.CommitChanges();
             Execute("DELETE FROM PHONEBOOK WHERE FIRST_NAME = 'Tom'");
+            // a phone contact whose picture file is gone is still saved, without a picture
+            PhoneAdd("Ann", "Lee", "010-2222-0002", "", Path.Combine(_dir, "gone.png"));
             Sync(false);
-            Assert.Equal(new[] { "Mina Park|010-1111-9999|image/png" }, WinContacts());
-            Assert.Equal(new[] { "Mina|010-1111-9999" }, Rows("SELECT FIRST_NAME, TEL_NUM_0 FROM PHONEBOOK"));
+            Assert.Equal(new[] { "Ann Lee|010-2222-0002|", "Mina Park|010-1111-9999|image/png" }, WinContacts());
+            Assert.Equal(new[] { "Ann|010-2222-0002", "Mina|010-1111-9999" }, Rows("SELECT FIRST_NAME, TEL_NUM_0 FROM PHONEBOOK"));
         }
 
         [Fact]
@@ -129,8 +131,11 @@ namespace SyncProviderLib.Tests
         {
             WriteWab(new[] { "Main Identity's Contacts", "Ola Berg 010-3333-0001 ola@example.com" });
             PhoneAdd("Tom", "Hale", "010-2222-0001");
+            // an address that is neither home nor work takes a free slot of the address book
+            Execute("UPDATE PHONEBOOK SET ADDR_COUNT = 1, ADDR_TYPE_0 = 'OTHER', ADDR_STREET_0 = 'Main St 1', ADDR_LOCALITY_0 = 'Oslo'");
 
             Sync(true);
+            Assert.Equal("Main St 1|Oslo", FindWab("Tom").HomeAddressStreet + "|" + FindWab("Tom").HomeAddressCity);
             Assert.Equal(new[] { "Main Identity's Contacts|Ola Berg|010-3333-0001|ola@example.com", "Main Identity's Contacts|Tom Hale|010-2222-0001|" }, WabContacts());
             Assert.Equal(new[] { "Ola|010-3333-0001|ola@example.com", "Tom|010-2222-0001|" }, Rows("SELECT FIRST_NAME, TEL_NUM_0, EMAIL_ADDR_0 FROM PHONEBOOK"));
 
@@ -164,6 +169,21 @@ namespace SyncProviderLib.Tests
 
             Sync(true);
             Assert.Equal(new[] { "Kari|010-4000-0001" }, Rows("SELECT FIRST_NAME, TEL_NUM_0 FROM PHONEBOOK"));
+            Assert.Equal(3, WabContacts().Count);
+        }
+
+        [Fact]
+        public void Wab_SyncsOnlyTheSelectedFolder()
+        {
+            WriteWab(new[] { "Main Identity's Contacts", "Ola Berg 010-4100-0001" }, new[] { "Friends", "Kari Nord 010-4100-0002" });
+            PhoneAdd("Tom", "Hale", "010-4100-0003");
+
+            Sync(true, "Friends");
+            Assert.Equal(new[] { "Kari|010-4100-0002", "Tom|010-4100-0003" }, Rows("SELECT FIRST_NAME, TEL_NUM_0 FROM PHONEBOOK"));
+            Assert.Equal(new[] { "Friends|Kari Nord|010-4100-0002|", "Friends|Tom Hale|010-4100-0003|", "Main Identity's Contacts|Ola Berg|010-4100-0001|" }, WabContacts());
+
+            Sync(true, "Friends");
+            Assert.Equal(new[] { "Kari|010-4100-0002", "Tom|010-4100-0003" }, Rows("SELECT FIRST_NAME, TEL_NUM_0 FROM PHONEBOOK"));
             Assert.Equal(3, WabContacts().Count);
         }
     }

@@ -288,7 +288,7 @@ namespace Evvinor.Plugin.SyncProviderLib
         {
             PrintLog(LOGLEVEL.METHODSTART, "LoadChangeData()");
             SetLastProcessMethodInfo("Begin : LoadChangeData");
-            if (context.ItemChange.ChangeKind == ChangeKind.Deleted && context.ItemChange.ChangeVersion.ReplicaKey == context.ItemChange.ChangeVersion.ReplicaKey && context.ItemChange.ChangeVersion.TickCount == context.ItemChange.CreationVersion.TickCount)
+            if (context.ItemChange.ChangeKind == ChangeKind.Deleted && context.ItemChange.ChangeVersion.ReplicaKey == context.ItemChange.CreationVersion.ReplicaKey && context.ItemChange.ChangeVersion.TickCount == context.ItemChange.CreationVersion.TickCount)
             {
                 if (this.PhonePrevItemCount + this.PhoneRealAddedCount >= this.PhoneMaxItemCount)
                 {
@@ -349,6 +349,7 @@ namespace Evvinor.Plugin.SyncProviderLib
                         throw new Exception("Res.SYN_ERR_CannotUse");
                     }
 
+                    item.LastWriteTimeUtc = File.GetLastWriteTimeUtc(updatedContact.Path);
                     (item as ItemContactMetadata).ItemOldData = ConvertWin2Evvinor(contact);
                     AddedCount++;
                     return;
@@ -455,6 +456,10 @@ namespace Evvinor.Plugin.SyncProviderLib
                 }
 
                 Contact targetContact = FindContact(item.Suid);
+                if (targetContact == null)
+                {
+                    return FirstSyncDuplicateState.NoDuplicate;
+                }
                 PhonebookItem targetPhonebookitem = ConvertWin2Evvinor(targetContact);
 
                 targetItem = targetPhonebookitem;
@@ -807,7 +812,7 @@ namespace Evvinor.Plugin.SyncProviderLib
                     System.IO.FileInfo fi2 = new System.IO.FileInfo(item.ThumbNailPath);
                     if (fi2 == null || !fi2.Exists)
                     {
-                        return null;
+                        return contact;
                     }
                 }
 
@@ -1322,7 +1327,7 @@ namespace Evvinor.Plugin.SyncProviderLib
 
             #region ADD  Win addrss ModifyTime convert to pbitem ModifyTime
 
-            sourceItem.LastModificationTime = File.GetLastAccessTimeUtc(contact.Path);
+            sourceItem.LastModificationTime = File.GetLastWriteTimeUtc(contact.Path);
             PrintLog(LOGLEVEL.ALEART, log_head + "LastModificationTime Bind Complete");
 
             #endregion
@@ -1422,7 +1427,7 @@ namespace Evvinor.Plugin.SyncProviderLib
                 {
                     telItemData.Type = TelNumbers.TEL_TYPE.TYPE_PAGER;
                 }
-                else if (contact.PhoneNumbers.GetLabelsAt(contactIdx).Contains("Isdn"))
+                else if (contact.PhoneNumbers.GetLabelsAt(contactIdx).Contains("ISDN"))
                 {
                     telItemData.Type = TelNumbers.TEL_TYPE.TYPE_ISDN;
                 }
@@ -1444,9 +1449,10 @@ namespace Evvinor.Plugin.SyncProviderLib
                 }
 
                 telItemData.Value = contact.PhoneNumbers[contactIdx].Number;
-                if (contact.PhoneNumbers[contactIdx].Alternate != "-1" && contact.PhoneNumbers[contactIdx].Alternate != "")
+                int shortCut;
+                if (contact.PhoneNumbers[contactIdx].Alternate != "-1" && int.TryParse(contact.PhoneNumbers[contactIdx].Alternate, out shortCut))
                 {
-                    telItemData.TelShortCut = int.Parse(contact.PhoneNumbers[contactIdx].Alternate);
+                    telItemData.TelShortCut = shortCut;
                 }
                 PrintLog(LOGLEVEL.ALEART, "PhoneNumber : " + telItemData.Value);
                 item.TelNum.Add(telItemData);
