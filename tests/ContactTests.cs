@@ -194,7 +194,7 @@ namespace SyncProviderLib.Tests
         [Fact]
         public void Contact_BothWays_ThenEditAndPhoneDelete()
         {
-            ContactItem mina = AddContact("Mina", "Kim", "010-1111-0001");
+            ContactItem mina = AddContact("Mina", "Kim", "010-1111-0001", null, c => { c.OtherFaxNumber = "02-555-0001"; c.TelexNumber = "02-555-0002"; });
             PhoneAdd("PHONEBOOK", "FIRST_NAME", "Tom", "LAST_NAME", "Choi", "TEL_COUNT", 1, "TEL_TYPE_0", "CELL", "TEL_NUM_0", "010-2222-0001");
 
             Sync(false);
@@ -207,6 +207,14 @@ namespace SyncProviderLib.Tests
             Sync(false);
             Assert.Equal(new[] { "Mina Kim|010-1111-9999|" }, Contacts());
             Assert.Equal(new[] { "Mina|010-1111-9999" }, PhoneRows("PHONEBOOK", "FIRST_NAME", "TEL_NUM_0"));
+
+            // the phone drops Mina's fax and telex numbers: Outlook's go too
+            using (SqliteConnection db = Open())
+            {
+                new SqliteCommand("UPDATE PHONEBOOK SET TEL_COUNT = 1, TEL_TYPE_1 = NULL, TEL_NUM_1 = NULL, TEL_TYPE_2 = NULL, TEL_NUM_2 = NULL", db).ExecuteNonQuery();
+            }
+            Sync(false);
+            Assert.Equal(new string[] { null, null }, new[] { Find("Mina").OtherFaxNumber, Find("Mina").TelexNumber });
         }
 
         [Theory]

@@ -867,9 +867,9 @@ namespace Evvinor.Plugin.SyncProviderLib
                     {
                         if (!string.IsNullOrEmpty(tn.Value))
                         {
-                            if (tn.Type.ToString().Contains("Mobile"))
+                            if (tn.Type == TelNumbers.TEL_TYPE.MOBILE)
                             {
-                                string shortcutNameMobile = "shortcut/Mobile/" + Regex.Replace(tn.Value.ToString(), @"\D", "");
+                                string shortcutNameMobile = "shortcut/" + TelNumbers.TEL_TYPE.CELL.ToString() + "/" + Regex.Replace(tn.Value.ToString(), @"\D", "");
 
                                 if (shortcutNameMobile.Length > 30)
                                     shortcutNameMobile = shortcutNameMobile.Substring(0, 30);
@@ -1286,7 +1286,7 @@ namespace Evvinor.Plugin.SyncProviderLib
 
             if (contact.UserProperties.Count > 0)
             {
-                while (true)
+                while (k <= contact.UserProperties.Count)
                 {
                     try
                     {
@@ -1688,7 +1688,7 @@ namespace Evvinor.Plugin.SyncProviderLib
 
             if (_sOutlookVersion == "11")
             {
-                contact.FullName = item.LastName.Replace(" ", "-") + " " + item.FirstName.Replace(" ", "-");
+                contact.FullName = (item.LastName ?? string.Empty).Replace(" ", "-") + " " + (item.FirstName ?? string.Empty).Replace(" ", "-");
             }
             contact.Subject = item.FirstName + " " + item.LastName;
 
@@ -2013,7 +2013,10 @@ namespace Evvinor.Plugin.SyncProviderLib
                 }
                 if (contact != null)
                 {
-                    modifyContactItem(contact, pbItem);
+                    if (!modifyContactItem(contact, pbItem))
+                    {
+                        throw new CustomOutlookException(Res.SYN_ERR_CannotUse);
+                    }
                     //LastWriteTimeUtc = outlook.ContactItem 의 LastModificationTime
                     item.LastWriteTimeUtc = contact.LastModificationTime;
                     item.Suid = makeOL2SUID(contact.EntryID, ((outlook.MAPIFolder)contact.Parent).StoreID);
@@ -2059,6 +2062,11 @@ namespace Evvinor.Plugin.SyncProviderLib
             contact.PagerNumber = null;
             contact.RadioTelephoneNumber = null;
             contact.OtherTelephoneNumber = null;
+            contact.OtherFaxNumber = null;
+            contact.CallbackTelephoneNumber = null;
+            contact.TelexNumber = null;
+            contact.TTYTDDTelephoneNumber = null;
+            contact.CompanyMainTelephoneNumber = null;
         }
 
         private void ResetOutlookHomePage(outlook.ContactItem contact)

@@ -295,13 +295,15 @@ namespace Evvinor.Plugin.SyncProviderLib
                 else if (item.IsTombstone)
                 {
                     bool bDeleteContact = false;
+                    string sCategoryName = null;
                     Outlook.Category tempCategory = FindCategoryInfo(item.Suid);
                     if (tempCategory != null)
                     {
+                        sCategoryName = tempCategory.Name;
                         _helper.GetNS().Categories.Remove(item.Suid);
                         bDeleteContact = true;
                     }
-                    if (bDeleteContact) DeleteCategoryForAllContact(tempCategory.Name);
+                    if (bDeleteContact) DeleteCategoryForAllContact(sCategoryName);
                     DeletedCount++;
                 }
             }
@@ -420,7 +422,7 @@ namespace Evvinor.Plugin.SyncProviderLib
                 return;
 
             data.ChangeVersion = new SyncVersion(0, _tickCount);
-            data.LastWriteTimeUtc = DateTime.Now;
+            data.LastWriteTimeUtc = DateTime.UtcNow;
 
             metadataStore.SetItemInfo(data);
             SetLastProcessMethodInfo("End : SetUpdateMetaForGroup");
