@@ -1,8 +1,12 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using Evvinor.Common.DeviceServiceLib.DeviceDataService.Data;
+using Evvinor.Common.DeviceServiceLib.DeviceManagement;
+using Evvinor.Common.DeviceServiceLib.Interface.DeviceDataService;
 using Evvinor.Plugin.SyncProviderLib;
 using Microsoft.Office.Interop.Outlook;
+using Microsoft.Synchronization;
 using Xunit;
 
 namespace SyncProviderLib.Tests
@@ -130,6 +134,62 @@ namespace SyncProviderLib.Tests
             Dictionary<string, string> diff = SyncHelper.GetDataDiff(pc, phone);
             Assert.Equal(new Dictionary<string, string> { { "Name", "Kim" }, { "Tel", "010" }, { "Email", "" } }, diff);
             Assert.Empty(SyncHelper.GetDataDiff(phone, new Dictionary<string, string> { { "Name", "K im" }, { "Tel", "010" }, { "Email", null } }));
+        }
+
+        /// <summary>A memo provider with an empty store: what SyncController does rests on its skipped list alone.</summary>
+        private class EmptyProvider : GeneralProvider
+        {
+            public EmptyProvider(string folder, Guid id)
+                : base(SYNC_DATASTORE.SYNC_DATASTORE_MEMO, id, folder, Path.Combine(folder, id + ".k"),
+                    Path.Combine(folder, id + ".m"), Path.Combine(folder, id + ".t"), new PhoneConnection(1, new PhoneModel()))
+            {
+            }
+
+            public override FirstSyncDuplicateState CheckDuplicate(ref ItemMetadata item, object sourceItem, out object targetItem)
+            {
+                targetItem = null;
+                return FirstSyncDuplicateState.NoDuplicate;
+            }
+        }
+
+        [Fact]
+        public void SyncController_RepeatsWhileFewerItemsAreSkipped()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "synctest-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            try
+            {
+                // each pass skips skips[pass] items; returns the passes made and what is left skipped
+                Func<int[], Tuple<int, int>> sync = skips =>
+                {
+                    EmptyProvider pc = new EmptyProvider(folder, Guid.NewGuid()), phone = new EmptyProvider(folder, Guid.NewGuid());
+                    int passes = 0;
+                    new SyncController().Synchronize(pc, phone, 100, "test", null, (sender, e) =>
+                    {
+                        if (e.NewState == SyncOrchestratorState.Uploading)
+                        {
+                            Assert.True(passes < 10, "the sync repeats without end");
+                            for (int i = 0; i < skips[Math.Min(passes, skips.Length - 1)]; i++)
+                            {
+                                phone.SkippedItems.Add(i.ToString());
+                            }
+                            passes++;
+                        }
+                    });
+                    return Tuple.Create(passes, pc.SkippedItems.Count + phone.SkippedItems.Count);
+                };
+
+                Assert.Equal(Tuple.Create(1, 0), sync(new[] { 0 }));
+                Assert.Equal(Tuple.Create(2, 0), sync(new[] { 1, 0 }));
+                Assert.Equal(Tuple.Create(3, 0), sync(new[] { 2, 1, 0 }));
+                // a conflict that can never be resolved: the same item is skipped on every pass
+                Assert.Equal(Tuple.Create(2, 1), sync(new[] { 1 }));
+                Assert.Equal(Tuple.Create(3, 1), sync(new[] { 2, 1 }));
+            }
+            finally
+            {
+                Directory.Delete(folder, true);
+            }
         }
     }
 }

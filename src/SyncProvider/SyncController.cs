@@ -81,19 +81,22 @@ namespace Evvinor.Plugin.SyncProviderLib
 
 
 
-                // Do multiple time sync in case the first sync result in unresolved conflict
+                // Do multiple time sync in case the first sync result in unresolved conflict,
+                // as long as each pass leaves fewer items skipped than the one before
                 bool stop = false;
+                int lastSkippedCount = int.MaxValue;
                 while (stop == false)
                 {
                     syncAgent.Synchronize();
 
-                    if (localProv.SkippedItems.Count == 0 &&
-                       remoteProv.SkippedItems.Count == 0)
+                    int skippedCount = localProv.SkippedItems.Count + remoteProv.SkippedItems.Count;
+                    if (skippedCount == 0 || skippedCount >= lastSkippedCount)
                     {
                         stop = true;
                     }
                     else
                     {
+                        lastSkippedCount = skippedCount;
                         localProv.SkippedItems.Clear();
                         remoteProv.SkippedItems.Clear();
                     }
