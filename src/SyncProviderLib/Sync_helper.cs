@@ -1003,8 +1003,14 @@ namespace Evvinor.Plugin.SyncProviderLib
 
 			System.Runtime.Serialization.Formatters.Binary.BinaryFormatter formatter = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
 			formatter.Binder = new ReplicaIdBinder();
-			replicaId = (Guid)formatter.Deserialize(s);
-			s.Close();
+			try
+			{
+				replicaId = (Guid)formatter.Deserialize(s);
+			}
+			finally
+			{
+				s.Close();
+			}
 			return true;
 		}
 
@@ -1015,8 +1021,14 @@ namespace Evvinor.Plugin.SyncProviderLib
 
 			FileStream s = new FileStream(Path.Combine(folderUri, "Replica.Sync"), FileMode.OpenOrCreate);
 			System.Runtime.Serialization.Formatters.Binary.BinaryFormatter formatter = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
-			formatter.Serialize(s, replicaId);
-			s.Close();
+			try
+			{
+				formatter.Serialize(s, replicaId);
+			}
+			finally
+			{
+				s.Close();
+			}
 
 		}
 
@@ -1165,7 +1177,7 @@ namespace Evvinor.Plugin.SyncProviderLib
 				if (strSource.IndexOf(invalidChar) > -1)
 				{
 					int len = strSource.Length;
-					for (int i = len - 1; i > 0; i--)
+					for (int i = len - 1; i >= 0; i--)
 					{
 						int index = strSource.IndexOf(invalidChar);
 						if (index > -1)

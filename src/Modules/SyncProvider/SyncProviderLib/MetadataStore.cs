@@ -136,9 +136,10 @@ namespace Evvinor.Plugin.SyncProviderLib
         /// <summary>
         /// Refreshes this instance.
         /// </summary>
-        public void Refresh()
+        /// <returns>False when the store file could not be read again.</returns>
+        public bool Refresh()
         {
-            Load(this.Path);
+            return Load(this.Path);
         }
 
         /// <summary>
@@ -146,9 +147,10 @@ namespace Evvinor.Plugin.SyncProviderLib
         /// </summary>
         public void Save()
         {
+            FileStream fs = null;
             try
             {
-                FileStream fs = new System.IO.FileStream(Path, System.IO.FileMode.Create);
+                fs = new System.IO.FileStream(Path, System.IO.FileMode.Create);
 
                 for (int i = data.Count - 1; i >= 0; i--)
                 {
@@ -168,12 +170,16 @@ namespace Evvinor.Plugin.SyncProviderLib
 
                 BinaryFormatter binaryFormatter = new BinaryFormatter();
                 binaryFormatter.Serialize(fs, Data);
-
-                fs.Close();
             }
             catch (Exception exception)
             {
                 SyncHelper.DebugPrint(exception.ToString(), SYNC_TYPE.common);
+                throw;
+            }
+            finally
+            {
+                if (fs != null)
+                    fs.Close();
             }
         }
 
@@ -272,7 +278,7 @@ namespace Evvinor.Plugin.SyncProviderLib
         public bool TryGetItemCalendar(string suid, out ItemMetadata item)
         {
             ItemMetadata results = Data.Find(compareItem =>
-                                             compareItem.Suid == suid && !compareItem.IsTombstone);
+                                             compareItem.Suid == suid && !compareItem.IsTombstone && compareItem is ItemScheduleMetadata);
 
             if (results == null)
             {

@@ -250,6 +250,10 @@ namespace Evvinor.Plugin.SyncProviderLib
                 catch (Exception ee)
                 {
                     DebugPrint(ee.ToString(), SYNC_TYPE.common);
+                    if (ErrorReason == Error_Reason.NONE)
+                    {
+                        ErrorReason = Error_Reason.OTHERERROR;
+                    }
                 }
                 finally
                 {
@@ -798,10 +802,15 @@ namespace Evvinor.Plugin.SyncProviderLib
             FileStream fs = new FileStream(TickCountFilePath, FileMode.OpenOrCreate);
             BinaryFormatter bformatter = new BinaryFormatter();
 
-            bformatter.Serialize(fs, _tickCount);
-            bformatter.Serialize(fs, _lastSyncedDate);
-
-            fs.Close();
+            try
+            {
+                bformatter.Serialize(fs, _tickCount);
+                bformatter.Serialize(fs, _lastSyncedDate);
+            }
+            finally
+            {
+                fs.Close();
+            }
         }
 
         public void SaveTickCountFile(System.DateTime dtLastSynced)
@@ -834,8 +843,14 @@ namespace Evvinor.Plugin.SyncProviderLib
             {
                 fs.Position = 0;
                 BinaryReader reader = new BinaryReader(fs);
-                _tickCount = reader.ReadUInt64();
-                reader.Close();
+                try
+                {
+                    _tickCount = reader.ReadUInt64();
+                }
+                finally
+                {
+                    reader.Close();
+                }
             }
 
             fs.Close();
@@ -853,10 +868,15 @@ namespace Evvinor.Plugin.SyncProviderLib
             FileStream fs = new FileStream(KnowledgeFilePath, FileMode.OpenOrCreate);
             BinaryFormatter bformatter = new BinaryFormatter();
 
-            bformatter.Serialize(fs, myKnowledge);
-            bformatter.Serialize(fs, myForgottenKnowledge);
-
-            fs.Close();
+            try
+            {
+                bformatter.Serialize(fs, myKnowledge);
+                bformatter.Serialize(fs, myForgottenKnowledge);
+            }
+            finally
+            {
+                fs.Close();
+            }
         }
 
         protected void LoadKnowledgeFile()
@@ -864,15 +884,20 @@ namespace Evvinor.Plugin.SyncProviderLib
             FileStream fs = new FileStream(KnowledgeFilePath, FileMode.Open);
             BinaryFormatter bformatter = new BinaryFormatter();
 
-            myKnowledge = (SyncKnowledge)bformatter.Deserialize(fs);
-            if (myKnowledge.ReplicaId != ReplicaId)
-                throw new Exception("Replica id of loaded knowledge doesn't match replica id provided in constructor.");
+            try
+            {
+                myKnowledge = (SyncKnowledge)bformatter.Deserialize(fs);
+                if (myKnowledge.ReplicaId != ReplicaId)
+                    throw new Exception("Replica id of loaded knowledge doesn't match replica id provided in constructor.");
 
-            myForgottenKnowledge = (ForgottenKnowledge)bformatter.Deserialize(fs);
-            if (myForgottenKnowledge.ReplicaId != ReplicaId)
-                throw new Exception("Replica id of loaded forgotten knowledge doesn't match replica id provided in constructor.");
-
-            fs.Close();
+                myForgottenKnowledge = (ForgottenKnowledge)bformatter.Deserialize(fs);
+                if (myForgottenKnowledge.ReplicaId != ReplicaId)
+                    throw new Exception("Replica id of loaded forgotten knowledge doesn't match replica id provided in constructor.");
+            }
+            finally
+            {
+                fs.Close();
+            }
         }
         #endregion
 
