@@ -23,6 +23,7 @@ namespace SyncProviderLib.Tests
         private readonly string _oldConfig = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
         private readonly DeviceHelper _phone;
         private readonly PhoneVolume _volume;
+        private PhoneVolume _card;
         private int _completed;
         private Dictionary<string, long> _notSent;
 
@@ -52,13 +53,19 @@ namespace SyncProviderLib.Tests
             File.WriteAllText(Path.Combine(Pc, name), new string('x', size));
         }
 
-        private string[] PhoneFiles(string folder)
+        /// <summary>The memory card (E:\, the folder card) that Sync connects as the second volume.</summary>
+        private PhoneVolume Card()
         {
-            string path = Path.Combine(_volume.Folder, folder);
+            return new PhoneVolume(_volume.Parent, VolumeInfo.External, 1, @"E:\", Path.Combine(_dir, "card"));
+        }
+
+        private string[] PhoneFiles(string folder, PhoneVolume volume = null)
+        {
+            string path = Path.Combine((volume ?? _volume).Folder, folder);
             return Directory.Exists(path) ? Directory.GetFiles(path).Select(Path.GetFileName).OrderBy(n => n).ToArray() : new string[0];
         }
 
-        /// <summary>One sync of the job over the PC folder's files (podcast: the episodes of its channel folders), as the host runs it.</summary>
+        /// <summary>One sync of the job over the PC folder's files (podcast: the episodes of its channel folders), as the host runs it, with the memory card when there is one.</summary>
         private SyncJob Sync(string job, ProgressTask task = null, bool photoBackup = false)
         {
             EContentsType type = job == "music" ? EContentsType.MUSIC : job == "photo" ? EContentsType.CONTENTS_PHOTO : job == "video" ? EContentsType.CONTENTS_VIDEO
@@ -77,6 +84,10 @@ namespace SyncProviderLib.Tests
             SyncJob syncJob = new SyncJob { provider = task ?? new ProgressTask() };
             Host host = new Host { DefaultPhotoFolder = Path.Combine(_dir, "backup") };
             Dictionary<FileSyncConnectionOrder, IDeviceConnectionInfo> volumes = new Dictionary<FileSyncConnectionOrder, IDeviceConnectionInfo> { { FileSyncConnectionOrder.Internal, _volume } };
+            if (_card != null)
+            {
+                volumes.Add(FileSyncConnectionOrder.External, _card);
+            }
             PlayListObject mix = new PlayListObject { PlayListName = "Mix" };
             mix.PlayListItem.AddRange(files);
             PCFileProvider provider = job == "music" ? new MusicProvider(_phone, host, volumes, syncJob, new List<PlayListObject> { mix }, 1)
@@ -119,10 +130,18 @@ namespace SyncProviderLib.Tests
         {
             Directory.CreateDirectory(Path.Combine(_volume.Folder, "DCIM"));
             File.WriteAllText(Path.Combine(_volume.Folder, "DCIM", "cam.jpg"), "camera");
+            _card = Card();
+            Directory.CreateDirectory(Path.Combine(_card.Folder, "DCIM"));
+            File.WriteAllText(Path.Combine(_card.Folder, "DCIM", "card.jpg"), "card");
             WritePc("c.jpg", 4);
-            Assert.False(Sync("photo", null, true).IsCanceled);
-            Assert.Contains("cam.jpg", Directory.GetFiles(Path.Combine(_dir, "backup"), "*", SearchOption.AllDirectories).Select(Path.GetFileName));
+            ProgressTask task = new ProgressTask();
+            Assert.False(Sync("photo", task, true).IsCanceled);
+            Assert.Equal(new[] { "cam.jpg", "card.jpg" }, Directory.GetFiles(Path.Combine(_dir, "backup"), "*", SearchOption.AllDirectories).Select(Path.GetFileName).OrderBy(n => n));
             Assert.Contains("c.jpg", PhoneFiles("Pictures"));
+            // the phone sync runs once, after the photos of both volumes are backed up
+            Assert.Equal(1, _completed);
+            Assert.Equal("Photo sync with Evvinor stand-in phone is complete.", task.Title);
+            _card = null;
 
             File.Delete(Path.Combine(Pc, "c.jpg"));
             AssertMirrors("photo", "Pictures", "a.jpg", "b.png");
@@ -146,12 +165,27 @@ namespace SyncProviderLib.Tests
 
             Assert.False(Sync("podcast").IsCanceled); // nothing to change
             Assert.Equal(1, _completed);
+
+            // a new episode of a channel whose posts do not name it keeps the post guid the host gave it
+            Directory.CreateDirectory(Path.Combine(_dir, "feeds", "Talk"));
+            _phone.PodcastFolder = Path.Combine(_dir, "feeds");
+            WritePc("Talk/e3.mp3", 4);
+            Assert.False(Sync("podcast").IsCanceled);
+            Assert.Contains("e3.mp3", PhoneFiles(@"Podcasts/Talk"));
+            Assert.Contains("<PostGuid>e3</PostGuid>", File.ReadAllText(Path.Combine(_volume.Folder, "Podcasts", "Talk", "Talk.xml")));
         }
 
         [Fact]
         public void Ebook_MirrorsFiles()
         {
             AssertMirrors("ebook", "Ebook", "a.epub", "b.pdf");
+
+            // the phone memory is full: the new e-book goes to the memory card's own e-book folder
+            _card = Card();
+            _volume.Capacity = 10;
+            WritePc("c.txt", 20);
+            Assert.False(Sync("ebook").IsCanceled);
+            Assert.Equal(new[] { "c.txt" }, PhoneFiles("Ebook", _card));
         }
 
         [Fact]
@@ -198,6 +232,18 @@ namespace SyncProviderLib.Tests
             Assert.True(Sync("music").IsCanceled);
             Assert.Equal(new Dictionary<string, long> { { "b.mp3", 20 } }, _notSent);
             Assert.Equal(new[] { "a.mp3" }, PhoneFiles("Music"));
+
+            // with a memory card the file goes there; with the card out again, removing the music from the PC
+            // removes it from the phone memory and the sync ends
+            _card = Card();
+            Assert.False(Sync("music").IsCanceled);
+            Assert.Equal(new[] { "b.mp3" }, PhoneFiles(@"External Memory/Music", _card));
+            _card = null;
+            File.Delete(Path.Combine(Pc, "a.mp3"));
+            File.Delete(Path.Combine(Pc, "b.mp3"));
+            Assert.False(Sync("music").IsCanceled);
+            Assert.Equal(1, _completed);
+            Assert.Empty(PhoneFiles("Music"));
         }
 
         [Fact]

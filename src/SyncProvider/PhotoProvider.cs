@@ -17,6 +17,7 @@ namespace Evvinor.Plugin.SyncProviderLib
     public class PhotoProvider : PCFileProvider
     {
         private bool PhotoBackupIsUse;
+        private int PhotoBackupWaitCount;
 
         /// <summary>
         /// Constructor
@@ -166,6 +167,7 @@ namespace Evvinor.Plugin.SyncProviderLib
             }
 
             string[] pcFiles;
+            PhotoBackupWaitCount = DevicePhotoAllList.Count;
             foreach (KeyValuePair<IDeviceConnectionInfo, List<string>> p in DevicePhotoAllList)
             {
                 pcFiles = ListToStringArry(p.Value);
@@ -184,6 +186,11 @@ namespace Evvinor.Plugin.SyncProviderLib
                     CallBackProgress((int)callInfo.Current);
                     return this.CallBackFlag;
                 case CallStatus.Complete:
+                    //the device sync starts once, after the backup of every connection
+                    if (--PhotoBackupWaitCount > 0)
+                    {
+                        return this.CallBackFlag;
+                    }
                     PhotoBackupIsUse = false;
                     this.m_SyncInfo.TaskProvider.Title = GetProgressMessage(FileSyncProgressMessage.Complete);
                     FileSyncDeviceToTransfer();

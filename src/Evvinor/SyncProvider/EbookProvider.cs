@@ -33,7 +33,7 @@ namespace Evvinor.Plugin.SyncProviderLib
             foreach (KeyValuePair<FileSyncConnectionOrder, IDeviceConnectionInfo> connInfoPair in m_ConnInfoDict)
             {
                 SyncHelper.DebugPrint(" =====> Before GetDefaultFolderFromMediaType", LogType);
-                names = m_DeviceHelper.GetDefaultFolderFromMediaType(m_ConnInfoDict[FileSyncConnectionOrder.First], EMediaType.AB_FILE, m_ConnInfoDict[FileSyncConnectionOrder.First].VolumeInfo).Split(';');
+                names = m_DeviceHelper.GetDefaultFolderFromMediaType(connInfoPair.Value, EMediaType.AB_FILE, connInfoPair.Value.VolumeInfo).Split(';');
                 SyncHelper.DebugPrint(" =====> After GetDefaultFolderFromMediaType", LogType);
                 if ((names == null) || (names.Length == 0))
                     continue;
@@ -173,6 +173,11 @@ namespace Evvinor.Plugin.SyncProviderLib
                     SyncHelper.DebugPrint(" =====> Before DeviceDelete", LogType); 
                     m_DeviceHelper.Delete(m_ConnInfoDict[FileSyncConnectionOrder.Second], deleteFileInfo.DeviceFilePath, null, DeleteSyncCallback);
                     SyncHelper.DebugPrint(" =====> After DeviceDelete", LogType);
+                }
+                else
+                {
+                    //no connection holds the file's volume: end this job as a failed delete, so the queue goes on
+                    DeleteSyncCallback(new CallbackInfo() { Status = CallStatus.ED, Error = CallError.FAIL });
                 }
                 THNRLogger.Log("FileSync  =================> DELETE " + deleteFileInfo.DeviceFileInfo.ToString() + "   " + deleteFileInfo.DeviceFilePath);
             }

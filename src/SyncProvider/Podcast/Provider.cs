@@ -328,7 +328,7 @@ namespace Evvinor.Plugin.SyncProviderLib
 
                     if (m_ChannelData.Find(p => ConvertAvailableFileName(p.Title) == channelTitle) != null)
                     {
-                        strPostGuid = m_ChannelData.Find(p => ConvertAvailableFileName(p.Title) == channelTitle).Post.Find(p => Path.GetFileNameWithoutExtension(p.FilePath) == Path.GetFileNameWithoutExtension(item.FileName)).PostGuid;
+                        strPostGuid = m_ChannelData.Find(p => ConvertAvailableFileName(p.Title) == channelTitle).Post.Find(p => Path.GetFileNameWithoutExtension(p.FilePath) == Path.GetFileNameWithoutExtension(item.FileName))?.PostGuid ?? strPostGuid;
                     }
                     else
                     {
@@ -521,6 +521,11 @@ namespace Evvinor.Plugin.SyncProviderLib
                     {
                         m_DeviceHelper.Delete(m_ConnInfoDict[FileSyncConnectionOrder.second], m_SyncInfo.DefaultPath[FileSyncConnectionOrder.second] + strDeleteDevicePath2, null, null);
                     }
+                }
+                else
+                {
+                    //no connection holds the file's volume: end this job as a failed delete, so the queue goes on
+                    DeleteSyncCallback(new CallbackInfo() { Status = CallStatus.ED, Error = CallError.FAIL });
                 }
             }
 

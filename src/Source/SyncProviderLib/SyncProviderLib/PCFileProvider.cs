@@ -570,14 +570,19 @@ namespace Evvinor.Plugin.SyncProviderLib
                                           , null, DeleteSyncCallback);
                     SyncHelper.DebugPrint(" =====> After DeviceDelete", LogType);
                 }
-                else if (m_ConnInfoDict[FileSyncConnectionOrder.External].VolumeInfo == fileInfo.DeviceFileInfo
-                    && m_ConnInfoDict.Keys.Contains(FileSyncConnectionOrder.External))
+                else if (m_ConnInfoDict.Keys.Contains(FileSyncConnectionOrder.External)
+                    && m_ConnInfoDict[FileSyncConnectionOrder.External].VolumeInfo == fileInfo.DeviceFileInfo)
                 {
                     SyncHelper.DebugPrint(" =====> Before DeviceDelete", LogType);
                     m_DeviceHelper.Delete(m_ConnInfoDict[FileSyncConnectionOrder.External],
                                           m_SyncInfo.DefaultPath[FileSyncConnectionOrder.External] + fileInfo.DeviceFileName
                                           , null, DeleteSyncCallback);
                     SyncHelper.DebugPrint(" =====> After DeviceDelete", LogType);
+                }
+                else
+                {
+                    //no connection holds the file's volume: end this job as a failed delete, so the queue goes on
+                    DeleteSyncCallback(new CallbackInfo() { Status = CallStatus.ED, Error = CallError.FAIL });
                 }
             }
 
@@ -630,6 +635,11 @@ namespace Evvinor.Plugin.SyncProviderLib
                                       m_SyncInfo.DefaultPath[FileSyncConnectionOrder.External_USB] + item.DeviceFileName
                                       , null, DeleteSyncCallback);
                 SyncHelper.DebugPrint(" =====> After DeviceDelete", LogType);
+            }
+            else
+            {
+                //no connection holds the file's volume: end this job as a failed delete, so the queue goes on
+                DeleteSyncCallback(new CallbackInfo() { Status = CallStatus.ED, Error = CallError.FAIL });
             }
         }
 
