@@ -210,6 +210,22 @@ namespace SyncProviderLib.Tests
         }
 
         [Fact]
+        public void FileComparers_HashTheFilesTheyFindEqualAlike()
+        {
+            // one file whose names differ in case only, and the phone's entry of it, which has no PC name
+            FileObject file = new FileObject { FileName = "a.mp3", FileDate = "12/1/2026 10:00:00 AM", FileSize = "3", DeviceFileName = "a.mp3", DeviceFileSize = "3", DeviceFileDate = "0" };
+            FileObject again = new FileObject { FileName = "A.MP3", FileDate = "12/1/2026 10:00:00 am", FileSize = "3", DeviceFileName = "A.MP3", DeviceFileSize = "3", DeviceFileDate = "0" };
+            FileObject onPhone = new FileObject { DeviceFileName = "a.mp3", DeviceFileSize = "3", DeviceFileDate = "0" };
+            foreach (IEqualityComparer<FileObject> comparer in FileComparers.All)
+            {
+                Assert.True(comparer.Equals(file, again));
+                Assert.Single(new[] { file, again }.Distinct(comparer));
+            }
+            Assert.Single(new[] { onPhone, file, again }.Distinct(FileComparers.All[3]));
+            Assert.Single(new[] { onPhone, file, again }.Distinct(FileComparers.All[4]));
+        }
+
+        [Fact]
         public void UnsupportedFormats_AreNotSent()
         {
             WritePc("a.mp3", 3);
@@ -285,6 +301,15 @@ namespace SyncProviderLib.Tests
             public void Complete()
             {
             }
+        }
+
+        /// <summary>The file comparers of the providers: duplicates, PC files, PC files (Windows Mobile), phone files, phone files (Windows Mobile).</summary>
+        private sealed class FileComparers : PCFileBaseInfo
+        {
+            public static readonly IEqualityComparer<FileObject>[] All =
+            {
+                new DuplicationFileComparer(), new PCFileComparer(), new PCFileComparer_VM(), new DeviceFileComparer(), new DeviceFileComparer_VM(),
+            };
         }
 
         private sealed class Host : IPluginHost, IProgressManager, IFileFormatManager, IEnvironVar

@@ -109,7 +109,7 @@ namespace Evvinor.Plugin.SyncProviderLib
 
             public int GetHashCode(FileObject obj)
             {
-                return obj.FileName.GetHashCode();
+                return (obj.FileDate?.ToLower(), obj.FileName?.ToLower(), obj.FileType, obj.FileSize).GetHashCode();
             }
 
             #endregion IEqualityComparer<FileObject> 멤버
@@ -133,7 +133,7 @@ namespace Evvinor.Plugin.SyncProviderLib
 
             public int GetHashCode(FileObject obj)
             {
-                return obj.FileName.GetHashCode();
+                return (obj.FileDate?.ToLower(), obj.FileName?.ToLower(), obj.FileType, obj.FileSize, obj.DeviceFileInfo).GetHashCode();
             }
 
             #endregion IEqualityComparer<FileObject> 멤버
@@ -158,7 +158,7 @@ namespace Evvinor.Plugin.SyncProviderLib
 
             public int GetHashCode(FileObject obj)
             {
-                return obj.FileName.GetHashCode();
+                return (obj.FileDate?.ToLower(), obj.FileName?.ToLower(), obj.FileType, obj.FileSize, obj.DeviceFileDate, obj.DeviceFileInfo).GetHashCode();
             }
 
             #endregion IEqualityComparer<FileObject> 멤버
@@ -180,7 +180,7 @@ namespace Evvinor.Plugin.SyncProviderLib
 
             public int GetHashCode(FileObject obj)
             {
-                return obj.FileName.GetHashCode();
+                return (obj.DeviceFileName?.ToLower(), obj.DeviceFileSize, obj.DeviceFileInfo).GetHashCode();
             }
 
             #endregion IEqualityComparer<FileObject> 멤버
@@ -195,7 +195,7 @@ namespace Evvinor.Plugin.SyncProviderLib
                 if (x == null || y == null)
                     return false;
 
-                return x.DeviceFileName.ToLower() == y.DeviceFileName.ToLower()
+                return x.DeviceFileName?.ToLower() == y.DeviceFileName?.ToLower()
                     && x.DeviceFileSize == y.DeviceFileSize
                     && x.DeviceFileDate == y.DeviceFileDate
                     && x.DeviceFileInfo == y.DeviceFileInfo;
@@ -203,7 +203,7 @@ namespace Evvinor.Plugin.SyncProviderLib
 
             public int GetHashCode(FileObject obj)
             {
-                return obj.FileName.GetHashCode();
+                return (obj.DeviceFileName?.ToLower(), obj.DeviceFileSize, obj.DeviceFileDate, obj.DeviceFileInfo).GetHashCode();
             }
 
             #endregion IEqualityComparer<FileObject> 멤버
