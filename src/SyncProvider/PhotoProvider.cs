@@ -160,7 +160,7 @@ namespace Evvinor.Plugin.SyncProviderLib
         private void DevicePhotoPCBackup()
         {
             DateTime now = DateTime.Now;
-            string BackupPath = string.Format(this.m_PluginHost.EnvironVar.DefaultPhotoFolder + "\\" + now.ToString("yyyyMMddhhmmss"));
+            string BackupPath = string.Format(this.m_PluginHost.EnvironVar.DefaultPhotoFolder + "\\" + now.ToString("yyyyMMddHHmmss"));
             if (!Directory.Exists(BackupPath))
             {
                 Directory.CreateDirectory(BackupPath);

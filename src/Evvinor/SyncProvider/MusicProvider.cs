@@ -255,7 +255,7 @@ namespace Evvinor.Plugin.SyncProviderLib
             foreach (FileObject fileInfo in list)
             {
                 musicExtension = GetSupportedMultimediaFormatList(fileInfo);
-                if (musicExtension.Contains(Path.GetExtension(fileInfo.FileName).ToLower()))
+                if (musicExtension.Split(new char[] { '|' }, StringSplitOptions.RemoveEmptyEntries).Contains(Path.GetExtension(fileInfo.FileName).ToLower()))
                 {
                     resultList.Add(fileInfo);
                 }

@@ -934,7 +934,7 @@ namespace Evvinor.Plugin.SyncProviderLib
             {
                 job.FileInfo.FileSize = "0";
             }
-            if (totalsize <= long.Parse(job.FileInfo.FileSize))
+            if (freesize <= long.Parse(job.FileInfo.FileSize))
             {
                 if (FileSyncConnInfoQueue.Count > 0)
                 {
