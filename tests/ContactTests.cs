@@ -300,5 +300,32 @@ namespace SyncProviderLib.Tests
             Assert.Equal("02-555-0003", Find("Fay").HomeTelephoneNumber);
             Assert.Equal(new[] { "Fay|02-555-9993" }, PhoneRows("PHONEBOOK", "FIRST_NAME", "TEL_NUM_1").Where(r => r.StartsWith("Fay")));
         }
+
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void FirstSync_MergeOntoThePhone_KeepsWhatThePhoneHas(bool memDB)
+        {
+            _phone.Model.UseMemDB = memDB;
+            AddContact("Ivy", "Merge", "010-3000-0010", null, c =>
+            {
+                c.Email1Address = "ivy@example.com";
+                c.Email2Address = "ivy@work.example.com";
+                c.HomeAddressStreet = "1 Home St";
+                c.BusinessAddressStreet = "2 Work Rd";
+                c.PersonalHomePage = "http://ivy.example.com";
+                c.BusinessHomePage = "http://work.example.com";
+            });
+            PhoneAdd("PHONEBOOK", "FIRST_NAME", "Ivy", "LAST_NAME", "Merge", "TEL_COUNT", 1, "TEL_TYPE_0", "CELL", "TEL_NUM_0", "010-3000-0010",
+                "EMAIL_COUNT", 1, "EMAIL_TYPE_0", "HOME", "EMAIL_ADDR_0", "ivy@example.com",
+                "ADDR_COUNT", 1, "ADDR_TYPE_0", "HOME", "ADDR_STREET_0", "1 Home St",
+                "URL_COUNT", 1, "URL_TYPE_0", "HOME", "URL_ADDR_0", "http://ivy.example.com");
+            Sync(false);
+
+            // the PC's second e-mail, business address and business page join what the phone holds
+            Assert.Equal(new[] { "ivy@example.com|ivy@work.example.com" }, PhoneRows("PHONEBOOK", "EMAIL_ADDR_0", "EMAIL_ADDR_1"));
+            Assert.Equal(new[] { "HOME|1 Home St|WORK|2 Work Rd" }, PhoneRows("PHONEBOOK", "ADDR_TYPE_0", "ADDR_STREET_0", "ADDR_TYPE_1", "ADDR_STREET_1"));
+            Assert.Equal(new[] { "HOME|http://ivy.example.com|WORK|http://work.example.com" }, PhoneRows("PHONEBOOK", "URL_TYPE_0", "URL_ADDR_0", "URL_TYPE_1", "URL_ADDR_1"));
+        }
     }
 }

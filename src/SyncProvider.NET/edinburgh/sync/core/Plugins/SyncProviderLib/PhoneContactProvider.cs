@@ -1210,8 +1210,6 @@ namespace Evvinor.Plugin.SyncProviderLib
             int i;
             foreach (KeyValuePair<string, string> ret in srcDic)
             {
-                int iTimsCnt = 0;
-                int iBCnt = 0;
                 if (ret.Key == "FirstName")
                     updatedData.FirstName = ret.Value;
                 else if (ret.Key == "LastName")
@@ -1260,198 +1258,197 @@ namespace Evvinor.Plugin.SyncProviderLib
                     TelNumbers TempTelNum = null;
                     for (i = 0; i < updatedData.TelNum.Count; i++)
                     {
-                        if (updatedData.TelNum[i].Type.ToString() == ret.Key)
+                        if (updatedData.TelNum[i].Type == TelNumbers.TEL_TYPE.TEL_TYPE_CELL)
                             TempTelNum = updatedData.TelNum[i];
                     }
                     if (TempTelNum == null)
                     {
                         TempTelNum = new TelNumbers();
-
+                        updatedData.TelNum.Add(TempTelNum);
                     }
                     TempTelNum.Type = TelNumbers.TEL_TYPE.TEL_TYPE_CELL;
                     TempTelNum.Value = ret.Value;
-                    updatedData.TelNum.Add(TempTelNum);
                 }
                 else if (ret.Key == "HomeTelephoneNumber")
                 {
                     TelNumbers TempTelNum = null;
                     for (i = 0; i < updatedData.TelNum.Count; i++)
                     {
-                        if (updatedData.TelNum[i].Type.ToString() == ret.Key)
+                        if (updatedData.TelNum[i].Type == TelNumbers.TEL_TYPE.TEL_TYPE_HOME)
                             TempTelNum = updatedData.TelNum[i];
                     }
                     if (TempTelNum == null)
                     {
                         TempTelNum = new TelNumbers();
+                        updatedData.TelNum.Add(TempTelNum);
                     }
                     TempTelNum.Type = TelNumbers.TEL_TYPE.TEL_TYPE_HOME;
                     TempTelNum.Value = ret.Value;
-                    updatedData.TelNum.Add(TempTelNum);
                 }
                 else if (ret.Key == "Home2TelephoneNumber")
                 {
                     TelNumbers TempTelNum = null;
                     for (i = 0; i < updatedData.TelNum.Count; i++)
                     {
-                        if (updatedData.TelNum[i].Type.ToString() == ret.Key)
+                        if (updatedData.TelNum[i].Type == TelNumbers.TEL_TYPE.TEL_TYPE_HOME2)
                             TempTelNum = updatedData.TelNum[i];
                     }
                     if (TempTelNum == null)
                     {
                         TempTelNum = new TelNumbers();
+                        updatedData.TelNum.Add(TempTelNum);
                     }
                     TempTelNum.Type = TelNumbers.TEL_TYPE.TEL_TYPE_HOME2;
                     TempTelNum.Value = ret.Value;
-                    updatedData.TelNum.Add(TempTelNum);
                 }
                 else if (ret.Key == "BusinessTelephoneNumber")
                 {
                     TelNumbers TempTelNum = null;
                     for (i = 0; i < updatedData.TelNum.Count; i++)
                     {
-                        if (updatedData.TelNum[i].Type.ToString() == ret.Key)
+                        if (updatedData.TelNum[i].Type == TelNumbers.TEL_TYPE.TEL_TYPE_WORK)
                             TempTelNum = updatedData.TelNum[i];
                     }
                     if (TempTelNum == null)
                     {
                         TempTelNum = new TelNumbers();
+                        updatedData.TelNum.Add(TempTelNum);
                     }
                     TempTelNum.Type = TelNumbers.TEL_TYPE.TEL_TYPE_WORK;
                     TempTelNum.Value = ret.Value;
-                    updatedData.TelNum.Add(TempTelNum);
                 }
                 else if (ret.Key == "Business2TelephoneNumber")
                 {
                     TelNumbers TempTelNum = null;
                     for (i = 0; i < updatedData.TelNum.Count; i++)
                     {
-                        if (updatedData.TelNum[i].Type.ToString() == ret.Key)
+                        if (updatedData.TelNum[i].Type == TelNumbers.TEL_TYPE.TEL_TYPE_WORK2)
                             TempTelNum = updatedData.TelNum[i];
                     }
                     if (TempTelNum == null)
                     {
                         TempTelNum = new TelNumbers();
+                        updatedData.TelNum.Add(TempTelNum);
                     }
                     TempTelNum.Type = TelNumbers.TEL_TYPE.TEL_TYPE_WORK2;
                     TempTelNum.Value = ret.Value;
-                    updatedData.TelNum.Add(TempTelNum);
                 }
                 else if (ret.Key == "HomeFaxNumber")
                 {
                     TelNumbers TempTelNum = null;
                     for (i = 0; i < updatedData.TelNum.Count; i++)
                     {
-                        if (updatedData.TelNum[i].Type.ToString() == ret.Key)
+                        if (updatedData.TelNum[i].Type == TelNumbers.TEL_TYPE.TEL_TYPE_FAX_HOME)
                             TempTelNum = updatedData.TelNum[i];
                     }
                     if (TempTelNum == null)
                     {
                         TempTelNum = new TelNumbers();
+                        updatedData.TelNum.Add(TempTelNum);
                     }
                     TempTelNum.Type = TelNumbers.TEL_TYPE.TEL_TYPE_FAX_HOME;
                     TempTelNum.Value = ret.Value;
-                    updatedData.TelNum.Add(TempTelNum);
                 }
                 else if (ret.Key == "BusinessFaxNumber")
                 {
                     TelNumbers TempTelNum = null;
                     for (i = 0; i < updatedData.TelNum.Count; i++)
                     {
-                        if (updatedData.TelNum[i].Type.ToString() == ret.Key)
+                        if (updatedData.TelNum[i].Type == TelNumbers.TEL_TYPE.TEL_TYPE_FAX_WORK)
                             TempTelNum = updatedData.TelNum[i];
                     }
                     if (TempTelNum == null)
                     {
                         TempTelNum = new TelNumbers();
+                        updatedData.TelNum.Add(TempTelNum);
                     }
                     TempTelNum.Type = TelNumbers.TEL_TYPE.TEL_TYPE_FAX_WORK;
                     TempTelNum.Value = ret.Value;
-                    updatedData.TelNum.Add(TempTelNum);
                 }
                 else if (ret.Key == "CarTelephoneNumber")
                 {
                     TelNumbers TempTelNum = null;
                     for (i = 0; i < updatedData.TelNum.Count; i++)
                     {
-                        if (updatedData.TelNum[i].Type.ToString() == ret.Key)
+                        if (updatedData.TelNum[i].Type == TelNumbers.TEL_TYPE.TEL_TYPE_CAR)
                             TempTelNum = updatedData.TelNum[i];
                     }
                     if (TempTelNum == null)
                     {
                         TempTelNum = new TelNumbers();
+                        updatedData.TelNum.Add(TempTelNum);
                     }
                     TempTelNum.Type = TelNumbers.TEL_TYPE.TEL_TYPE_CAR;
                     TempTelNum.Value = ret.Value;
-                    updatedData.TelNum.Add(TempTelNum);
                 }
                 else if (ret.Key == "ISDNNumber")
                 {
                     TelNumbers TempTelNum = null;
                     for (i = 0; i < updatedData.TelNum.Count; i++)
                     {
-                        if (updatedData.TelNum[i].Type.ToString() == ret.Key)
+                        if (updatedData.TelNum[i].Type == TelNumbers.TEL_TYPE.TEL_TYPE_ISDN)
                             TempTelNum = updatedData.TelNum[i];
                     }
                     if (TempTelNum == null)
                     {
                         TempTelNum = new TelNumbers();
+                        updatedData.TelNum.Add(TempTelNum);
                     }
                     TempTelNum.Type = TelNumbers.TEL_TYPE.TEL_TYPE_ISDN;
                     TempTelNum.Value = ret.Value;
-                    updatedData.TelNum.Add(TempTelNum);
                 }
                 else if (ret.Key == "RadioTelephoneNumber")
                 {
                     TelNumbers TempTelNum = null;
                     for (i = 0; i < updatedData.TelNum.Count; i++)
                     {
-                        if (updatedData.TelNum[i].Type.ToString() == ret.Key)
+                        if (updatedData.TelNum[i].Type == TelNumbers.TEL_TYPE.TEL_TYPE_HANDSET)
                             TempTelNum = updatedData.TelNum[i];
                     }
                     if (TempTelNum == null)
                     {
                         TempTelNum = new TelNumbers();
+                        updatedData.TelNum.Add(TempTelNum);
                     }
                     TempTelNum.Type = TelNumbers.TEL_TYPE.TEL_TYPE_HANDSET;
                     TempTelNum.Value = ret.Value;
-                    updatedData.TelNum.Add(TempTelNum);
                 }
                 else if (ret.Key == "OtherTelephoneNumber")
                 {
                     TelNumbers TempTelNum = null;
                     for (i = 0; i < updatedData.TelNum.Count; i++)
                     {
-                        if (updatedData.TelNum[i].Type.ToString() == ret.Key)
+                        if (updatedData.TelNum[i].Type == TelNumbers.TEL_TYPE.TEL_TYPE_OTHER)
                             TempTelNum = updatedData.TelNum[i];
                     }
                     if (TempTelNum == null)
                     {
                         TempTelNum = new TelNumbers();
+                        updatedData.TelNum.Add(TempTelNum);
                     }
                     TempTelNum.Type = TelNumbers.TEL_TYPE.TEL_TYPE_OTHER;
                     TempTelNum.Value = ret.Value;
-                    updatedData.TelNum.Add(TempTelNum);
                 }
                 else if (ret.Key == "Email1Address")
                 {
-                    if (updatedData.Email.Count == iTimsCnt)
+                    while (updatedData.Email.Count < 1)
                         updatedData.Email.Add(new NormalData());
-                    updatedData.Email[iTimsCnt].Type = CommonTypeElement.TYPE.COMMONTYPEELEMENT_TYPE_HOME;
-                    updatedData.Email[iTimsCnt++].Value = ret.Value;
+                    updatedData.Email[0].Type = CommonTypeElement.TYPE.COMMONTYPEELEMENT_TYPE_HOME;
+                    updatedData.Email[0].Value = ret.Value;
                 }
                 else if (ret.Key == "Email2Address")
                 {
-                    if (updatedData.Email.Count == iTimsCnt)
+                    while (updatedData.Email.Count < 2)
                         updatedData.Email.Add(new NormalData());
-                    updatedData.Email[iTimsCnt].Type = CommonTypeElement.TYPE.COMMONTYPEELEMENT_TYPE_HOME;
-                    updatedData.Email[iTimsCnt++].Value = ret.Value;
+                    updatedData.Email[1].Type = CommonTypeElement.TYPE.COMMONTYPEELEMENT_TYPE_HOME;
+                    updatedData.Email[1].Value = ret.Value;
                 }
                 else if (ret.Key == "Email3Address")
                 {
-                    if (updatedData.Email.Count == iTimsCnt)
+                    while (updatedData.Email.Count < 3)
                         updatedData.Email.Add(new NormalData());
-                    updatedData.Email[iTimsCnt].Type = CommonTypeElement.TYPE.COMMONTYPEELEMENT_TYPE_HOME;
-                    updatedData.Email[iTimsCnt++].Value = ret.Value;
+                    updatedData.Email[2].Type = CommonTypeElement.TYPE.COMMONTYPEELEMENT_TYPE_HOME;
+                    updatedData.Email[2].Value = ret.Value;
                 }
                 else if (ret.Key == "HomeAddress" || ret.Key == "HomeAddressCity" || ret.Key == "HomeAddressCountry" ||
                     ret.Key == "HomeAddressPostalCode" || ret.Key == "HomeAddressPostOfficeBox" || ret.Key == "HomeAddressState" || ret.Key == "HomeAddressStreet")
@@ -1475,54 +1472,62 @@ namespace Evvinor.Plugin.SyncProviderLib
                 else if (ret.Key == "BusinessAddress" || ret.Key == "BusinessAddressCity" || ret.Key == "BusinessAddressCountry" ||
                     ret.Key == "BusinessAddressPostalCode" || ret.Key == "BusinessAddressPostOfficeBox" || ret.Key == "BusinessAddressState" || ret.Key == "BusinessAddressStreet")
                 {
-                    PhonebookSyncHelper.GetAddressesInfo(updatedData, CommonTypeElement.TYPE.COMMONTYPEELEMENT_TYPE_HOME).DomesticType = Addresses.DOMESTIC_TYPE.DOMESTIC_TYPE_DOM;
-                    PhonebookSyncHelper.GetAddressesInfo(updatedData, CommonTypeElement.TYPE.COMMONTYPEELEMENT_TYPE_HOME).Type = CommonTypeElement.TYPE.COMMONTYPEELEMENT_TYPE_WORK;
+                    PhonebookSyncHelper.GetAddressesInfo(updatedData, CommonTypeElement.TYPE.COMMONTYPEELEMENT_TYPE_WORK).DomesticType = Addresses.DOMESTIC_TYPE.DOMESTIC_TYPE_DOM;
+                    PhonebookSyncHelper.GetAddressesInfo(updatedData, CommonTypeElement.TYPE.COMMONTYPEELEMENT_TYPE_WORK).Type = CommonTypeElement.TYPE.COMMONTYPEELEMENT_TYPE_WORK;
 
                     if (ret.Key == "BusinessAddressCity")
-                        PhonebookSyncHelper.GetAddressesInfo(updatedData, CommonTypeElement.TYPE.COMMONTYPEELEMENT_TYPE_HOME).AddrLocality = ret.Value;
+                        PhonebookSyncHelper.GetAddressesInfo(updatedData, CommonTypeElement.TYPE.COMMONTYPEELEMENT_TYPE_WORK).AddrLocality = ret.Value;
                     else if (ret.Key == "BusinessAddressCountry")
-                        PhonebookSyncHelper.GetAddressesInfo(updatedData, CommonTypeElement.TYPE.COMMONTYPEELEMENT_TYPE_HOME).AddrCountry = ret.Value;
+                        PhonebookSyncHelper.GetAddressesInfo(updatedData, CommonTypeElement.TYPE.COMMONTYPEELEMENT_TYPE_WORK).AddrCountry = ret.Value;
                     else if (ret.Key == "BusinessAddressPostalCode")
-                        PhonebookSyncHelper.GetAddressesInfo(updatedData, CommonTypeElement.TYPE.COMMONTYPEELEMENT_TYPE_HOME).AddrPostalCode = ret.Value;
+                        PhonebookSyncHelper.GetAddressesInfo(updatedData, CommonTypeElement.TYPE.COMMONTYPEELEMENT_TYPE_WORK).AddrPostalCode = ret.Value;
                     else if (ret.Key == "BusinessAddressPostOfficeBox")
-                        PhonebookSyncHelper.GetAddressesInfo(updatedData, CommonTypeElement.TYPE.COMMONTYPEELEMENT_TYPE_HOME).AddrPobox = ret.Value;
+                        PhonebookSyncHelper.GetAddressesInfo(updatedData, CommonTypeElement.TYPE.COMMONTYPEELEMENT_TYPE_WORK).AddrPobox = ret.Value;
                     else if (ret.Key == "BusinessAddressState")
-                        PhonebookSyncHelper.GetAddressesInfo(updatedData, CommonTypeElement.TYPE.COMMONTYPEELEMENT_TYPE_HOME).AddrRegion = ret.Value;
+                        PhonebookSyncHelper.GetAddressesInfo(updatedData, CommonTypeElement.TYPE.COMMONTYPEELEMENT_TYPE_WORK).AddrRegion = ret.Value;
                     else if (ret.Key == "BusinessAddressStreet")
-                        PhonebookSyncHelper.GetAddressesInfo(updatedData, CommonTypeElement.TYPE.COMMONTYPEELEMENT_TYPE_HOME).AddrStreet = ret.Value;
+                        PhonebookSyncHelper.GetAddressesInfo(updatedData, CommonTypeElement.TYPE.COMMONTYPEELEMENT_TYPE_WORK).AddrStreet = ret.Value;
                 }
                 else if (ret.Key == "OtherAddress" || ret.Key == "OtherAddressCity" || ret.Key == "OtherAddressCountry" ||
                     ret.Key == "OtherAddressPostalCode" || ret.Key == "OtherAddressPostOfficeBox" || ret.Key == "OtherAddressState" || ret.Key == "OtherAddressStreet")
                 {
-                    PhonebookSyncHelper.GetAddressesInfo(updatedData, CommonTypeElement.TYPE.COMMONTYPEELEMENT_TYPE_HOME).DomesticType = Addresses.DOMESTIC_TYPE.DOMESTIC_TYPE_DOM;
-                    PhonebookSyncHelper.GetAddressesInfo(updatedData, CommonTypeElement.TYPE.COMMONTYPEELEMENT_TYPE_HOME).Type = CommonTypeElement.TYPE.COMMONTYPEELEMENT_TYPE_OTHER;
+                    PhonebookSyncHelper.GetAddressesInfo(updatedData, CommonTypeElement.TYPE.COMMONTYPEELEMENT_TYPE_OTHER).DomesticType = Addresses.DOMESTIC_TYPE.DOMESTIC_TYPE_DOM;
+                    PhonebookSyncHelper.GetAddressesInfo(updatedData, CommonTypeElement.TYPE.COMMONTYPEELEMENT_TYPE_OTHER).Type = CommonTypeElement.TYPE.COMMONTYPEELEMENT_TYPE_OTHER;
 
                     if (ret.Key == "OtherAddressCity")
-                        PhonebookSyncHelper.GetAddressesInfo(updatedData, CommonTypeElement.TYPE.COMMONTYPEELEMENT_TYPE_HOME).AddrLocality = ret.Value;
+                        PhonebookSyncHelper.GetAddressesInfo(updatedData, CommonTypeElement.TYPE.COMMONTYPEELEMENT_TYPE_OTHER).AddrLocality = ret.Value;
                     else if (ret.Key == "OtherAddressCountry")
-                        PhonebookSyncHelper.GetAddressesInfo(updatedData, CommonTypeElement.TYPE.COMMONTYPEELEMENT_TYPE_HOME).AddrCountry = ret.Value;
+                        PhonebookSyncHelper.GetAddressesInfo(updatedData, CommonTypeElement.TYPE.COMMONTYPEELEMENT_TYPE_OTHER).AddrCountry = ret.Value;
                     else if (ret.Key == "OtherAddressPostalCode")
-                        PhonebookSyncHelper.GetAddressesInfo(updatedData, CommonTypeElement.TYPE.COMMONTYPEELEMENT_TYPE_HOME).AddrPostalCode = ret.Value;
+                        PhonebookSyncHelper.GetAddressesInfo(updatedData, CommonTypeElement.TYPE.COMMONTYPEELEMENT_TYPE_OTHER).AddrPostalCode = ret.Value;
                     else if (ret.Key == "OtherAddressPostOfficeBox")
-                        PhonebookSyncHelper.GetAddressesInfo(updatedData, CommonTypeElement.TYPE.COMMONTYPEELEMENT_TYPE_HOME).AddrPobox = ret.Value;
+                        PhonebookSyncHelper.GetAddressesInfo(updatedData, CommonTypeElement.TYPE.COMMONTYPEELEMENT_TYPE_OTHER).AddrPobox = ret.Value;
                     else if (ret.Key == "OtherAddressState")
-                        PhonebookSyncHelper.GetAddressesInfo(updatedData, CommonTypeElement.TYPE.COMMONTYPEELEMENT_TYPE_HOME).AddrRegion = ret.Value;
+                        PhonebookSyncHelper.GetAddressesInfo(updatedData, CommonTypeElement.TYPE.COMMONTYPEELEMENT_TYPE_OTHER).AddrRegion = ret.Value;
                     else if (ret.Key == "OtherAddressStreet")
-                        PhonebookSyncHelper.GetAddressesInfo(updatedData, CommonTypeElement.TYPE.COMMONTYPEELEMENT_TYPE_HOME).AddrStreet = ret.Value;
+                        PhonebookSyncHelper.GetAddressesInfo(updatedData, CommonTypeElement.TYPE.COMMONTYPEELEMENT_TYPE_OTHER).AddrStreet = ret.Value;
                 }
                 else if (ret.Key == "PersonalHomePage")
                 {
-                    if (updatedData.Url.Count == iBCnt)
-                        updatedData.Url.Add(new NormalData());
-                    updatedData.Url[iBCnt].Type = CommonTypeElement.TYPE.COMMONTYPEELEMENT_TYPE_HOME;
-                    updatedData.Url[iBCnt++].Value = ret.Value;
+                    NormalData TempUrl = updatedData.Url.Find(url => url.Type != CommonTypeElement.TYPE.COMMONTYPEELEMENT_TYPE_WORK);
+                    if (TempUrl == null)
+                    {
+                        TempUrl = new NormalData();
+                        updatedData.Url.Add(TempUrl);
+                    }
+                    TempUrl.Type = CommonTypeElement.TYPE.COMMONTYPEELEMENT_TYPE_HOME;
+                    TempUrl.Value = ret.Value;
                 }
                 else if (ret.Key == "BusinessHomePage")
                 {
-                    if (updatedData.Url.Count == iBCnt)
-                        updatedData.Url.Add(new NormalData());
-                    updatedData.Url[iBCnt].Type = CommonTypeElement.TYPE.COMMONTYPEELEMENT_TYPE_HOME;
-                    updatedData.Url[iBCnt++].Value = ret.Value;
+                    NormalData TempUrl = updatedData.Url.Find(url => url.Type == CommonTypeElement.TYPE.COMMONTYPEELEMENT_TYPE_WORK);
+                    if (TempUrl == null)
+                    {
+                        TempUrl = new NormalData();
+                        updatedData.Url.Add(TempUrl);
+                    }
+                    TempUrl.Type = CommonTypeElement.TYPE.COMMONTYPEELEMENT_TYPE_WORK;
+                    TempUrl.Value = ret.Value;
                 }
                 else if (ret.Key == "Anniversary")
                 {
