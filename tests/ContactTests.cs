@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Evvinor.Common.DeviceServiceLib.DeviceDataService;
 using Evvinor.Common.DeviceServiceLib.DeviceDataService.Data;
+using Evvinor.Common.DeviceServiceLib.DeviceManagement;
 using Evvinor.Common.DeviceServiceLib.Interface.DeviceDataService;
 using Evvinor.Plugin.SyncProviderLib;
 using Microsoft.Office.Interop.Outlook;
@@ -247,6 +248,8 @@ namespace SyncProviderLib.Tests
         [Fact]
         public void Groups_PhoneRenameAndOutlookMembershipChange_ReachTheOtherSide()
         {
+            // a model whose contacts carry a last-modified column, left empty by the phone's own contacts
+            _phone.Model.SetModelDBProperty("PhoneBook.schema.PHONEBOOK.createTable", PhoneSchema.PhonebookColumns + ", LAST_REVISION DATETIME");
             AddContact("Mina", "Kim", "010-1111-0001", "Friends");
             ContactItem sara = AddContact("Sara", "Park", "010-1111-0003");
             long tom = PhoneAdd("PHONEBOOK", "FIRST_NAME", "Tom", "LAST_NAME", "Choi", "TEL_COUNT", 1, "TEL_TYPE_0", "CELL", "TEL_NUM_0", "010-2222-0001");
@@ -256,11 +259,12 @@ namespace SyncProviderLib.Tests
             using (SqliteConnection db = Open())
             {
                 new SqliteCommand("UPDATE PB_GROUP SET NAME = 'Relatives' WHERE NAME = 'Family'", db).ExecuteNonQuery();
+                new SqliteCommand("UPDATE PHONEBOOK SET TEL_NUM_0 = '010-2222-9999' WHERE FIRST_NAME = 'Tom'", db).ExecuteNonQuery();
             }
             sara.Categories = "Friends";
             SaveLater(sara);
             Sync(true);
-            Assert.Equal(new[] { "Mina Kim|010-1111-0001|Friends", "Sara Park|010-1111-0003|Friends", "Tom Choi|010-2222-0001|Relatives" }, Contacts());
+            Assert.Equal(new[] { "Mina Kim|010-1111-0001|Friends", "Sara Park|010-1111-0003|Friends", "Tom Choi|010-2222-9999|Relatives" }, Contacts());
             Assert.Equal(new[] { "Friends", "Relatives" }, CategoryNames());
             Assert.Equal(new[] { "Mina|Friends", "Sara|Friends", "Tom|Relatives" }, PhoneRows("GROUP_MEMBERS", "PB_ID", "GROUP_ID"));
 

@@ -342,7 +342,7 @@ namespace Evvinor.Plugin.SyncProviderLib
                     {
                         // Need to check this item for updates.
                         DateTime lmu = new DateTime();
-                        if (_supportLastModified)
+                        if (_supportLastModified && rs.GetField(_lastModifiedFieldName) is DateTime)
                             lmu = (DateTime)rs.GetField(_lastModifiedFieldName);
                         else
                             lmu = DateTime.Now;

@@ -97,7 +97,7 @@ namespace Evvinor.Plugin.SyncProviderLib
                             // changed or not changed
                             bool bSame = false;
                             String strNewHash = string.Empty;
-                            if (_supportLastModified && string.IsNullOrEmpty(reader[_lastModifiedFieldName].ToString()) == false)
+                            if (_supportLastModified && reader[_lastModifiedFieldName] is DateTime)
                             {
                                 // last modification check
                                 if (((DateTime)reader[_lastModifiedFieldName]) == _lastModifiedUnchange)
@@ -133,7 +133,7 @@ namespace Evvinor.Plugin.SyncProviderLib
                             if (bSame == false)
                             {
                                 DateTime lastModificationTime = new DateTime();
-                                if (_supportLastModified)
+                                if (_supportLastModified && reader[_lastModifiedFieldName] is DateTime)
                                 {
                                     lastModificationTime = (DateTime)reader[_lastModifiedFieldName];
                                 }
