@@ -177,7 +177,7 @@ namespace Evvinor.Plugin.SyncProviderLib
                     return;
                 if (getSqlBuilder().UpdateData(null, dstData, item.Suid, getProvider()) == -1)
                     return;
-                getParent()._groupList[suid] = newData;
+                getParent()._groupList[result] = newData;
                 action = PhoneActionType.Update;
             }
             if (result == -1)
@@ -248,11 +248,11 @@ namespace Evvinor.Plugin.SyncProviderLib
 
             int iTotal = GetLocalItemCountAtMemDB(getTableName(SYNC_TABLES.PHONEBOOK));
             int iCurrent = 0;
+            _phonePrevItemCount = iTotal;
             if (_supportGroup) {
                 iTotal += GetLocalItemCountAtMemDB(getTableName(SYNC_TABLES.PHONEBOOK_GROUP));
                 FindLocalChange_forGroup(iSequence, ref iCurrent, iTotal);
             }
-            _phonePrevItemCount = iTotal;                        
 
             // This member tracks all item ids in metadata so that updates can be captured.
             List<string> deleteSUID = null;

@@ -26,6 +26,7 @@ namespace Evvinor.Plugin.SyncProviderLib
 
             int iTotalPhoneItemCount = GetLocalItemCount(getTableName(SYNC_TABLES.CONTACT));
             int iPhoneCurrent = 0; // inner counter
+            _phonePrevItemCount = iTotalPhoneItemCount;
 
             ///////////////////////////////////////////////////////////
             // group
@@ -34,7 +35,6 @@ namespace Evvinor.Plugin.SyncProviderLib
                 iTotalPhoneItemCount += GetLocalItemCount(getTableName(SYNC_TABLES.GROUP));
                 FindLocalChange_forGroup(iSequence, ref iPhoneCurrent, iTotalPhoneItemCount);
             }
-            _phonePrevItemCount = iTotalPhoneItemCount;
 
 
             ///////////////////////////////////////////////////////////
@@ -370,6 +370,12 @@ namespace Evvinor.Plugin.SyncProviderLib
                     catch (Exception e)
                     {
                         Trace.WriteLine(e.Message);
+                        getParent().ErrorReason = Error_Reason.OTHERERROR;
+                    }
+
+                    if (id == -1)
+                    {
+                        return;
                     }
 
                     contact.RecordID = id;
@@ -663,7 +669,7 @@ getTableName(SYNC_TABLES.GROUP_MEMBERS));
                         return;
                     }
                     // 3. Phone dictionary memory update
-                    getParent()._groupList[iSUID] = newItem;
+                    getParent()._groupList[id] = newItem;
                     at = PhoneActionType.Update;
                 }
 

@@ -877,6 +877,8 @@ namespace Evvinor.Plugin.SyncProviderLib
                         data.Contact.TwophoneMode = _sCurrentTwoPhoneMode;
 
                     int ret = _sqlBuilder.InsertData(localConnection, updatedData, _dataProvider, "");
+                    if (ret == -1)
+                        return;
 
                     try
                     {
@@ -917,6 +919,7 @@ namespace Evvinor.Plugin.SyncProviderLib
                     catch (Exception e)
                     {
                         Trace.WriteLine(e.Message);
+                        ErrorReason = Error_Reason.OTHERERROR;
                     }
                 }
                 else
@@ -969,6 +972,7 @@ namespace Evvinor.Plugin.SyncProviderLib
                     catch (Exception e)
                     {
                         Trace.WriteLine(e.Message);
+                        ErrorReason = Error_Reason.OTHERERROR;
                     }
                 }
             }
