@@ -24,7 +24,7 @@ namespace SyncProviderLib.Tests
         }
 
         /// <summary>One sync of the job (memo, calendar, task or contact; with a date range if given) as the host runs it; returns the phone's changes.</summary>
-        private int Sync(string job, string rangeStart = null, string rangeEnd = null)
+        private int Sync(string job, string rangeStart = null, string rangeEnd = null, Action<GeneralProvider> host = null)
         {
             string[] pcFiles = Files("pc-" + job), phoneFiles = Files("phone-" + job);
             Guid pcId = new Guid(job.GetHashCode(), 1, 1, new byte[8]), phoneId = new Guid(job.GetHashCode(), 2, 2, new byte[8]);
@@ -51,6 +51,10 @@ namespace SyncProviderLib.Tests
                 phone = new PhoneScheduleProvider(store, phoneId, phoneFiles[0], phoneFiles[1], phoneFiles[2], phoneFiles[3], _phone, null, "", range, rangeStart, rangeEnd, task);
             }
             pc.SupportRecurrenceException = phone.SupportRecurrenceException = true;
+            if (host != null)
+            {
+                host(pc);
+            }
             return Sync(pc, phone);
         }
 
@@ -70,6 +74,18 @@ namespace SyncProviderLib.Tests
         private static List<string> Notes()
         {
             return Folder(OlDefaultFolders.olFolderNotes).Items.Cast<NoteItem>().Select(n => n.Body).OrderBy(b => b).ToList();
+        }
+
+        /// <summary>A sync while Outlook cannot write its store must fail; afterwards Outlook holds what its store file held.</summary>
+        private void SyncFailsWhileOutlookCannotSave(string job)
+        {
+            string store = File.ReadAllText(OutlookStore.Path);
+            File.Delete(OutlookStore.Path);
+            Directory.CreateDirectory(OutlookStore.Path);
+            Assert.ThrowsAny<System.Exception>(() => Sync(job));
+            Directory.Delete(OutlookStore.Path);
+            File.WriteAllText(OutlookStore.Path, store);
+            OutlookStore.Load();
         }
 
         [Fact]
@@ -93,6 +109,12 @@ namespace SyncProviderLib.Tests
             Sync("memo");
             Assert.Equal(new[] { "buy milk and eggs", "phone memo (edited)" }, Notes());
             Assert.Equal(new[] { "buy milk and eggs", "phone memo (edited)" }, Rows("SELECT DETAIL FROM MEMOS"));
+
+            Execute("INSERT INTO MEMOS (SUID, DETAIL, CREATE_DATE, MEMOTYPE) VALUES (190, 'pay the rent', '2026-12-03 10:00:00', 0)");
+            SyncFailsWhileOutlookCannotSave("memo");
+            Sync("memo");
+            Assert.Equal(new[] { "buy milk and eggs", "pay the rent", "phone memo (edited)" }, Notes());
+            Assert.Equal(new[] { "buy milk and eggs", "pay the rent", "phone memo (edited)" }, Rows("SELECT DETAIL FROM MEMOS"));
         }
 
         [Fact]
@@ -145,6 +167,12 @@ namespace SyncProviderLib.Tests
             Execute("DELETE FROM CALENDAR_EVENT WHERE UID = 'PH1'");
             Sync("calendar");
             Assert.Equal(new[] { "Standup" }, Folder(OlDefaultFolders.olFolderCalendar).Items.Cast<AppointmentItem>().Select(a => a.Subject));
+
+            Execute("INSERT INTO CALENDAR_EVENT (SUID, TYPE, SUBJECT, START_DATE, END_DATE, ALARM_TYPE, RECURRENCE_TYPE, ISALLDAY) VALUES (390, '0', 'Dentist', '2026-12-15 14:00:00', '2026-12-15 15:00:00', '0', '0', 'False')");
+            SyncFailsWhileOutlookCannotSave("calendar");
+            Sync("calendar");
+            Assert.Equal(new[] { "Dentist", "Standup" }, Folder(OlDefaultFolders.olFolderCalendar).Items.Cast<AppointmentItem>().Select(a => a.Subject).OrderBy(s => s));
+            Assert.Equal(new[] { "Dentist" }, Rows("SELECT SUBJECT FROM CALENDAR_EVENT WHERE SUID = 390"));
         }
 
         /// <summary>
@@ -251,6 +279,70 @@ namespace SyncProviderLib.Tests
             Sync("task");
             Assert.Equal(new[] { "Pay rent and bills" }, Rows("SELECT SUBJECT FROM TASK"));
             Assert.Equal(new[] { "Pay rent and bills" }, Folder(OlDefaultFolders.olFolderTasks).Items.Cast<TaskItem>().Select(t => t.Subject));
+
+            Execute("INSERT INTO TASK (SUID, SUBJECT, START_DATE, END_DATE, PRIORITY, DONE_STATE, ALARM_TYPE, RECURRENCE_TYPE) VALUES (490, 'Book flights', '2026-12-02 00:00:00', '2026-12-04 00:00:00', 'Normal', '0', '0', '0')");
+            SyncFailsWhileOutlookCannotSave("task");
+            Sync("task");
+            Assert.Equal(new[] { "Book flights", "Pay rent and bills" }, Folder(OlDefaultFolders.olFolderTasks).Items.Cast<TaskItem>().Select(t => t.Subject).OrderBy(s => s));
+            Assert.Equal(new[] { "Book flights", "Pay rent and bills" }, Rows("SELECT SUBJECT FROM TASK"));
+
+            // a range sync sends a task that was edited into the range
+            TaskItem trip = Add<TaskItem>(OlDefaultFolders.olFolderTasks, OlItemType.olTaskItem, t =>
+            {
+                t.Subject = "Plan trip";
+                t.StartDate = new DateTime(2027, 1, 15);
+                t.DueDate = new DateTime(2027, 1, 20);
+            });
+            Sync("task");
+            trip.StartDate = new DateTime(2026, 12, 8);
+            trip.DueDate = new DateTime(2026, 12, 10);
+            OutlookStore.Clock = () => DateTime.Now.AddMinutes(2);
+            trip.Save();
+            OutlookStore.Clock = () => DateTime.Now;
+            Sync("task", "2026-12-01", "2026-12-12");
+            Assert.Equal(new[] { "Plan trip|2026-12-10 00:00" }, Rows("SELECT SUBJECT, END_DATE FROM TASK WHERE SUBJECT = 'Plan trip'"));
+        }
+
+        /// <summary>
+        /// While the host's conflict dialog waits on a first-sync duplicate, the user deletes Outlook items: the
+        /// one in conflict (kept as Outlook has it) and another duplicate not reached yet. The sync goes on: the
+        /// phone's copy of the other one comes to Outlook and a new Outlook item goes to the phone.
+        /// </summary>
+        [Fact]
+        public void Outlook_ItemsDeletedDuringTheConflictDialog_DoNotStopTheSync()
+        {
+            List<object> deletedNotes = new List<object>(), deletedAppointments = new List<object>();
+            deletedNotes.Add(Add<NoteItem>(OlDefaultFolders.olFolderNotes, OlItemType.olNoteItem, n => n.Body = "call  the bank"));
+            Add<NoteItem>(OlDefaultFolders.olFolderNotes, OlItemType.olNoteItem, n => n.Body = "buy milk");
+            Execute("INSERT INTO MEMOS (SUID, DETAIL, CREATE_DATE, MEMOTYPE) VALUES (101, 'call the bank', '2026-12-01 10:00:00', 0)");
+            foreach (string subject in new[] { "Lunch", "Dinner", "Review" })
+            {
+                AppointmentItem appointment = Add<AppointmentItem>(OlDefaultFolders.olFolderCalendar, OlItemType.olAppointmentItem, a =>
+                {
+                    a.Subject = subject;
+                    a.Start = new DateTime(2026, 12, 11, 12, 0, 0);
+                    a.End = new DateTime(2026, 12, 11, 13, 0, 0);
+                    a.Location = "Cafe";
+                });
+                if (subject != "Review")
+                {
+                    deletedAppointments.Add(appointment);
+                }
+            }
+            Execute("INSERT INTO CALENDAR_EVENT (SUID, TYPE, SUBJECT, LOCATION, START_DATE, END_DATE, ALARM_TYPE, RECURRENCE_TYPE, ISALLDAY) VALUES (301, '0', 'Lunch', 'Office', '2026-12-11 12:00:00', '2026-12-11 13:00:00', '0', '0', 'False')");
+            Execute("INSERT INTO CALENDAR_EVENT (SUID, TYPE, SUBJECT, LOCATION, START_DATE, END_DATE, ALARM_TYPE, RECURRENCE_TYPE, ISALLDAY) VALUES (302, '0', 'Dinner', 'Bistro', '2026-12-11 12:00:00', '2026-12-11 13:00:00', '0', '0', 'False')");
+            Func<List<object>, Action<GeneralProvider>> host = deleted => pc =>
+            {
+                pc.CustomConflictMethod = Microsoft.Synchronization.ConflictResolutionAction.DestinationWins;
+                pc.CustomConflicting += (source, target) => deleted.ForEach(item => item.GetType().GetMethod("Delete").Invoke(item, null));
+            };
+
+            Sync("memo", host: host(deletedNotes));
+            Sync("calendar", host: host(deletedAppointments));
+            Assert.Equal(new[] { "buy milk" }, Notes());
+            Assert.Equal(new[] { "buy milk", "call the bank" }, Rows("SELECT DETAIL FROM MEMOS"));
+            Assert.Equal(new[] { "Dinner|Bistro", "Review|Cafe" }, Folder(OlDefaultFolders.olFolderCalendar).Items.Cast<AppointmentItem>().Select(a => a.Subject + "|" + a.Location).OrderBy(a => a));
+            Assert.Equal(new[] { "Dinner", "Lunch", "Review" }, Rows("SELECT SUBJECT FROM CALENDAR_EVENT"));
         }
 
         [Fact]

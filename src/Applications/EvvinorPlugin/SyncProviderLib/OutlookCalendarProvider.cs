@@ -115,7 +115,7 @@ namespace Evvinor.Plugin.SyncProviderLib
                     else
                     {
                         // bug fix : 사용자 매핑 리스트 -> 첫 싱크 시 병합이 되지 않는 현상 --> 매핑된 정보 될 경우에는 이아래로
-                        int iIndex = lstFirstCustomSyncSuid.FindIndex(item1 => item1 == noteItem.EntryID);
+                        int iIndex = lstFirstCustomSyncSuid.FindIndex(item1 => item1 == sSUID);
                         bool bFirst = iIndex != -1;
                         if (noteItem.LastModificationTime != pitem.LastWriteTimeUtc || bFirst)
                         {
@@ -128,8 +128,6 @@ namespace Evvinor.Plugin.SyncProviderLib
                     ProgressEventArgs arg = new ProgressEventArgs(count, total, iSequence);
                     CallFindLocalChangeEvent(arg);
                 }
-
-                lstFirstCustomSyncSuid.Clear();
             }
             catch (Exception e)
             {
@@ -185,6 +183,7 @@ namespace Evvinor.Plugin.SyncProviderLib
                         getItemsMemo(_oSelectedFolder, tickCount, total, ref count, iSequence);
                     }
                 }
+                lstFirstCustomSyncSuid.Clear();
 
                 {
                     ProgressEventArgs arg = new ProgressEventArgs(0, 0, iSequence);
@@ -251,6 +250,10 @@ namespace Evvinor.Plugin.SyncProviderLib
                     DateTime t = DateTime.Now;
 
                     objItem = FindNoteItem(suid);
+                    if (null == objItem)
+                    {
+                        continue;
+                    }
 
                     t = ((NoteItem)objItem).LastModificationTime;
                     storageItem.ChangeVersion = new SyncVersion(0, tickCount);
@@ -446,6 +449,7 @@ namespace Evvinor.Plugin.SyncProviderLib
                 catch (Exception e)
                 {
                     DebugPrint(e.ToString(), SYNC_TYPE.Outlook_Memo);
+                    throw;
                 } 
 
                 DebugPrint("Save", SYNC_TYPE.Outlook_Memo);

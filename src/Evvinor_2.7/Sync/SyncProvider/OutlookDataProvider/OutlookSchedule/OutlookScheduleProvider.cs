@@ -479,12 +479,20 @@ namespace Evvinor.Plugin.SyncProviderLib
                     if(clType == CalendarEnumType.CALENDAR)
                     {
                         olSchedule = FindAppointmentItem(str);
+                        if (olSchedule == null)
+                        {
+                            continue;
+                        }
                         dt = olSchedule.LastModificationTime;
                         
                     }
                     else if(clType == CalendarEnumType.TASK)
                     {
                         olTask = FindTaskItem(str);
+                        if (olTask == null)
+                        {
+                            continue;
+                        }
                         dt = olTask.LastModificationTime;
                     }
                     item.ChangeVersion = new SyncVersion(0, tickCount);
@@ -640,14 +648,14 @@ namespace Evvinor.Plugin.SyncProviderLib
                         }
                         #endregion
                         else if (item.LastWriteTimeUtc != taskItem.LastModificationTime
-                            || (lstFirstCustomSyncSuid.Count > 0 && lstFirstCustomSyncSuid.Exists(id => id == taskItem.EntryID)))
+                            || (lstFirstCustomSyncSuid.Count > 0 && lstFirstCustomSyncSuid.Exists(id => id == key)))
                         {
                             item.ChangeVersion = new SyncVersion(0, tickCount);
                             item.LastWriteTimeUtc = taskItem.LastModificationTime;
                             {
                                 CalendarItem tmpItem = GetTaskItem(taskItem);
                                 (item as ItemScheduleMetadata).AlterEndTime = GetAlterEndTime(tmpItem);
-                            if (_rangeSync && !SyncHelper.IsScheduleIncludeRange(_dtRangeStart, _dtRangeEnd, (item as ItemScheduleMetadata).ItemOldData) )
+                            if (_rangeSync && !SyncHelper.IsScheduleIncludeRange(_dtRangeStart, _dtRangeEnd, tmpItem) )
                             {
                                     continue;
                             }
@@ -1240,6 +1248,7 @@ namespace Evvinor.Plugin.SyncProviderLib
             catch (Exception e)
             {
                 DebugPrint(e.ToString(), SYNC_TYPE.common);
+                throw;
             }
             DebugPrint("Save", SYNC_TYPE.Outlook_Schedule);
            
@@ -1399,6 +1408,7 @@ namespace Evvinor.Plugin.SyncProviderLib
             catch (Exception e)
             {
                 DebugPrint(e.ToString(), SYNC_TYPE.Outlook_Todo);
+                throw;
             }
             DebugPrint("Save", SYNC_TYPE.Outlook_Todo);
             item.LastWriteTimeUtc = taskItem.LastModificationTime;
@@ -1477,7 +1487,7 @@ namespace Evvinor.Plugin.SyncProviderLib
 					}
 					else if (pair.Key == "Category")
 					{
-						oldSchedule.Categories = data.Schedule.Type;
+						oldSchedule.Categories = CategoryItem.GetCategoryString((ScheduleEnumType)int.Parse(data.Schedule.Type));
 					}
                     else if (pair.Key == "IsAllDay")
                     {
@@ -1582,7 +1592,7 @@ namespace Evvinor.Plugin.SyncProviderLib
 					}
 					else if (pair.Key == "Category")
 					{
-						oldSchedule.Categories = data.Schedule.Type;
+						oldSchedule.Categories = CategoryItem.GetCategoryString((ScheduleEnumType)int.Parse(data.Schedule.Type));
 					}
                     else if (pair.Key == "Sensitivity")
                     {
@@ -1713,11 +1723,19 @@ namespace Evvinor.Plugin.SyncProviderLib
                     if( clType == CalendarEnumType.TASK)
                     {
                         TaskItem oFoundItem = FindTaskItem(item.Suid);
+                        if (oFoundItem == null)
+                        {
+                            return FirstSyncDuplicateState.NoDuplicate;
+                        }
                         foundItem = GetTaskItem(oFoundItem);
                     }
                     else
                     {
                         AppointmentItem oFoundItem = FindAppointmentItem(item.Suid);
+                        if (oFoundItem == null)
+                        {
+                            return FirstSyncDuplicateState.NoDuplicate;
+                        }
                         foundItem = GetCalendarItem(oFoundItem);
                     }
                     
