@@ -173,6 +173,16 @@ namespace SyncProviderLib.Tests
             Sync("calendar");
             Assert.Equal(new[] { "Dentist", "Standup" }, Folder(OlDefaultFolders.olFolderCalendar).Items.Cast<AppointmentItem>().Select(a => a.Subject).OrderBy(s => s));
             Assert.Equal(new[] { "Dentist" }, Rows("SELECT SUBJECT FROM CALENDAR_EVENT WHERE SUID = 390"));
+
+            // the fast scan's recordset of changed appointments
+            List<string> changed = new List<string>();
+            ADODB.Recordset rs = new RedemptionControl(Folder(OlDefaultFolders.olFolderCalendar).Items).GetChangedRecordset(DateTime.MinValue, Redemption_Type.Schedule);
+            for (; !rs.EOF; rs.MoveNext())
+            {
+                RedemptionScheduleParsing row = new RedemptionScheduleParsing(rs.Fields);
+                changed.Add(row.GetSubject + "|" + row.GetRecurrenceType);
+            }
+            Assert.Equal(new[] { "Dentist|False", "Standup|True" }, changed.OrderBy(s => s));
         }
 
         /// <summary>

@@ -20,6 +20,8 @@ namespace Evvinor.Plugin.SyncProviderLib
 
         internal static readonly string[] ContactEmailColumns = { "Email1Address", "Email2Address", "Email3Address" };
 
+        private static readonly string[] ScheduleColumns = { "EntryID", "Subject", "Start", "End", "LastModificationTime", "IsRecurring", "PatternEndDate", "AllDayEvent" };
+
         private OL.Items _items;
 
         public RedemptionControl(OL.Items items)
@@ -55,6 +57,16 @@ namespace Evvinor.Plugin.SyncProviderLib
         public ADODB.Recordset GetChangedRecordset(DateTime since, Redemption_Type type)
         {
             var rs = new ADODB.Recordset();
+            var names = new List<string> { "EntryID", "FirstName", "LastName", "Categories", "LastModificationTime" };
+            names.AddRange(ContactPhoneColumns);
+            names.AddRange(ContactEmailColumns);
+            // a new recordset is closed and has no fields: append the columns, then open it for adding rows
+            foreach (string name in type == Redemption_Type.Contact ? names.ToArray() : ScheduleColumns)
+            {
+                ADODB.DataTypeEnum columnType = ColumnType(name);
+                rs.Fields.Append(name, columnType, columnType == ADODB.DataTypeEnum.adVarWChar ? 255 : 0, ADODB.FieldAttributeEnum.adFldIsNullable);
+            }
+            rs.Open(Type.Missing, Type.Missing, ADODB.CursorTypeEnum.adOpenStatic, ADODB.LockTypeEnum.adLockOptimistic);
             foreach (object item in _items)
             {
                 var contact = item as OL.ContactItem;
@@ -62,9 +74,6 @@ namespace Evvinor.Plugin.SyncProviderLib
                 var task = item as OL.TaskItem;
                 if (type == Redemption_Type.Contact && contact != null && contact.LastModificationTime > since)
                 {
-                    var names = new List<string> { "EntryID", "FirstName", "LastName", "Categories", "LastModificationTime" };
-                    names.AddRange(ContactPhoneColumns);
-                    names.AddRange(ContactEmailColumns);
                     object[] values =
                     {
                         contact.EntryID, contact.FirstName, contact.LastName, contact.Categories, contact.LastModificationTime,
@@ -114,9 +123,15 @@ namespace Evvinor.Plugin.SyncProviderLib
         private static void AddScheduleRow(ADODB.Recordset rs, string entryId, string subject, DateTime start, DateTime end, DateTime modified,
             OL.RecurrencePattern pattern, bool allDay)
         {
-            object[] names = { "EntryID", "Subject", "Start", "End", "LastModificationTime", "IsRecurring", "PatternEndDate", "AllDayEvent" };
             object[] values = { entryId, subject, start, end, modified, pattern != null, pattern == null ? null : (object)pattern.PatternEndDate, allDay };
-            rs.AddNew(names, values);
+            rs.AddNew(ScheduleColumns, values);
+        }
+
+        private static ADODB.DataTypeEnum ColumnType(string name)
+        {
+            if (name == "Start" || name == "End" || name == "LastModificationTime" || name == "PatternEndDate") return ADODB.DataTypeEnum.adDate;
+            if (name == "IsRecurring" || name == "AllDayEvent") return ADODB.DataTypeEnum.adBoolean;
+            return ADODB.DataTypeEnum.adVarWChar;
         }
 
         private static string EntryIdOf(object item)
