@@ -1,4 +1,5 @@
 using System;
+using System.Text.RegularExpressions;
 using System.Xml;
 
 namespace Evvinor.Plugin.SyncProviderLib.Yahoo.Xml
@@ -100,15 +101,15 @@ namespace Evvinor.Plugin.SyncProviderLib.Yahoo.Xml
             XmlNamespaceManager ns = new XmlNamespaceManager(NameTable);
             ns.AddNamespace("evvinor", "http://social.yahooapis.com/v1/schema.rng");
 
+            // the prefix goes before each element name (not before a position, an attribute or '.')
             if (xpath.IndexOf("[") == -1)
             {
-                xpath = xpath.Replace("/", "/evvinor:");
+                xpath = Regex.Replace(xpath, "(^|/)(?=[A-Za-z_])", "$1evvinor:");
             }
             else
             {
                 xpath = "descendant::evvinor:" + xpath;
-                xpath = xpath.Replace("[", "[evvinor:");
-                xpath = xpath.Replace("/", "/evvinor:");
+                xpath = Regex.Replace(xpath, "([\\[/])(?=[A-Za-z_])", "$1evvinor:");
             }
 
             XmlNodeList xnList = _rootElement.SelectNodes(xpath, ns);
@@ -128,8 +129,7 @@ namespace Evvinor.Plugin.SyncProviderLib.Yahoo.Xml
             XmlNamespaceManager ns = new XmlNamespaceManager(NameTable);
             ns.AddNamespace("evvinor", "http://social.yahooapis.com/v1/schema.rng");
             xpath = "descendant::evvinor:" + xpath;
-            xpath = xpath.Replace("[", "[evvinor:");
-            xpath = xpath.Replace("/", "/evvinor:");
+            xpath = Regex.Replace(xpath, "([\\[/])(?=[A-Za-z_])", "$1evvinor:");
             XmlNode node = _rootElement.SelectSingleNode(xpath, ns);
 
             return node;

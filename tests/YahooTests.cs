@@ -6,8 +6,10 @@ using System.Net;
 using System.Xml.Linq;
 using Evvinor.Common.DeviceServiceLib.DeviceDataService;
 using Evvinor.Common.DeviceServiceLib.DeviceDataService.Data;
+using Evvinor.Common.DeviceServiceLib.DeviceManagement;
 using Evvinor.Common.DeviceServiceLib.Interface.DeviceDataService;
 using Evvinor.Plugin.SyncProviderLib;
+using Microsoft.Synchronization;
 using Microsoft.Win32;
 using Xunit;
 using Yahoo.Social;
@@ -88,8 +90,60 @@ namespace SyncProviderLib.Tests
             return code;
         }
 
+        /// <summary>The Yahoo provider of a job, with a step of the test run before each contact it applies.</summary>
+        private class YahooWithStep : YahooProvider_Contact
+        {
+            public Action BeforeApply;
+
+            public YahooWithStep(string[] files, PhoneConnection phone)
+                : base(SYNC_DATASTORE.SYNC_DATASTORE_PHONEBOOK, new Guid(1, 1, 1, new byte[8]), files[0], files[1], files[2], files[3], phone)
+            {
+            }
+
+            public override void ApplyChangeData_forContact(SaveChangeAction saveAction, ItemChange change, ItemMetadata item, SaveChangeContext saveChangeContext)
+            {
+                if (BeforeApply != null)
+                {
+                    BeforeApply();
+                }
+                base.ApplyChangeData_forContact(saveAction, change, item, saveChangeContext);
+            }
+        }
+
+        /// <summary>
+        /// A Yahoo that answers every request with 500 Internal Server Error and counts them; it stops after 20.
+        /// </summary>
+        private class FailingYahoo
+        {
+            public readonly string ApiBase;
+            public int Requests;
+            private readonly HttpListener _listener = new HttpListener();
+
+            public FailingYahoo()
+            {
+                System.Net.Sockets.TcpListener free = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+                free.Start();
+                int port = ((IPEndPoint)free.LocalEndpoint).Port;
+                free.Stop();
+                ApiBase = "http://127.0.0.1:" + port + "/v1";
+                _listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
+                _listener.Start();
+                new System.Threading.Thread(() =>
+                {
+                    while (Requests < 20)
+                    {
+                        HttpListenerContext context = _listener.GetContext();
+                        Requests++;
+                        context.Response.StatusCode = 500;
+                        context.Response.Close();
+                    }
+                    _listener.Stop();
+                }) { IsBackground = true }.Start();
+            }
+        }
+
         /// <summary>One yahoo job: the login, Yahoo to the phone, the queued actions sent, the phone to Yahoo.</summary>
-        private void Sync(bool expireTokens = false)
+        private void Sync(bool expireTokens = false, Action beforeApply = null, string sessionHandle = null)
         {
             WebSyncProvider_Helper helper = new WebSyncProvider_Helper("YAHOO");
             Assert.Equal(0, Login(helper, "wonderland"));
@@ -99,13 +153,12 @@ namespace SyncProviderLib.Tests
                 _server.ExpireTokens();
             }
             string[] yahoo = Files("pc-yahoo"), phone = Files("phone-yahoo");
-            YahooProvider_Contact pc = new YahooProvider_Contact(SYNC_DATASTORE.SYNC_DATASTORE_PHONEBOOK, new Guid(1, 1, 1, new byte[8]),
-                yahoo[0], yahoo[1], yahoo[2], yahoo[3], _phone);
+            YahooWithStep pc = new YahooWithStep(yahoo, _phone) { BeforeApply = beforeApply };
             PhoneContactProvider device = new PhoneContactProvider(SYNC_DATASTORE.SYNC_DATASTORE_PHONEBOOK, new Guid(2, 2, 2, new byte[8]),
                 phone[0], phone[1], phone[2], phone[3], _phone, null, "");
             pc.PbSettingInfo = device.PbSettingInfo = new SettingInfo();
             pc._enSyncType = device._enSyncType = SYNC_TYPE.Yahoo;
-            pc.SetAuthInfo(tokens[0], tokens[1], tokens[2], tokens[3]);
+            pc.SetAuthInfo(tokens[0], tokens[1], sessionHandle ?? tokens[2], tokens[3]);
             Sync(pc, device);
         }
 
@@ -138,6 +191,15 @@ namespace SyncProviderLib.Tests
 
             Assert.Equal(new[] { "Tom|Hale|010-5555-0000" }, YahooContacts());
             Assert.Equal(new[] { "Tom|Hale|010-5555-0000" }, Rows("SELECT FIRST_NAME, LAST_NAME, TEL_NUM_0 FROM PHONEBOOK"));
+
+            // a contact added on the phone while Yahoo answers 500 to everything: a few tries, then the sync fails
+            Execute("INSERT INTO PHONEBOOK (FIRST_NAME, LAST_NAME, TEL_COUNT, TEL_TYPE_0, TEL_NUM_0) VALUES ('Eve', 'Moss', 1, 'CELL', '010-7777-8888')");
+            FailingYahoo failing = new FailingYahoo();
+            Assert.ThrowsAny<Exception>(() => Sync(false, () => Registry.SetValue(RegistryManager.Root, "YahooApiBase", failing.ApiBase)));
+            Assert.Equal(4, failing.Requests);
+            Start();
+            Sync();
+            Assert.Equal(new[] { "Eve|Moss|010-7777-8888", "Tom|Hale|010-5555-0000" }, YahooContacts());
         }
 
         [Fact]
@@ -147,6 +209,14 @@ namespace SyncProviderLib.Tests
             Sync(true);
 
             Assert.Equal(new[] { "Ann|Lee|010-1111-2222" }, Rows("SELECT FIRST_NAME, LAST_NAME, TEL_NUM_0 FROM PHONEBOOK"));
+
+            // Ann deleted on the phone; the token expires before the delete reaches Yahoo and Yahoo refuses the
+            // refresh (the session handle has run out): the sync fails, and the next one deletes her
+            Execute("DELETE FROM PHONEBOOK WHERE FIRST_NAME = 'Ann'");
+            Assert.ThrowsAny<Exception>(() => Sync(false, () => _server.ExpireTokens(), "expired-handle"));
+            Assert.Equal(new[] { "Ann|Lee|010-1111-2222" }, YahooContacts());
+            Sync();
+            Assert.Empty(YahooContacts());
         }
 
         private class SigningProvider : YahooProvider
@@ -183,6 +253,20 @@ namespace SyncProviderLib.Tests
             Assert.StartsWith("OAuth realm=\"yahooapis.com\",", header);
             Assert.Equal("nnch734d00sl2jdk", sent["oauth_token"]);
             Assert.Equal(signature, provider.Sign("kd94hf93k423kf44", "GET", url, sent, "pfkkdhi9sl3r4s00"));
+        }
+
+        [Fact]
+        public void YahooXml_SelectsNamespacedNodes_ByRelativePath_PositionAndAttribute()
+        {
+            Evvinor.Plugin.SyncProviderLib.Yahoo.Xml.YahooXml xml = new Evvinor.Plugin.SyncProviderLib.Yahoo.Xml.YahooXml(
+                "<contactsync xmlns=\"http://social.yahooapis.com/v1/schema.rng\">" +
+                "<contacts ref=\"u1\"><op>add</op><id>1</id></contacts><contacts ref=\"u2\"><op>remove</op><id>2</id></contacts></contactsync>");
+
+            Assert.Equal(2, xml.GetSelectNodes("contacts").Count);
+            Assert.Equal(new[] { "1", "2" }, xml.GetSelectNodes("contacts/id").Cast<System.Xml.XmlNode>().Select(n => n.InnerText));
+            Assert.Equal("2", xml.GetSelectNodes("contacts[2]")[0].LastChild.InnerText);
+            Assert.Equal("remove", xml.GetSelectSingleNode("contacts[@ref='u2']/op").InnerText);
+            Assert.Equal("1", xml.GetSelectSingleNode("contacts[op='add']/id").InnerText);
         }
 
         [Fact]

@@ -227,7 +227,7 @@ namespace Evvinor.Plugin.SyncProviderLib.Yahoo.HttpWeb
                 }
             }
 
-            return GetResponse(request);
+            return GetResponse(request, data);
         }
 
         public void WriteStream(Stream outputStream, String buffer)
@@ -248,7 +248,7 @@ namespace Evvinor.Plugin.SyncProviderLib.Yahoo.HttpWeb
             }
         }
 
-        public HttpWebResponse GetResponse(HttpWebRequest request)
+        public HttpWebResponse GetResponse(HttpWebRequest request, String data = null)
         {
             if (request == null)
                 throw new ArgumentNullException();
@@ -260,21 +260,23 @@ namespace Evvinor.Plugin.SyncProviderLib.Yahoo.HttpWeb
             }
             catch (Exception ex)
             {
+                Yahoo_HttpWebException error = new Yahoo_HttpWebException(WebExceptionState.GetResponse,ex.Message, ex);
+                WebException webEx = ex as WebException;
+                if (webEx != null && webEx.Response != null)
+                    webEx.Response.Close();
                 if (ex.Message.IndexOf("token_expired") != -1 || ex.Message.IndexOf("Unauthorized") != -1)
                 {
-                    if (provider.refreshToken())
+                    if (provider != null && provider.refreshToken())
                     {
-                        if (request.Method == "GET")
-                        {
-                            // the spent request answers its 401 again: send a new one, signed with the new token
-                            setAuthorization_header = provider.getAuthorizationHeader("GET", request.RequestUri.AbsoluteUri);
-                            return GetRequest(request.RequestUri.AbsoluteUri);
-                        }
-                        response = (HttpWebResponse)request.GetResponse();
+                        // the spent request answers its 401 again: send a new one, signed with the new token
+                        setAuthorization_header = provider.getAuthorizationHeader(request.Method, request.RequestUri.AbsoluteUri);
+                        return Request(request.Method, request.RequestUri.AbsoluteUri, data);
                     }
-                    return response;
+                    // a form post to the OAuth endpoints (PostRequest) answers null: its caller reads that as refused
+                    if (request.Headers["Authorization"] == null)
+                        return response;
                 }
-                throw new Yahoo_HttpWebException(WebExceptionState.GetResponse,ex.Message, ex);
+                throw error;
             }
             return response;
         }

@@ -14,6 +14,7 @@ using System.Net;
 using System.Xml;
 
 using Evvinor.Plugin.SyncProviderLib.Yahoo.Xml;
+using Evvinor.Plugin.SyncProviderLib.Yahoo.HttpWebException;
 
 namespace Evvinor.Plugin.SyncProviderLib
 {
@@ -114,6 +115,9 @@ namespace Evvinor.Plugin.SyncProviderLib
         bool _bcanAdd = false;
 
         bool usingSync = true;
+
+        // times CommonAction sends a contactsync again after a busy, failed or unauthorized answer
+        private const int COMMON_ACTION_RETRY = 3;
 
         private string _xmlActionBody = string.Empty;
 
@@ -387,7 +391,7 @@ namespace Evvinor.Plugin.SyncProviderLib
                 {
                     return FirstSyncDuplicateState.NoDuplicate;
                 }
-                PhonebookItem oldItem = FindContact(item.Suid);
+                PhonebookItem oldItem = FindContact(duplicateData.Suid);
                 if (oldItem != null)
                 {
                     (duplicateData as ItemContactMetadata).ItemOldData = oldItem;
@@ -2121,6 +2125,10 @@ namespace Evvinor.Plugin.SyncProviderLib
             catch (Exception ex)
             {
                 DebugLog(ex.ToString());
+                if (ex is Yahoo_HttpWebException)
+                {
+                    throw;
+                }
             }
             return null;
         }
@@ -2144,6 +2152,11 @@ namespace Evvinor.Plugin.SyncProviderLib
             catch (Exception ex)
             {
                 DebugLog(ex.ToString());
+                // only a contact that Yahoo no longer has is no contact; any other error is the caller's
+                if (ex is Yahoo_HttpWebException && ex.Message.IndexOf("Not Found") == -1)
+                {
+                    throw;
+                }
             }
             return null;
         }
@@ -2362,6 +2375,10 @@ namespace Evvinor.Plugin.SyncProviderLib
                 list = yahooXml.GetSelectNodes("/contactsync/contacts");
                 if (list != null && list.Count > 0)
                 {
+                    if (this._phonbookList == null)
+                    {
+                        this._phonbookList = new Dictionary<string, PhonebookItem>();
+                    }
                     this._phonbookList.Clear();
                     foreach (XmlNode node in list)
                     {
@@ -2408,7 +2425,7 @@ namespace Evvinor.Plugin.SyncProviderLib
             }
         }
 
-        private bool CommonAction(string xmldata, string findXpath)
+        private bool CommonAction(string xmldata, string findXpath, int retryCount = 0)
         {
             try
             {
@@ -2447,9 +2464,9 @@ namespace Evvinor.Plugin.SyncProviderLib
                             {
                                 retValue = true;
                             }
-                            if (string.Compare(responseValue, "User data available shortly", true) == 0)
+                            if (string.Compare(responseValue, "User data available shortly", true) == 0 && retryCount < COMMON_ACTION_RETRY)
                             {
-                                return this.CommonAction(xmldata, findXpath);
+                                return this.CommonAction(xmldata, findXpath, retryCount + 1);
                             }
                             if (string.Compare(responseValue, "Server internal error", true) == 0)
                             {
@@ -2472,14 +2489,14 @@ namespace Evvinor.Plugin.SyncProviderLib
                 DebugLog(ex.ToString());
                 if (ex.Message.IndexOf("token_expired") != -1 || ex.Message.IndexOf("Unauthorized") != -1)
                 {
-                    if (this.refreshToken())
+                    if (retryCount < COMMON_ACTION_RETRY && this.refreshToken())
                     {
-                        return this.CommonAction(xmldata, findXpath);
+                        return this.CommonAction(xmldata, findXpath, retryCount + 1);
                     }
                 }
-                else if (ex.Message.IndexOf("Internal Server Error") != -1)
+                else if (ex.Message.IndexOf("Internal Server Error") != -1 && retryCount < COMMON_ACTION_RETRY)
                 {
-                    return this.CommonAction(xmldata, findXpath);
+                    return this.CommonAction(xmldata, findXpath, retryCount + 1);
                 }
                 else
                 {
@@ -2574,7 +2591,7 @@ namespace Evvinor.Plugin.SyncProviderLib
                 {
                     goto end;
                 }
-                string strTempData1 = string.Format("<categories><op>update</op><old><id>{0}</id></old><new><name>{1}</name></new></categories>", item.RecordID, item.GroupName);
+                string strTempData1 = string.Format("<categories><op>update</op><old><id>{0}</id></old><new><name>{1}</name></new></categories>", item.RecordID, System.Security.SecurityElement.Escape(item.GroupName));
                 xmldata = string.Format(XmlMarkup.CONTACT_SYNC, lastAction.RevisionNumber, strTempData1);
                 lastAction.GroupName = System.Web.HttpUtility.UrlEncode(item.GroupName);
                 string xpath = string.Format("results/categories[id={0}]", item.RecordID);
