@@ -110,6 +110,26 @@ namespace SyncProviderLib.Tests
         }
 
         [Fact]
+        public void GoogleJob_EventThatIsNoAnniversary_PhotoFileThatCannotBeWritten()
+        {
+            new XElement("account", new XAttribute("password", "secret"),
+                Contact("Mina", "Kim", "010-1111-1111", null,
+                    new XElement("event", new XAttribute("relation", "other"), new XAttribute("startTime", "2011-03-03"), new XAttribute("allDay", "true"))),
+                new XElement("contact", new XAttribute("id", "sara"),
+                    new XElement("name", new XAttribute("givenName", "Sara"), new XAttribute("familyName", "Lee")),
+                    new XElement("photo", new XAttribute("etag", "p1"), Convert.ToBase64String(Png)))).Save(GDataStore.PathOf(Account));
+            // where Sara's photo file would go there is a folder: writing the file fails
+            Directory.CreateDirectory(Path.Combine(Files("pc-google")[0], "Photo", "sara.jpg"));
+
+            Assert.True(System.Threading.Tasks.Task.Run(() => Sync()).Wait(60000), "the sync did not end");
+
+            // Mina's other event is no anniversary; Sara comes without a photo
+            Assert.Equal(new[] { "Mina|010-1111-1111|", "Sara||" },
+                Rows("SELECT FIRST_NAME, TEL_NUM_0, PHOTO_TYPE FROM PHONEBOOK"));
+            Assert.Equal(new[] { "" }, Rows("SELECT ANNIVERSARY_DATE_0 FROM PHONEBOOK WHERE FIRST_NAME = 'Mina'"));
+        }
+
+        [Fact]
         public void Login_WrongPasswordOrUnknownAccount_AnswersWrongIdPassword_AndThrows()
         {
             GoogleProvider provider = new GoogleProvider();
@@ -122,6 +142,12 @@ namespace SyncProviderLib.Tests
             code = -1;
             Assert.Throws<Exception>(() => new GoogleProvider { actionResult = (result, id) => code = result }.Login("nobody@example.com", "secret"));
             Assert.Equal((int)WebSyncProvider.eLoginResult.WRONG_IDPWD, code);
+
+            // an error that is no web answer (the account's file is damaged) is reported too
+            File.WriteAllText(GDataStore.PathOf("damaged@example.com"), "<account password=");
+            code = -1;
+            Assert.Throws<Exception>(() => new GoogleProvider { actionResult = (result, id) => code = result }.Login("damaged@example.com", "secret"));
+            Assert.Equal((int)WebSyncProvider.eLoginResult.UNKNOWN_ERROR, code);
 
             Assert.Equal((int)WebSyncProvider.eLoginResult.SUCCESS, Login(new GoogleProvider(), "secret"));
         }

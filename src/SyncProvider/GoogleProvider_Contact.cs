@@ -1383,7 +1383,7 @@ namespace Evvinor.Plugin.SyncProviderLib
             // Anniversary
             foreach (Google.GData.Contacts.Event BirthDay in evBirthDayList)
             {
-                if (BirthDay.Relation != null)
+                if (BirthDay.Relation == "anniversary")
                 {
                     if ((BirthDay.When.StartTime).Year < 4501)
                     {
@@ -1650,7 +1650,8 @@ namespace Evvinor.Plugin.SyncProviderLib
                 // does not exit until after the callback is called.                
 
                 allDone.WaitOne();
-                return foldername;
+                // a failed request leaves no photo file behind
+                return File.Exists(foldername) ? foldername : null;
 
             }
             catch (Exception e11)
@@ -1696,7 +1697,7 @@ namespace Evvinor.Plugin.SyncProviderLib
                 responseStream.BeginRead(rs.BufferRead, 0, BUFFER_SIZE, new AsyncCallback(ReadCallBack), rs);
 
             }
-            catch (WebException e)
+            catch (Exception e)
             {
                 Trace.WriteLine("[Google] " + e.Message);
                 Trace.WriteLine("[Google] " + e.StackTrace);
@@ -1747,7 +1748,7 @@ namespace Evvinor.Plugin.SyncProviderLib
                 }
 
             }
-            catch (WebException e)
+            catch (Exception e)
             {
                 Trace.WriteLine("[Google] " + e.Message);
                 Trace.WriteLine("[Google] " + e.StackTrace);
@@ -2032,6 +2033,7 @@ namespace Evvinor.Plugin.SyncProviderLib
                     if (Rel.Rel == instance.Rel && Rel.Value == instance.Value)
                     {
                         members.Remove(instance);
+                        break;
                     }
                 }
                 e.Relations.Add(Rel);

@@ -25,7 +25,7 @@ namespace Evvinor.Plugin.SyncProviderLib
 			:base(datastore, replicaId, folderPath, knowledgeFilePath, metadataFilePath, tickCountFilePath, connection)
 		{
 		}
-		~GoogleProvider()
+		public override void Dispose()
 		{
 			if(requestSetting != null)
 			{
@@ -111,6 +111,10 @@ namespace Evvinor.Plugin.SyncProviderLib
 						{
 							actionResult(2, null/*auth fail */);
 						}
+					}
+					else
+					{
+						actionResult(4, null/*unknown */);
 					}
 				}
 				throw new Exception("Res.SYN_CannotConnectOutlook");
