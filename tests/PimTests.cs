@@ -362,5 +362,57 @@ namespace SyncProviderLib.Tests
                 _dir, Path.Combine(_dir, "k"), Path.Combine(_dir, "m"), Path.Combine(_dir, "t"), _phone,
                 false, false, true, "\\\\Personal Folders\\No such folder", false, null, null, false));
         }
+
+        /// <summary>
+        /// An item the phone does not take (memo store full, a task insert refused by the phone's database)
+        /// stays on the PC and is not mapped to another phone row; a MemDB exception without UID does not
+        /// stop the scan; a field the model's calendar schema lacks does not shift the other fields.
+        /// </summary>
+        [Fact]
+        public void PhoneRefusingItems_LosesNothing()
+        {
+            _phone.Model.GetProfile("Memo").SetField((int)Evvinor.Interface.Device.PROFILECATEGORY_MEMO.MEMO_MAXLIMIT, null, "1", 0, 0, "UTF-8", "MEMO");
+            Execute("INSERT INTO MEMOS (SUID, DETAIL, CREATE_DATE, MEMOTYPE) VALUES (101, 'phone memo', '2026-12-01 10:00:00', 0)");
+            Add<NoteItem>(OlDefaultFolders.olFolderNotes, OlItemType.olNoteItem, n => n.Body = "pc note");
+            Sync("memo");
+            Sync("memo");
+            Assert.Equal(new[] { "pc note", "phone memo" }, Notes());
+
+            Execute("INSERT INTO TASK (SUID, SUBJECT, START_DATE, END_DATE, PRIORITY, DONE_STATE, ALARM_TYPE, RECURRENCE_TYPE) VALUES (401, 'Buy gifts', '2026-12-10 00:00:00', '2026-12-20 00:00:00', 'Normal', '0', '0', '0')");
+            Sync("task");
+            Execute("CREATE TRIGGER full BEFORE INSERT ON TASK BEGIN SELECT RAISE(ABORT, 'full'); END");
+            TaskItem rent = Add<TaskItem>(OlDefaultFolders.olFolderTasks, OlItemType.olTaskItem, t => { t.Subject = "Pay rent"; t.DueDate = new DateTime(2026, 12, 5); });
+            Sync("task");
+            Execute("DROP TRIGGER full");
+            rent.Subject = "Pay rent now";
+            OutlookStore.Clock = () => DateTime.Now.AddMinutes(1);
+            rent.Save();
+            OutlookStore.Clock = () => DateTime.Now;
+            Sync("task");
+            Assert.Equal(new[] { "Buy gifts", "Pay rent now" }, Rows("SELECT SUBJECT FROM TASK"));
+
+            _phone.Model.UseMemDBEx = true;
+            _phone.Model.SetModelDBProperty("Schedule.schema.CALENDAR_EVENT.createTable", Evvinor.Common.DeviceServiceLib.DeviceManagement.PhoneSchema.ScheduleColumns.Replace("LOCATION VARCHAR, ", ""));
+            DeviceDataProvider agent = DeviceDataProvider.CreateCalendarInstance(_phone);
+            using (agent)
+            {
+                agent.Init(_phone);
+                MemDBTable events = agent.GetMemDBTable("CALENDAR_EVENT");
+                events.InsertRecord(events.NewRecord(0, new[] { "SUID", "SUBJECT", "EXTYPE", "UID" }, new object[] { 302, "", 1, null }));
+            }
+            Add<AppointmentItem>(OlDefaultFolders.olFolderCalendar, OlItemType.olAppointmentItem, a =>
+            {
+                a.Subject = "Dentist";
+                a.Location = "Main street";
+                a.Start = new DateTime(2026, 12, 15, 14, 0, 0);
+                a.End = new DateTime(2026, 12, 15, 15, 0, 0);
+            });
+            Assert.True(System.Threading.Tasks.Task.Run(() => Sync("calendar")).Wait(TimeSpan.FromSeconds(60)));
+            agent = DeviceDataProvider.CreateCalendarInstance(_phone);
+            agent.Init(_phone);
+            MemDBRecord dentist = agent.GetMemDBTable("CALENDAR_EVENT").Records.Single(r => Equals(r.GetField("SUBJECT"), "Dentist"));
+            Assert.Equal(new DateTime(2026, 12, 15, 15, 0, 0), dentist.GetField("END_DATE"));
+            Assert.Equal("False", dentist.GetField("ISALLDAY"));
+        }
     }
 }

@@ -552,6 +552,7 @@ namespace Evvinor.Plugin.SyncProviderLib
                         }
                     }
                 }
+                MemoReader.Close();
                 
                 DebugPrint("GetLocalItemCount_SQL : " + sql, SYNC_TYPE.common);
                 OleDbCommand myCommand = new OleDbCommand(sql, myConnection);
@@ -897,6 +898,7 @@ namespace Evvinor.Plugin.SyncProviderLib
 
                                         item.Hash += GetExceptionHashString(myReader2);
                                     }
+                                    myReader2.Close();
                                 }
                             }
                         }

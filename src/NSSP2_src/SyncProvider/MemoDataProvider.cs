@@ -417,6 +417,7 @@ namespace Evvinor.Plugin.SyncProviderLib
                     catch (Exception ex)
                     {
                         Trace.WriteLine(ex.Message);
+                        ErrorReason = Error_Reason.OTHERERROR;
                     }
                 }
             }
@@ -442,10 +443,16 @@ namespace Evvinor.Plugin.SyncProviderLib
                     {
                         if (PhonePrevItemCount + PhoneRealAddedCount >= PhoneMaxItemCount)
                         {
+                            item.IsTombstone = true;
                             return;
                         }
                         (phoneInfo as MemoItem).MemoType = MemoEnumType.Home;
-                        _sqlBuilder.InsertData(con, phoneInfo as MemoItem, _dataProvider, "");
+                        if (_sqlBuilder.InsertData(con, phoneInfo as MemoItem, _dataProvider, "") == -1)
+                        {
+                            item.IsTombstone = true;
+                            ErrorReason = Error_Reason.OTHERERROR;
+                            return;
+                        }
                         try
                         {
                             string sqlSel = string.Format("SELECT MAX(ID) AS ID FROM {0}", _mirrorDBTableName);
@@ -475,6 +482,8 @@ namespace Evvinor.Plugin.SyncProviderLib
                         catch (Exception ex)
                         {
                             Trace.WriteLine(ex.Message);
+                            item.IsTombstone = true;
+                            ErrorReason = Error_Reason.OTHERERROR;
                         }
                     }
                     else
@@ -509,6 +518,7 @@ namespace Evvinor.Plugin.SyncProviderLib
                         catch (Exception ex)
                         {
                             Trace.WriteLine(ex.Message);
+                            ErrorReason = Error_Reason.OTHERERROR;
                         }
                     }
                 }
@@ -640,6 +650,10 @@ namespace Evvinor.Plugin.SyncProviderLib
                     }
 
                     MemoItem phoneItem = GetMemoItem(item.Suid);
+                    if (memoItem == null || phoneItem == null)
+                    {
+                        return FirstSyncDuplicateState.NoDuplicate;
+                    }
                     Dictionary<string, string> diffBetweenPhoneAndServer = null;
                     diffBetweenPhoneAndServer = SyncHelper.GetMergeItemSource2Target(memoItem.GetDataDictionary(), phoneItem.GetDataDictionary());
                     if (diffBetweenPhoneAndServer == null)

@@ -37,6 +37,7 @@ namespace Evvinor.Plugin.SyncProviderLib.SQLBuilder
             catch (Exception e)
             {
                 DebugPrint(e.ToString());
+                return -1;
             }
 
             return 1;
@@ -54,6 +55,7 @@ namespace Evvinor.Plugin.SyncProviderLib.SQLBuilder
             catch (Exception e)
             {
                 DebugPrint(e.ToString());
+                return -1;
             }
 
             return 1;

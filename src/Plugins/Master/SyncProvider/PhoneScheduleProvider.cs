@@ -368,6 +368,10 @@ namespace Evvinor.Plugin.SyncProviderLib
                 #region INSERT
 
                 CalendarItem oldItem = GetCalendarItem(item.Suid, calType);
+                if (oldItem == null)
+                {
+                    return;
+                }
                 Dictionary<string, string> diffDic = null;
                 if (data != null)
                     diffDic = SyncHelper.GetMergeItemSource2Target(data.Schedule.GetDataDictionary(false), oldItem.GetDataDictionary(false));
@@ -536,6 +540,10 @@ namespace Evvinor.Plugin.SyncProviderLib
                     }
 
                     CalendarItem phoneContactItem = GetCalendarItem(item.Suid, scheduleSourceItem.CalendarType);
+                    if (phoneContactItem == null)
+                    {
+                        return FirstSyncDuplicateState.NoDuplicate;
+                    }
                     Dictionary<string, string> diffDic2 = null;
 
                     diffDic2 = SyncHelper.GetMergeItemSource2Target(scheduleSourceItem.GetDataDictionary(true), phoneContactItem.GetDataDictionary(true));
@@ -633,7 +641,7 @@ namespace Evvinor.Plugin.SyncProviderLib
                     {
                         if (fieldname.Equals("DETAIL"))
                         {
-                            SyncHelper.SimpleString(val.ToString()).Replace(" ", "");
+                            val = SyncHelper.SimpleString(val.ToString()).Replace(" ", "");
                         }
                         sb.Append(val);
                     }
@@ -1016,13 +1024,13 @@ namespace Evvinor.Plugin.SyncProviderLib
                                 }
                             }
                         }
-
-                        record = table.LoadNextRecord();
                     }
                     catch (Exception m)
                     {
                         DebugPrint("[exception] Make _exDateList Part" + m.ToString(), SYNC_TYPE.Outlook_Schedule);
                     }
+
+                    record = table.LoadNextRecord();
                 }
             }
         }
@@ -1411,7 +1419,10 @@ namespace Evvinor.Plugin.SyncProviderLib
 
                 connection.Open();
 
-                _sqlBuilder.UpdateData(connection, updatedData.GetAdjustedItem(_dicItemMaxLengthInfo), item.Suid, _dataProvider);
+                if (_sqlBuilder.UpdateData(connection, updatedData.GetAdjustedItem(_dicItemMaxLengthInfo), item.Suid, _dataProvider) == -1)
+                {
+                    ErrorReason = Error_Reason.OTHERERROR;
+                }
 
                 string sQuery = string.Format("SELECT ID FROM {0} where SUID={1}", _mirrorDBTableName, item.Suid);
                 OleDbCommand sCommand = new OleDbCommand(sQuery, connection);
@@ -1579,11 +1590,17 @@ namespace Evvinor.Plugin.SyncProviderLib
                 {
                     if (PhonePrevItemCount + PhoneRealAddedCount >= PhoneMaxItemCount)
                     {
+                        item.IsTombstone = true;
                         return;
                     }
 
                     data.Schedule.SyncAccountName = _sCurrentAccount;
-                    _sqlBuilder.InsertData(connection, ((CalendarItem)updatedData).GetAdjustedItem(_dicItemMaxLengthInfo), _dataProvider, "");
+                    if (_sqlBuilder.InsertData(connection, ((CalendarItem)updatedData).GetAdjustedItem(_dicItemMaxLengthInfo), _dataProvider, "") == -1)
+                    {
+                        item.IsTombstone = true;
+                        ErrorReason = Error_Reason.OTHERERROR;
+                        return;
+                    }
                     string sQuery = string.Format("SELECT MAX(ID) AS ID FROM {0}", _mirrorDBTableName);
                     OleDbCommand sCommand = new OleDbCommand(sQuery, connection);
                     try
@@ -1680,7 +1697,10 @@ namespace Evvinor.Plugin.SyncProviderLib
                     }
                     if (!needInsert)
                     {
-                        _sqlBuilder.UpdateData(connection, ((CalendarItem)updatedData).GetAdjustedItem(_dicItemMaxLengthInfo), item.Suid, _dataProvider);
+                        if (_sqlBuilder.UpdateData(connection, ((CalendarItem)updatedData).GetAdjustedItem(_dicItemMaxLengthInfo), item.Suid, _dataProvider) == -1)
+                        {
+                            ErrorReason = Error_Reason.OTHERERROR;
+                        }
                     }
                     string sQuery = string.Format("SELECT ID FROM {0} where SUID={1}", _mirrorDBTableName, item.Suid);
                     OleDbCommand sCommand = new OleDbCommand(sQuery, connection);
@@ -1788,6 +1808,7 @@ namespace Evvinor.Plugin.SyncProviderLib
             {
                 if (PhonePrevItemCount + PhoneRealAddedCount >= PhoneMaxItemCount)
                 {
+                    item.IsTombstone = true;
                     return;
                 }
 

@@ -154,6 +154,7 @@ namespace Evvinor.Plugin.SyncProviderLib.SQLBuilder
         {
             for (int i = 0; i < Fields.Count; i++)
             {
+                int count = CalendarTable_Fields_Type_Value.Count;
                 foreach (KeyValuePair<string, string> CalendarTable_pair in CalendarTable_Dic)
                 {
                     if (CalendarTable_pair.Key == Fields[i])
@@ -178,6 +179,11 @@ namespace Evvinor.Plugin.SyncProviderLib.SQLBuilder
                         break;
                     }
 
+                }
+                // a field the schema does not type keeps its text, so the values stay paired with their fields
+                if (CalendarTable_Fields_Type_Value.Count == count)
+                {
+                    CalendarTable_Fields_Type_Value.Add(Values[i]);
                 }
             }
 
@@ -1234,10 +1240,14 @@ namespace Evvinor.Plugin.SyncProviderLib.SQLBuilder
                 {
                     if (SuportCreateTime)
                     {
-                        strQueryInsert += ",CREATE_DATE=";
+                        strQueryInsert += item.Content != null ? ",CREATE_DATE=" : "CREATE_DATE=";
                         strQueryInsert += "'" + MakeInsertableString(item.CreateDate) + "'";
                     }
                 }
+            }
+            if (!strQueryInsert.EndsWith("'"))
+            {
+                return 0; // nothing to set
             }
             long suid;
             long.TryParse(Uri, out suid);
