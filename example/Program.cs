@@ -20,7 +20,7 @@ namespace SyncExample
         {
             if (args.Length < 2)
             {
-                Console.WriteLine("usage: SyncExample <memo|calendar|task|contact|contact-groups|music|photo|video|podcast|ebook|ringtone|wincontacts|wab> <workdir> [--memdb] [--memdbex] [--range yyyy-MM-dd yyyy-MM-dd] [--backup]");
+                Console.WriteLine("usage: SyncExample <memo|calendar|task|contact|contact-groups|music|photo|video|podcast|ebook|ringtone|wincontacts|wab> <workdir> [--memdb] [--memdbex] [--range yyyy-MM-dd yyyy-MM-dd] [--backup] [--folder <wab folder>]");
                 Console.WriteLine("       SyncExample <google|yahoo> <workdir> <account> <password> [--memdb]");
                 Console.WriteLine("       SyncExample login <GOOGLE|YAHOO> <account> <password>");
                 Console.WriteLine("       SyncExample crypt <text>");

@@ -35,8 +35,10 @@ namespace SyncExample
             }
             else
             {
+                // --folder <name>: the user chose to sync that folder only
+                int folder = Array.IndexOf(args, "--folder");
                 pc = new WindowsAddressProvider(SYNC_DATASTORE.SYNC_DATASTORE_PHONEBOOK, pcFiles.ReplicaId, pcFiles.Folder,
-                    pcFiles.Knowledge, pcFiles.Metadata, pcFiles.TickCount, connection, true, false, false, "");
+                    pcFiles.Knowledge, pcFiles.Metadata, pcFiles.TickCount, connection, folder < 0, false, folder >= 0, folder < 0 ? "" : args[folder + 1]);
             }
             PhoneProvider phone = new PhoneContactProvider(SYNC_DATASTORE.SYNC_DATASTORE_PHONEBOOK, phoneFiles.ReplicaId,
                 phoneFiles.Folder, phoneFiles.Knowledge, phoneFiles.Metadata, phoneFiles.TickCount, connection, onPhoneAnswer, "");

@@ -200,7 +200,7 @@ namespace Evvinor.Plugin.SyncProviderLib
 
             Folders folders = nktWab.RootFolder.Folders;
 
-            for (int ifolder = 1; ifolder <= folderList.Count; ifolder++)
+            foreach (int ifolder in folderList.Keys)
             {
                 Folder folder = folders[ifolder];
 

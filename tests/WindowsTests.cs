@@ -175,7 +175,8 @@ namespace SyncProviderLib.Tests
         [Fact]
         public void Wab_SyncsOnlyTheSelectedFolder()
         {
-            WriteWab(new[] { "Main Identity's Contacts", "Ola Berg 010-4100-0001" }, new[] { "Friends", "Kari Nord 010-4100-0002" });
+            // a directory service between the folders does not hide the chosen folder
+            WriteWab(new[] { "Main Identity's Contacts", "Ola Berg 010-4100-0001" }, new[] { "Active Directory" }, new[] { "Friends", "Kari Nord 010-4100-0002" });
             PhoneAdd("Tom", "Hale", "010-4100-0003");
 
             Sync(true, "Friends");

@@ -758,7 +758,7 @@ namespace Evvinor.Plugin.SyncProviderLib
             string convName = GetValideCategoryName(item.GroupName);
             item.GroupName = convName = GetValidGroupName(convName, item.RecordID);
 
-            _xmlActionBody = string.Format("<category><name>{0}</name></category>", convName);
+            _xmlActionBody = string.Format("<category><name>{0}</name></category>", System.Security.SecurityElement.Escape(convName));
             return true;
         }
 
