@@ -245,7 +245,7 @@ namespace Evvinor.Plugin.SyncProviderLib
                 }
                 catch (CustomAPILoadingException ecs)
                 {
-                    throw new CustomAPILoadingException(ecs.Message.ToString());
+                    throw new CustomAPILoadingException(ecs.Message);
                 }
                 catch (Exception ee)
                 {
@@ -1356,32 +1356,32 @@ namespace Evvinor.Plugin.SyncProviderLib
 
         protected bool GetScheduleMaxLengthInfo()
         {
-            string sBoomyCategory = "Schedule";
+            string sSubCategory = "Schedule";
             if (_deviceProfile.CheckItem(589861))
             {
-                sBoomyCategory = "Schedule";
+                sSubCategory = "Schedule";
             }
             else if (_deviceProfile.CheckItem(589865))
             {
-                sBoomyCategory = "Appointment";
+                sSubCategory = "Appointment";
             }
 
             DataFieldInfo dataFieldInfo = null;
 
-            dataFieldInfo = _deviceProfile.GetFieldInfo((int)PROFILECATEGORY_SCHEDULE.SCHEDULE_EVENT_SUBJECT_MAXLIMIT, sBoomyCategory);
+            dataFieldInfo = _deviceProfile.GetFieldInfo((int)PROFILECATEGORY_SCHEDULE.SCHEDULE_EVENT_SUBJECT_MAXLIMIT, sSubCategory);
             if (dataFieldInfo != null)
             {
                 _dicItemMaxLengthInfo.Add((int)PROFILECATEGORY_SCHEDULE.SCHEDULE_EVENT_SUBJECT_MAXLIMIT, dataFieldInfo);
                 _isSupportSubjectField = true;
             }
 
-            dataFieldInfo = _deviceProfile.GetFieldInfo((int)PROFILECATEGORY_SCHEDULE.SCHEDULE_EVENT_LOCATION_MAXLIMIT, sBoomyCategory);
+            dataFieldInfo = _deviceProfile.GetFieldInfo((int)PROFILECATEGORY_SCHEDULE.SCHEDULE_EVENT_LOCATION_MAXLIMIT, sSubCategory);
             if (dataFieldInfo != null)
             {
                 _dicItemMaxLengthInfo.Add((int)PROFILECATEGORY_SCHEDULE.SCHEDULE_EVENT_LOCATION_MAXLIMIT, dataFieldInfo);
             }
 
-            dataFieldInfo = _deviceProfile.GetFieldInfo((int)PROFILECATEGORY_SCHEDULE.SCHEDULE_EVENT_NOTE_MAXLIMIT, sBoomyCategory);
+            dataFieldInfo = _deviceProfile.GetFieldInfo((int)PROFILECATEGORY_SCHEDULE.SCHEDULE_EVENT_NOTE_MAXLIMIT, sSubCategory);
             if (dataFieldInfo != null)
             {
                 _dicItemMaxLengthInfo.Add((int)PROFILECATEGORY_SCHEDULE.SCHEDULE_EVENT_NOTE_MAXLIMIT, dataFieldInfo);
@@ -1469,11 +1469,11 @@ namespace Evvinor.Plugin.SyncProviderLib
 
         private void GetMemoMaxLength()
         {
-            string sBoomyCategory = "Memo";
+            string sSubCategory = "Memo";
             int iCodePage = 0;
             int iDetailMaxlength = 0;
 
-            DataFieldInfo dataFieldInfo = _deviceProfile.GetFieldInfo((int)PROFILECATEGORY_MEMO.MEMO_DETAIL_MAXLIMT, sBoomyCategory);
+            DataFieldInfo dataFieldInfo = _deviceProfile.GetFieldInfo((int)PROFILECATEGORY_MEMO.MEMO_DETAIL_MAXLIMT, sSubCategory);
             if (dataFieldInfo != null)
             {
                 iDetailMaxlength = dataFieldInfo.maxLength;

@@ -63,8 +63,8 @@ namespace Evvinor.Plugin.SyncProviderLib
 
                 // Now setup the sync agent an start sync
                 syncAgent = new SyncOrchestrator();
-                syncAgent.LocalProvider = (SyncProvider)localProvider;
-                syncAgent.RemoteProvider = (SyncProvider)remoteProvider;
+                syncAgent.LocalProvider = localProvider;
+                syncAgent.RemoteProvider = remoteProvider;
                 syncAgent.Direction = SyncDirectionOrder.Upload;
 
                 // register for the SessionProgress event

@@ -712,7 +712,7 @@ namespace Evvinor.Plugin.SyncProviderLib
 				System.Diagnostics.StackTrace stackTrack = new System.Diagnostics.StackTrace(true);
 				System.Diagnostics.StackFrame stackframe = stackTrack.GetFrame(2);  //상위 콜 스택 정보 접근
 				int lineno = stackframe.GetFileLineNumber();
-				string funcName = stackframe.GetMethod().Name.ToString();
+				string funcName = stackframe.GetMethod().Name;
 				//스택 프레임 접근
 				string FileName = GetFileName(stackframe.GetFileName());
 				EvvinorLogger.Log("[SYNC_" + type.ToString() + "] " + string.Format("<{0} / {1} / {2}> ", FileName, funcName, lineno) + msg);     //긴 파일의 경우 라인 정보가 필요한 예제
