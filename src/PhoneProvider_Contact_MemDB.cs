@@ -37,7 +37,7 @@ namespace Evvinor.Plugin.SyncProviderLib
             if (getParent()._groupList == null)
                 getParent()._groupList = new Dictionary<int, PhoneBookGroupItem_Custom>();
 
-            MemDBTable table = (MemDBTable)getProvider().GetMemDBTable(getTableName(SYNC_TABLES.PHONEBOOK_GROUP));
+            MemDBTable table = getProvider().GetMemDBTable(getTableName(SYNC_TABLES.PHONEBOOK_GROUP));
             MemDBRecord rs = table.LoadFirstRecord();
 
             while (rs != null) {
@@ -76,7 +76,7 @@ namespace Evvinor.Plugin.SyncProviderLib
                 return;
             // don't need to compare and get the info of group member relation.
             // just collect the relation table.
-            MemDBTable table = (MemDBTable)getProvider().GetMemDBTable(getTableName(SYNC_TABLES.PHONEBOOK_MAP));
+            MemDBTable table = getProvider().GetMemDBTable(getTableName(SYNC_TABLES.PHONEBOOK_MAP));
             if (table == null)
                 return;
             MemDBRecord record = table.LoadFirstRecord();
@@ -113,7 +113,7 @@ namespace Evvinor.Plugin.SyncProviderLib
         public override object LoadChangeData_forGroup(ItemMetadata item, uint suid) {
             if (!_supportGroup)
                 return null;
-            MemDBTable table = (MemDBTable)getProvider().GetMemDBTable(getTableName(SYNC_TABLES.PHONEBOOK_GROUP));
+            MemDBTable table = getProvider().GetMemDBTable(getTableName(SYNC_TABLES.PHONEBOOK_GROUP));
             if (table == null)
                 return null;
             MemDBRecord record = table.GetRecordBySuid(suid);
@@ -165,7 +165,7 @@ namespace Evvinor.Plugin.SyncProviderLib
                 if (orgGroup!=null)
                     result = dstData.RecordID = orgGroup.RecordID;
                 else {
-                    MemDBTable table = (MemDBTable)getProvider().GetMemDBTable(getTableName(SYNC_TABLES.PHONEBOOK_GROUP));
+                    MemDBTable table = getProvider().GetMemDBTable(getTableName(SYNC_TABLES.PHONEBOOK_GROUP));
                     if (table == null)
                         return;
                     MemDBRecord record = table.GetRecordBySuid((uint)suid);
@@ -206,7 +206,7 @@ namespace Evvinor.Plugin.SyncProviderLib
             if (orgGroup!=null)
                 result = orgGroup.RecordID;
             else {
-                MemDBTable table = (MemDBTable)getProvider().GetMemDBTable(getTableName(SYNC_TABLES.PHONEBOOK_GROUP));
+                MemDBTable table = getProvider().GetMemDBTable(getTableName(SYNC_TABLES.PHONEBOOK_GROUP));
                 if (table == null)
                     return;
                 MemDBRecord record = table.GetRecordBySuid(suid);
@@ -228,7 +228,7 @@ namespace Evvinor.Plugin.SyncProviderLib
         public override void initGroupMemebers() {
             if (!_supportGroup)
                 return;
-            MemDBTable table = (MemDBTable)getProvider().GetMemDBTable(getTableName(SYNC_TABLES.PHONEBOOK_MAP));
+            MemDBTable table = getProvider().GetMemDBTable(getTableName(SYNC_TABLES.PHONEBOOK_MAP));
             if (table == null)
                 return;
             table.DeleteTable();
@@ -259,7 +259,7 @@ namespace Evvinor.Plugin.SyncProviderLib
             List<string> deleteReadOnlySUIDs = null; // API DB structure is far from perfect in getting deleted groups
 
             // Find new, updated, or possibly deleted items. 
-            MemDBTable table = (MemDBTable)getProvider().GetMemDBTable(getTableName(SYNC_TABLES.PHONEBOOK));
+            MemDBTable table = getProvider().GetMemDBTable(getTableName(SYNC_TABLES.PHONEBOOK));
 
             MemDBRecord rs = table.LoadFirstRecord();
 
@@ -368,10 +368,10 @@ namespace Evvinor.Plugin.SyncProviderLib
 
             if(_supportGroup)
             {
-                object tmp = getParent().FindGroupList(phitem.RecordID);
-                if (tmp != null)
+                object groups = getParent().FindGroupList(phitem.RecordID);
+                if (groups != null)
                 {
-                    List<PhoneBookGroupItem> newGroup = tmp as List<PhoneBookGroupItem>;
+                    List<PhoneBookGroupItem> newGroup = groups as List<PhoneBookGroupItem>;
                     if (phitem.Groups == null)
                         phitem.Groups = new List<PhoneBookGroupItem>();
                     phitem.Groups = newGroup;
@@ -400,7 +400,7 @@ namespace Evvinor.Plugin.SyncProviderLib
         private bool checkCondition(MemDBRecord record, ref List<string> deletedID) {
             // check history sync
             if (_supportSyncHistory && !_firstSyncHistory) {
-                if (record.GetField("SYNC_MODIFIED_TYPE") != null && record.GetField("SYNC_MODIFIED_TYPE").ToString() != "-1" && record.GetField("SYNC_MODIFIED_TYPE").ToString() != "0") {
+                if (record.GetField("SYNC_MODIFIED_TYPE") != null && record.GetField("SYNC_MODIFIED_TYPE").ToString() != "-1" && record.GetField("SYNC_MODIFIED_TYPE").ToString() != ((int)ITEM_MODIFY_TYPE.UNCHANGE).ToString()) {
                     if (deletedID == null)
                         deletedID = new List<string>();
                     deletedID.Add(record.GetField("SUID").ToString());
@@ -441,8 +441,7 @@ namespace Evvinor.Plugin.SyncProviderLib
                 return string.Empty;
         }
         public string GetEmailAddress(MemDBRecord record){
-            string str = record.GetField("EMAIL_ADDR_0")==null? string.Empty : record.GetField("EMAIL_ADDR_0").ToString();
-            return str;
+            return record.GetField("EMAIL_ADDR_0")==null? string.Empty : record.GetField("EMAIL_ADDR_0").ToString();
         }
 
         public override object LoadChangeData_forContact(ItemMetadata item, uint suid)
@@ -450,7 +449,7 @@ namespace Evvinor.Plugin.SyncProviderLib
             ItemContactMetadata current = item as ItemContactMetadata;
             if (current == null)
                 return null;
-            MemDBTable table = (MemDBTable)getProvider().GetMemDBTable(getTableName(SYNC_TABLES.PHONEBOOK));
+            MemDBTable table = getProvider().GetMemDBTable(getTableName(SYNC_TABLES.PHONEBOOK));
             if (table == null)
                 return null;
             MemDBRecord record = table.GetRecordBySuid(suid);
@@ -462,10 +461,10 @@ namespace Evvinor.Plugin.SyncProviderLib
             // Set the group info.
             if (_supportGroup)
             {
-                object tmp = getParent().FindGroupList(newData.RecordID);
-                if (tmp != null)
+                object groups = getParent().FindGroupList(newData.RecordID);
+                if (groups != null)
                 {
-                    List<PhoneBookGroupItem> newGroup = tmp as List<PhoneBookGroupItem>;
+                    List<PhoneBookGroupItem> newGroup = groups as List<PhoneBookGroupItem>;
                     if (newData.Groups == null)
                         newData.Groups = new List<PhoneBookGroupItem>();
                     newData.Groups = newGroup;
@@ -484,7 +483,7 @@ namespace Evvinor.Plugin.SyncProviderLib
             if (!uint.TryParse(item.Suid, out suid))
                 return;
 
-            MemDBTable table = (MemDBTable)getProvider().GetMemDBTable(getTableName(SYNC_TABLES.PHONEBOOK));
+            MemDBTable table = getProvider().GetMemDBTable(getTableName(SYNC_TABLES.PHONEBOOK));
             if (table == null)
                 return;
             MemDBRecord record = table.GetRecordBySuid(suid);
@@ -515,7 +514,7 @@ namespace Evvinor.Plugin.SyncProviderLib
             if (dstData == null)
                 return;
 
-            MemDBTable table = (MemDBTable)getProvider().GetMemDBTable(getTableName(SYNC_TABLES.PHONEBOOK));
+            MemDBTable table = getProvider().GetMemDBTable(getTableName(SYNC_TABLES.PHONEBOOK));
             if (table == null)
                 return;
 
@@ -605,7 +604,7 @@ namespace Evvinor.Plugin.SyncProviderLib
             if (!uint.TryParse(item.Suid, out suid))
                 return;
 
-            MemDBTable table = (MemDBTable)getProvider().GetMemDBTable(getTableName(SYNC_TABLES.PHONEBOOK));
+            MemDBTable table = getProvider().GetMemDBTable(getTableName(SYNC_TABLES.PHONEBOOK));
             if (table == null)
                 return;
 
@@ -627,8 +626,8 @@ namespace Evvinor.Plugin.SyncProviderLib
                     return;
                 
             } else {
-                string tmp = record.GetField("SYNC_MODIFIED_TYPE")==null ? "" : record.GetField("SYNC_MODIFIED_TYPE").ToString();
-                if (tmp == "2")            
+                string syncModifiedType = record.GetField("SYNC_MODIFIED_TYPE")==null ? "" : record.GetField("SYNC_MODIFIED_TYPE").ToString();
+                if (syncModifiedType == ((int)ITEM_MODIFY_TYPE.REMOVED).ToString())            
                     return;
                 
                 result = (int)record.LUID;
