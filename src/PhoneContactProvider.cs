@@ -519,10 +519,10 @@ namespace Evvinor.Plugin.SyncProviderLib
 
         private string GetItemUri(MemDBRecord record)
         {
-            string firstName = record.GetField("LAST_NAME") == null ? string.Empty : record.GetField("LAST_NAME").ToString();
-            string lastName = record.GetField("FIRST_NAME") == null ? string.Empty : record.GetField("FIRST_NAME").ToString();
+            string lastName = record.GetField("LAST_NAME") == null ? string.Empty : record.GetField("LAST_NAME").ToString();
+            string firstName = record.GetField("FIRST_NAME") == null ? string.Empty : record.GetField("FIRST_NAME").ToString();
 
-            return firstName + lastName;
+            return lastName + firstName;
         }
 
         private string GetItemUri(OleDbDataReader reader)
@@ -574,9 +574,7 @@ namespace Evvinor.Plugin.SyncProviderLib
 
         private string GetEmailAddress(MemDBRecord record)
         {
-            string email_add0 = record.GetField("EMAIL_ADDR_0") == null ? string.Empty : record.GetField("EMAIL_ADDR_0").ToString();
-
-            return email_add0;
+            return record.GetField("EMAIL_ADDR_0") == null ? string.Empty : record.GetField("EMAIL_ADDR_0").ToString();
         }
 
         public override object LoadChangeData(LoadChangeContext context)

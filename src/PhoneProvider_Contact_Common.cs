@@ -176,8 +176,8 @@ namespace Evvinor.Plugin.SyncProviderLib
         // define function prototype.
         protected void callProgressEvent(int current, int total, int seq)
         {
-            ProgressEventArgs ree = new ProgressEventArgs(current, total, seq);
-            _parent.CallFindLocalChangeEvent(ree);
+            ProgressEventArgs args = new ProgressEventArgs(current, total, seq);
+            _parent.CallFindLocalChangeEvent(args);
         }
 
         protected void DebugPrint(string msg)
