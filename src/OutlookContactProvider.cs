@@ -57,12 +57,12 @@ namespace Evvinor.Plugin.SyncProviderLib
                 SetLastProcessMethodInfo("FailToLoadFolder");
                 throw new CustomOutlookException(e.Message);
             }
-            Evvinor.Interface.Device.IDeviceInfo devive = null;
+            Evvinor.Interface.Device.IDeviceInfo device = null;
             if (connection != null)
             {
-                devive = ((Evvinor.Interface.Device.IDeviceConnectionInfo)connection).Parent;
+                device = ((Evvinor.Interface.Device.IDeviceConnectionInfo)connection).Parent;
             }
-            _pbProfile = new PhonebookProfile(_deviceProfile, null, SIMType.GSM, _deviceProfileForDevice, devive);
+            _pbProfile = new PhonebookProfile(_deviceProfile, null, SIMType.GSM, _deviceProfileForDevice, device);
 
             if (_deviceProfile == null)
             {
@@ -147,8 +147,8 @@ namespace Evvinor.Plugin.SyncProviderLib
                         // start normal sync from scratch. 
                         // And skipping Redemption method can be set to registry.
 
-                        string skipRedemptionVal = RegistryManager.Root;
-                        Registry.SetValue(skipRedemptionVal, "skipredemption", 1);
+                        string registryRoot = RegistryManager.Root;
+                        Registry.SetValue(registryRoot, "skipredemption", 1);
                         metadataStore.Data.Clear();
                         FindLocalChangesNormal(iSequence);
                         Trace.WriteLine("[REDEMPTION] IsRedemption " + false.ToString() + " Outlook Error is occured, and skipredemption(Registry)  is set to non-zero");
@@ -674,7 +674,7 @@ namespace Evvinor.Plugin.SyncProviderLib
                         foreach (string sCategory in sCategories)
                         {
                             string sCategoryForSAP = sCategory.TrimStart(' ');
-                            PhoneBookGroupItem groupItem = ConvertTargetGroup2Evvinor(GetCetegoryByName(sCategoryForSAP));
+                            PhoneBookGroupItem groupItem = ConvertTargetGroup2Evvinor(GetCategoryByName(sCategoryForSAP));
                             if (groupItem != null)
                             {
                                 PbItem.Groups.Add(groupItem);
@@ -1183,7 +1183,6 @@ namespace Evvinor.Plugin.SyncProviderLib
                 {
                     PbItem.Memo = strMemo;
                 }
-                DateTime dt2 = c.LastModificationTime;
                 PbItem.LastModificationTime = c.LastModificationTime;
                 PbItem = _pbProfile.ConvertValidTargetItem(PbItem);
                 SetLastProcessMethodInfo("End : GetPhonebookItem");
@@ -2657,7 +2656,7 @@ namespace Evvinor.Plugin.SyncProviderLib
 
         private void GetUsedCategoryInfoFromFolder(outlook.MAPIFolder folder, Dictionary<string, PhoneBookGroupItem_Custom> dicGroupInfo, bool bUseRedemption)
         {
-            object objcts = null;
+            object categoryNames = null;
             if (bUseRedemption)
             {
                 if (_rc == null)
@@ -2668,19 +2667,19 @@ namespace Evvinor.Plugin.SyncProviderLib
                 {
                     _rc.SetFolderItem(folder.Items);
                 }
-                objcts = _rc.GetAllCategoryName();
+                categoryNames = _rc.GetAllCategoryName();
             }
             else
             {
-                objcts = GetAllCategoriesName(folder);
+                categoryNames = GetAllCategoriesName(folder);
             }
 
-            List<String> catIDList = objcts as List<String>;
-            if (catIDList == null)
+            List<String> categoryNameList = categoryNames as List<String>;
+            if (categoryNameList == null)
                 return;
-            foreach (string categoryid in catIDList)
+            foreach (string categoryName in categoryNameList)
             {
-                outlook.Category cat = GetCetegoryByName(categoryid);
+                outlook.Category cat = GetCategoryByName(categoryName);
                 if (cat != null)
                 {
                     if (!dicGroupInfo.ContainsKey(cat.CategoryID))
@@ -2694,7 +2693,7 @@ namespace Evvinor.Plugin.SyncProviderLib
             }
         }
 
-        public outlook.Category GetCetegoryByName(string sName)
+        public outlook.Category GetCategoryByName(string sName)
         {
             foreach (outlook.Category category in _helper.GetNS().Categories)
             {

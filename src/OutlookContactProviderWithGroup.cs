@@ -269,7 +269,7 @@ namespace Evvinor.Plugin.SyncProviderLib
                             PBGroupItem.GroupName = PBGroupItem.DisplayGroupName;
                         }
 
-                        newItem = GetCetegoryByName(PBGroupItem.GroupName);
+                        newItem = GetCategoryByName(PBGroupItem.GroupName);
 
                         if (newItem == null)
                             newItem = InsertCategoryInfo(PBGroupItem.GroupName);
@@ -337,30 +337,30 @@ namespace Evvinor.Plugin.SyncProviderLib
         private FirstSyncDuplicateState CheckDuplicateForGroup(ref ItemMetadata item, object sourceItem, out object targetItem)
         {
             SetLastProcessMethodInfo("Begin : CheckDuplicateForGroup");
-            ItemGroupMetadata d = item as ItemGroupMetadata;
+            ItemGroupMetadata groupMetadata = item as ItemGroupMetadata;
             targetItem = null;
 
             // error
-            if (d == null)
+            if (groupMetadata == null)
                 return FirstSyncDuplicateState.NoDuplicate;
 
-            if (metadataStore.Has(d.ItemId))
+            if (metadataStore.Has(groupMetadata.ItemId))
                 return FirstSyncDuplicateState.NoDuplicate;
 
             ItemMetadata duplicateItem;
-            if (d.Uri.Length > 0 && metadataStore.TryGetDuplicateItem(d.Uri, out duplicateItem))
+            if (groupMetadata.Uri.Length > 0 && metadataStore.TryGetDuplicateItem(groupMetadata.Uri, out duplicateItem))
             {
                 if (duplicateItem == null || !(duplicateItem is ItemGroupMetadata))
                     return FirstSyncDuplicateState.NoDuplicate;
                 Outlook.Category newItem = FindCategoryInfo(duplicateItem.Suid);
                 if (newItem != null)
                     ((ItemGroupMetadata)duplicateItem).ItemOldData = ConvertTargetGroup2Evvinor(newItem);
-                d.Suid = duplicateItem.Suid;
-                d.MappedItem = true;
-                d.ItemOldData = ((ItemGroupMetadata)duplicateItem).ItemOldData;
-                metadataStore.ChangeItemInfo(duplicateItem, d);
+                groupMetadata.Suid = duplicateItem.Suid;
+                groupMetadata.MappedItem = true;
+                groupMetadata.ItemOldData = ((ItemGroupMetadata)duplicateItem).ItemOldData;
+                metadataStore.ChangeItemInfo(duplicateItem, groupMetadata);
                 AddedCount++;
-                DebugPrint(string.Format("Merged {0} {1} {2} {3}", d.ItemId.ToString(), d.Suid, d.ChangeVersion.ToString(), d.Uri), SYNC_TYPE.Outlook_Contact);
+                DebugPrint(string.Format("Merged {0} {1} {2} {3}", groupMetadata.ItemId.ToString(), groupMetadata.Suid, groupMetadata.ChangeVersion.ToString(), groupMetadata.Uri), SYNC_TYPE.Outlook_Contact);
                 return FirstSyncDuplicateState.TotallySame;
             }
 
