@@ -229,15 +229,15 @@ namespace Evvinor.Plugin.SyncProviderLib
                 }
 
             }
-            catch (Exception e11)
+            catch (Exception ex)
             {
-                DebugLog(e11.ToString());
+                DebugLog(ex.ToString());
                 
-                if (e11.ToString().Contains("502"))
+                if (ex.ToString().Contains("502"))
                 {
                     ErrorReason = Error_Reason.NETWORKERROR;                    
                 }
-                else if (e11.ToString().Contains("50") || e11.ToString().Contains("202") || e11.ToString().Contains("Server internal error"))
+                else if (ex.ToString().Contains("50") || ex.ToString().Contains("202") || ex.ToString().Contains("Server internal error"))
                 {
                     ErrorReason = Error_Reason.SERVERERROR;
                 }
@@ -246,7 +246,7 @@ namespace Evvinor.Plugin.SyncProviderLib
                     ErrorReason = Error_Reason.OTHERERROR;
                 }
 
-                throw new Exception(e11.ToString());
+                throw new Exception(ex.ToString());
             }
 
             //삭제된 항목이 있는지 체크하자..
@@ -345,9 +345,9 @@ namespace Evvinor.Plugin.SyncProviderLib
                     }
                 }
             }
-            catch (Exception e11)
+            catch (Exception ex)
             {
-                DebugLog(e11.ToString());
+                DebugLog(ex.ToString());
                 throw new Exception(Evvinor.Locale.Resources.Res.MSG_WebSyncLoginConnectFailRetry);
             }
 
@@ -360,21 +360,21 @@ namespace Evvinor.Plugin.SyncProviderLib
         private void FindLocalChangesManualMerge(int iSequence)
         {
             SetLastProcessMethodInfo("Begin : FindLocalChangesManualMerge");
-            ulong final_tickCount = (ulong)_tickCount;
-            bool dup = false;
+            ulong final_tickCount = _tickCount;
+            bool found = false;
             ItemMetadata item = null;
 
             foreach (string firstCustomSyncSuid in lstFirstCustomSyncSuid)
             {
-                dup = metadataStore.TryGetItem(firstCustomSyncSuid, out item);
-                if (dup)
+                found = metadataStore.TryGetItem(firstCustomSyncSuid, out item);
+                if (found)
                 {
-                    Contact googleConatact = FindContact(firstCustomSyncSuid);
+                    Contact googleContact = FindContact(firstCustomSyncSuid);
 
-                    if (googleConatact != null && googleConatact.ContactEntry != null)
+                    if (googleContact != null && googleContact.ContactEntry != null)
                     {
                         item.ChangeVersion = new SyncVersion(0, final_tickCount);
-                        item.LastWriteTimeUtc = googleConatact.ContactEntry.Updated;
+                        item.LastWriteTimeUtc = googleContact.ContactEntry.Updated;
 
                         metadataStore.SetItemInfo(item);
                     }
@@ -449,11 +449,11 @@ namespace Evvinor.Plugin.SyncProviderLib
             if (saveAction == SaveChangeAction.UpdateVersionAndMergeData)
             {
                 Contact googleContact = FindContact(item.Suid);
-                PhonebookItem item2 = loadChangeData.Contact;
+                PhonebookItem contactItem = loadChangeData.Contact;
                 
-                if (googleContact != null && item2 != null)
+                if (googleContact != null && contactItem != null)
                 {
-                    Contact modify = this.modifyContact(item.Suid, item2);
+                    Contact modify = this.modifyContact(item.Suid, contactItem);
 
                     if (modify == null)
                     {
@@ -477,7 +477,7 @@ namespace Evvinor.Plugin.SyncProviderLib
                 DebugLog("Applying changes..");
                 item.IsTombstone = false;
 
-                PhonebookItem item2 = loadChangeData.Contact;
+                PhonebookItem contactItem = loadChangeData.Contact;
 
                 //Google Phonebook 에는 이전에 사용한 UID가 전혀 필요없다. 무조건 NEW이다. UPDATE의 경우도 SELF를 고유한 UID값으로 사용하고 있다. Assign하지 말자..
 
@@ -486,12 +486,12 @@ namespace Evvinor.Plugin.SyncProviderLib
                 if(modify == null)
                 {
 
-                    modify = insertContact(item2);
+                    modify = insertContact(contactItem);
                     AddedCount++;
                 }
                 else
                 {
-                    modify = this.modifyContact(item.Suid, item2);
+                    modify = this.modifyContact(item.Suid, contactItem);
                     UpdatedCount++;
                 }
                 if (modify == null)
@@ -542,12 +542,12 @@ namespace Evvinor.Plugin.SyncProviderLib
                 DebugLog("Applying changes..");
                 item.IsTombstone = false;
 
-                PhoneBookGroupItem item2 = loadChangeData.ItemData as PhoneBookGroupItem;
+                PhoneBookGroupItem groupItem = loadChangeData.ItemData as PhoneBookGroupItem;
 
                 Google.Contacts.Group modify = FindGroup(item.Suid);
                 if (modify == null)
                 {
-                    if (string.IsNullOrEmpty(item2.GroupName.Trim()))
+                    if (string.IsNullOrEmpty(groupItem.GroupName.Trim()))
                     {
                         AddedCount++;
                         DebugLog("Group Name is Empty(or Space)->Skipped.:");
@@ -555,12 +555,12 @@ namespace Evvinor.Plugin.SyncProviderLib
                         return;
                     }
 
-                    modify = insertGroup(item2);
+                    modify = insertGroup(groupItem);
                     AddedCount++;
                 }
                 else
                 {
-                    modify = this.modifyGroup(item.Suid, item2);
+                    modify = this.modifyGroup(item.Suid, groupItem);
                     UpdatedCount++;
                 }
                 if (modify == null)
@@ -625,9 +625,9 @@ namespace Evvinor.Plugin.SyncProviderLib
                             }
                         }
                     }
-                    catch (Exception e3)
+                    catch (Exception ex)
                     {
-                        DebugLog(e3.ToString());
+                        DebugLog(ex.ToString());
                     }
                 }
 
@@ -894,8 +894,7 @@ namespace Evvinor.Plugin.SyncProviderLib
             if (group.GroupEntry == null) return string.Empty;
             if (string.IsNullOrEmpty(group.SystemGroup) == false)
             {
-                string groupName = group.SystemGroup;
-                return groupName;
+                return group.SystemGroup;
             }
 
             return string.Empty;
@@ -1379,17 +1378,17 @@ namespace Evvinor.Plugin.SyncProviderLib
             }
 
             // BirthDay - EvnetDate
-            ExtensionCollection<Google.GData.Contacts.Event> evBirthDayList = entry.Events;
+            ExtensionCollection<Google.GData.Contacts.Event> events = entry.Events;
             // Anniversary
-            foreach (Google.GData.Contacts.Event BirthDay in evBirthDayList)
+            foreach (Google.GData.Contacts.Event contactEvent in events)
             {
-                if (BirthDay.Relation == "anniversary")
+                if (contactEvent.Relation == "anniversary")
                 {
-                    if ((BirthDay.When.StartTime).Year < 4501)
+                    if ((contactEvent.When.StartTime).Year < 4501)
                     {
-                        item.Anniversary = BirthDay.When.StartTime;
+                        item.Anniversary = contactEvent.When.StartTime;
                         item.AnniversaryType = 0;
-                        if (BirthDay.Relation == "anniversary")
+                        if (contactEvent.Relation == "anniversary")
                         {
                             break;
                         }
@@ -1398,48 +1397,48 @@ namespace Evvinor.Plugin.SyncProviderLib
             }
 
             // EventList
-            foreach (Google.GData.Contacts.Event Evinstance in evBirthDayList)
+            foreach (Google.GData.Contacts.Event Evinstance in events)
             {
                 if ((Evinstance.When.StartTime).Year < 4501)
                 {
-                    EventDay item2 = new EventDay();
-                    item2.Date = Evinstance.When.StartTime;
-                    item2.DateType = 0;
+                    EventDay eventDay = new EventDay();
+                    eventDay.Date = Evinstance.When.StartTime;
+                    eventDay.DateType = 0;
 
                     if (string.IsNullOrEmpty(Evinstance.Label))
                     {
-                        item2.TypeString = Evinstance.Relation;
+                        eventDay.TypeString = Evinstance.Relation;
                     }
                     else
                     {
-                        item2.Type = CommonTypeElement.TYPE.CUSTOM;
-                        item2.TypeString = customType_TypeValue(Evinstance.Label);
+                        eventDay.Type = CommonTypeElement.TYPE.CUSTOM;
+                        eventDay.TypeString = customType_TypeValue(Evinstance.Label);
                     }
-                    if (item2.TypeString == "anniversary")
+                    if (eventDay.TypeString == "anniversary")
                     {
-                        item.Anniversarys.Add(item2);
-                        if (item2.Date == item.Anniversary)
+                        item.Anniversarys.Add(eventDay);
+                        if (eventDay.Date == item.Anniversary)
                         {
-                            item.Anniversarys.Remove(item2);
+                            item.Anniversarys.Remove(eventDay);
                         }
                     }
                     else
                     {
-                        item.EventList.Add(item2);
+                        item.EventList.Add(eventDay);
                     }
                 }
             }
 
             // Dapartment, CompanyName, Office Location, JobTitle (Organization 10 & Company10), & CompanyName
-            ExtensionCollection<Google.GData.Extensions.Organization> m_Orgarnizations = entry.Organizations;
-            foreach (Google.GData.Extensions.Organization o in m_Orgarnizations)
+            ExtensionCollection<Google.GData.Extensions.Organization> organizations = entry.Organizations;
+            foreach (Google.GData.Extensions.Organization o in organizations)
             {
-                Evvinor.Common.DeviceServiceLib.DeviceDataService.Data.Organization item2 = new Evvinor.Common.DeviceServiceLib.DeviceDataService.Data.Organization();
-                item2.Name = checkNullString(o.Name);
-                item2.Department = checkNullString(o.Department);
-                item2.Position = checkNullString(o.Title);
+                Evvinor.Common.DeviceServiceLib.DeviceDataService.Data.Organization company = new Evvinor.Common.DeviceServiceLib.DeviceDataService.Data.Organization();
+                company.Name = checkNullString(o.Name);
+                company.Department = checkNullString(o.Department);
+                company.Position = checkNullString(o.Title);
 
-                item.CompanyList.Add(item2);
+                item.CompanyList.Add(company);
 
                 if (item.Department.Length == 0) item.Department = checkNullString(o.Department);
                 if (item.CompanyName.Length == 0) item.CompanyName = checkNullString(o.Name);
@@ -1466,8 +1465,8 @@ namespace Evvinor.Plugin.SyncProviderLib
             }
 
             // Hobby
-            ExtensionCollection<Google.GData.Contacts.Hobby> hobbyCllection = entry.Hobbies;
-            foreach (Google.GData.Contacts.Hobby hobby in hobbyCllection)
+            ExtensionCollection<Google.GData.Contacts.Hobby> hobbyCollection = entry.Hobbies;
+            foreach (Google.GData.Contacts.Hobby hobby in hobbyCollection)
             {
                 if (!string.IsNullOrEmpty(hobby.Value))
                 {
@@ -1641,7 +1640,7 @@ namespace Evvinor.Plugin.SyncProviderLib
 
                 // Issue the async request.
                 allDone.Reset();
-                IAsyncResult r = (IAsyncResult)Photorequest.BeginGetResponse(new AsyncCallback(ReadRespCallback), rs);
+                IAsyncResult r = Photorequest.BeginGetResponse(new AsyncCallback(ReadRespCallback), rs);
 
                 // Register a timeout.
                 ThreadPool.RegisterWaitForSingleObject(r.AsyncWaitHandle, new WaitOrTimerCallback(TimeoutCallback), Photorequest, DefaultTimeout, true);
@@ -1654,9 +1653,9 @@ namespace Evvinor.Plugin.SyncProviderLib
                 return File.Exists(foldername) ? foldername : null;
 
             }
-            catch (Exception e11)
+            catch (Exception ex)
             {
-                DebugLog(e11.ToString());
+                DebugLog(ex.ToString());
             }
 
             return null;
@@ -1864,9 +1863,9 @@ namespace Evvinor.Plugin.SyncProviderLib
             {
                 if (googleGroup.GroupEntry != null)
                 {
-                    string fisrtGroupName = validGroupName(phonebookGroup.GroupName, googleGroup.Self);
+                    string validName = validGroupName(phonebookGroup.GroupName, googleGroup.Self);
 
-                    phonebookGroup.GroupName = googleGroup.Title = googleGroup.Content = checkNullString(fisrtGroupName);
+                    phonebookGroup.GroupName = googleGroup.Title = googleGroup.Content = checkNullString(validName);
                 }
             }
             else // system group display name
@@ -2044,7 +2043,7 @@ namespace Evvinor.Plugin.SyncProviderLib
             }
         }
 
-        protected void relation_PhonebookToGoogle(ExtensionCollection<Google.GData.Contacts.Relation> memebers, string type, string value)
+        protected void relation_PhonebookToGoogle(ExtensionCollection<Google.GData.Contacts.Relation> members, string type, string value)
         {
             if (string.IsNullOrEmpty(value)) return;
 
@@ -2052,7 +2051,7 @@ namespace Evvinor.Plugin.SyncProviderLib
             instanceData.Rel = type;
             instanceData.Value = value;
 
-            memebers.Add(instanceData);
+            members.Add(instanceData);
         }
 
         protected void userdefined_PhonebookToGoogle(ExtensionCollection<UserDefinedField> fields, string type, string value)
@@ -2400,8 +2399,8 @@ namespace Evvinor.Plugin.SyncProviderLib
             DateTime errorCheck = phonebookItem.Birthday;
             if (!string.IsNullOrEmpty(errorCheck.ToString()))
             {
-                DateTime errorCheck2 = phonebookItem.Birthday;
-                if (errorCheck2.Year != 1)
+                DateTime birthday = phonebookItem.Birthday;
+                if (birthday.Year != 1)
                 {
                     entry.Birthday = phonebookItem.Birthday.ToString("yyyy-MM-dd");
                 }
@@ -2481,16 +2480,16 @@ namespace Evvinor.Plugin.SyncProviderLib
             ExtensionCollection<Google.GData.Extensions.Organization> companyInfo = entry.Organizations;
             if (companyInfo != null) companyInfo.Clear();
 
-            foreach (Evvinor.Common.DeviceServiceLib.DeviceDataService.Data.Organization CHITEM in phonebookItem.CompanyList)
+            foreach (Evvinor.Common.DeviceServiceLib.DeviceDataService.Data.Organization company in phonebookItem.CompanyList)
             {
-                if ((string.IsNullOrEmpty(CHITEM.Name) &&
-                    string.IsNullOrEmpty(CHITEM.Department) && string.IsNullOrEmpty(CHITEM.Position)) || _addfield == false) break;
+                if ((string.IsNullOrEmpty(company.Name) &&
+                    string.IsNullOrEmpty(company.Department) && string.IsNullOrEmpty(company.Position)) || _addfield == false) break;
 
                 Google.GData.Extensions.Organization Org = new Google.GData.Extensions.Organization();
                 Org.Rel = "http://schemas.google.com/g/2005#work";
-                Org.Name = checkNullString(CHITEM.Name);
-                Org.Department = checkNullString(CHITEM.Department);
-                Org.Title = checkNullString(CHITEM.Position);
+                Org.Name = checkNullString(company.Name);
+                Org.Department = checkNullString(company.Department);
+                Org.Title = checkNullString(company.Position);
                 Org.Location = checkNullString(phonebookItem.OfficeLocation);
                 companyInfo.Add(Org);
             }
@@ -2532,14 +2531,14 @@ namespace Evvinor.Plugin.SyncProviderLib
             }
 
             // Hobby
-            ExtensionCollection<Google.GData.Contacts.Hobby> hobbyCllection = entry.Hobbies;
-            if (hobbyCllection != null) hobbyCllection.Clear();
+            ExtensionCollection<Google.GData.Contacts.Hobby> hobbyCollection = entry.Hobbies;
+            if (hobbyCollection != null) hobbyCollection.Clear();
 
             if (!string.IsNullOrEmpty(phonebookItem.Hobby) && _addfield == true && checkStringLength(phonebookItem.Hobby) != string.Empty)
             {
                 Google.GData.Contacts.Hobby hobby = new Google.GData.Contacts.Hobby();
                 hobby.Value = checkNullString(phonebookItem.Hobby);
-                hobbyCllection.Add(hobby);
+                hobbyCollection.Add(hobby);
             }
 
             //Memo - google call contact memo as content
@@ -2654,8 +2653,8 @@ namespace Evvinor.Plugin.SyncProviderLib
                     DebugLog(string.Format("[Google_Photo] setGooglePhoto file not found!! localpath='{0}'", localPath));
                     localPath = item.ThumbNailPath;
 
-                    FileInfo arteinfo = new FileInfo(item.ThumbNailPath);
-                    if (arteinfo == null || !arteinfo.Exists)
+                    FileInfo thumbnailInfo = new FileInfo(item.ThumbNailPath);
+                    if (thumbnailInfo == null || !thumbnailInfo.Exists)
                     {
                         DebugLog(string.Format("[Google_Photo] setGooglePhoto file not found!! localpath='{0}'", localPath));
                         return null;
@@ -2679,12 +2678,12 @@ namespace Evvinor.Plugin.SyncProviderLib
                 return ("요기에 추가한 정보를 넣어야 된다..!!!!");
                                 
             }
-            catch (Exception e11)
+            catch (Exception ex)
             {                
                 if (fileStream != null && fileStream.CanRead == true)
                     fileStream.Close();
 
-                DebugLog(e11.ToString());
+                DebugLog(ex.ToString());
             }
 
             return null;
@@ -2738,9 +2737,9 @@ namespace Evvinor.Plugin.SyncProviderLib
                     }
                 }              
             }
-            catch (Exception e11)
+            catch (Exception ex)
             {
-                DebugLog(e11.ToString());
+                DebugLog(ex.ToString());
             }
             finally
             {
@@ -2788,9 +2787,9 @@ namespace Evvinor.Plugin.SyncProviderLib
                 metadataStore.SetItemInfo(MetadataUpdate);
 
             }
-            catch (Exception e11)
+            catch (Exception ex)
             {
-                DebugLog(e11.ToString());
+                DebugLog(ex.ToString());
                 return false;
             }
 
@@ -2803,12 +2802,11 @@ namespace Evvinor.Plugin.SyncProviderLib
 
             try
             {
-                Google.Contacts.Group result = request.Retrieve<Google.Contacts.Group>(new Uri(entryID));
-                return result;
+                return request.Retrieve<Google.Contacts.Group>(new Uri(entryID));
             }
-            catch (Exception e11)
+            catch (Exception ex)
             {
-                DebugLog(e11.ToString());
+                DebugLog(ex.ToString());
             }
 
             return null;
@@ -2839,12 +2837,11 @@ namespace Evvinor.Plugin.SyncProviderLib
             {
                 try
                 {
-                    Contact result = request.Retrieve<Contact>(new Uri(entrySelf));
-                    return result;
+                    return request.Retrieve<Contact>(new Uri(entrySelf));
                 }
-                catch (Exception e11)
+                catch (Exception ex)
                 {
-                    DebugLog(e11.ToString());
+                    DebugLog(ex.ToString());
                 }
             }
             
@@ -2865,9 +2862,9 @@ namespace Evvinor.Plugin.SyncProviderLib
                     return item.GroupItem;
                 }
             }
-            catch (Exception e11)
+            catch (Exception ex)
             {
-                DebugLog(e11.ToString());
+                DebugLog(ex.ToString());
             }
 
             return null;
@@ -2887,9 +2884,9 @@ namespace Evvinor.Plugin.SyncProviderLib
                     return item;
                 }
             }
-            catch (Exception e11)
+            catch (Exception ex)
             {
-                DebugLog(e11.ToString());
+                DebugLog(ex.ToString());
             }
 
             return null;
@@ -2921,9 +2918,9 @@ namespace Evvinor.Plugin.SyncProviderLib
                     }
                 }
             }
-            catch (Exception e11)
+            catch (Exception ex)
             {
-                DebugLog(e11.ToString());
+                DebugLog(ex.ToString());
             }
 
             return null;
@@ -2947,9 +2944,9 @@ namespace Evvinor.Plugin.SyncProviderLib
                 }
 
             }
-            catch (Exception e11)
+            catch (Exception ex)
             {
-                DebugLog(e11.ToString());
+                DebugLog(ex.ToString());
             }
 
             return null;
@@ -2972,9 +2969,9 @@ namespace Evvinor.Plugin.SyncProviderLib
                 makePhonbookList();                
                 DebugLog("<===========end group and phonebook list.");
             }
-            catch (Exception e11)
+            catch (Exception ex)
             {
-                DebugLog(e11.ToString());
+                DebugLog(ex.ToString());
             }
 
         }
@@ -3146,9 +3143,9 @@ namespace Evvinor.Plugin.SyncProviderLib
                     }
                 }
             }
-            catch (Exception e11)
+            catch (Exception ex)
             {
-                DebugLog(e11.ToString());
+                DebugLog(ex.ToString());
             }
 
             DebugLog(string.Format("update group='{0}' failed.", item.GroupName));
@@ -3181,9 +3178,9 @@ namespace Evvinor.Plugin.SyncProviderLib
                     }
                 }
             }
-            catch (Exception e11)
+            catch (Exception ex)
             {
-                DebugLog(e11.ToString());
+                DebugLog(ex.ToString());
             }
             DebugLog(string.Format("insert group='{0}' failed.", item.GroupName));
             return null;
@@ -3219,9 +3216,9 @@ namespace Evvinor.Plugin.SyncProviderLib
                     return true;
                 }
             }
-            catch (Exception e11)
+            catch (Exception ex)
             {
-                DebugLog(e11.ToString());
+                DebugLog(ex.ToString());
             }
 
             DebugLog(string.Format("delete group='{0}' failed.", item.GroupName));
@@ -3254,9 +3251,9 @@ namespace Evvinor.Plugin.SyncProviderLib
                     return true;
                 }
             }
-            catch (Exception e11)
+            catch (Exception ex)
             {
-                DebugLog(e11.ToString());
+                DebugLog(ex.ToString());
             }
 
             DebugLog(string.Format("delete group='{0}' failed.", entryID));
@@ -3310,9 +3307,9 @@ namespace Evvinor.Plugin.SyncProviderLib
                     }
                 }
             }
-            catch (Exception e11)
+            catch (Exception ex)
             {
-                DebugLog(e11.ToString());
+                DebugLog(ex.ToString());
             }
 
             DebugLog(string.Format("update contact='{0}' failed.", name));
@@ -3325,12 +3322,11 @@ namespace Evvinor.Plugin.SyncProviderLib
  
             try
             {
-                    Contact update = request.Update<Contact>(modify);
-                    return update;
+                    return request.Update<Contact>(modify);
             }
-            catch (Exception e11)
+            catch (Exception ex)
             {
-                DebugLog(e11.ToString());
+                DebugLog(ex.ToString());
             }
             return null;
         }
@@ -3369,11 +3365,11 @@ namespace Evvinor.Plugin.SyncProviderLib
                     if (googleContact.BatchData.Status.Errors != null &&
                         googleContact.BatchData.Status.Errors.Count > 0)
                     {
-                        foreach (GDataBatchError gearError in googleContact.BatchData.Status.Errors)
+                        foreach (GDataBatchError batchError in googleContact.BatchData.Status.Errors)
                         {
                             string result = "contact batch error - ";
                             result += (googleContact.Name.FullName + ":");
-                            result += gearError.Reason;
+                            result += batchError.Reason;
                         }
                     }
                     else
@@ -3408,9 +3404,9 @@ namespace Evvinor.Plugin.SyncProviderLib
 
                 return deleteContact(entrySelf);
             }
-            catch (Exception e11)
+            catch (Exception ex)
             {
-                DebugLog(e11.ToString());
+                DebugLog(ex.ToString());
             }
             return false;
         }
@@ -3440,9 +3436,9 @@ namespace Evvinor.Plugin.SyncProviderLib
                     return true;
                 }
             }
-            catch (Exception e11)
+            catch (Exception ex)
             {
-                DebugLog(e11.ToString());
+                DebugLog(ex.ToString());
             }
             DebugLog(string.Format("delete contact='{0}' failed.", entrySelf));
             return false;
@@ -3473,9 +3469,9 @@ namespace Evvinor.Plugin.SyncProviderLib
                     }
                 }
             }
-            catch (Exception e11)
+            catch (Exception ex)
             {
-                DebugLog(e11.ToString());
+                DebugLog(ex.ToString());
             }
 
             DebugLog(string.Format("insert contact='{0}' failed.", name));
