@@ -86,7 +86,7 @@ namespace Evvinor.Plugin.SyncProviderLib
 					if (actionResult != null)
 					{
 						string fixid = checkID(id);
-						actionResult(0, fixid/*google fixed id*/);
+						actionResult((int)eLoginResult.SUCCESS, fixid/*google fixed id*/);
 					}
 					return true;
 				}
@@ -105,23 +105,23 @@ namespace Evvinor.Plugin.SyncProviderLib
 					{
 						if (webEx.Status == System.Net.WebExceptionStatus.ConnectFailure)
 						{
-							actionResult(1, null/*no resp */);
+							actionResult((int)eLoginResult.NETWORD_FAIL, null/*no resp */);
 						}
 						else
 						{
-							actionResult(2, null/*auth fail */);
+							actionResult((int)eLoginResult.WRONG_IDPWD, null/*auth fail */);
 						}
 					}
 					else
 					{
-						actionResult(4, null/*unknown */);
+						actionResult((int)eLoginResult.UNKNOWN_ERROR, null/*unknown */);
 					}
 				}
 				throw new Exception("Res.SYN_CannotConnectOutlook");
 			}
 			if (actionResult != null)
 			{
-				actionResult(4, null);
+				actionResult((int)eLoginResult.UNKNOWN_ERROR, null);
 			}
 			return false;
 		}
