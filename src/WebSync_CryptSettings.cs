@@ -51,8 +51,8 @@ namespace Evvinor.Plugin.SyncProviderLib
             {
                 byte[] input = null;
                 
-                int isCrypt = encryptData.IndexOf("|");
-                if( isCrypt == -1 )
+                int separatorIndex = encryptData.IndexOf("|");
+                if( separatorIndex == -1 )
                 {
                     char[] transform = encryptData.ToCharArray();
                     input = new byte[transform.Length];
@@ -79,19 +79,19 @@ namespace Evvinor.Plugin.SyncProviderLib
                     input = new byte[originCount - packedCount];
 
                     int k = 0;
-                    while (isCrypt > -1)
+                    while (separatorIndex > -1)
                     {
-                        isCrypt = encryptData.IndexOf("|");
-                        if (isCrypt == -1)
+                        separatorIndex = encryptData.IndexOf("|");
+                        if (separatorIndex == -1)
                             break;
 
-                        string value = encryptData.Substring(0, isCrypt);
-                        int acsii = 0;
-                        if (int.TryParse(value, out acsii) == true)
+                        string value = encryptData.Substring(0, separatorIndex);
+                        int byteValue = 0;
+                        if (int.TryParse(value, out byteValue) == true)
                         {
-                            input[k++] = (byte)(acsii);
+                            input[k++] = (byte)(byteValue);
                         }
-                        encryptData = encryptData.Remove(0, isCrypt + 1);
+                        encryptData = encryptData.Remove(0, separatorIndex + 1);
                     }   
                 }
 
