@@ -881,10 +881,10 @@ namespace Evvinor.Plugin.SyncProviderLib
                 }
                 else
                 {
-                    string strTemp2 = ConvertMessengerTypeEvvinorToYahoo(messenger.Type);
-                    if (strTemp2 != "0")
+                    string messengerType = ConvertMessengerTypeEvvinorToYahoo(messenger.Type);
+                    if (messengerType != "0")
                     {
-                        DefaultElement(ref xmldoc, Fields.OTHERID, messenger.Value, strTemp2);
+                        DefaultElement(ref xmldoc, Fields.OTHERID, messenger.Value, messengerType);
                     }
                 }
             }
@@ -1162,15 +1162,15 @@ namespace Evvinor.Plugin.SyncProviderLib
                 || !string.IsNullOrEmpty(item.TitleName)
                 || !string.IsNullOrEmpty(item.SuffixName))
             {
-                XmlElement xmlTemp2 = DefaultElement(ref xmldoc, Fields.NAME, null);
-                if (xmlTemp2 == null) return;
-                MakeElement(ref xmldoc, ref xmlTemp2, Fields.Names.GIVEN, item.FirstName);
-                MakeElement(ref xmldoc, ref xmlTemp2, Fields.Names.MIDDLE, item.MiddleName);
-                MakeElement(ref xmldoc, ref xmlTemp2, Fields.Names.FAMILY, item.LastName);
-                MakeElement(ref xmldoc, ref xmlTemp2, Fields.Names.PREFIX, item.TitleName);
-                MakeElement(ref xmldoc, ref xmlTemp2, Fields.Names.SUFFIX, item.SuffixName);
-                MakeElement(ref xmldoc, ref xmlTemp2, Fields.Names.GIVENSOUND, string.Empty);
-                MakeElement(ref xmldoc, ref xmlTemp2, Fields.Names.FAMILYSOUND, string.Empty);
+                XmlElement nameElement = DefaultElement(ref xmldoc, Fields.NAME, null);
+                if (nameElement == null) return;
+                MakeElement(ref xmldoc, ref nameElement, Fields.Names.GIVEN, item.FirstName);
+                MakeElement(ref xmldoc, ref nameElement, Fields.Names.MIDDLE, item.MiddleName);
+                MakeElement(ref xmldoc, ref nameElement, Fields.Names.FAMILY, item.LastName);
+                MakeElement(ref xmldoc, ref nameElement, Fields.Names.PREFIX, item.TitleName);
+                MakeElement(ref xmldoc, ref nameElement, Fields.Names.SUFFIX, item.SuffixName);
+                MakeElement(ref xmldoc, ref nameElement, Fields.Names.GIVENSOUND, string.Empty);
+                MakeElement(ref xmldoc, ref nameElement, Fields.Names.FAMILYSOUND, string.Empty);
                 _bcanAdd = true;
             }
         }
@@ -1195,10 +1195,10 @@ namespace Evvinor.Plugin.SyncProviderLib
             if (string.IsNullOrEmpty(textvalue))
                 return string.Empty;
             UTF8Encoding enc = new UTF8Encoding();
-            byte[] byt2 = enc.GetBytes(textvalue);
-            if (byt2 != null && byt2.Length > Validity.MaxTextValue)
+            byte[] bytes = enc.GetBytes(textvalue);
+            if (bytes != null && bytes.Length > Validity.MaxTextValue)
             {
-                string ret = enc.GetString(byt2, 0, Validity.MaxTextValue);
+                string ret = enc.GetString(bytes, 0, Validity.MaxTextValue);
                 return ret;
             }
             return textvalue;
@@ -1210,8 +1210,8 @@ namespace Evvinor.Plugin.SyncProviderLib
             if (string.IsNullOrEmpty(strOriginal) && string.IsNullOrEmpty(strXMLvalue))
                 return true;
             UTF8Encoding enc = new UTF8Encoding();
-            byte[] byt2 = enc.GetBytes(strOriginal + strXMLvalue);
-            if (byt2 != null && byt2.Length >= Validity.MaxXmlValue)
+            byte[] bytes = enc.GetBytes(strOriginal + strXMLvalue);
+            if (bytes != null && bytes.Length >= Validity.MaxXmlValue)
             {
                 return false;
             }
@@ -1271,23 +1271,23 @@ namespace Evvinor.Plugin.SyncProviderLib
             if (IsFullFields(xmldoc))
                 return null;
             XmlElement xmlRootElement = xmldoc.DocumentElement;
-            XmlElement xmlTemp1 = MakeElement(ref xmldoc, ref xmlRootElement, "fields");
-            if(usingSync) MakeElement(ref xmldoc, ref xmlTemp1, "op", "add");
-            MakeElement(ref xmldoc, ref xmlTemp1, "type", typeData);
-            XmlElement xmlTemp2 = MakeElement(ref xmldoc, ref xmlTemp1, "value", valueData);
-            return xmlTemp2;
+            XmlElement fieldsElement = MakeElement(ref xmldoc, ref xmlRootElement, "fields");
+            if(usingSync) MakeElement(ref xmldoc, ref fieldsElement, "op", "add");
+            MakeElement(ref xmldoc, ref fieldsElement, "type", typeData);
+            XmlElement valueElement = MakeElement(ref xmldoc, ref fieldsElement, "value", valueData);
+            return valueElement;
         }
         private XmlElement DefaultElement(ref XmlDocument xmldoc, string typeData, string valueData, string flagsData)
         {
             if (IsFullFields(xmldoc))
                 return null;
             XmlElement xmlRootElement = xmldoc.DocumentElement;
-            XmlElement xmlTemp1 = MakeElement(ref xmldoc, ref xmlRootElement, "fields");
-            if(usingSync) MakeElement(ref xmldoc, ref xmlTemp1, "op", "add");
-            MakeElement(ref xmldoc, ref xmlTemp1, "type", typeData);
-            XmlElement xmlTemp2 = MakeElement(ref xmldoc, ref xmlTemp1, "value", valueData);
-            MakeElement(ref xmldoc, ref xmlTemp1, "flags", flagsData);
-            return xmlTemp2;
+            XmlElement fieldsElement = MakeElement(ref xmldoc, ref xmlRootElement, "fields");
+            if(usingSync) MakeElement(ref xmldoc, ref fieldsElement, "op", "add");
+            MakeElement(ref xmldoc, ref fieldsElement, "type", typeData);
+            XmlElement valueElement = MakeElement(ref xmldoc, ref fieldsElement, "value", valueData);
+            MakeElement(ref xmldoc, ref fieldsElement, "flags", flagsData);
+            return valueElement;
         }
         private XmlElement DefaultElementCustom(ref XmlDocument xmldoc, string typeData, string valueData, string titleData)
         {
@@ -1296,12 +1296,12 @@ namespace Evvinor.Plugin.SyncProviderLib
             if (IsFullFields(xmldoc))
                 return null;
             XmlElement xmlRootElement = xmldoc.DocumentElement;
-            XmlElement xmlTemp1 = MakeElement(ref xmldoc, ref xmlRootElement, "fields");
-            if(usingSync) MakeElement(ref xmldoc, ref xmlTemp1, "op", "add");
-            MakeElement(ref xmldoc, ref xmlTemp1, "type", typeData);
-            XmlElement xmlTemp2 = MakeElement(ref xmldoc, ref xmlTemp1, "value", valueData);
-            MakeElement(ref xmldoc, ref xmlTemp1, "title", titleData);
-            return xmlTemp2;
+            XmlElement fieldsElement = MakeElement(ref xmldoc, ref xmlRootElement, "fields");
+            if(usingSync) MakeElement(ref xmldoc, ref fieldsElement, "op", "add");
+            MakeElement(ref xmldoc, ref fieldsElement, "type", typeData);
+            XmlElement valueElement = MakeElement(ref xmldoc, ref fieldsElement, "value", valueData);
+            MakeElement(ref xmldoc, ref fieldsElement, "title", titleData);
+            return valueElement;
         }
         private bool RemoveAllFields(YahooXml xmldoc, PhonebookItem item, ref string xmldata)
         {
@@ -1704,11 +1704,11 @@ namespace Evvinor.Plugin.SyncProviderLib
             {
                 string strfirst = "";
                 string strlast = "";
-                foreach (XmlNode nodeChild2 in attrNode)
+                foreach (XmlNode fieldChild in attrNode)
                 {
-                    if (nodeChild2.Name == "value")
+                    if (fieldChild.Name == "value")
                     {
-                        foreach (XmlNode nodeChild in nodeChild2.ChildNodes)
+                        foreach (XmlNode nodeChild in fieldChild.ChildNodes)
                         {
                             string strTemp = CheckXmlSymbol(nodeChild.InnerText);
                             if (nodeChild.Name == Fields.Names.GIVEN)
@@ -1728,9 +1728,9 @@ namespace Evvinor.Plugin.SyncProviderLib
                     if (!string.IsNullOrEmpty(strfirst))
                         break;
                 }
-                string strTemp2 = SyncHelper.MakeMataDataName(strlast, strfirst, _pbProfile);
-                if (strTemp2.Length > 0)
-                    return strTemp2;
+                string keyName = SyncHelper.MakeMataDataName(strlast, strfirst, _pbProfile);
+                if (keyName.Length > 0)
+                    return keyName;
             }
             attrNode = xml.GetSelectSingleNode(string.Format("fields[type='{0}']", Fields.NICKNAME));
             if (attrNode != null && attrNode.Name == "fields")
@@ -1742,8 +1742,7 @@ namespace Evvinor.Plugin.SyncProviderLib
                         string strValue = nodeChild.InnerText;
                         if (strValue.Length <= 0)
                             break;
-                        string strValue2 = CheckXmlSymbol(strValue);
-                        return strValue2;
+                        return CheckXmlSymbol(strValue);
                     }
                 }
             }
@@ -1765,15 +1764,14 @@ namespace Evvinor.Plugin.SyncProviderLib
             {
                 if (attrNode.Name == "fields")
                 {
-                    foreach (XmlNode nodeChild2 in attrNode)
+                    foreach (XmlNode fieldChild in attrNode)
                     {
-                        if (nodeChild2.Name == "value")
+                        if (fieldChild.Name == "value")
                         {
-                            string strValue = nodeChild2.InnerText;
+                            string strValue = fieldChild.InnerText;
                             if (!string.IsNullOrEmpty(strValue))
                             {
-                                string strValue2 = strValue;
-                                return strValue2;
+                                return strValue;
                             }
                         }
                     }
@@ -1797,12 +1795,11 @@ namespace Evvinor.Plugin.SyncProviderLib
             {
                 if (attrNode.Name == "fields")
                 {
-                    foreach (XmlNode nodeChild2 in attrNode)
+                    foreach (XmlNode fieldChild in attrNode)
                     {
-                        if (nodeChild2.Name == "value" && !string.IsNullOrEmpty(nodeChild2.InnerText))
+                        if (fieldChild.Name == "value" && !string.IsNullOrEmpty(fieldChild.InnerText))
                         {
-                            string strValue = CheckXmlSymbol(nodeChild2.InnerText);
-                            return strValue;
+                            return CheckXmlSymbol(fieldChild.InnerText);
                         }
                     }
                 }
@@ -2118,8 +2115,7 @@ namespace Evvinor.Plugin.SyncProviderLib
                 if (yahooXml != null && yahooXml.IsRootName(Fields.CONTACT))
                 {
                     string uriTemp = yahooXml.GetAttributeValue(ATTR_URI);
-                    PhonebookItem contact = targetContact2kies(yahooXml.RootElement);
-                    return contact;
+                    return targetContact2kies(yahooXml.RootElement);
                 }
             }
             catch (Exception ex)
@@ -2540,14 +2536,14 @@ namespace Evvinor.Plugin.SyncProviderLib
                 return;
             }
             int iCount = 0;
-            string strTemp = "";
+            string strId = "";
             string strUri = "";
             string strOp = "";
             foreach (XmlNode child in node.ChildNodes)
             {
                 if (child.Name == "id")
                 {
-                    strTemp = child.InnerText;
+                    strId = child.InnerText;
                     iCount++;
                 }
                 else if (child.Name == "op")
@@ -2557,14 +2553,14 @@ namespace Evvinor.Plugin.SyncProviderLib
                 }
                 if (iCount == 2) break;
             }
-            if (string.IsNullOrEmpty(strTemp))
+            if (string.IsNullOrEmpty(strId))
             {
                 return;
             }
             lastAction.Operate = strOp;
             if (node.Name == Fields.CONTACTS)
             {
-                strUri = string.Format(Link.CONTACT, Consumer.AuthInfo.UserGuid, strTemp);
+                strUri = string.Format(Link.CONTACT, Consumer.AuthInfo.UserGuid, strId);
             }
             else if(node.Name == Fields.CATEGORIES && !string.IsNullOrEmpty(lastAction.GroupName))
             {
@@ -2591,8 +2587,8 @@ namespace Evvinor.Plugin.SyncProviderLib
                 {
                     goto end;
                 }
-                string strTempData1 = string.Format("<categories><op>update</op><old><id>{0}</id></old><new><name>{1}</name></new></categories>", item.RecordID, System.Security.SecurityElement.Escape(item.GroupName));
-                xmldata = string.Format(XmlMarkup.CONTACT_SYNC, lastAction.RevisionNumber, strTempData1);
+                string categoryAction = string.Format("<categories><op>update</op><old><id>{0}</id></old><new><name>{1}</name></new></categories>", item.RecordID, System.Security.SecurityElement.Escape(item.GroupName));
+                xmldata = string.Format(XmlMarkup.CONTACT_SYNC, lastAction.RevisionNumber, categoryAction);
                 lastAction.GroupName = System.Web.HttpUtility.UrlEncode(item.GroupName);
                 string xpath = string.Format("results/categories[id={0}]", item.RecordID);
                 if (this.CommonAction(xmldata, xpath))
@@ -2669,8 +2665,8 @@ namespace Evvinor.Plugin.SyncProviderLib
                 if (item != null)
                 {
 
-                    string strTempData1 = string.Format("<categories><op>remove</op><id>{0}</id></categories>", item.RecordID);
-                    string xmldata = string.Format(XmlMarkup.CONTACT_SYNC, lastAction.RevisionNumber, strTempData1);
+                    string categoryAction = string.Format("<categories><op>remove</op><id>{0}</id></categories>", item.RecordID);
+                    string xmldata = string.Format(XmlMarkup.CONTACT_SYNC, lastAction.RevisionNumber, categoryAction);
                     string xpath = string.Format("results/categories[id={0}]", item.RecordID);
                     if (this.CommonAction(xmldata, xpath))
                     {
@@ -2714,17 +2710,17 @@ namespace Evvinor.Plugin.SyncProviderLib
             {
                 DebugLog(string.Format("update contact='{0}' start.", name));
 
-                YahooXml youxml = this.FindContactXml(suid);
-                if (youxml == null)
+                YahooXml yahooXml = this.FindContactXml(suid);
+                if (yahooXml == null)
                     goto end;
 
-                if (!youxml.IsRootName(Fields.CONTACT))
+                if (!yahooXml.IsRootName(Fields.CONTACT))
                     goto end;
-                string xmltemp = "";
-                if (!this.RemoveAllFields(youxml, item, ref xmltemp))
+                string removeFields = "";
+                if (!this.RemoveAllFields(yahooXml, item, ref removeFields))
                     goto end;
                 string id = GetIDFromSuid(suid);
-                string xmlAction = string.Format("<contacts><op>update</op><id>{0}</id>{1}</contacts>", id, xmltemp);
+                string xmlAction = string.Format("<contacts><op>update</op><id>{0}</id>{1}</contacts>", id, removeFields);
 
                 if (!this.evvinorContact2target(item, xmlAction))
                 {
@@ -2754,7 +2750,7 @@ namespace Evvinor.Plugin.SyncProviderLib
         {
             if (usingSync)
             {
-                return InsertContact2(item);
+                return InsertContactBySync(item);
             }
             if (item == null)
                 return null;
@@ -2847,7 +2843,7 @@ namespace Evvinor.Plugin.SyncProviderLib
             return false;
         }
 
-        private PhonebookItem InsertContact2(PhonebookItem item)
+        private PhonebookItem InsertContactBySync(PhonebookItem item)
         {
             if (item == null)
                 return null;
@@ -2896,8 +2892,8 @@ namespace Evvinor.Plugin.SyncProviderLib
                     return true;
                 }
                 string id = GetIDFromSuid(suid);
-                string strTemp = string.Format("<contacts><op>remove</op><id>{0}</id></contacts>", id);
-                string xmldata = string.Format(XmlMarkup.CONTACT_SYNC, lastAction.RevisionNumber, strTemp);
+                string contactAction = string.Format("<contacts><op>remove</op><id>{0}</id></contacts>", id);
+                string xmldata = string.Format(XmlMarkup.CONTACT_SYNC, lastAction.RevisionNumber, contactAction);
                 string xpath = string.Format("results/contacts[id={0}]", id);
                 if (this.CommonAction(xmldata, xpath))
                 {
