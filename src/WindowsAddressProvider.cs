@@ -322,15 +322,15 @@ namespace Evvinor.Plugin.SyncProviderLib
             {
                 int idx = 0;
                 {
-                    List<ItemMetadata> toSearch = new List<ItemMetadata>();
+                    List<ItemMetadata> tombstonedItems = new List<ItemMetadata>();
                     foreach (ItemContactMetadata item in metadataStore)
                     {
                         if (IsSyncCancel)
                             break;
                         bNoTombStone = false;
-                        foreach (string price in registedSuidList)
+                        foreach (string suid in registedSuidList)
                         {
-                            if (price == item.Suid)
+                            if (suid == item.Suid)
                             {
                                 bNoTombStone = true;
                                 break;
@@ -342,7 +342,7 @@ namespace Evvinor.Plugin.SyncProviderLib
                                 // 삭제 전에서 삭제 예정자로 되는 연락처에 대한 동기화 처리.
                                 item.IsTombstone = true;
                                 item.ChangeVersion = new SyncVersion(0, currentTickCount);
-                                toSearch.Add(item);
+                                tombstonedItems.Add(item);
                             }
 
                         //진행율 표시를 위한 부분.
@@ -352,7 +352,7 @@ namespace Evvinor.Plugin.SyncProviderLib
 
                     CallProgressEvent(0, 0, 10 + iSequence);
 
-                    foreach (ItemMetadata item in toSearch)
+                    foreach (ItemMetadata item in tombstonedItems)
                     {
                         metadataStore.SetItemInfo(item);
                     }
@@ -602,13 +602,13 @@ namespace Evvinor.Plugin.SyncProviderLib
             if ((change.ChangeKind & ChangeKind.UnknownItem) == ChangeKind.UnknownItem)
             {
                 item = new ItemContactMetadata();
-                ItemContactMetadata delItem = item as ItemContactMetadata;
-                if (delItem != null && transferContactMechanism != null)
+                ItemContactMetadata newItem = item as ItemContactMetadata;
+                if (newItem != null && transferContactMechanism != null)
                 {
-                    delItem.ItemId = change.ItemId;
-                    delItem.Uri = transferContactMechanism.Uri;
-                    delItem.MobileNumberUri = transferContactMechanism.MobileNumberUri;
-                    delItem.EmailAddressUri = transferContactMechanism.EmailAddressUri;
+                    newItem.ItemId = change.ItemId;
+                    newItem.Uri = transferContactMechanism.Uri;
+                    newItem.MobileNumberUri = transferContactMechanism.MobileNumberUri;
+                    newItem.EmailAddressUri = transferContactMechanism.EmailAddressUri;
                 }
             }
             else if (!(metadataStore.TryGetItem(change.ItemId, out item)))
@@ -727,8 +727,7 @@ namespace Evvinor.Plugin.SyncProviderLib
                     convertContact.DisplayName = backupDisplayName;
                     convertContact.Save();
 
-                    Contact newContact = convertContact;
-                    PrintLog(LOGLEVEL.ALEART, "Name : " + newContact.FirstName + newContact.LastName);
+                    PrintLog(LOGLEVEL.ALEART, "Name : " + convertContact.FirstName + convertContact.LastName);
                     PrintLog(LOGLEVEL.ALEART, "Insert Convert OrgName Bind Complete");
                 }
             }
