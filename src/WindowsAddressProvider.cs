@@ -793,7 +793,7 @@ namespace Evvinor.Plugin.SyncProviderLib
         private Contact ConvertEvvinor2Win(PhonebookItem item, Contact contact)
         {
             PrintLog(LOGLEVEL.METHODSTART, "ConvertEvvinor2Win()");
-            string logTail = "[PBItem => WAB] ";
+            string logPrefix = "[PBItem => WAB] ";
 
             // Delete Item Value
             contact = RestoreContact(contact);
@@ -804,7 +804,7 @@ namespace Evvinor.Plugin.SyncProviderLib
             contact.DisplayName = CheckNullString(item.FirstName) + CheckNullString(item.LastName);
             contact.Title = CheckNullString(item.TitleName);
             PrintLog(LOGLEVEL.ALEART, string.Format("Name : {0}", item.ToString()));
-            PrintLog(LOGLEVEL.ALEART, logTail + "Name Bind Complete");
+            PrintLog(LOGLEVEL.ALEART, logPrefix + "Name Bind Complete");
 
             //빈 항목에 값채우기를 위한 타입리스트.
             telTypeList = new ArrayList();
@@ -925,7 +925,7 @@ namespace Evvinor.Plugin.SyncProviderLib
                         break;
                 }
             }
-            PrintLog(LOGLEVEL.ALEART, logTail + "PhoneNumber Bind Complete");
+            PrintLog(LOGLEVEL.ALEART, logPrefix + "PhoneNumber Bind Complete");
 
             //Address 타입 2개 고정
             addressTypeList = new ArrayList();
@@ -945,7 +945,7 @@ namespace Evvinor.Plugin.SyncProviderLib
                 if (string.IsNullOrEmpty(itemdata.ToString())) break;
                 contact = SetAddress2Win(addressTypeList, itemdata, contact);
             }
-            PrintLog(LOGLEVEL.ALEART, logTail + "Address Bind Complete");
+            PrintLog(LOGLEVEL.ALEART, logPrefix + "Address Bind Complete");
 
             // Email
             {
@@ -958,7 +958,7 @@ namespace Evvinor.Plugin.SyncProviderLib
                     currentIdx++;
                 }
 
-                PrintLog(LOGLEVEL.ALEART, logTail + "Email Bind Complete");
+                PrintLog(LOGLEVEL.ALEART, logPrefix + "Email Bind Complete");
 
                 // 회사정보
                 foreach (Organization itemdata in item.CompanyList)
@@ -974,7 +974,7 @@ namespace Evvinor.Plugin.SyncProviderLib
                         itemdata.Name, itemdata.Department, itemdata.Position));
                 }
 
-                PrintLog(LOGLEVEL.ALEART, logTail + "Company Bind Complete");
+                PrintLog(LOGLEVEL.ALEART, logPrefix + "Company Bind Complete");
 
                 //웹 페이지
                 foreach (NormalData itemdata in item.Url)
@@ -983,14 +983,14 @@ namespace Evvinor.Plugin.SyncProviderLib
                     contact = SetUrl2Win(itemdata, contact);
                 }
 
-                PrintLog(LOGLEVEL.ALEART, logTail + "Urls Bind Complete");
+                PrintLog(LOGLEVEL.ALEART, logPrefix + "Urls Bind Complete");
 
                 // 메모
                 foreach (NormalData itemdata in item.MemoList)
                 {
                     contact = SetMemo2Win(itemdata, contact);
                 }
-                PrintLog(LOGLEVEL.ALEART, logTail + "Memo Bind Complete");
+                PrintLog(LOGLEVEL.ALEART, logPrefix + "Memo Bind Complete");
 
             }
 
@@ -1323,7 +1323,7 @@ namespace Evvinor.Plugin.SyncProviderLib
         {
             PrintLog(LOGLEVEL.METHODSTART, "ConvertWin2Evvinor()");
 
-            string logTail = "[WAB => PBItem] ";
+            string logPrefix = "[WAB => PBItem] ";
 
             PhonebookItem item = new PhonebookItem();
 
@@ -1335,34 +1335,34 @@ namespace Evvinor.Plugin.SyncProviderLib
             item.TitleName = CheckNullString(contact.Title);
             // *name
             PrintLog(LOGLEVEL.ALEART, string.Format("Name : {0}", item.ToString()));
-            PrintLog(LOGLEVEL.ALEART, logTail + "Name Bind Complete");
+            PrintLog(LOGLEVEL.ALEART, logPrefix + "Name Bind Complete");
 
             // 전화번호
             item = SetPhoneNumber2Evvinor(item, contact);
-            PrintLog(LOGLEVEL.ALEART, logTail + "PhoneNumber Bind Complete");
+            PrintLog(LOGLEVEL.ALEART, logPrefix + "PhoneNumber Bind Complete");
 
             //주소
             item = SetAddress2Evvinor(item, contact);
-            PrintLog(LOGLEVEL.ALEART, logTail + "Address Bind Complete");
+            PrintLog(LOGLEVEL.ALEART, logPrefix + "Address Bind Complete");
 
             //이메일
             item = SetEmail2Evvinor(item, contact);
-            PrintLog(LOGLEVEL.ALEART, logTail + "Email Bind Complete");
+            PrintLog(LOGLEVEL.ALEART, logPrefix + "Email Bind Complete");
 
             //회사정보
             item = SetOrganizations(item, contact);
-            PrintLog(LOGLEVEL.ALEART, logTail + "Company Bind Complete");
+            PrintLog(LOGLEVEL.ALEART, logPrefix + "Company Bind Complete");
 
             //웹페이지
             item = SetUrl2Evvinor(item, contact);
-            PrintLog(LOGLEVEL.ALEART, logTail + "Url Bind Complete");
+            PrintLog(LOGLEVEL.ALEART, logPrefix + "Url Bind Complete");
 
             //메모
             item = SetMemo2Evvinor(item, contact);
-            PrintLog(LOGLEVEL.ALEART, logTail + "Memo Bind Complete");
+            PrintLog(LOGLEVEL.ALEART, logPrefix + "Memo Bind Complete");
 
             item.LastModificationTime = contact.LastModificationTime;
-            PrintLog(LOGLEVEL.ALEART, logTail + "LastModificationTime Bind Complete");
+            PrintLog(LOGLEVEL.ALEART, logPrefix + "LastModificationTime Bind Complete");
 
             item.RemoveExcessTelNumbers();
             item.RemoveExcessUrls();
@@ -1375,7 +1375,7 @@ namespace Evvinor.Plugin.SyncProviderLib
             {
                 item = _pbProfile.ConvertValidTargetItem(item);
             }
-            PrintLog(LOGLEVEL.ALEART, logTail + "ConvertValidTargetItem Bind Complete");
+            PrintLog(LOGLEVEL.ALEART, logPrefix + "ConvertValidTargetItem Bind Complete");
 
             PrintLog(LOGLEVEL.METHODEND, "ConvertWin2Evvinor()");
             return item;
