@@ -672,7 +672,7 @@ namespace Evvinor.Plugin.SyncProviderLib
                 }
                 if (!IsSupportTelType(Telitem) && telTypeList.Count > 0)
                 {
-                    string[] param = ((string)telTypeList[0]).ToString().Split('_');
+                    string[] param = ((string)telTypeList[0]).Split('_');
                     contact = SetPhoneNumber2WinNotSupportType(Telitem, contact, param);
                     telTypeList.RemoveAt(0);
                 }
@@ -792,11 +792,8 @@ namespace Evvinor.Plugin.SyncProviderLib
         }
         private string ExtractFileName(string filePath)
         {
-            int index = 0;
-            String tmp = "";
-            index = filePath.LastIndexOf("\\");
-            tmp = filePath.Substring(index + 1);
-            return tmp;
+            int index = filePath.LastIndexOf("\\");
+            return filePath.Substring(index + 1);
         }
         private Contact SetPhoto2Win(PhonebookItem item, Contact contact)
         {
