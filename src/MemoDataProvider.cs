@@ -372,15 +372,15 @@ namespace Evvinor.Plugin.SyncProviderLib
 
                 MemoItem currentItem = GetMemoItem(item.Suid);
                 Dictionary<string, string> diff = SyncHelper.GetMergeItemSource2Target(transferMemo.Memo.GetDataDictionary(), currentItem.GetDataDictionary());
-                MemoItem updateDiffInofo = new MemoItem();
+                MemoItem updateDiffInfo = new MemoItem();
                 if (diff != null)
                 {
                     foreach (KeyValuePair<string, string> d in diff)
                     {
                         if (d.Key == "Content")
-                            updateDiffInofo.Content = transferMemo.Memo.Content.Substring(0, Math.Min(transferMemo.Memo.Content.Length, _iMaxLengthDetail));
+                            updateDiffInfo.Content = transferMemo.Memo.Content.Substring(0, Math.Min(transferMemo.Memo.Content.Length, _iMaxLengthDetail));
                         else if (d.Key == "Createtime")
-                            updateDiffInofo.CreateDate = transferMemo.Memo.CreateDate;
+                            updateDiffInfo.CreateDate = transferMemo.Memo.CreateDate;
                     }
                 }
 
@@ -388,7 +388,7 @@ namespace Evvinor.Plugin.SyncProviderLib
                 {
                     con.Open();
 
-                    _sqlBuilder.UpdateData(con, updateDiffInofo, item.Suid, _dataProvider);
+                    _sqlBuilder.UpdateData(con, updateDiffInfo, item.Suid, _dataProvider);
 
                     string sqlSel = string.Format("SELECT ID FROM {0} where SUID=?", _mirrorDBTableName);
                     OleDbCommand cmdSel = new OleDbCommand(sqlSel, con);
@@ -571,7 +571,7 @@ namespace Evvinor.Plugin.SyncProviderLib
             SetLastProcessMethodInfo("Begin : GetMetadataItem");
 
             TransferMemoMechanism memo = data as TransferMemoMechanism;
-            if (((int)change.ChangeKind & 2) == 2)//remote insert
+            if ((change.ChangeKind & ChangeKind.UnknownItem) == ChangeKind.UnknownItem)//remote insert
             {
                 item = new ItemMemoMetadata();     //judge remote insert item                           
                 ItemMemoMetadata memoItem = item as ItemMemoMetadata;
