@@ -145,7 +145,7 @@ namespace Evvinor.Plugin.SyncProviderLib
             if (iSequence == 1) // user sequence
             {
                 SetLastProcessMethodInfo("Begin : FindLocalChanges");
-                ulong tickCount = (ulong)_tickCount;
+                ulong tickCount = _tickCount;
                 int total = 0;
                 int count = 0;
 
@@ -208,7 +208,7 @@ namespace Evvinor.Plugin.SyncProviderLib
                             if (!itemdata.IsTombstone)
                             {
                                 itemdata.IsTombstone = true;
-                                itemdata.ChangeVersion = new SyncVersion(0, (ulong)tickCount);
+                                itemdata.ChangeVersion = new SyncVersion(0, tickCount);
 
                                 storageItems.Add(itemdata);
                             }
@@ -237,7 +237,7 @@ namespace Evvinor.Plugin.SyncProviderLib
 
         private void FindLocalChangesManualMerge(int iSequence)
         {
-            ulong tickCount = (ulong)_tickCount;
+            ulong tickCount = _tickCount;
             bool isSuidExist;
             ItemMetadata storageItem = null;
 
