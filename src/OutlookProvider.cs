@@ -64,8 +64,7 @@ namespace Evvinor.Plugin.SyncProviderLib
 
         protected String makeOL2SUID(string entryid, string storeid)
         {
-            String suid = String.Format(this._suidFormat, entryid, storeid);
-            return suid;
+            return String.Format(this._suidFormat, entryid, storeid);
         }
 
         protected bool getSUID2OL(String suid, out String entryid, out String storeid)
