@@ -534,27 +534,27 @@ namespace Evvinor.Plugin.SyncProviderLib
                         {
                             try
                             {
-                                ItemScheduleMetadata item2 = new ItemScheduleMetadata();
-                                item2.Subject = appointmentItem.Subject;
-                                item2.StartTime = appointmentItem.Start;
-                                item2.EndTime = appointmentItem.End;
+                                ItemScheduleMetadata newMetadataItem = new ItemScheduleMetadata();
+                                newMetadataItem.Subject = appointmentItem.Subject;
+                                newMetadataItem.StartTime = appointmentItem.Start;
+                                newMetadataItem.EndTime = appointmentItem.End;
                                 if (appointmentItem.AllDayEvent)
                                 {
-                                    item2.EndTime = item2.EndTime.AddMinutes(-1.0);
+                                    newMetadataItem.EndTime = newMetadataItem.EndTime.AddMinutes(-1.0);
                                 }
-                                item2.IsTombstone = false;
-                                item2.ItemId = new SyncId(new SyncGlobalId(0, Guid.NewGuid()));
-                                item2.CreationVersion = new SyncVersion(0, tickCount);
-                                item2.ChangeVersion = item2.CreationVersion;
-                                item2.LastWriteTimeUtc = appointmentItem.LastModificationTime;
-                                item2.Suid = key;
-                                item2.ItemOldData = GetCalendarItem(appointmentItem);
-                                item2.AlterEndTime = GetAlterEndTime(item2.ItemOldData);
-                                if (_rangeSync && !SyncHelper.IsScheduleIncludeRange(_dtRangeStart, _dtRangeEnd, item2.ItemOldData))
+                                newMetadataItem.IsTombstone = false;
+                                newMetadataItem.ItemId = new SyncId(new SyncGlobalId(0, Guid.NewGuid()));
+                                newMetadataItem.CreationVersion = new SyncVersion(0, tickCount);
+                                newMetadataItem.ChangeVersion = newMetadataItem.CreationVersion;
+                                newMetadataItem.LastWriteTimeUtc = appointmentItem.LastModificationTime;
+                                newMetadataItem.Suid = key;
+                                newMetadataItem.ItemOldData = GetCalendarItem(appointmentItem);
+                                newMetadataItem.AlterEndTime = GetAlterEndTime(newMetadataItem.ItemOldData);
+                                if (_rangeSync && !SyncHelper.IsScheduleIncludeRange(_dtRangeStart, _dtRangeEnd, newMetadataItem.ItemOldData))
                                 {
                                     continue;
                                 }
-                                metadataStore.SetItemInfo(item2);
+                                metadataStore.SetItemInfo(newMetadataItem);
                             }
                             catch (Exception e)
                             {
@@ -622,23 +622,23 @@ namespace Evvinor.Plugin.SyncProviderLib
                         {
                             try
                             {
-                                ItemScheduleMetadata item2 = new ItemScheduleMetadata();
-                                item2.Subject = taskItem.Subject;
-                                item2.StartTime = taskItem.StartDate;
-                                item2.EndTime = taskItem.DueDate;
-                                item2.IsTombstone = false;
-                                item2.ItemId = new SyncId(new SyncGlobalId(0, Guid.NewGuid()));
-                                item2.CreationVersion = new SyncVersion(0, tickCount);
-                                item2.ChangeVersion = item2.CreationVersion;
-                                item2.LastWriteTimeUtc = taskItem.LastModificationTime;
-                                item2.Suid = key;
-                                item2.ItemOldData = GetTaskItem(taskItem);
-                                item2.AlterEndTime = GetAlterEndTime(item2.ItemOldData);
-                                if (_rangeSync && !SyncHelper.IsScheduleIncludeRange(_dtRangeStart, _dtRangeEnd, item2.ItemOldData))
+                                ItemScheduleMetadata newMetadataItem = new ItemScheduleMetadata();
+                                newMetadataItem.Subject = taskItem.Subject;
+                                newMetadataItem.StartTime = taskItem.StartDate;
+                                newMetadataItem.EndTime = taskItem.DueDate;
+                                newMetadataItem.IsTombstone = false;
+                                newMetadataItem.ItemId = new SyncId(new SyncGlobalId(0, Guid.NewGuid()));
+                                newMetadataItem.CreationVersion = new SyncVersion(0, tickCount);
+                                newMetadataItem.ChangeVersion = newMetadataItem.CreationVersion;
+                                newMetadataItem.LastWriteTimeUtc = taskItem.LastModificationTime;
+                                newMetadataItem.Suid = key;
+                                newMetadataItem.ItemOldData = GetTaskItem(taskItem);
+                                newMetadataItem.AlterEndTime = GetAlterEndTime(newMetadataItem.ItemOldData);
+                                if (_rangeSync && !SyncHelper.IsScheduleIncludeRange(_dtRangeStart, _dtRangeEnd, newMetadataItem.ItemOldData))
                                 {
                                     continue;
                                 }
-                                metadataStore.SetItemInfo(item2);
+                                metadataStore.SetItemInfo(newMetadataItem);
                             }
                             catch (Exception e)
                             {
@@ -682,16 +682,14 @@ namespace Evvinor.Plugin.SyncProviderLib
           
         }
 
-        private void GetCAlendarItemPublic(CalendarItem schedule, AppointmentItem appointmentItem)
+        private void GetCalendarItemCommon(CalendarItem schedule, AppointmentItem appointmentItem)
         {
             schedule.CalendarType = CalendarEnumType.CALENDAR;
             schedule.Type = ((int)CategoryItem.GetCategoryIndex(appointmentItem.Categories)).ToString();
 
             if (appointmentItem.Subject != null)
                 schedule.Subject = appointmentItem.Subject;
-            DateTime dt = appointmentItem.Start;
             schedule.StartTime = appointmentItem.Start;
-            DateTime dt2 = appointmentItem.End;
             schedule.EndTime = appointmentItem.End;
             if (appointmentItem.AllDayEvent)
                 schedule.EndTime = schedule.EndTime.AddMinutes(-1.0);
@@ -735,14 +733,13 @@ namespace Evvinor.Plugin.SyncProviderLib
 		{
             SetLastProcessMethodInfo("Begin : GetCalendarItem");
 			CalendarItem schedule = new CalendarItem();
-            GetCAlendarItemPublic(schedule, appointmentItem);
+            GetCalendarItemCommon(schedule, appointmentItem);
 
             RecurrencePattern pattern = null;
             if (appointmentItem.IsRecurring)
                 pattern = appointmentItem.GetRecurrencePattern();
             SyncHelper.ConvertRecurrenceOutlook2Phone(appointmentItem.IsRecurring, pattern, schedule);
 
-            DateTime dt = appointmentItem.LastModificationTime;
             schedule.LastModificationTime = appointmentItem.LastModificationTime;
 
             if ((pattern != null) && (SupportRecurrenceException))
@@ -776,7 +773,7 @@ namespace Evvinor.Plugin.SyncProviderLib
                     {
                         exSchedule.ExType = RecurrenceExcptionType.VISIBLE_CHILD;
                         AppointmentItem exAppitem = item.AppointmentItem;
-                        GetCAlendarItemPublic(exSchedule, exAppitem);
+                        GetCalendarItemCommon(exSchedule, exAppitem);
                     }
 
                     if (schedule.IsAllDay)
@@ -813,9 +810,7 @@ namespace Evvinor.Plugin.SyncProviderLib
 			
             if (item.Subject != null)
                 schedule.Subject = item.Subject;
-            DateTime dt = item.StartDate;
             schedule.StartTime = item.StartDate;
-            DateTime dt2 = item.DueDate;
             schedule.EndTime = item.DueDate;
             
 
@@ -857,7 +852,6 @@ namespace Evvinor.Plugin.SyncProviderLib
 
             SyncHelper.ConvertRecurrenceOutlook2Phone(item.IsRecurring, pattern, schedule);
             
-            DateTime dt3 = item.LastModificationTime;
             schedule.LastModificationTime= item.LastModificationTime;
 
             SetLastProcessMethodInfo("End : GetTaskItem");
@@ -943,9 +937,9 @@ namespace Evvinor.Plugin.SyncProviderLib
             string entryId;
 			try
 			{ 
-				if (getSUID2OL(suid, out storeId, out entryId))
+				if (getSUID2OL(suid, out entryId, out storeId))
 				{
-                    found = _helper.GetNS().GetItemFromID(storeId, entryId);
+                    found = _helper.GetNS().GetItemFromID(entryId, storeId);
                 }
             }
             catch (Exception e)
@@ -993,9 +987,9 @@ namespace Evvinor.Plugin.SyncProviderLib
             string entryId;
             try
             {
-                if (getSUID2OL(suid, out storeId, out entryId))
+                if (getSUID2OL(suid, out entryId, out storeId))
                 {
-                    found = _helper.GetNS().GetItemFromID(storeId, entryId);
+                    found = _helper.GetNS().GetItemFromID(entryId, storeId);
                 }
             }
             catch (Exception e)
@@ -1066,13 +1060,13 @@ namespace Evvinor.Plugin.SyncProviderLib
                 Dictionary<string, string> dic = SyncHelper.GetMergeItemSource2Target(data.Schedule.GetDataDictionary(false), oldSchedule.GetDataDictionary(false));
                 if (_IsTask)
                 {
-                    UpdateAndMergiDataTask(outlookItem as TaskItem, dic, data);
+                    UpdateAndMergeDataTask(outlookItem as TaskItem, dic, data);
                     (item as ItemScheduleMetadata).ItemOldData = GetTaskItem(outlookItem as TaskItem);
                     item.LastWriteTimeUtc = (outlookItem as TaskItem).LastModificationTime;
                 }
                 else
                 {
-                    UpdateAndMergiDataCalendar(outlookItem as AppointmentItem, dic, data);
+                    UpdateAndMergeDataCalendar(outlookItem as AppointmentItem, dic, data);
                     (item as ItemScheduleMetadata).ItemOldData = GetCalendarItem(outlookItem as AppointmentItem);
                     item.LastWriteTimeUtc = (outlookItem as AppointmentItem).LastModificationTime;
                 }
@@ -1308,16 +1302,16 @@ namespace Evvinor.Plugin.SyncProviderLib
             Microsoft.Office.Interop.Outlook.Exceptions exceptions = recur.Exceptions;
             if (exceptions.Count != 0)
             {
-                foreach (Microsoft.Office.Interop.Outlook.Exception exeptionItem in exceptions)
+                foreach (Microsoft.Office.Interop.Outlook.Exception exceptionItem in exceptions)
                 {
-                    if (exeptionItem.OriginalDate == ExDate)
+                    if (exceptionItem.OriginalDate == ExDate)
                     {
-                        if (exeptionItem.Deleted)
+                        if (exceptionItem.Deleted)
                         {
                             return null;
                         }
 
-                        return exeptionItem.AppointmentItem;
+                        return exceptionItem.AppointmentItem;
                           
                     }
                 }
@@ -1421,7 +1415,7 @@ namespace Evvinor.Plugin.SyncProviderLib
         }
 
 
-        private void UpdateAndMergiDataCalendar(AppointmentItem oldSchedule, Dictionary<string, string> srcDic, TransferScheduleMechanism data)
+        private void UpdateAndMergeDataCalendar(AppointmentItem oldSchedule, Dictionary<string, string> srcDic, TransferScheduleMechanism data)
 		{
             bool IsSupportException = false;
 			if ((oldSchedule != null) && (srcDic != null))
@@ -1553,7 +1547,7 @@ namespace Evvinor.Plugin.SyncProviderLib
 			}
 		}
 
-        private void UpdateAndMergiDataTask(TaskItem oldSchedule, Dictionary<string, string> srcDic, TransferScheduleMechanism data)
+        private void UpdateAndMergeDataTask(TaskItem oldSchedule, Dictionary<string, string> srcDic, TransferScheduleMechanism data)
 		{
 			if ((oldSchedule != null) && (srcDic != null))
 			{
@@ -1620,34 +1614,34 @@ namespace Evvinor.Plugin.SyncProviderLib
 			if (((change.ChangeKind & ChangeKind.UnknownItem) == ChangeKind.UnknownItem))
 			{
 				item = new ItemScheduleMetadata();
-                ItemScheduleMetadata item2 = item as ItemScheduleMetadata;
-                if (item2 != null && schedule != null)
+                ItemScheduleMetadata scheduleMetadata = item as ItemScheduleMetadata;
+                if (scheduleMetadata != null && schedule != null)
                 {
-                    item2.ItemId = change.ItemId;
-                    item2.Subject = schedule.Subject;
-                    item2.StartTime = schedule.StartTime;
-                    item2.EndTime = schedule.EndTime;
-                    item2.AlterEndTime = schedule.AlterEndTime;
+                    scheduleMetadata.ItemId = change.ItemId;
+                    scheduleMetadata.Subject = schedule.Subject;
+                    scheduleMetadata.StartTime = schedule.StartTime;
+                    scheduleMetadata.EndTime = schedule.EndTime;
+                    scheduleMetadata.AlterEndTime = schedule.AlterEndTime;
                 }
             }
 			else if (!metadataStore.TryGetItem(change.ItemId, out item))
 			{
 				item = new ItemScheduleMetadata();
-                ItemScheduleMetadata item2 = item as ItemScheduleMetadata;
-                if (item2 != null)
+                ItemScheduleMetadata scheduleMetadata = item as ItemScheduleMetadata;
+                if (scheduleMetadata != null)
                 {
                     item.ItemId = change.ItemId;
 
                     if (data == null)
                     {
-                        item2.Subject = string.Empty;
+                        scheduleMetadata.Subject = string.Empty;
                     }
                     else if (schedule != null)
                     {
-                        item2.Subject = schedule.Subject;
-                        item2.StartTime = schedule.StartTime;
-                        item2.EndTime = schedule.EndTime;
-                        item2.AlterEndTime = schedule.AlterEndTime;
+                        scheduleMetadata.Subject = schedule.Subject;
+                        scheduleMetadata.StartTime = schedule.StartTime;
+                        scheduleMetadata.EndTime = schedule.EndTime;
+                        scheduleMetadata.AlterEndTime = schedule.AlterEndTime;
                     }
                 }
 			}
@@ -1677,40 +1671,40 @@ namespace Evvinor.Plugin.SyncProviderLib
                     iMaxLengthSubject = _iMaxLengthSubject;
                     iMaxLengthDetail = _iMaxLengthDetail;                    
                 }
-                ItemMetadata temp;
-                if (metadataStore.TryGetDuplicateItem(itemTemp.Subject, itemTemp.StartTime, itemTemp.EndTime, schedule.IsAllDay, clType, iMaxLengthSubject, iMaxLengthDetail, out temp))
+                ItemMetadata sameItem;
+                if (metadataStore.TryGetDuplicateItem(itemTemp.Subject, itemTemp.StartTime, itemTemp.EndTime, schedule.IsAllDay, clType, iMaxLengthSubject, iMaxLengthDetail, out sameItem))
                 {
 
                     if (_IsTask)
                     {
-                        TaskItem oFoundItem = FindTaskItem(temp.Suid);
+                        TaskItem oFoundItem = FindTaskItem(sameItem.Suid);
                         if (oFoundItem != null)
                         {
-                            (temp as ItemScheduleMetadata).ItemOldData = GetTaskItem(oFoundItem);
+                            (sameItem as ItemScheduleMetadata).ItemOldData = GetTaskItem(oFoundItem);
                         }
                     }
                     else
                     {
-                        AppointmentItem oFoundItem = FindAppointmentItem(temp.Suid);
+                        AppointmentItem oFoundItem = FindAppointmentItem(sameItem.Suid);
                         if (oFoundItem != null)
                         {
-                            (temp as ItemScheduleMetadata).ItemOldData = GetCalendarItem(oFoundItem);
+                            (sameItem as ItemScheduleMetadata).ItemOldData = GetCalendarItem(oFoundItem);
                         }
 
                     }
                     Dictionary<string, string> dic = null;
-                    if (schedule != null && (temp as ItemScheduleMetadata).ItemOldData != null)
+                    if (schedule != null && (sameItem as ItemScheduleMetadata).ItemOldData != null)
                     {
-                        dic = CalendarItem.GetDataDiff((temp as ItemScheduleMetadata).ItemOldData.GetDataDictionary(true), schedule.GetDataDictionary(true));
+                        dic = CalendarItem.GetDataDiff((sameItem as ItemScheduleMetadata).ItemOldData.GetDataDictionary(true), schedule.GetDataDictionary(true));
                     }
 
 
-                    itemTemp.Suid = temp.Suid;
-                    itemTemp.LastWriteTimeUtc = temp.LastWriteTimeUtc;
-                    itemTemp.Hash = temp.Hash;
+                    itemTemp.Suid = sameItem.Suid;
+                    itemTemp.LastWriteTimeUtc = sameItem.LastWriteTimeUtc;
+                    itemTemp.Hash = sameItem.Hash;
                     itemTemp.MappedItem = true;
-                    itemTemp.ItemOldData = (temp as ItemScheduleMetadata).ItemOldData;
-                    metadataStore.ChangeItemInfo(temp, itemTemp);
+                    itemTemp.ItemOldData = (sameItem as ItemScheduleMetadata).ItemOldData;
+                    metadataStore.ChangeItemInfo(sameItem, itemTemp);
 
                     AddedCount++;
 
