@@ -114,9 +114,9 @@ namespace Evvinor.Plugin.SyncProviderLib
                 DebugPrint("UseMemDBEx : False ", SYNC_TYPE.common);
 
                 if (_IsTask)
-                    FindLocalChangesCUMirrorDB(iSequence, (ulong)currentLocalTickCount, iTotalCount, iScheduleCount, DeviceDataService.Data.CalendarEnumType.Task);
+                    FindLocalChangesCUMirrorDB(iSequence, currentLocalTickCount, iTotalCount, iScheduleCount, DeviceDataService.Data.CalendarEnumType.Task);
                 else
-                    FindLocalChangesCUMirrorDB(iSequence, (ulong)currentLocalTickCount, iTotalCount, iScheduleCount, DeviceDataService.Data.CalendarEnumType.Standard);
+                    FindLocalChangesCUMirrorDB(iSequence, currentLocalTickCount, iTotalCount, iScheduleCount, DeviceDataService.Data.CalendarEnumType.Standard);
             }
 
             ProgressEventArgs eventArgs = new ProgressEventArgs(iTotalCount, iTotalCount, iSequence);
@@ -376,20 +376,20 @@ namespace Evvinor.Plugin.SyncProviderLib
                 if (data != null)
                     diffDic = SyncHelper.GetMergeItemSource2Target(data.Schedule.GetDataDictionary(false), oldItem.GetDataDictionary(false));
                 
-                CalendarItem updatedContactItem = oldItem;
+                CalendarItem updatedScheduleItem = oldItem;
 
                 if (diffDic != null)
                 {
-                    GetCalendarItemFromDiffDic(diffDic, updatedContactItem, data);
+                    GetCalendarItemFromDiffDic(diffDic, updatedScheduleItem, data);
                 }
 
                 if (USEMemDBEx && calType == DeviceDataService.Data.CalendarEnumType.Standard)
                 {
-                    ApplyChangeDataMergeFromMemDB(item, updatedContactItem);
+                    ApplyChangeDataMergeFromMemDB(item, updatedScheduleItem);
                 }
                 else
                 {
-                    ApplyChangeDataMergeFromMirrorDB(item, updatedContactItem, calType);
+                    ApplyChangeDataMergeFromMirrorDB(item, updatedScheduleItem, calType);
                 }
 
                 #endregion
@@ -441,21 +441,21 @@ namespace Evvinor.Plugin.SyncProviderLib
         public override void GetMetadataItem(ref ItemMetadata item, TransferMechanism data, ItemChange change)
         {
             SetLastProcessMethodInfo("Begin : GetMetadataItem");
-            TransferScheduleMechanism contacttransfer = data as TransferScheduleMechanism;
+            TransferScheduleMechanism scheduleTransfer = data as TransferScheduleMechanism;
 
             if ((change.ChangeKind & ChangeKind.UnknownItem) == ChangeKind.UnknownItem)
             {
                 item = new ItemScheduleMetadata();
 
                 ItemScheduleMetadata scheduleItem = item as ItemScheduleMetadata;
-                if(scheduleItem != null && contacttransfer != null)
+                if(scheduleItem != null && scheduleTransfer != null)
                 {
                     scheduleItem.ItemId = change.ItemId;
 
-                    scheduleItem.Subject = contacttransfer.Subject;
-                    scheduleItem.StartTime = contacttransfer.StartTime;
-                    scheduleItem.EndTime = contacttransfer.EndTime;
-                    scheduleItem.AlterEndTime = contacttransfer.AlterEndTime;
+                    scheduleItem.Subject = scheduleTransfer.Subject;
+                    scheduleItem.StartTime = scheduleTransfer.StartTime;
+                    scheduleItem.EndTime = scheduleTransfer.EndTime;
+                    scheduleItem.AlterEndTime = scheduleTransfer.AlterEndTime;
                 }
             }
             else if (!metadataStore.TryGetItem(change.ItemId, out item))
@@ -470,12 +470,12 @@ namespace Evvinor.Plugin.SyncProviderLib
                     {
                         scheduleItem.Subject = string.Empty;
                     }
-                    else if (contacttransfer != null)
+                    else if (scheduleTransfer != null)
                     {
-                        scheduleItem.Subject = contacttransfer.Subject;
-                        scheduleItem.StartTime = contacttransfer.StartTime;
-                        scheduleItem.EndTime = contacttransfer.EndTime;
-                        scheduleItem.AlterEndTime = contacttransfer.AlterEndTime;
+                        scheduleItem.Subject = scheduleTransfer.Subject;
+                        scheduleItem.StartTime = scheduleTransfer.StartTime;
+                        scheduleItem.EndTime = scheduleTransfer.EndTime;
+                        scheduleItem.AlterEndTime = scheduleTransfer.AlterEndTime;
                     }
                 }
             }
@@ -539,20 +539,20 @@ namespace Evvinor.Plugin.SyncProviderLib
                             return FirstSyncDuplicateState.TotallySame;
                     }
 
-                    CalendarItem phoneContactItem = GetCalendarItem(item.Suid, scheduleSourceItem.CalendarType);
-                    if (phoneContactItem == null)
+                    CalendarItem phoneScheduleItem = GetCalendarItem(item.Suid, scheduleSourceItem.CalendarType);
+                    if (phoneScheduleItem == null)
                     {
                         return FirstSyncDuplicateState.NoDuplicate;
                     }
-                    Dictionary<string, string> diffDic2 = null;
+                    Dictionary<string, string> mergeDic = null;
 
-                    diffDic2 = SyncHelper.GetMergeItemSource2Target(scheduleSourceItem.GetDataDictionary(true), phoneContactItem.GetDataDictionary(true));
+                    mergeDic = SyncHelper.GetMergeItemSource2Target(scheduleSourceItem.GetDataDictionary(true), phoneScheduleItem.GetDataDictionary(true));
                                        
-                    if (diffDic2 == null)
+                    if (mergeDic == null)
                     {
                         return FirstSyncDuplicateState.SameButConflict;
                     }
-                    if (diffDic2.Count > 0)
+                    if (mergeDic.Count > 0)
                     {
                         return FirstSyncDuplicateState.SameCanMerge;
                     }
@@ -809,9 +809,9 @@ namespace Evvinor.Plugin.SyncProviderLib
                 if (this.SupportSyncHistory && !this.IsFirstSyncHistory && calType != DeviceDataService.Data.CalendarEnumType.Task)
                 {
                     if (query.Contains("WHERE"))
-                        query += string.Format(" AND SYNC_MODIFIED_TYPE = {0}", 0);
+                        query += string.Format(" AND SYNC_MODIFIED_TYPE = {0}", (int)ITEM_MODIFY_TYPE.UNCHANGE);
                     else
-                        query += string.Format(" WHERE SYNC_MODIFIED_TYPE = {0}", 0);
+                        query += string.Format(" WHERE SYNC_MODIFIED_TYPE = {0}", (int)ITEM_MODIFY_TYPE.UNCHANGE);
                 }
 
                 OleDbCommand command = new OleDbCommand(query, connection);
@@ -985,8 +985,7 @@ namespace Evvinor.Plugin.SyncProviderLib
                         }
 
                         iCount = iCount + 1;
-                        int iFinalCount = iCount;
-                        ProgressEventArgs eventArgs = new ProgressEventArgs(iFinalCount, iTotalCount, iSequence);
+                        ProgressEventArgs eventArgs = new ProgressEventArgs(iCount, iTotalCount, iSequence);
                         CallFindLocalChangeEvent(eventArgs);
                     }
                 }
@@ -1206,8 +1205,7 @@ namespace Evvinor.Plugin.SyncProviderLib
                     }
 
                     iCount = iCount + 1;
-                    int iFinalCount = iCount;
-                    ProgressEventArgs eventArgs = new ProgressEventArgs(iFinalCount, iTotalCount, iSequence);
+                    ProgressEventArgs eventArgs = new ProgressEventArgs(iCount, iTotalCount, iSequence);
                     CallFindLocalChangeEvent(eventArgs);
 
                     record = table.LoadNextRecord();
@@ -1284,7 +1282,7 @@ namespace Evvinor.Plugin.SyncProviderLib
             {
                 if (checkData.UID != string.Empty && (SupportRecurrenceException))
                 {
-                    object uid = (object)record.GetField("UID");
+                    object uid = record.GetField("UID");
                     List<object> lstEx;
                     if (_exDateList.TryGetValue(uid, out lstEx))
                     {
@@ -1689,8 +1687,8 @@ namespace Evvinor.Plugin.SyncProviderLib
 
                     bool needInsert = false;
                     //if target underrange save
-                    CalendarItem item1 = GetCalendarItem(item.Suid, DeviceDataService.Data.CalendarEnumType.Standard);
-                    if (item1 == null && this.SupportSyncHistory && !this.IsFirstSyncHistory && calType != DeviceDataService.Data.CalendarEnumType.Task)
+                    CalendarItem phoneItem = GetCalendarItem(item.Suid, DeviceDataService.Data.CalendarEnumType.Standard);
+                    if (phoneItem == null && this.SupportSyncHistory && !this.IsFirstSyncHistory && calType != DeviceDataService.Data.CalendarEnumType.Task)
                     {
                         _sqlBuilder.InsertData(connection, ((CalendarItem)updatedData).GetAdjustedItem(_dicItemMaxLengthInfo), _dataProvider, item.Suid);
                         needInsert = true;
@@ -1888,7 +1886,7 @@ namespace Evvinor.Plugin.SyncProviderLib
 
                 MemDBRecord record = table.GetRecordBySuid(suid);
                 int pb_ID = -1;
-                bool bFlagInert = false;
+                bool bFlagInsert = false;
                 if (record == null)
                 {
                     if (this.SupportSyncHistory && !this.IsFirstSyncHistory)
@@ -1898,7 +1896,7 @@ namespace Evvinor.Plugin.SyncProviderLib
                         {
                             return;
                         }
-                        bFlagInert = true;
+                        bFlagInsert = true;
                     }
                     else
                     {
@@ -1913,7 +1911,7 @@ namespace Evvinor.Plugin.SyncProviderLib
                 (updatedData as CalendarItem).RecordID = pb_ID;
 
                 int pb_Result_ID = -1;
-                if (!bFlagInert)
+                if (!bFlagInsert)
                 {
                     pb_Result_ID = _sqlBuilder.UpdateData(null, (CalendarItem)updatedData, item.Suid, _dataProvider);
                     if (pb_Result_ID == -1)
@@ -2002,14 +2000,14 @@ namespace Evvinor.Plugin.SyncProviderLib
                 return;
             }
             string sTableName = _mirrorDBTableName;
-            CalendarItem item1 = GetCalendarItem(item.Suid, DeviceDataService.Data.CalendarEnumType.Standard);
+            CalendarItem phoneItem = GetCalendarItem(item.Suid, DeviceDataService.Data.CalendarEnumType.Standard);
             using (OleDbConnection connection = new OleDbConnection(connectionString))
             {
                 connection.Open();
 
                 DateTime syncTime = DateTime.Now;
                 item.LastWriteTimeUtc = syncTime;
-                if (item1 == null && this.SupportSyncHistory && !this.IsFirstSyncHistory)
+                if (phoneItem == null && this.SupportSyncHistory && !this.IsFirstSyncHistory)
                 {
                     CalendarItem tempItem = new CalendarItem();
                     tempItem.CalendarType = DeviceDataService.Data.CalendarEnumType.Standard;
@@ -2077,16 +2075,16 @@ namespace Evvinor.Plugin.SyncProviderLib
             {
                 if (this.SupportSyncHistory && !this.IsFirstSyncHistory)
                 {
-                    CalendarItem ContactItem1 = new CalendarItem();
-                    ContactItem1.CalendarType = DeviceDataService.Data.CalendarEnumType.Standard;
+                    CalendarItem deletingItem = new CalendarItem();
+                    deletingItem.CalendarType = DeviceDataService.Data.CalendarEnumType.Standard;
                     if ((item as ItemScheduleMetadata).ItemOldData.Type == null)
-                        ContactItem1.Type = "5";
+                        deletingItem.Type = "5";
                     else
-                        ContactItem1.Type = (item as ItemScheduleMetadata).ItemOldData.Type;
-                    ContactItem1.Subject = "DeletingItem";
-                    ContactItem1.StartTime = DateTime.Now;
-                    ContactItem1.EndTime = ContactItem1.StartTime.AddHours(1);
-                    pb_ID = _sqlBuilder.InsertData(null, ContactItem1, _dataProvider, suid.ToString());
+                        deletingItem.Type = (item as ItemScheduleMetadata).ItemOldData.Type;
+                    deletingItem.Subject = "DeletingItem";
+                    deletingItem.StartTime = DateTime.Now;
+                    deletingItem.EndTime = deletingItem.StartTime.AddHours(1);
+                    pb_ID = _sqlBuilder.InsertData(null, deletingItem, _dataProvider, suid.ToString());
                     if (pb_ID == -1)
                     {
                         return;
