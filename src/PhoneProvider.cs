@@ -1115,7 +1115,7 @@ namespace Evvinor.Plugin.SyncProviderLib
             if ((lstCreated.Count + lstUpdate.Count + lstDeleted.Count) == 0)
                 return;
 
-            DeviceDataProvider __dataProvider = _dataProvider;
+            DeviceDataProvider dataProvider = _dataProvider;
             ActionResultHandler actionResultHandler = new ActionResultHandler(OnDeviceResponse);
             int requestcount = _requestCount;
 
@@ -1141,13 +1141,13 @@ namespace Evvinor.Plugin.SyncProviderLib
                     switch (it.actionType)
                     {
                         case PhoneActionType.Delete:
-                            __dataProvider.DeleteItemEx(tagDATATYPE.PD_GROUP, it.iID, actionResultHandler);
+                            dataProvider.DeleteItemEx(tagDATATYPE.PD_GROUP, it.iID, actionResultHandler);
                             break;
                         case PhoneActionType.Insert:
-                            __dataProvider.SaveItemInDeviceEx(tagDATATYPE.PD_GROUP, it.iID, actionResultHandler);
+                            dataProvider.SaveItemInDeviceEx(tagDATATYPE.PD_GROUP, it.iID, actionResultHandler);
                             break;
                         case PhoneActionType.Update:
-                            __dataProvider.UpdateItemEx(tagDATATYPE.PD_GROUP, it.iID, actionResultHandler);
+                            dataProvider.UpdateItemEx(tagDATATYPE.PD_GROUP, it.iID, actionResultHandler);
                             break;
                     }
                 }
