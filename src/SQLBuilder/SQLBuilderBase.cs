@@ -234,7 +234,7 @@ namespace Evvinor.Plugin.SyncProviderLib.SQLBuilder
             return u_luid;
         }
 
-        private bool GetModelDB_SchemaTabel(Dictionary<string, string> CalendarTable_Dic)
+        private bool GetModelDB_SchemaTable(Dictionary<string, string> CalendarTable_Dic)
         {
             string temp = Regex.Replace(CalendarTable, "[\\r\\n\\t,]", " ");
             string[] strArrTmp;
@@ -252,7 +252,7 @@ namespace Evvinor.Plugin.SyncProviderLib.SQLBuilder
         public bool Initialize(Evvinor.Common.DeviceServiceLib.Interface.DeviceManagement.IDeviceConnection deviceConnection)
         {
             _deviceConnection = deviceConnection;
-            string СardTable =_deviceConnection.Parent.GetModelDBProperty("PhoneBook.schema.PHONEBOOK.createTable");
+            string CardTable =_deviceConnection.Parent.GetModelDBProperty("PhoneBook.schema.PHONEBOOK.createTable");
             CalendarTable =
                 _deviceConnection.Parent.GetModelDBProperty("Schedule.schema.CALENDAR_EVENT.createTable");
             return true;
@@ -298,7 +298,7 @@ namespace Evvinor.Plugin.SyncProviderLib.SQLBuilder
                         ((data as CalendarItem).CalendarType == Evvinor.Common.DeviceServiceLib.DeviceDataService.Data.CalendarEnumType.CALENDAR))
                     {
                         Dictionary<string, string> CalendarTable_Dic = new Dictionary<string, string>();
-                        GetModelDB_SchemaTabel(CalendarTable_Dic);
+                        GetModelDB_SchemaTable(CalendarTable_Dic);
                         return CreateMemDBSingleData((CalendarItem)data, CalendarTable_Dic,
                                                  1, dataProvider,sSuid);
                     }
@@ -360,7 +360,7 @@ namespace Evvinor.Plugin.SyncProviderLib.SQLBuilder
                         ((data as CalendarItem).CalendarType == Evvinor.Common.DeviceServiceLib.DeviceDataService.Data.CalendarEnumType.CALENDAR))
                 {
                     Dictionary<string, string> CalendarTable_Dic = new Dictionary<string, string>();
-                    GetModelDB_SchemaTabel(CalendarTable_Dic);
+                    GetModelDB_SchemaTable(CalendarTable_Dic);
                     return CreateMemDBSingleData((CalendarItem)data, CalendarTable_Dic,
                                                  2, dataProvider,"");
                 }
@@ -396,7 +396,7 @@ namespace Evvinor.Plugin.SyncProviderLib.SQLBuilder
             return item;
         }
 
-        private static void GetCalendarFromMirroDB(CalendarItem item, string value, string sFieldName, CalendarEnumType calType)
+        private static void GetCalendarFromMirrorDB(CalendarItem item, string value, string sFieldName, CalendarEnumType calType)
         {
             var fieldName = sFieldName;
             if (fieldName != null)
@@ -690,7 +690,7 @@ namespace Evvinor.Plugin.SyncProviderLib.SQLBuilder
 
             if(record != null)
             {                
-                foreach (KeyValuePair<string, object> pair in (Dictionary<string, object>)record.Fields)
+                foreach (KeyValuePair<string, object> pair in record.Fields)
                 {
                     string value = "";
                     if (pair.Value is DateTime)
@@ -710,7 +710,7 @@ namespace Evvinor.Plugin.SyncProviderLib.SQLBuilder
                     if (!string.IsNullOrEmpty(value))
                     {
                         string sFieldName = pair.Key;
-                        GetCalendarFromMirroDB(item, value, sFieldName, calType);
+                        GetCalendarFromMirrorDB(item, value, sFieldName, calType);
                     }
                 }
             }
@@ -1091,7 +1091,7 @@ namespace Evvinor.Plugin.SyncProviderLib.SQLBuilder
             
             if(record != null)
             {                
-                foreach (KeyValuePair<string, object> pair in (Dictionary<string, object>)record.Fields)
+                foreach (KeyValuePair<string, object> pair in record.Fields)
                 {
                     string value = "";
                     
@@ -1125,7 +1125,7 @@ namespace Evvinor.Plugin.SyncProviderLib.SQLBuilder
             
             if(record != null)
             {
-                foreach (KeyValuePair<string, object> pair in (Dictionary<string, object>)record.Fields)
+                foreach (KeyValuePair<string, object> pair in record.Fields)
                 {
                     string value = pair.Value == null ? string.Empty : pair.Value.ToString();
                     if (!string.IsNullOrEmpty(value))
@@ -1167,14 +1167,14 @@ namespace Evvinor.Plugin.SyncProviderLib.SQLBuilder
             return false;
         }
 
-        protected string GetPriority(PriorityEnumType priotiryType)
+        protected string GetPriority(PriorityEnumType priorityType)
         {
             string strPriority = "Normal";
-            if (priotiryType == PriorityEnumType.PRIORITY_HIGH)
+            if (priorityType == PriorityEnumType.PRIORITY_HIGH)
             {
                 strPriority = "High";
             }
-            else if (priotiryType == PriorityEnumType.PRIORITY_LOW)
+            else if (priorityType == PriorityEnumType.PRIORITY_LOW)
             {
                 strPriority = "Low";
             }
@@ -1213,11 +1213,7 @@ namespace Evvinor.Plugin.SyncProviderLib.SQLBuilder
             if (index == -1)
                 return strString;
 
-            string Return = strString;
-
-            Return = strString.Replace("'", "''");
-
-            return Return;
+            return strString.Replace("'", "''");
         }
 
 
@@ -1226,7 +1222,7 @@ namespace Evvinor.Plugin.SyncProviderLib.SQLBuilder
             SyncHelper.DebugPrint(msg + "-" + this.GetType().ToString(), SYNC_TYPE.common);
         }
 
-        protected int UpdateMemo(OleDbConnection conn, MemoItem item, string Uri, bool SuportCreateTime)
+        protected int UpdateMemo(OleDbConnection conn, MemoItem item, string Uri, bool SupportCreateTime)
         {
             string strQueryInsert = "";
 
@@ -1238,7 +1234,7 @@ namespace Evvinor.Plugin.SyncProviderLib.SQLBuilder
 
                 if (item.CreateDate != null)
                 {
-                    if (SuportCreateTime)
+                    if (SupportCreateTime)
                     {
                         strQueryInsert += item.Content != null ? ",CREATE_DATE=" : "CREATE_DATE=";
                         strQueryInsert += "'" + MakeInsertableString(item.CreateDate) + "'";
