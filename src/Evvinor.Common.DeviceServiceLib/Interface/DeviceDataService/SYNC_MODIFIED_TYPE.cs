@@ -10,7 +10,7 @@ namespace Evvinor.Common.DeviceServiceLib.Interface.DeviceDataService
         SYNC_MODIFIED_TYPE_NONE = 0,
         /// <summary>
         /// The value the callers test for "already removed on the phone, send no delete": PhoneContactProvider
-        /// compares with it where the MemDB contact and calendar providers compare with "2" (ITEM_MODIFY_TYPE.REMOVED).
+        /// compares with it where the MemDB contact provider compares with ITEM_MODIFY_TYPE.REMOVED and the calendar provider with "2".
         /// </summary>
         SYNC_MODIFIED_TYPE_CHANGE = 2,
     }
