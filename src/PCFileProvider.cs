@@ -275,7 +275,6 @@ namespace Evvinor.Plugin.SyncProviderLib
         protected bool DeviceFileListCallback(CallbackInfo callInfo)
         {
             SyncHelper.DebugPrint(" =====> DevFilLstCB", LogType);
-            CallbackInfo info = callInfo;
 
             #region check callback is continue or stop
 
@@ -287,11 +286,11 @@ namespace Evvinor.Plugin.SyncProviderLib
 
             #region Device File information reivied and Transfer
 
-            if (info.Status == CallStatus.DIR_DATA)
+            if (callInfo.Status == CallStatus.DIR_DATA)
             {
-                SetDeviceFileList(info);
+                SetDeviceFileList(callInfo);
             }
-            else if (info.Status == CallStatus.ED)
+            else if (callInfo.Status == CallStatus.ED)
             {
                 DeviceConnectionCount++;
 
@@ -953,9 +952,7 @@ namespace Evvinor.Plugin.SyncProviderLib
         /// <param name="callInfo">Call result</param>
         protected bool DeleteSyncCallback(CallbackInfo callInfo)
         {
-            CallbackInfo info = callInfo;
-
-            if (info.Error == CallError.FAIL)
+            if (callInfo.Error == CallError.FAIL)
             {
                 SyncHelper.DebugPrint(" =====> DELETE - Error", LogType);
             }
@@ -964,7 +961,7 @@ namespace Evvinor.Plugin.SyncProviderLib
                 SyncHelper.DebugPrint(" =====> DELETE - Success", LogType);
             }
 
-            if (info.Status == CallStatus.ED && CallBackFlag)
+            if (callInfo.Status == CallStatus.ED && CallBackFlag)
             {
                 CallBackProgress(100);
                 CallBackEnd(callInfo);
@@ -1003,7 +1000,6 @@ namespace Evvinor.Plugin.SyncProviderLib
         /// <param name="callInfo">Call result Step</param>
         protected bool UpdateSyncCallback(CallbackInfo callInfo)
         {
-            CallbackInfo Info = callInfo;
             #region check callback is continue or stop
             if (!CallBackFlag)
             {
@@ -1013,14 +1009,14 @@ namespace Evvinor.Plugin.SyncProviderLib
             #endregion
             #region handling when error
 
-            if (Info.Error == CallError.NOT_INSTALLED_CODEC)
+            if (callInfo.Error == CallError.NOT_INSTALLED_CODEC)
             {
                 SyncHelper.DebugPrint(" =====> TransferCallback - CallError.NotInstallCodec ", LogType);
                 FileSyncProvider_Aborted(m_SyncInfo.TaskProvider);
 
                 return this.CallBackFlag;
             }
-            else if (Info.Error == CallError.FAIL)
+            else if (callInfo.Error == CallError.FAIL)
             {
                 SyncHelper.DebugPrint(" =====> TransferCallback -  CallError.Fail ", LogType);
 
@@ -1030,7 +1026,7 @@ namespace Evvinor.Plugin.SyncProviderLib
                     SyncHelper.DebugPrint(" =====> TransferCallback -  CallError.Fail(LocalFileList=NULL)", LogType);
                     return this.CallBackFlag;
                 }
-                if (Info.FileInfo == null)
+                if (callInfo.FileInfo == null)
                 {
                     SyncHelper.DebugPrint(" =====> TransferCallback -  CallError.Fail(FileInfo=NULL)", LogType);
                     return this.CallBackFlag;
@@ -1039,7 +1035,7 @@ namespace Evvinor.Plugin.SyncProviderLib
 
                 FileObject fileObject = m_FileSyncBaseData.LocalFileList.Find(
                                             delegate(FileObject p)
-                                            { return p.FileName == Path.GetFileName(Info.FileInfo.Path); });
+                                            { return p.FileName == Path.GetFileName(callInfo.FileInfo.Path); });
 
                 if (!ReferenceEquals(fileObject, null))
                 {
@@ -1053,7 +1049,7 @@ namespace Evvinor.Plugin.SyncProviderLib
                 }
                 return this.CallBackFlag;
             }
-            else if (Info.Error == CallError.NOT_ENOUGH_MEMORY)
+            else if (callInfo.Error == CallError.NOT_ENOUGH_MEMORY)
             {
                 SyncHelper.DebugPrint(" =====> TransferCallback -  CallError.NotEnoughMemory", LogType);
                 //next connection info
@@ -1068,7 +1064,7 @@ namespace Evvinor.Plugin.SyncProviderLib
                 }
                 return this.CallBackFlag;
             }
-            else if (Info.Error == CallError.DUPLICATE)
+            else if (callInfo.Error == CallError.DUPLICATE)
             {
                 SyncHelper.DebugPrint(" =====> TransferCallback - Duplicate", LogType);
 
@@ -1094,7 +1090,7 @@ namespace Evvinor.Plugin.SyncProviderLib
             #endregion
             #region handling when callstatus
 
-            switch (Info.Status)
+            switch (callInfo.Status)
             {
                 #region CallStatus
                 case CallStatus.CR:
@@ -1104,13 +1100,13 @@ namespace Evvinor.Plugin.SyncProviderLib
                         return this.CallBackFlag;
                     }
                     SyncHelper.DebugPrint(" =====> TransferCallback - CR Fil", LogType);
-                    CallBackCreate(Info); return this.CallBackFlag;
+                    CallBackCreate(callInfo); return this.CallBackFlag;
                 case CallStatus.PRGS:
-                    if (Info.Current == 0 || Info.Current == 100)
+                    if (callInfo.Current == 0 || callInfo.Current == 100)
                     {
-                        SyncHelper.DebugPrint(" =====> TransferCallback - PRGS(" + Info.Current + ")", LogType);
+                        SyncHelper.DebugPrint(" =====> TransferCallback - PRGS(" + callInfo.Current + ")", LogType);
                     }
-                    CallBackProgress((int)Info.Current);
+                    CallBackProgress((int)callInfo.Current);
                     return this.CallBackFlag;
                 case CallStatus.ED:
                     SyncHelper.DebugPrint(" =====> TransferCallback - ED", LogType);
