@@ -110,7 +110,7 @@ namespace Evvinor.Plugin.SyncProviderLib
             string phoneFilePath;
             string supportVer;
             string setPath;
-            int supportIndex;
+            int colonIndex;
 
             foreach (PlayListObject playList in playListData)
             {
@@ -148,12 +148,12 @@ namespace Evvinor.Plugin.SyncProviderLib
                                 {
                                     setPath = string.Empty;
                                     
-                                    supportIndex = fileInfo.DeviceFilePath.IndexOf(":");
+                                    colonIndex = fileInfo.DeviceFilePath.IndexOf(":");
 
                                     if (fileInfo.DeviceFileInfo == VolumeInfo.volumPhone)
-                                        setPath = "internal" + fileInfo.DeviceFilePath.Substring(supportIndex);
+                                        setPath = "internal" + fileInfo.DeviceFilePath.Substring(colonIndex);
                                     else
-                                        setPath = "external" + fileInfo.DeviceFilePath.Substring(supportIndex);
+                                        setPath = "external" + fileInfo.DeviceFilePath.Substring(colonIndex);
 
                                     SyncHelper.DebugPrint(" =====> Before InsertPlaylistItem", LogType);
                                     m_DeviceHelper.InsertPlaylistItem(EContentsType.USER_PLAYLIST, playList.PlayListName, setPath.Replace("/", string.Empty), null);

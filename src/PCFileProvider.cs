@@ -1175,7 +1175,7 @@ namespace Evvinor.Plugin.SyncProviderLib
         /// <summary>
         /// Call when the file synchronization is cancelled.
         /// </summary>
-        protected virtual void FileSyncProvider_Aborted(ITaskProvider obj)
+        protected virtual void FileSyncProvider_Aborted(ITaskProvider taskProvider)
         {
             try
             {

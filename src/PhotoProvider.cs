@@ -168,11 +168,11 @@ namespace Evvinor.Plugin.SyncProviderLib
 
             string[] pcFiles;
             PhotoBackupWaitCount = DevicePhotoAllList.Count;
-            foreach (KeyValuePair<IDeviceConnectionInfo, List<string>> p in DevicePhotoAllList)
+            foreach (KeyValuePair<IDeviceConnectionInfo, List<string>> connPhotos in DevicePhotoAllList)
             {
-                pcFiles = ListToStringArry(p.Value);
+                pcFiles = ListToStringArry(connPhotos.Value);
                 SyncHelper.DebugPrint(" =====> Before TransferToPC", LogType);
-                this.m_DeviceHelper.TransferToPC(p.Key, pcFiles, 0, BackupPath, this.PhotoPCBackupCallBack, false);
+                this.m_DeviceHelper.TransferToPC(connPhotos.Key, pcFiles, 0, BackupPath, this.PhotoPCBackupCallBack, false);
                 SyncHelper.DebugPrint(" =====> After TransferToPC", LogType);
             }
 

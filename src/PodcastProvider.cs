@@ -482,14 +482,14 @@ namespace Evvinor.Plugin.SyncProviderLib
             else
             {
                 string strDeleteDevicePath = string.Empty;
-                string strDeleteDevicePath2 = string.Empty;
+                string strDeleteDeviceFolder = string.Empty;
 
                 if (Path.GetExtension(fileInfo.FileName).ToLower() == ".xml" || Path.GetExtension(fileInfo.FileName).ToLower() == ".jpg")
                 {
                     strDeleteDevicePath = Path.GetFileNameWithoutExtension(fileInfo.FileName) + "\\" + fileInfo.FileName;
                     if (Path.GetExtension(fileInfo.FileName).ToLower() == ".xml" && !(m_FileSyncTransferData.UPDATE.Contains(fileInfo)))
                     {
-                        strDeleteDevicePath2 = Path.GetFileNameWithoutExtension(fileInfo.FileName);
+                        strDeleteDeviceFolder = Path.GetFileNameWithoutExtension(fileInfo.FileName);
                         SyncHelper.DebugPrint(" =====> Delete Folder Exist", LogType);
                     }
                 }
@@ -505,9 +505,9 @@ namespace Evvinor.Plugin.SyncProviderLib
                     m_DeviceHelper.Delete(m_ConnInfoDict[FileSyncConnectionOrder.first], m_SyncInfo.DefaultPath[FileSyncConnectionOrder.first] + strDeleteDevicePath, null, new ExecCallback(DeleteSyncCallback));
                     SyncHelper.DebugPrint(" =====> After DeviceDelete", LogType);
 
-                    if (!string.IsNullOrEmpty(strDeleteDevicePath2))
+                    if (!string.IsNullOrEmpty(strDeleteDeviceFolder))
                     {
-                        m_DeviceHelper.Delete(m_ConnInfoDict[FileSyncConnectionOrder.first], m_SyncInfo.DefaultPath[FileSyncConnectionOrder.first] + strDeleteDevicePath2, null, null);
+                        m_DeviceHelper.Delete(m_ConnInfoDict[FileSyncConnectionOrder.first], m_SyncInfo.DefaultPath[FileSyncConnectionOrder.first] + strDeleteDeviceFolder, null, null);
                     }
                 }
                 else if (m_ConnInfoDict.Keys.Contains(FileSyncConnectionOrder.second) && m_ConnInfoDict[FileSyncConnectionOrder.second].VolumeInfo == fileInfo.DeviceFileInfo)
@@ -517,9 +517,9 @@ namespace Evvinor.Plugin.SyncProviderLib
                     m_DeviceHelper.Delete(m_ConnInfoDict[FileSyncConnectionOrder.second], m_SyncInfo.DefaultPath[FileSyncConnectionOrder.second] + strDeleteDevicePath, null, new ExecCallback(DeleteSyncCallback));
                     SyncHelper.DebugPrint(" =====> After DeviceDelete", LogType);
 
-                    if (!string.IsNullOrEmpty(strDeleteDevicePath2))
+                    if (!string.IsNullOrEmpty(strDeleteDeviceFolder))
                     {
-                        m_DeviceHelper.Delete(m_ConnInfoDict[FileSyncConnectionOrder.second], m_SyncInfo.DefaultPath[FileSyncConnectionOrder.second] + strDeleteDevicePath2, null, null);
+                        m_DeviceHelper.Delete(m_ConnInfoDict[FileSyncConnectionOrder.second], m_SyncInfo.DefaultPath[FileSyncConnectionOrder.second] + strDeleteDeviceFolder, null, null);
                     }
                 }
                 else
