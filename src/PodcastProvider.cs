@@ -189,7 +189,7 @@ namespace Evvinor.Plugin.SyncProviderLib
             return false;
         }
 
-        private bool NothingPostCheck(FileObject fileInfo)
+        private bool ChannelHasPost(FileObject fileInfo)
         {
             try
             {
@@ -248,7 +248,7 @@ namespace Evvinor.Plugin.SyncProviderLib
                 m_FileSyncTransferData.DELETE.AddRange(m_PodcastFileList);
                 foreach (FileObject item in m_PodcastFileList)
                 {
-                    if (NothingPostCheck(item))
+                    if (ChannelHasPost(item))
                     {
                         m_FileSyncTransferData.UPDATE.Add(item);
                     }
